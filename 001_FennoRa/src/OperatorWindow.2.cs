@@ -1,0 +1,611 @@
+using System.Diagnostics;
+using System.Net.Http;
+using System.Printing;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using QRCoder;
+
+namespace FennoRa;
+
+internal sealed partial class OperatorWindow : Window
+{
+    /// <summary>Event name and photo save folder, the booth display, guest data, keyboard theme and booth behaviour.</summary>
+    private UIElement GeneralPage()
+    {
+        var outputDir = Ui.Text(settings, nameof(Settings.OutputDir), 360);
+        outputDir.Width = 360;
+        var browse = Ui.Btn("Browse", () =>
+        {
+            var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "Photo save folder" };
+            if (dialog.ShowDialog() is true)
+            {
+                // Shows the chosen folder in the box. A cancelled dialog leaves the current folder
+                // as it was.
+                outputDir.Text = dialog.FolderName;
+            }
+        }, "Ghost", "\uE838");
+        browse.Margin = new Thickness(8, 0, 0, 0);
+
+        var countdowns = new ComboBox { Width = 240, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        var countdownRoot = System.IO.Path.Combine("assets", "countdowns");
+        if (System.IO.Directory.Exists(countdownRoot))
+        {
+            // Each sub-folder name under assets/countdowns is offered as a countdown theme. With
+            // no such folder the list stays empty.
+            countdowns.ItemsSource = System.IO.Directory.GetDirectories(countdownRoot).Select(System.IO.Path.GetFileName).ToList();
+        }
+
+        Ui.Bind(countdowns, System.Windows.Controls.Primitives.Selector.SelectedItemProperty, settings, nameof(Settings.CountdownTheme));
+
+        return Ui.Page(
+            Ui.Card("Event", Ui.Fields(("Event name", Ui.Text(settings, nameof(Settings.EventName), 420), "Used to name saved settings files and email subjects."), ("Photo save folder", Ui.Row(outputDir, browse), "Each guest session gets its own sub-folder here."))),
+            BoothDisplayCard(),
+            GuestDataCard(),
+            KeyboardThemeCard(),
+            Ui.Card("Booth behaviour", Ui.Fields((
+                "Inactivity reset", Ui.Stepper(settings, nameof(Settings.IdleResetSeconds), 5, 600, 5),
+                "Seconds without a tap before the booth returns to the attract screen."),
+                ("Countdown theme", countdowns, "The 3-2-1 shown over the live camera when a Countdown step has no clip (assets/countdowns). A countdown clip plays full screen and hides the camera, so leave the step's file empty to use this."))));
+    }
+
+    /// <summary>Pick the keyboard/keypad look and check it over a shrunken booth backdrop (the real artwork when present).</summary>
+    private UIElement KeyboardThemeCard()
+    {
+        var items = new List<(string Name, string Title)> { ("", "Plain (built in)") };
+        List<KeyboardTheme> all = KeyboardTheme.All();
+        items.AddRange(all.Select(t => (t.Name, t.Title)));
+        var pick = new ComboBox { Width = 260, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, ItemsSource = items.Select(i => i.Title).ToList() };
+        // An unknown or empty saved theme name gives -1, which is raised to 0 and so selects
+        // "Plain".
+        pick.SelectedIndex = Math.Max(0, items.FindIndex(i => string.Equals(i.Name, Conv.Str(settings.Properties[nameof(Settings.KeyboardTheme)]), StringComparison.OrdinalIgnoreCase)));
+        var preview = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        Border? backdrop = new()
+        {
+            Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(15, 23, 42)),
+            CornerRadius = new CornerRadius(10), Padding = new Thickness(14), Margin = new Thickness(0, 10, 0, 0),
+            HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Child = preview,
+        };
+        TextBlock? about = new() { FontSize = 12, Foreground = Ui.Res("TextMuted"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 6, 0, 0) };
+
+        void ShowChosen()
+        {
+            // The list has the built-in "Plain" entry at position 0, so theme N in the list is
+            // all[N - 1]. Index 0 (or none) means no theme.
+            KeyboardTheme? theme = pick.SelectedIndex >= 1 ? all[pick.SelectedIndex - 1] : null;
+            preview.Children.Clear();
+            // Themes without their own background get the same dark backdrop colour as the default
+            // border.
+            Brush bg = theme?.Background is not null ? KeyboardTheme.BackgroundBrush(theme) : new SolidColorBrush(System.Windows.Media.Color.FromRgb(15, 23, 42));
+            if (backdrop != null)
+            {
+                backdrop.Background = bg;
+            }
+
+            foreach (Border key in BoothKeyboard.PreviewKeys(theme))
+            {
+                preview.Children.Add(key);
+            }
+
+            if (about != null)
+            {
+                about.Text = theme?.About ?? "No custom keys: the plain keyboard and keypad.";
+            }
+        }
+
+        pick.SelectionChanged += (_, _) => ShowChosen();
+        ShowChosen();
+        return Ui.Card("Booth keyboard", Ui.Hint("The look of the keyboard and number keypad guests use for email, WhatsApp and texts. Ten themes, from neon to chalkboard."),
+            Ui.Fields(("Theme", pick, null)), about, backdrop);
+    }
+
+    /// <summary>The monitor the booth window opens on, and what to do when its size or shape differs from the layout (fit, or edit the layout).</summary>
+    private UIElement BoothDisplayCard()
+    {
+        var pick = new ComboBox { MinWidth = 440, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, DisplayMemberPath = "Label" };
+        var shape = new TextBlock { Foreground = Ui.Res("TextMuted"), Margin = new Thickness(0, 4, 0, 10), TextWrapping = TextWrapping.Wrap };
+
+        void UpdateShape()
+        {
+            (_, int width, int height, string label) = DisplayPrefs.Resolve(settings);
+            // Screens whose sides differ by less than 5% of the longer side count as square. For
+            // example, 1920 × 1080 differs by 840, which is more than 96, so it is landscape. 1080
+            // × 1060 differs by 20, which is less than 54, so it is square.
+            bool square = Math.Abs(width - height) < Math.Max(width, height) * 0.05;
+            string orientation = square ? "square (treated as landscape)" : (width > height ? "landscape" : "portrait");
+            bool differs = DisplayPrefs.Differs(settings, width, height);
+            TextBlock textBlock = shape;
+            textBlock.Text = label + " · screen " + width + " × " + height + " (" + orientation + ")" + (differs ? " · layout authored for a different shape; press Fit" : "");
+            textBlock.Foreground = differs ? Ui.Res("Warning") : Ui.Res("TextMuted");
+        }
+
+        void Detect()
+        {
+            DisplayChoice[] displays = DisplayPrefs.Screens();
+            pick.Items.Clear();
+            foreach (DisplayChoice display in displays)
+            {
+                pick.Items.Add(display);
+            }
+
+            // A display with a device name is matched to the saved device name, ignoring case. One
+            // without a name is matched on the saved index, which defaults to -1 and so matches
+            // nothing. When nothing matches, the first detected display is selected.
+            DisplayChoice? current = displays.FirstOrDefault(d => (d.Device != ""
+                ? string.Equals(d.Device, Conv.Str(settings.Properties[nameof(Settings.DisplayDevice)]), StringComparison.OrdinalIgnoreCase)
+                : d.Index == Conv.Int(settings.Properties[nameof(Settings.DisplayIndex)], -1))) ?? displays[0];
+            pick.SelectedItem = current;
+            UpdateShape();
+        }
+
+        pick.SelectionChanged += (_, _) => UpdateShape();
+        Detect();
+        UpdateShape();
+
+        Button fit = Ui.Btn("Fit layout to this display", () =>
+        {
+            DisplayChoice? display = pick.SelectedItem as DisplayChoice;
+            // The picked display is written to settings before Resolve, because Resolve reads the
+            // display from settings, not from the combo box.
+            settings.Properties[nameof(Settings.DisplayIndex)] = display?.Index ?? -1;
+            settings.Properties[nameof(Settings.DisplayDevice)] = display?.Device ?? "";
+            settings.Properties[nameof(Settings.DisplayLabel)] = display?.Label ?? "";
+            (_, int width, int height, _) = DisplayPrefs.Resolve(settings);
+            DisplayPrefs.FitSettings(settings, width, height);
+            // Fitting rewrites the layout settings, so the cached Screen Layout pages are dropped
+            // and rebuilt from the fitted values.
+            ResetLayoutPages();
+            Ui.Toast("Fitted to " + width + " × " + height + (width > height ? " landscape" : height > width ? " portrait" : " square") + ". Buttons keep roughly their relative spot, and moved to a portrait arrangement if it's vertical, otherwise back to landscape. Review the Screen Layout page, then Open my booth.", persist: true);
+            UpdateShape();
+        }, "Accent", "\uE740");
+        fit.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+
+        return Ui.Card("Booth display", Ui.Hint("The booth opens full screen on this display. If its size or orientation differs from the Screen Layout, press Fit: positions scale to the new shape, and switching between landscape and portrait moves buttons to the portrait (or landscape) arrangement. Chosen clips and On/Off settings are kept."),
+            Ui.Fields(("Display", Ui.Row(pick, Ui.Btn("Detect displays", Detect, "Ghost", "\uE72C")), "Rotate a screen in Windows display settings first, then press Detect.")),
+            shape, fit);
+    }
+
+    /// <summary>Forget the cached Screen Layout pages so the next visit rebuilds them around the current settings object.</summary>
+    private void ResetLayoutPages()
+    {
+        // The matching keys are copied to a list first, so the cache is not changed while it is
+        // being enumerated.
+        cache.Keys.Where(k => k.StartsWith("Screen Layout/", StringComparison.Ordinal)).ToList().ForEach(k => cache.Remove(k));
+        screens = null;
+    }
+
+    private UIElement PrintSettingsPage()
+    {
+        var printers = new List<string> { "(system default)" };
+        printers.AddRange(new WpfPrinter().ListPrinters());
+        var container = new List<UIElement>();
+        container.Add(Ui.Card("Printing",
+            Ui.Switch("Enable printing", settings, nameof(Settings.PrintingEnabled)),
+            Ui.Switch("Always print 1 extra copy", settings, nameof(Settings.ExtraCopy)),
+            Ui.Switch("Let guests choose Colour or Black & white when they tap Print", settings, nameof(Settings.PrintStyleChoice)),
+            Ui.Fields(
+                ("Default printer", PrinterPicker(() => Conv.Str(settings.Properties[nameof(Settings.PrintPrinter)]), value => settings.Properties[nameof(Settings.PrintPrinter)] = value), "Used by any mode that doesn't pick its own printer."),
+                ("Copies per print", Ui.Stepper(settings, nameof(Settings.PrintCopies), 1, 10, 1), "Print size and layout are set per mode on the Print Layout tab."),
+                ("Prints per guest", Ui.Stepper(settings, nameof(Settings.PrintsPerSession), 1, 5, 1), "How many times a guest can tap Print on the result screen (\"Print another\"). Each time prints the copies above. 1 = one print per session. Keyfob \"Reprint last\" always works."),
+                ("Copies a guest can choose", Ui.Stepper(settings, nameof(Settings.GuestCopiesUpTo), 1, 6, 1), "Print opens a \"How many prints?\" screen (1 up to this) showing the print; the guest's choice replaces Copies per print. 1 = no question: Print prints straight away."))));
+        // The order of these names follows the order of settings.PrintProfiles: index 3 is AI-FX,
+        // the only mode that gets the auto-print switch.
+        string[] modes = ["Singleshot", "Multishot", "Strip", "AI-FX singleshot"];
+        for (var mode = 0; mode < modes.Length; mode++)
+        {
+            PrintProfile printProfile = settings.PrintProfiles[mode];
+            container.Add(Ui.Card(modes[mode] + " printer",
+                Ui.Fields(("Printer", PrinterPicker(() => printProfile.Printer, v => printProfile.Printer = v), null)),
+                mode == 3 ? Ui.Switch("Print 1 copy automatically once the AI-FX photo is ready (on the AI-FX singleshot layout)", settings, nameof(Settings.AiAutoPrint)) : new Border(),
+                Ui.Row(Ui.Switch("Rotate 90° before printing (IP60)", printProfile, nameof(PrintProfile.Rotate90)), new Border { Width = 32 }, Ui.Switch("Reverse orientation", printProfile, nameof(PrintProfile.Reverse)))));
+        }
+
+        return Ui.Page(container.ToArray());
+
+        ComboBox PrinterPicker(Func<string> get, Action<string> set)
+        {
+            var box = new ComboBox { MinWidth = 300, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, ItemsSource = printers };
+            // Entry 0 is "(system default)". An empty or unknown saved printer name gives -1,
+            // which is raised to 0 and so selects it.
+            box.SelectedIndex = Math.Max(0, printers.IndexOf(get() ?? ""));
+            // Choosing the default entry stores an empty name, never the "(system default)" label.
+            box.SelectionChanged += (_, _) => set(box.SelectedIndex <= 0 ? "" : printers[box.SelectedIndex]);
+            return box;
+        }
+    }
+
+    /// <summary>
+    /// The web-hosted gallery: per-guest pages (and an optional event page) published to the site the FTP page uploads to, plus a QR code that opens
+    /// them. Guests also reach their page by text message (Text messages page, same gallery).
+    /// </summary>
+    private UIElement GalleryPage()
+    {
+        TextBox url = Ui.Text(settings, nameof(Settings.SharingBaseUrl), 420);
+        var qr = new System.Windows.Controls.Image { Width = 200, Height = 200, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        Border qrFrame = new() { Background = System.Windows.Media.Brushes.White, CornerRadius = new CornerRadius(10), Padding = new Thickness(8), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Child = qr };
+        TextBlock empty = Ui.Hint("Enter a gallery URL above to see its QR code.");
+
+        void RefreshQr()
+        {
+            try
+            {
+                string text = url.Text.Trim();
+                // Only absolute http or https addresses get a QR code. Anything else hides the
+                // frame and shows the hint instead.
+                bool usable = Uri.TryCreate(text, UriKind.Absolute, out Uri? uri) && (uri.Scheme == "http" || uri.Scheme == "https");
+                qrFrame.Visibility = usable ? Visibility.Visible : Visibility.Collapsed;
+                empty.Visibility = usable ? Visibility.Collapsed : Visibility.Visible;
+                if (!usable)
+                {
+                    return;
+                }
+
+                using var generator = new QRCodeGenerator();
+                using QRCodeData data = generator.CreateQrCode(text, QRCodeGenerator.ECCLevel.Q);
+                var code = new PngByteQRCode(data);
+                // 14 pixels per module, so the image is sharp when scaled into the 200 × 200 box.
+                byte[] png = code.GetGraphic(14);
+                var bitmap = new BitmapImage();
+                bitmap.BeginInit();
+                // OnLoad decodes the PNG during EndInit, so the bitmap does not depend on the
+                // memory stream afterwards.
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.StreamSource = new MemoryStream(png);
+                bitmap.EndInit();
+                qr.Source = bitmap;
+            }
+            catch
+            {
+                // Keep the last code on screen while the address is mid-edit.
+            }
+        }
+
+        url.TextChanged += (_, _) => RefreshQr();
+        RefreshQr();
+
+        var where = Ui.Hint(""); void ShowWhere() { where.Text = "FTP '" + settings.FtpProfile + "' uploads to '" + OutboxWorker.HostForProfile(settings.FtpProfile) + "' · also mirrored to '" + OutboxWorker.MirrorHost()! + "' (Mac app → ngrok, phone app → phone address)"; }
+        refreshers.Add(ShowWhere);
+
+        var result = Ui.Hint("Publishes a sample page with the details above (saved or not) so you can open it on your phone."); var link = new TextBlock { Margin = new Thickness(0, 0, 0, 10), TextWrapping = TextWrapping.Wrap };
+        Button? test = null; test = Ui.Btn("Publish a test page", () =>
+        {
+            if (System.Windows.MessageBox.Show("This puts a sample gallery page on your website (" + WebShare.TestUrl() + ") using the address above.\n\nContinue?", "FennoRa Operator", MessageBoxButton.OKCancel, MessageBoxImage.Information) != MessageBoxResult.OK)
+            {
+                return;
+            }
+
+            // The test uses the address typed in the box now, so it works before the settings are
+            // saved.
+            string baseUrl = url.Text.Trim();                      // the test page picks up what's in the box now, saved or not
+            // Without a web address and an FTP host there is nothing to upload to, so no upload is
+            // attempted.
+            if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(Conv.Str(settings.Properties[nameof(Settings.FtpHost)])))
+            {
+                link.Text = "The gallery's web address and the FTP details are needed.";
+                return;
+            }
+
+            // The button stays disabled until the background upload reports back, so a second test
+            // cannot start while one is in flight.
+            test.IsEnabled = false;
+            result.Text = "Publishing…";
+            link.Text = "";
+            Task.Run(() =>
+            {
+                string message;
+                string pageUrl = WebShare.TestUrl();
+                try
+                {
+                    var generator = new QRCodeGenerator();
+                    byte[] qrBytes = new PngByteQRCode(generator.CreateQrCode(pageUrl, QRCodeGenerator.ECCLevel.Q)).GetGraphic(14);
+                    byte[] page = TemplateRenderer.RenderPage(settings, OutboxWorker.TestSession(), [], "", qrBytes);
+                    FtpUploader.Upload(page, "gallery/test.html", settings);
+                    message = "Test page is up. Scan the QR code (or open it on your phone):";
+                }
+                catch (Exception ex)
+                {
+                    message = "Upload failed: " + ex.Message;
+                    // After a failure the link is cleared, so no address is shown for a page that
+                    // may not exist.
+                    pageUrl = "";
+                }
+
+                // The upload runs off the UI thread, so the results are marshalled back through
+                // the dispatcher.
+                Dispatcher.Invoke(() => { result.Text = message; link.Text = pageUrl; test.IsEnabled = true; });
+            });
+        }, "Accent", "\uE898"); test.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+
+        return Ui.Page(
+            Ui.Card("Hosted gallery", Ui.Hint("Each guest gets their own page on your website with their photo, GIF or boomerang, plus download and share buttons. The result screen shows a QR code for it, and guests can have the link texted to them (Text messages page). Page addresses can't be guessed, so only people with the link can see them."),
+                Ui.Switch("Publish each guest's photos to your website", settings, nameof(Settings.GalleryEnabled)),
+                Ui.Fields(("Web address", url, "The public address of the folder set on the FTP page, e.g. https://www.your-company.co.uk/gallery")),
+                Ui.Switch("Also publish an event page listing every session", settings, nameof(Settings.GalleryEventPage)),
+                Ui.Hint("Off: each guest only gets their own private link. On: anyone with the event link can see every session."), where),
+            Ui.Card("Test", result, link, test),
+            GuestPagesCard(),
+            Ui.Card("Gallery QR code", qrFrame, empty),
+            Ui.Card("Custom upload service (advanced)",
+                Ui.Switch("Also upload each photo to a web service", settings, nameof(Settings.SharingEnabled)),
+                Ui.Fields(("Upload endpoint", Ui.Text(settings, nameof(Settings.UploadUrl), 420), "HTTP(S) address that accepts the photo upload (multipart, field \"file\")."))));
+    }
+
+    /// <summary>Bulk management of published guest pages: how many are up, remove one by its session or link, prune expired ones now.</summary>
+    private UIElement GuestPagesCard()
+    {
+        var count = Ui.Hint("");
+        void RefreshCount()
+        {
+            List<(string Session, string Url)> published = OutboxWorker.PublishedSessions();
+            count.Text = published.Count == 0 ? "No guest pages published yet." : published.Count + " guest pages are up on the website.";
+        }
+
+        RefreshCount();
+
+        var which = new TextBox { Width = 420, Margin = new Thickness(0, 0, 8, 0) }; var status = new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
+        Button? remove = null, expire = null;
+        remove = Ui.Btn("Remove page", () =>
+        {
+            if (System.Windows.MessageBox.Show("Remove that guest's page from the website? Their own private QR/link will stop working.", "FennoRa Operator", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+            {
+                return;
+            }
+
+            (string Session, string Url)? found = OutboxWorker.ResolveSession(which.Text);
+            // ResolveSession accepts either a pasted link or a session number. Null means no
+            // published page matches, and nothing is removed.
+            if (found is not { } page)
+            {
+                status.Text = "No published page matches that. Check the pasted link, or the session number shown under the guest's photo.";
+                return;
+            }
+
+            // The button is disabled while the removal runs in the background, and enabled again
+            // on the UI thread when it finishes.
+            remove!.IsEnabled = false;
+            status.Text = "Removing " + page.Session + "…";
+            Task.Run(() =>
+            {
+                WebShare.RemoveGuestPage(page.Url);
+                Dispatcher.Invoke(() => { remove.IsEnabled = true; status.Text = "Removed " + page.Session + ". " + page.Url; RefreshCount(); });
+            });
+        }, "Ghost", "");
+        expire = Ui.Btn("Remove expired pages now", () =>
+        {
+            expire!.IsEnabled = false;
+            status.Text = "Checking the website…";
+            Task.Run(() =>
+            {
+                // Pruning talks to the website, so it runs off the UI thread and only the returned
+                // message is shown.
+                string message = OutboxWorker.PruneExpiredGalleries();
+                Dispatcher.Invoke(() => { expire.IsEnabled = true; status.Text = message; RefreshCount(); });
+            });
+        }, "Ghost", "");
+
+        return Ui.Card("Guest pages",
+            Ui.Fields(("Keep pages for", Ui.Stepper(settings, nameof(Settings.GalleryKeepDays), 0, 365, 5), "Days after the session. Then the page is deleted from your website (checked every hour while online) and the page tells guests the date. 0 = keep them.")),
+            count,
+            Ui.Fields(("Remove one page", Ui.Row(which, remove), "Paste the guest's link, or the session number shown under their photo (e.g. 20261125_194212)."),
+                ("Stats address (optional)", Ui.Text(settings, nameof(Settings.GalleryStatsUrl), 560), "To count QR scans: an address on a server of yours. Each page requests it once per phone with ?s=<session>&e=scan (from the QR code) or &e=visit (a texted link). Your server's access log or a small script does the counting. Empty = off. Pages published from now on.")),
+            Ui.Row(expire),
+            status);
+    }
+
+    /// <summary>Per-guest and per-hour send limits, and lifting the hourly limit for an hour.</summary>
+    private UIElement LimitsCard()
+    {
+        var used = new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 8) };
+        Button? lift = Ui.Btn("Lift for 1 hour", () => { Outbox.Instance.LiftLimitsFor(TimeSpan.FromHours(1)); RefreshUsed(); Ui.Toast("Limits lifted for an hour."); }, "Ghost", Glyphs.Refresh);
+        Button? restore = Ui.Btn("Restore limit", () => { Outbox.Instance.ClearLiftedLimits(); RefreshUsed(); Ui.Toast("Limit restored."); }, "Ghost", Glyphs.Refresh);
+        DateTime last = DateTime.MinValue;
+        void RefreshUsed()
+        {
+            Outbox oNow = Outbox.Instance;
+            // The hourly ceiling is derived from the text budget, and the used count is taken for
+            // the current UTC hour.
+            int used1 = oNow.HourUsed(DateTime.UtcNow), ceiling = oNow.HourCeiling(Budget().Texts);
+            used.Text = "This hour: " + used1 + " of " + (oNow.LimitsActive() ? ceiling.ToString() : "no limit") + " texts and WhatsApps."
+                      + (oNow.LimitsLifted() ? " Limits are currently lifted (back on in " + (int)Math.Ceiling((oNow.LimitLiftUntil - DateTime.UtcNow).TotalMinutes) + " min)." : "")
+                      + (last.AddMinutes(15) > DateTime.UtcNow ? " Suppressed in the last 15 min: " + oNow.Suppressed15 + "." : "");
+            Visibility show = oNow.LimitsLifted() ? Visibility.Visible : Visibility.Collapsed;
+            // "Lift" is offered only while limits apply and are not already lifted. "Restore"
+            // appears only while they are lifted.
+            lift!.Visibility = oNow.LimitsActive() && !oNow.LimitsLifted() ? Visibility.Visible : Visibility.Collapsed;
+            restore!.Visibility = show;
+        }
+
+        var card = Ui.Card("Limits", Ui.Hint("Stops one guest, or a prank, from spending your text credit. Email and the QR code are never paused by the hourly limit."),
+            Ui.Fields(("Per guest", Ui.Stepper(settings, nameof(Settings.SendsPerChannel), 0, 20, 1), "Emails, WhatsApps and texts each, per session. Then the button says \"Limit reached\". 0 = no limit."),
+                ("Per hour", Ui.Stepper(settings, nameof(Settings.PhoneSendsPerHour), 0, 1000, 10), "Texts + WhatsApps from this booth in any hour. 0 = no limit.")),
+            used, Ui.Row(lift, restore));
+        // The shared refresh only repaints this card while it is on screen.
+        RefreshUsed(); refreshers.Add(() => { if (card.IsVisible) { RefreshUsed(); } });
+        return card;
+    }
+
+    /// <summary>
+    /// Everything queued to go out, with status, age and any error. With no internet at the venue the emails, WhatsApps and texts wait here and are
+    /// sent automatically as soon as the booth is back online. A contact that could not work (for example a mistyped email)
+    /// is held as "needs a fix" until corrected.
+    /// </summary>
+    private UIElement OutboxPage()
+    {
+        var summary = new TextBlock { FontSize = 15, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 16, 0) };
+        var list = new StackPanel();
+        var dirty = new HashSet<TextBox>();
+        var shown = "";
+        DateTime last = DateTime.MinValue;
+
+        UIElement page = Ui.Page(
+            Ui.Card("Outbox", Ui.Hint("Everything guests asked for: their gallery page, emails, WhatsApps and texts. With no internet at the venue it all waits here and goes out by itself when it's back (retries every few minutes, and straight away when Windows reconnects). Texts are sent once the page is online. AI FX photos are rendered by Google first; the page and messages then carry the AI picture. A contact that can't work, like a mistyped email or a landline number, is held as \"needs a fix\": correct it below and press Save & resend. Finished items, with contacts, are deleted after the days set on AI FX › Styles."),
+                Ui.Row(summary, Ui.Btn("Retry all now", () => { Outbox.Instance.RetryDeadNow(); Render(); }, "Ghost", "\uE72C"))),
+            LimitsCard(),
+            list);
+        // The first render is forced, so the page is filled even within 2 seconds of an earlier
+        // render and whatever the focus.
+        Render(forceStatic: true);
+        refreshers.Add(() => { if (page.IsVisible) { Render(); } });
+        return page;
+
+        void Render(bool forceStatic = false)
+        {
+            // Unforced repaints closer than 2 seconds apart are skipped, unless the focused box is
+            // one with unsaved edits.
+            if (!forceStatic && !(Keyboard.FocusedElement is TextBox focused && dirty.Contains(focused)) && DateTime.UtcNow - last < TimeSpan.FromSeconds(2))
+            {
+                return;                                            // let a live page breathe between repaints (keeps progress events on screen)
+            }
+
+            last = DateTime.UtcNow;
+            Outbox outbox = Outbox.Instance;
+            List<Outbox.OutboxItem> items = outbox.SnapshotItems();
+            // Items not marked dead are waiting, and the rest need a fix. The seconds until the
+            // next try are clamped at 0 once that time has passed.
+            int pending = items.Count(i => !i.Dead), needsHelp = items.Count - pending, restIn = Math.Max(0, (int)Math.Ceiling((outbox.ResumeAt - DateTime.UtcNow).TotalSeconds));
+            var parts = new List<string>();
+            if (pending > 0)
+            {
+                parts.Add(pending + " waiting");
+            }
+
+            if (needsHelp > 0)
+            {
+                parts.Add(needsHelp + " need a fix");
+            }
+
+            if (parts.Count == 0)
+            {
+                parts.Add("Nothing to send");
+            }
+
+            if (Outbox.Instance.ShippedToday > 0)
+            {
+                parts.Add(Outbox.Instance.ShippedToday + " sent today");
+            }
+
+            if (items.Exists(i => i.Kind == Outbox.Kind.Sms))
+            {
+                SmsProviders.Provider provider = SmsProviders.Download(Conv.Str(settings.Properties[nameof(Settings.SmsProvider)]));
+                int credits = outbox.SmsCreditsKnown();
+                // A negative credit count means the provider does not report credit. The short
+                // provider name is the part before any "(".
+                parts.Add(credits >= 0 ? "about " + credits + " whole text messages left (" + provider.Name + ")" : provider.Name.Split('(')[0].Trim() + " doesn't report credit: top up and watch it on AI FX › Webhooks, every text counts there");
+            }
+
+            string next = restIn > 0 ? "next try in " + restIn + "s" : "trying now";
+            Dispatcher.Invoke(() => { summary.Text = string.Join("  ·  ", parts) + "   (" + next + ")"; });
+            // The cards are rebuilt only when the queue description changes, so a contact being
+            // corrected is not wiped by a routine refresh.
+            if (!forceStatic && shown == Describe(items))
+            {
+                return;                                            // nothing changed: leave the fields (and any card being filled in) alone
+            }
+
+            shown = Describe(items);
+            Dispatcher.Invoke(() =>
+            {
+                // The cards are recreated here, so edit tracking for the old text boxes is reset
+                // with them.
+                dirty.Clear();
+                list.Children.Clear();
+                if (items.Count == 0)
+                {
+                    list.Children.Add(Ui.Card("Empty", Ui.Hint("Guest photos, emails, WhatsApps and texts will appear here and be sent automatically. Nothing here means all clear.")));
+                    return;
+                }
+
+                foreach (Outbox.OutboxItem item in items)                  // oldest first, so the head of the queue is on top
+                {
+                    list.Children.Add(item.Kind switch
+                    {
+                        Outbox.Kind.GalleryPage => GalleryCard(item),
+                        Outbox.Kind.GuestEmail => EmailCard(item),
+                        Outbox.Kind.GuestSms => SmsCard(item),
+                        _ => WhatsAppCard(item),
+                    });
+                }
+            });
+        }
+    }
+
+    /// <summary>"Text messages" page: provider and its details, the message, the country-code default, and a live test send.</summary>
+    private UIElement SmsPage()
+    {
+        var pick = new ComboBox { MinWidth = 380, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, ItemsSource = SmsProviders.All.Select(p => p.Name + " · " + p.Region).ToList() };
+        var creds = new ContentControl();
+        var help = Ui.Hint("");
+        // A saved provider tag that matches nothing gives -1. LoadPage then falls back to the
+        // first provider.
+        pick.SelectedIndex = Array.FindIndex(SmsProviders.All, p => p.Tag == Conv.Str(settings.Properties[nameof(Settings.SmsProvider)]));
+
+        void LoadPage()
+        {
+            SmsProviders.Provider page = SmsProviders.All[Math.Max(0, pick.SelectedIndex)];
+            // Each provider's fields are bound to their own settings key built from the provider
+            // tag, so switching providers keeps each one's details.
+            creds.Content = Ui.Fields(page.Fields.Select(f => (f.Label, (UIElement)Ui.Text(settings, SmsProviders.Key(page.Tag, f.Key), 460, f.Secret), f.Hint)).ToArray());
+            help.Text = "Get " + page.Fields[0].Label.ToLowerInvariant()
+                      + (page.Fields.Length > 1 ? " and " + page.Fields[1].Label.ToLowerInvariant() : "")
+                      + (page.GuestSenderName == "" ? " from your provider's dashboard. You can buy a number to send texts from on it; it can't receive guest replies (STOP/HELP is answered for you)." : " from your provider's dashboard.");
+        }
+
+        pick.SelectionChanged += (_, _) => LoadPage();
+        LoadPage();
+
+        var number = new TextBox { Width = 220 };
+        var status = Ui.Hint("Sends a test text with a sample link, using the details above (saved or not).");
+        Button? test = null;
+        test = Ui.Btn("Send test text", () =>
+        {
+            test.IsEnabled = false;
+            Outbox outbox = Outbox.Instance;
+            // The result callback may arrive on another thread, so both the status text and the
+            // button go back through the dispatcher.
+            _ = Task.Run(() => status.Dispatcher.Invoke(() => status.Text = outbox.TrySendTestSms(settings, number.Text, (ok, message) =>
+                {
+                    status.Dispatcher.Invoke(() => { status.Text = message; test.IsEnabled = true; });
+                    // Failure toasts stay for 10 seconds. Successful ones use the default
+                    // duration.
+                    Ui.Toast(message, temporary: !ok ? TimeSpan.FromSeconds(10) : null);
+                })));
+        }, "Accent", "\uE724");
+
+        TextBox message = Ui.TextArea(settings, nameof(Settings.SmsMessage));
+        var count = new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 6, 0, 0) };
+
+        void UpdateCount()
+        {
+            // Leading and trailing spaces are not counted in the length, but the scan for Unicode
+            // below does look at them.
+            int length = message.Text.Trim().Length;
+            // Only plain 7-bit characters keep the 160-character text. One character above 127
+            // anywhere (an emoji or an accent) switches the whole message to the 70-character
+            // Unicode size.
+            bool plain = true; foreach (char ch in message.Text) { if (ch > 127) { plain = false; break; } }
+            int per = plain ? 160 : 70;
+            // This is ceiling division, so any started text counts. For example, 200 plain
+            // characters need (200 + 159) / 160 = 2 texts, and 71 Unicode characters need (71 +
+            // 69) / 70 = 2. An empty or all-space message counts as 0 texts.
+            int parts = length == 0 ? 0 : (length + per - 1) / per;
+            count.Text = length + " of " + (plain ? 160 : 70) + " characters on one text" + (parts > 1 ? "; this message sends as " + parts + " texts" : "") + (plain ? "" : " (Unicode because of an emoji or accent)");
+        }
+
+        message.TextChanged += (_, _) => UpdateCount();
+        UpdateCount();
+
+        var draftBox = new StackPanel();
+        draftBox.Children.Add(message);
+        draftBox.Children.Add(count);
+
+        return Ui.Page(
+            Ui.Card("Text messages", Ui.Hint("Guests tap Text me on the result screen, type their mobile number, and get a text with the link to their gallery page. Needs the hosted gallery (Gallery page). Texts are charged by your provider, usually a few pence each."),
+                Ui.Fields(("Provider", pick, "UK-based: Esendex, TextMagic, ClickSend. Worldwide: Twilio, Vonage, Plivo, Sinch. Or any other with a web address.")),
+                creds, help),
+            Ui.Card("Message", Ui.Fields(("Text", draftBox, "{link} is the guest's page and {event} the event name. Up to 160 plain characters is one text; an emoji makes it Unicode (70)."),
+                ("Country code", Ui.Text(settings, nameof(Settings.WhatsAppCountryCode), 120), "Added to numbers typed with a leading 0 (44 = UK). Shared with WhatsApp."))),
+            Ui.Card("Send a test", Ui.Fields(("Mobile number", Ui.Row(number, test), null)), status));
+    }
+}
