@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using FennoRa.Core;
 
 using Brushes = System.Windows.Media.Brushes;
 using Path = System.IO.Path;

@@ -875,8 +875,10 @@ public sealed class BoothEngine
         }
 
         // Each named button knows its own region, which the layout can move.
-        var playReg = Reg("result/Print Button"), emailReg = Reg("result/Email Button");
-        var waReg = Reg("result/WhatsApp Button"), textReg = Reg("result/Text Button");
+        var playReg = Reg("result/Print Button");
+        var emailReg = Reg("result/Email Button");
+        var waReg = Reg("result/WhatsApp Button");
+        var textReg = Reg("result/Text Button");
         var doneReg = Reg("result/Done Button");
         // The order of this list is the order passed to CloseUp, and its results are read back by
         // the same index.
@@ -1010,9 +1012,7 @@ public sealed class BoothEngine
                 float x = (first.X + last.X + last.W) / 2f - total / 2f;
                 foreach (int j in shown)
                 {
-                    var r = items[j].Rect;
-                    r.X = x;
-                    result[j] = r;
+                    result[j] = items[j].Rect with { X = x };
                     x += items[j].Rect.W + gap;
                 }
             }
@@ -1023,9 +1023,7 @@ public sealed class BoothEngine
                 float y = items[group[0]].Rect.Y;
                 foreach (int j in shown)
                 {
-                    var r = items[j].Rect;
-                    r.Y = y;
-                    result[j] = r;
+                    result[j] = items[j].Rect with { Y = y };
                     y += items[j].Rect.H + gap;
                 }
             }

@@ -111,7 +111,7 @@ public interface IRenderSurface
     /// </summary>
     float Aspect { get; }
     bool PointerDown { get; }
-    (float, float) PointerPos { get; }
+    (float X, float Y) PointerPos { get; }
 }
 
 public interface ISharing

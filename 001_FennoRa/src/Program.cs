@@ -1,0 +1,39 @@
+using System.Reflection;
+using System.Windows;
+
+namespace FennoRa;
+
+/// <summary>The program's start, and the log every part writes to.</summary>
+internal static class Program
+{
+    private static readonly object LogLock = new();
+    private static bool quiet;
+
+    /// <summary>True while the booth runs its own self-check (<c>--selftest</c>); set before any window is built.</summary>
+    public static bool SelfTest { get; private set; }
+
+    /// <summary>The program's version, like "V1.2.3".</summary>
+    public static string Version { get; } = "V" + (Assembly.GetExecutingAssembly().GetName().Version ?? new Version(1, 0, 0)).ToString(3);
+
+    /// <summary>Appends a time-stamped line to fennora.log, from any thread. Under --mcp stdout carries JSON-RPC, so nothing goes there.</summary>
+    public static void Log(string line)
+    {
+        var text = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {line}";
+        lock (LogLock)
+        {
+            try { File.AppendAllText("fennora.log", text + Environment.NewLine); } catch (IOException) { }
+            if (!quiet) Console.WriteLine(text);
+        }
+    }
+
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        // Asset, settings and licence paths are relative to the program's folder, wherever it is started from.
+        Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+        quiet = args.Contains("--mcp");
+        SelfTest = args.Contains("--selftest");
+        var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
+        return app.Run();
+    }
+}
