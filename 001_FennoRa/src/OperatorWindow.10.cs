@@ -9,7 +9,7 @@ using Microsoft.Win32;
 
 namespace FennoRa;
 
-sealed partial class OperatorWindow : Window
+internal sealed partial class OperatorWindow : Window
 {
   /// Guest form tab: export of the answers and removal of a field.
   sealed partial class GuestFormSection

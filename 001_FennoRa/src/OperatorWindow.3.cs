@@ -5,7 +5,7 @@ using Ctrl = System.Windows.Controls;
 
 namespace FennoRa;
 
-sealed partial class OperatorWindow : Window
+internal sealed partial class OperatorWindow : Window
 {
     // ---------------------------------------------------------------- Email
 

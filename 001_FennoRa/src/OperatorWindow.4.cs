@@ -7,7 +7,7 @@ using System.Windows.Media.Imaging;
 
 namespace FennoRa;
 
-sealed partial class OperatorWindow : Window
+internal sealed partial class OperatorWindow : Window
 {
     UIElement DisclaimerPage() => Ui.Page(
         Ui.Card("Disclaimer", Ui.Switch("Show a disclaimer before a photo is sent (QR, email, text or WhatsApp)", settings, "DisclaimerEnabled"),

@@ -10,7 +10,7 @@ using QRCoder;
 
 namespace FennoRa;
 
-public partial class OperatorWindow
+internal sealed partial class OperatorWindow : Window
 {
     void TabGallery()
     {

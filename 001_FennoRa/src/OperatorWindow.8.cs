@@ -18,7 +18,7 @@ using Orientation = System.Windows.Controls.Orientation;
 
 namespace FennoRa;
 
-sealed partial class OperatorWindow : Window
+internal sealed partial class OperatorWindow : Window
 {
     /// <summary>The AI FX page: style cards, the guest checklist and how renders are paid for.</summary>
     private sealed partial class jh

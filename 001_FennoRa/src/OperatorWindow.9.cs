@@ -12,7 +12,7 @@ using System.Windows.Media.Imaging;
 
 namespace FennoRa;
 
-sealed partial class OperatorWindow : Window
+internal sealed partial class OperatorWindow : Window
 {
     #region GIFs + boomerangs
 

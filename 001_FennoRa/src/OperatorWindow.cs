@@ -14,7 +14,7 @@ using Path = System.IO.Path;
 
 namespace FennoRa;
 
-sealed partial class OperatorWindow : Window
+internal sealed partial class OperatorWindow : Window
 {
     /// <summary>Setup checklist, test print and optional start-up auto open.</summary>
     UIElement SetupPage()
