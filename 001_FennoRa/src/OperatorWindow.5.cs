@@ -16,139 +16,87 @@ internal sealed partial class OperatorWindow : Window
 {
     private sealed partial record SetupStep(string Title, string Why, Func<bool> Done, string Group, string Page, bool Optional = false);
 
-    private void BuildSetup(Panel list)
+    /// <summary>The setup checklist, in the order a booth runs into each thing. Each step names the group and page where
+    /// it is set; the Setup page ticks it from the settings.</summary>
+    private List<SetupStep> SetupSteps() => new()
     {
-        var marks = new List<(TextBlock mark, SetupStep step)>();
-        var steps = new List<SetupStep>
+        new("Give photos an event name", "The name appears in the header, the log and on every print.",
+            () => settings.EventName != "FennoRa", "Options", "General"),
+        new("Connect the camera", "A webcam, or a DSLR through WIA. The booth takes no photo without one.",
+            () => cameraFound == true || settings.UseDslr, "Options", "Camera"),
+        new("Pick the booth display", "The guest screen opens full screen on this display.",
+            () => settings.BoothDisplay != "", "Options", "General"),
+        new("Allow sending, prints and sharing", "Each of these is a separate switch. Without them the booth shoots and does nothing with the photos.",
+            () => settings.EmailReady || settings.SmsReady || settings.PrintingEnabled || WhatsAppReady() || settings.FtpEnabled,
+            "Options", "Print Settings"),
+        new("Pick a layout", "One shot, a side-by-side pair or a four-shot strip.",
+            () => settings.Templates.Any(t => t.Elements.Count > 0), "Print Layout", "Singleshot"),
+        new("Turn on mail, or turn this step off", "You enter login details and test the connection on this page. Wrong details are the commonest reason nothing is delivered on the day.",
+            () => settings.EmailReady, "Sharing", "Email"),
+        new("Turn on at least one text delivery", "Texts go out through the provider you pick and carry the guest's gallery link; WhatsApp goes through Meta's WhatsApp Business.",
+            () => (settings.SmsReady && settings.GalleryReady) || WhatsAppReady(), "Sharing", "Text messages"),
+        new("Have the guest form on", "Younger guests leave name and email so they can be thanked for working on this event.",
+            () => settings.FormEnabled, "Options", "Guest form", true),
+        new("Say what the lawful basis is", "GDPR needs one on file. The disclaimer asks guests for their consent before anything is sent.",
+            () => settings.DisclaimerEnabled && settings.DisclaimerText != "", "Options", "Disclaimer", true),
+        new("Set up AI FX", "AI styles need FennoRa credits or your own Google key.",
+            () => settings.AiReady, "AI FX", "Styles", true),
+        new("Add the licence", "Without a valid licence the booth shows Unlicensed instead of the guest screens.",
+            () => license.Ok, "Advanced", "Licence"),
+        new("Start the booth", "Opens the guest screen on the booth display. Esc or keyfob B returns here.",
+            () => kiosk != null, "Home", "Home")
+    };
+
+    /// <summary>WhatsApp sends once its number, token and template are all filled in.</summary>
+    private bool WhatsAppReady() => settings.WhatsAppPhoneNumberId.Trim() != "" && settings.WhatsAppToken.Trim() != "" && settings.WhatsAppTemplate.Trim() != "";
+
+    /// <summary>The Setup page's test print: the Single Shot layout with a sample photo, composed and printed as the booth does.</summary>
+    private async Task TestPrint(System.Windows.Controls.Button testPrint, TextBlock printStatus)
+    {
+        if (!settings.PrintingEnabled) { printStatus.Text = "Printing is switched off (Options › Print Settings)."; return; }
+        var profile = settings.PrintProfiles[0];
+        var printer = profile.Printer != "" ? profile.Printer : settings.PrinterName;
+        if (MessageBox.Show(this, "Print one copy of your Single Shot layout with a sample photo on " + (printer == "" ? "the Windows default printer" : printer) + "?",
+            "Test print", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) { return; }
+        testPrint.IsEnabled = false; printStatus.Text = "Printing…";
+        // The sample is always laid out in the first template and sent with the first print
+        // profile's printer and rotation, so the test copy matches what guests get from that
+        // profile.
+        var tpl = settings.Templates[0];
+        // Rotate90 and Reverse add up: both set gives 270, Reverse alone gives 180, neither
+        // gives 0.
+        var rot = (profile.Rotate90 ? 90 : 0) + (profile.Reverse ? 180 : 0);
+        // Encoding, composing and printing run off the UI thread; the button stays disabled
+        // until the result is back so a second click can't queue another copy.
+        var result = await Task.Run(() =>
         {
-            new("Give photos an event name", "The name appears in the header, the log and on every print.",
-                () => settings.EventName != "Photo Booth", "Customise", "Details"),
-            new("Allow sending, prints and sharing", "Each of these is a separate switch. Without them the booth shoots and does nothing with the photos.",
-                () => settings.EmailEnabled || settings.SmsEnabled || settings.PrintingEnabled || settings.WhatsAppEnabled || settings.FtpEnabled,
-                "Customise", "Features"),
-            new("Choose at least one print size", "16 × 24 cm and 13 × 20 cm are the booth sizes; A4 is for office printers.",
-                () => settings.PrintProfiles.Count > 0, "Hardware", "Prints"),
-            new("Pick a layout", "One shot, a side-by-side pair or a four-shot strip.",
-                () => settings.PrintTemplate() != null, "Customise", "Prints"),
-            new("Turn on mail, or turn this step off", "You enter login details and test the connection on this page. Wrong details are the commonest reason nothing is delivered on the day.",
-                () => settings.EmailOutboundEnabled, "Email", "Provider"),
-            new("Turn on at least one text delivery", "Twilio sends from its phone number; Infobip from your own sender ID or app URL — the same send code, only the HTTP differs. WhatsApp uses Twilio's WhatsApp API.",
-                () => settings.SmsEnabled || settings.WhatsAppEnabled, "SMS", "Provider"),
-            new("Print one test copy", "Works on any printer, cable or driver set — prints go straight to Windows and the file is deleted every time. Nothing else is needed.",
-                () => settings.TestPrintDone, "Hardware", "Printers", true),
-            new("Print a template, get £10 off", "v2.50: we print one booth template for every licence holder, your logo in place of ours. The logo has to be your own mark with a transparent background — a photo won't do — and Print Templates shows an example.",
-                () => settings.TemplatePrinted, "Licence", "Licence", true),
-            new("Have the guest form on", "Younger guests leave name and email so they can be thanked for working on this event.",
-                () => settings.DataCapture != "None", "Customise", "General", true),
-            new("Say what the lawful basis is", "GDPR needs one on file. Say what you recAIl — up to six months in a folder.",
-                () => (settings.DataCaptureLawfulBasis != "" || settings.DataCaptureConsent != "") || settings.DataCapture == "None",
-                "Customise", "General", true),
-            new("Add your knowledge", "The AI assistant answers from nothing else, so it won't invent details.",
-                () => settings.ClaudeEnabled && settings.ClaudeApiKey != "" && Pages.FlatFiles().Count > 0,
-                "AI", "About your event")
-        };
+            var dir = Path.Combine(Path.GetTempPath(), "fennora_testprint");
+            Directory.CreateDirectory(dir);
+            var shot = Path.Combine(dir, "sample.png");
+            var composed = Path.Combine(dir, "test_print.png");
+            // The sample is 1800 × 1200 pixels, a 3:2 frame, and is overwritten in the same
+            // temp folder on every test print.
+            new WpfImaging().Encode(FakeGreenCamera.Make(1800, 1200), shot);
+            // If the layout can't be composed, nothing is sent to the printer and the failure
+            // is reported as not queued.
+            return new WpfImaging().Compose(tpl, new[] { shot }, composed, "")
+                ? new WpfPrinter().Print(composed, 1, printer, rot)
+                : PrintResult.NotQueued("The layout couldn't be put together.");
+        });
+        testPrint.IsEnabled = true;
+        // Three outcomes: not queued shows the problem, queued with a problem shows what the
+        // printer reported, and queued with no problem asks the operator to check the sheet.
+        printStatus.Text = !result.Queued ? "Didn't print: " + result.Problem
+            : result.Problem != null ? "Sent, but the printer reports: " + result.Problem
+            : "Sent to the printer ✓. Check the colours, the crop and that nothing is cut off.";
+    }
 
-        list.Children.Add(Ui.Hint("Most booths here are lent between events, and someone other than you does the setting up. Work down the list — each step is the Options screen that does it, it says when it's done, and the ticks mean this is the same on every machine. The computer number beside FennoRa's own title bar is this PC's fingerprint, so you can read it over the phone when you quote a booth number."));
-
-        var progress = new TextBlock { Style = (Style)FindResource("Label"), FontWeight = FontWeights.SemiBold };
-        var rows = new StackPanel();
-
-        // Every step's Done check is run again on each call, so ticks follow settings changed
-        // elsewhere without rebuilding the list.
-        void Refresh()
-        {
-            foreach (var (mark, step) in marks)
-            {
-                var done = step.Done();
-                mark.Text = done ? "✓ Done" : step.Optional ? "Optional" : "To do";
-                mark.Foreground = Ui.Res(done ? "Accent" : step.Optional ? "TextMuted" : "Warn");
-            }
-            // Optional steps never count toward the total; with eleven steps and four optional,
-            // the line reads "n of 7 steps done" until all seven pass.
-            var required = steps.Count(s => !s.Optional);
-            var finished = steps.Count(s => !s.Optional && s.Done());
-            progress.Text = finished == required ? "Ready for guests ✓" : $"{finished} of {required} steps done";
-        }
-
-        // Camera detection finishes later on another thread, so the result is marshalled back
-        // through the Dispatcher before the marks are refreshed.
-        _ = EDSDK.CamerasAsync().ContinueWith(t => Dispatcher.Invoke(() => { cameraFound = t.Result.Count > 0; Refresh(); }));
-        // Runs before any rows exist, when marks is still empty, so only the progress line is
-        // filled in here.
-        Refresh();
-        var printStatus = new TextBlock { Style = (Style)FindResource("Hint"), Margin = new Thickness(0, 2, 0, 0), TextWrapping = TextWrapping.Wrap };
-        var testPrint = new System.Windows.Controls.Button { Content = "Print a test copy…", Style = (Style)FindResource("Btn") };
-        testPrint.Click += async (_, _) =>
-        {
-            if (!settings.PrintingEnabled) { printStatus.Text = "Printing is switched off (Options › Print Settings)."; return; }
-            var profile = settings.PrintProfiles[0];
-            var printer = profile.Printer != "" ? profile.Printer : settings.PrinterName;
-            if (MessageBox.Show(this, "Print one copy of your Single Shot layout with a sample photo on " + (printer == "" ? "the Windows default printer" : printer) + "?",
-                "Test print", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) { return; }
-            testPrint.IsEnabled = false; printStatus.Text = "Printing…";
-            // The sample is always laid out in the first template and sent with the first print
-            // profile's printer and rotation, so the test copy matches what guests get from that
-            // profile.
-            var tpl = settings.Templates[0];
-            // Rotate90 and Reverse add up: both set gives 270, Reverse alone gives 180, neither
-            // gives 0.
-            var rot = (profile.Rotate90 ? 90 : 0) + (profile.Reverse ? 180 : 0);
-            // Encoding, composing and printing run off the UI thread; the button stays disabled
-            // until the result is back so a second click can't queue another copy.
-            var result = await Task.Run(() =>
-            {
-                var dir = Path.Combine(Path.GetTempPath(), "fennora_testprint");
-                Directory.CreateDirectory(dir);
-                var shot = Path.Combine(dir, "sample.png");
-                var composed = Path.Combine(dir, "test_print.png");
-                // The sample is 1800 × 1200 pixels, a 3:2 frame, and is overwritten in the same
-                // temp folder on every test print.
-                new WpfImaging().Encode(FakeGreenCamera.Make(1800, 1200), shot);
-                // If the layout can't be composed, nothing is sent to the printer and the failure
-                // is reported as not queued.
-                return new WpfImaging().Compose(tpl, new[] { shot }, composed, "")
-                    ? new WpfPrinter().Print(composed, 1, printer, rot)
-                    : PrintResult.NotQueued("The layout couldn't be put together.");
-            });
-            testPrint.IsEnabled = true;
-            // Three outcomes: not queued shows the problem, queued with a problem shows what the
-            // printer reported, and queued with no problem asks the operator to check the sheet.
-            printStatus.Text = !result.Queued ? "Didn't print: " + result.Problem
-                : result.Problem != null ? "Sent, but the printer reports: " + result.Problem
-                : "Sent to the printer ✓. Check the colours, the crop and that nothing is cut off.";
-        };
-
-        foreach (var st in steps)
-        {
-            var mark = new TextBlock { Width = 76, Style = (Style)FindResource("Hint"), FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
-            // The mark is paired with its step so Refresh can update the text without searching
-            // the rows.
-            marks.Add((mark, st));
-            var line = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 4), Tag = st };
-
-            var title = new TextBlock { Text = st.Title, Foreground = Brushes.White, FontWeight = FontWeights.SemiBold, FontSize = 15, Width = 520 };
-            var why = new TextBlock { Text = st.Why, Style = (Style)FindResource("Hint"), Width = 420, VerticalAlignment = VerticalAlignment.Center };
-            var go = new System.Windows.Controls.Button { Content = "Do it", Style = (Style)FindResource("Btn"), Width = 110, Margin = new Thickness(12, 0, 0, 0) };
-            // Each button jumps to the Options group and page named in its step.
-            go.Click += (_, _) => Navigate(st.Group, st.Page);
-
-            line.Children.Add(mark);
-            line.Children.Add(title);
-            line.Children.Add(why);
-            line.Children.Add(go);
-            rows.Children.Add(line);
-        }
-        // Second pass now that every step has a mark, so each row shows its state as soon as the
-        // list appears.
-        Refresh();
-
-        var printLine = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
-        printLine.Children.Add(testPrint);
-        rows.Children.Add(printLine);
-        rows.Children.Add(printStatus);
-
-        list.Children.Add(progress);
-        list.Children.Add(rows);
+    /// <summary>Home › Stats: the event log's report, day by day.</summary>
+    private UIElement StatsPage()
+    {
+        var page = Ui.Page();
+        BuildEventStats((Panel)page.Content);
+        return page;
     }
 
     private void BuildEventStats(Panel list)
@@ -230,11 +178,46 @@ internal sealed partial class OperatorWindow : Window
         // Wired before Load sets the selection, so the first Show also runs from this handler and
         // again from Load's own call.
         day.SelectionChanged += (_, _) => Show();
+        var saveCsv = Ui.Btn("Save as CSV…", Save);
+        saveCsv.Width = 150; saveCsv.Margin = new Thickness(16, 0, 0, 0);
         list.Children.Add(Ui.Card("One event",
-            Ui.Hint("Everything the booth recorded while running, from photos/analytics.txt. The All days choice adds days together, so use it once an event is over."),
-            Ui.Row(Ui.Label("Day"), day,
-                Ui.Button("Save as CSV…", (_, _) => Save(), width: 150, margin: new Thickness(16, 0, 0, 0)))));
+            Ui.Hint("Everything the booth recorded while running, from events.jsonl in the photos folder. The All days choice adds days together, so use it once an event is over."),
+            Ui.Row(Ui.Label("Day"), day, saveCsv)));
         list.Children.Add(body);
         Load();
+    }
+
+    /// <summary>Figures side by side, each a large number over its label.</summary>
+    private static UIElement Row(params (string Label, int Count)[] figures)
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal };
+        foreach (var (label, count) in figures)
+        {
+            row.Children.Add(new StackPanel { Margin = new Thickness(0, 0, 32, 0), Children =
+            {
+                new TextBlock { Text = count.ToString(), FontSize = 26, FontWeight = FontWeights.SemiBold },
+                new TextBlock { Text = label, Foreground = Ui.Res("TextMuted") },
+            }});
+        }
+        return row;
+    }
+
+    /// <summary>A labelled bar per entry, the longest for the largest count; the empty text when there is none.</summary>
+    private static UIElement Bars(List<(string Label, int Count)> items, string empty)
+    {
+        if (items.Count == 0) { return Ui.Hint(empty); }
+        var list = new StackPanel();
+        int most = items.Max(x => x.Count);
+        foreach (var (label, count) in items)
+        {
+            var name = new TextBlock { Text = label, Width = 150, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = label };
+            var figure = new TextBlock { Text = count.ToString(), Width = 44, TextAlignment = TextAlignment.Right };
+            var row = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };
+            DockPanel.SetDock(name, Dock.Left); DockPanel.SetDock(figure, Dock.Right);
+            row.Children.Add(name); row.Children.Add(figure);
+            row.Children.Add(new Border { Background = Ui.Res("Accent"), CornerRadius = new CornerRadius(3), Height = 10, Width = 160.0 * count / Math.Max(1, most), HorizontalAlignment = System.Windows.HorizontalAlignment.Left });
+            list.Children.Add(row);
+        }
+        return list;
     }
 }

@@ -61,22 +61,8 @@ internal sealed partial class OperatorWindow : Window
         Button testPrint = null!;
         testPrint = Ui.Btn("Print a test page", async () =>
         {
-            printStatus.Text = "Rendering…"; testPrint.IsEnabled = false;
-            try
-            {
-                var (ok, message) = await Task.Run(() =>
-                {
-                    using var photo = TicketRenderer.SamplePhoto(settings);
-                    using var png = StripRenderer.RenderStrip([photo], settings);
-                    var path = Platform.Combine(Paths.Temp, "printtest.png");
-                    PrintTicket.Save(png, path, settings.Workflow.Jpeg, settings.Workflow.JpegQuality, Ui.GuestNote);
-                    // These fields are on separate pages; the booth reads the live UI, so the test print does too.
-                    return PrintTicket.Send(path, settings.PrinterName, 1, settings.PrintScale, Ui.S(nameof(Settings.PrintRotate), (int)settings.PrintRotate), Ui.S(nameof(Settings.PrintOffsetX), settings.PrintOffsetX), Ui.S(nameof(Settings.PrintOffsetY), settings.PrintOffsetY));
-                });
-                printStatus.Foreground = ok ? Ui.Res("Accent") : Ui.Res("Danger");
-                printStatus.Text = ok ? "Sent. Check it came out the right size and way up compared with what you saw above."
-                                      : "Printing isn't working: " + message;
-            }
+            printStatus.Foreground = Ui.Res("TextMuted");
+            try { await TestPrint(testPrint, printStatus); }
             catch (Exception e) { printStatus.Foreground = Ui.Res("Danger"); printStatus.Text = "Printing isn't working: " + e.Message; }
             // The button is re-enabled after both success and an exception, so a failed print can
             // be tried again.
@@ -178,7 +164,7 @@ internal sealed partial class OperatorWindow : Window
     void LicenceChanged()
     {
         UpdateBadge();
-        // Home's only page is cached as "Home/0". Removing it makes the next visit rebuild it with
+        // Home's summary page is cached as "Home/0". Removing it makes the next visit rebuild it with
         // the new licence.
         cache.Remove("Home/0");
     }
@@ -267,7 +253,7 @@ internal sealed partial class OperatorWindow : Window
         // fitted layout before the kiosk reads the settings.
         Save();
         if (kiosk is not null) { kiosk.Activate(); return; }
-        kiosk = new KioskWindow(settings, isTest: false);
+        kiosk = new KioskWindow(settings, selftest: false);
         // Clearing the field when the window closes lets the next Start open a new kiosk, and
         // control comes back to this window.
         kiosk.Closed += (_, _) => { kiosk = null; Activate(); };
@@ -293,7 +279,7 @@ internal sealed partial class OperatorWindow : Window
         });
 
         var start = Ui.Btn("Start Booth", StartBooth, "Accent", "\uE768"); start.Padding = new(22, 11, 22, 11);
-        var simulate = Ui.Btn("Simulate tap", () => kiosk?.Bus.Publish(EventType.PrimaryTrigger, ""), glyph: "\uE7C9");
+        var simulate = Ui.Btn("Simulate tap", () => kiosk?.Bus.Publish(EventType.TouchDown, ""), glyph: "\uE7C9");
         var status = Ui.Card(null, Ui.Row(dot, state), detail, Ui.Row(start, simulate));
 
         var alertText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 15, Foreground = Ui.Res("Warn") };
@@ -344,9 +330,9 @@ internal sealed partial class OperatorWindow : Window
             low.Visibility = warning is not null ? Visibility.Visible : Visibility.Collapsed;
         });
 
-        // Each sub-folder of the output folder counts as one session. A missing folder shows 0,
-        // and the figure is fixed when this page is built.
-        int sessions = Directory.Exists(settings.OutputDir) ? Directory.GetDirectories(settings.OutputDir).Length : 0;
+        // Each guest session folder of the output folder counts as one session. A missing folder
+        // shows 0, and the figure is fixed when this page is built.
+        int sessions = GuestSessions();
         var eventCard = Ui.Card("Event", Line("Name", settings.EventName), Line("Photos folder", Path.GetFullPath(settings.OutputDir)),
                         Line("Sessions so far", sessions.ToString()), Spaced(Ui.Btn("Open event images", () => OpenFolder(settings.OutputDir), glyph: "\uE838")));
         var licenceCard = Ui.Card("Licence", Line("Status", license.Ok ? "Valid" : license.StatusText), Line("Edition", Or(license.Edition)),
@@ -369,7 +355,7 @@ internal sealed partial class OperatorWindow : Window
         return Ui.Page(alert, held, low, status, grid, EventStatsCard());
     }
 
-    /// <summary>Sessions, the prints actually taken (from the booth's own event log) and where they came out.</summary>
+    /// <summary>Sessions, the prints actually taken and the ones that failed, from the booth's own event log.</summary>
     UIElement EventStatsCard()
     {
         var lines = new StackPanel();
@@ -378,61 +364,37 @@ internal sealed partial class OperatorWindow : Window
         void Render()
         {
             lines.Children.Clear();
-            int sessions = Directory.Exists(settings.OutputDir) ? Directory.GetDirectories(settings.OutputDir).Length : 0;
-            lines.Children.Add(Line("Sessions so far", sessions.ToString()));
-            if (!Directory.Exists(Paths.PrintLog))
+            lines.Children.Add(Line("Sessions so far", GuestSessions().ToString()));
+            var stats = EventLog.Summarise(EventLog.Read(settings.OutputDir));
+            if (stats.Prints + stats.PrintProblems == 0)
             {
                 lines.Children.Add(new TextBlock { Text = "No prints recorded yet.", Foreground = Ui.Res("TextMuted"), Margin = new(0, 4, 0, 0) });
                 return;
             }
-            // Only tab-separated rows marked "print" in column 1 with at least five columns are
-            // kept. A daily file that fails to read adds no rows instead of failing the whole
-            // card.
-            var prints = Directory.GetFiles(Paths.PrintLog, "print-*.txt")
-                .SelectMany(f => { try { return File.ReadAllLines(f); } catch (IOException) { return []; } })
-                .Select(l => l.Split('\t'))
-                .Where(c => c.Length >= 5 && c[1] == "print")
-                .ToList();
-            lines.Children.Add(Line("Prints taken", prints.Count.ToString()));
-            // Per session the newest row wins (a second attempt after a failure prints again); only those count.
-            var latest = prints.GroupBy(c => c[3]).Select(g => g.OrderBy(c => c[0]).Last()).ToList();
-            // Column 5 is read as the copies count. A missing, unparsable, zero or negative value
-            // counts as one paper, so "3" adds 3 and "" or "0" adds 1.
-            lines.Children.Add(Line("Papers used (with copies)", latest.Sum(c => int.TryParse(c[5], out var n) ? Math.Max(1, n) : 1).ToString()));
-            // The default printer is what the table shows until a guest picks: older logs never wrote one, so they stay visible.
-            var byPrinter = latest.GroupBy(c => c.Length >= 7 ? c[6] : "");
-            // The per-printer line only appears once at least one row names a printer. A log made
-            // only of short rows shows just the total.
-            if (byPrinter.Any(g => g.Key != ""))
-            {
-                lines.Children.Add(Line("Used", byPrinter.Select(g =>
-                    (g.Key == "" ? (settings.PrinterName == "" ? "Windows's default printer" : settings.PrinterName) : g.Key) +
-                    " × " + g.Sum(c => int.TryParse(c[5], out var n) ? Math.Max(1, n) : 1)).Join("  ·  ")));
-            }
-            // A print counts as failed when column 4 equals the alert file name, and this counts
-            // every row, including retries.
-            lines.Children.Add(Line("Failed prints", prints.Count(c => c[4] == OperatingContext.TicketAlertFile).ToString()));
-            // This counts sessions whose newest row has a non-empty column 6, which is the same
-            // column the printer grouping reads.
-            int withEmail = latest.Count(c => c.Length >= 7 && c[6] != "");
-            if (withEmail > 0) { lines.Children.Add(Line("Emails collected", withEmail.ToString())); }
+            lines.Children.Add(Line("Prints taken", stats.Prints.ToString()));
+            // The copies the guests confirmed, each one a sheet of paper.
+            lines.Children.Add(Line("Papers used (with copies)", stats.Copies.ToString()));
+            // Every print the printer reported a problem with, including retries.
+            lines.Children.Add(Line("Failed prints", stats.PrintProblems.ToString()));
         }
 
         Render();
-        var card = Ui.Card("This event", lines, Spaced(Ui.Btn("Open event log folder", () => OpenFolder(Paths.PrintLog))));
+        var card = Ui.Card("This event", lines, Spaced(Ui.Btn("Open event log folder", () => OpenFolder(settings.OutputDir))));
         refreshers.Add(() =>
         {
             if (!card.IsVisible) { return; }
-            // The folder holds one txt per day; only open them when something was printed since we last looked.
-            var newest = Directory.Exists(Paths.PrintLog)
-                ? Directory.GetFiles(Paths.PrintLog, "print-*.txt").Select(File.GetLastWriteTimeUtc).DefaultIfEmpty(DateTime.MinValue).Max()
-                : DateTime.MinValue;
-            // An empty or missing folder gives DateTime.MinValue, which equals the initial value,
-            // so no second render follows the one at build time.
+            // The log is one file in the photos folder; only read it again when it was written since we last looked.
+            var log = EventLog.FileIn(settings.OutputDir);
+            var newest = File.Exists(log) ? File.GetLastWriteTimeUtc(log) : DateTime.MinValue;
+            // A missing log gives DateTime.MinValue, which equals the initial value, so no second
+            // render follows the one at build time.
             if (newest != last) { last = newest; Render(); }
         });
         return card;
     }
+
+    /// <summary>The guest session folders, told by their name as GuestData tells them, less the "aitest_" ones the AI test send makes.</summary>
+    int GuestSessions() => GuestData.Sessions(settings).Count(dir => !Path.GetFileName(dir).StartsWith("aitest_", StringComparison.Ordinal));
 
     static DockPanel Line(string key, string value)
     {
