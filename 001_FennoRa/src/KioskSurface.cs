@@ -350,7 +350,7 @@ internal sealed class KioskSurface : FrameworkElement, IRenderSurface, IVideoPla
     {
         PointerDown = true;
         PointerPos = Norm(e);
-        bus.Publish(EventType.ButtonPressed, FormattableString.Invariant($"{PointerPos.X},{PointerPos.Y}"));
+        bus.Publish(EventType.TouchDown, FormattableString.Invariant($"{PointerPos.X},{PointerPos.Y}"));
     }
     protected override void OnMouseMove(System.Windows.Input.MouseEventArgs e) => PointerPos = Norm(e);
     /// <summary>Sets the pointer directly, without mouse events.</summary>

@@ -100,6 +100,8 @@ internal sealed class KioskWindow : Window
          Audio = surface,
          Motion = new MotionEncoder(),
          Events = new EventLog(() => settings),
+         // The pay step's terminal: a stand-in (stubs/) that answers unpaid.
+         Payment = new PaymentTerminal(Bus),
          // Self checks must not write items into the real offline queue or be
          // affected by one left there by an earlier run.
          Outbox = selftest && !GalleryTest ? new SelftestOutbox() : new OutboxService(() => settings)
@@ -127,14 +129,14 @@ internal sealed class KioskWindow : Window
          Engine.Render(g);
       };
 
-      Bus.Subscribe(EventType.NavigateTo, e => { if (selftest) Program.Log("state: " + e.Payload); });
-      // Logs a session reset that comes before the result screen.
-      Bus.Subscribe(EventType.SessionReset, e =>
+      Bus.Subscribe(EventType.StateEntered, e => { if (selftest) Program.Log("state: " + e.Payload); });
+      // Logs a session reset that comes before the result screen; a finished session restarts from its End step.
+      Bus.Subscribe(EventType.SessionEnded, e =>
       {
-         if (selftest && Engine.Current is not (null or { Feature: FeatureType.Result })) Program.Log($"selftest: SESSION RESET early (in {Engine.Current?.Name})");
+         if (selftest && Engine.Current is not (null or { Feature: FeatureType.ShareMenu or FeatureType.End })) Program.Log($"selftest: SESSION RESET early (in {Engine.Current?.Name})");
       });
       // A trigger button runs the action its setting gives it
-      Bus.Subscribe(EventType.ButtonEvent, e =>
+      Bus.Subscribe(EventType.KeyfobButton, e =>
       {
          // Only buttons 0 to 3 are handled, the four entries of TriggerActions; anything else is
          // ignored before indexing.
@@ -161,9 +163,9 @@ internal sealed class KioskWindow : Window
          // built-in action for that key.
          if (match is not null) { RunShortcut(match.Name, settings); e.Handled = true; return; }
          if (key == Key.Return) Close();
-         else if (key == Key.Space) Bus.Publish(EventType.ButtonPress, "");
+         else if (key == Key.Space) Bus.Publish(EventType.TouchDown, "");
          else if (key >= Key.D0 && key <= Key.D3 && Keyboard.Modifiers == ModifierKeys.None)
-            Bus.Publish(EventType.ButtonEvent, (key - Key.D0).ToString());
+            Bus.Publish(EventType.KeyfobButton, (key - Key.D0).ToString());
       };
 
       CompositionTarget.Rendering += OnFrame;
@@ -241,7 +243,7 @@ internal sealed class KioskWindow : Window
          case "Trigger Multishot": Engine.SelectMode(1); break;
          case "Trigger Stripshot": Engine.SelectMode(2); break;
          case "Open Admin Panel": Close(); break;
-         case "Perform Default Action": Bus.Publish(EventType.ButtonPress, ""); break;
+         case "Perform Default Action": Bus.Publish(EventType.TouchDown, ""); break;
          case "Toggle Booth Lock": locked = !locked; break;
          case "Open Event Images":
             Directory.CreateDirectory(settings.OutputDir);
@@ -260,7 +262,7 @@ internal sealed class KioskWindow : Window
       double delta = now - lastMs;
       lastMs = now;
       // In self checks, the longest frame while composing or printing.
-      if (selftest && (Engine.Current?.Feature == FeatureType.Compose || Engine.Session.Printing))
+      if (selftest && (Engine.Current?.Feature == FeatureType.RenderTemplate || Engine.Session.Printing))
          longestBusyFrame = Math.Max(longestBusyFrame, delta);
       // Locking or an invalid license freezes the engine's timers; the surface is still redrawn so
       // the lock or licence text shows.
@@ -331,7 +333,7 @@ internal sealed class KioskWindow : Window
       var button = Engine.Buttons.FirstOrDefault(b => b.Label == label);
       if (button is null) { Program.Log("selftest: no button " + label); return; }
       var (cx, cy) = button.Rect.Centre;
-      Bus.Publish(EventType.ButtonPress, string.Create(CultureInfo.InvariantCulture, $"{cx},{cy}"));
+      Bus.Publish(EventType.TouchDown, string.Create(CultureInfo.InvariantCulture, $"{cx},{cy}"));
    }
 
    private void SelfTestStep(double now)
@@ -339,8 +341,8 @@ internal sealed class KioskWindow : Window
       WorkflowState? state = Engine.Current;
       // On each state change the previous state's timing is logged when it was a clip; enteredAt
       // resets so 'age' counts from entry into the current state.
-      if (state?.Name != lastState) { if (lastFeature == FeatureType.VideoClip) Program.Log($"timing: '{lastState}' lasted {now - enteredAt:0}ms; clip reached {clipPos:0}ms, loops {clipLoops}"); lastState = state?.Name; lastFeature = state?.Feature; enteredAt = now; }
-      if (state?.Feature == FeatureType.VideoClip) { clipPos = surface.PositionMs; clipLoops = surface.Loops; }
+      if (state?.Name != lastState) { if (lastFeature == FeatureType.Animation) Program.Log($"timing: '{lastState}' lasted {now - enteredAt:0}ms; clip reached {clipPos:0}ms, loops {clipLoops}"); lastState = state?.Name; lastFeature = state?.Feature; enteredAt = now; }
+      if (state?.Feature == FeatureType.Animation) { clipPos = surface.PositionMs; clipLoops = surface.Loops; }
       // Every step below keys off age or now, both in milliseconds since the stopwatch started.
       double age = now - enteredAt;
 
@@ -352,7 +354,7 @@ internal sealed class KioskWindow : Window
          return;
       }
       // Half a second into the countdown: whether a clip plays over the theme.
-      if (state?.Feature == FeatureType.VideoClip && state.MediaFolder == "Countdown" && age > 500 && shots.Add("countdown-shot"))
+      if (state?.Feature == FeatureType.Animation && state.MediaFolder == "Countdown" && age > 500 && shots.Add("countdown-shot"))
       { Snap("kiosk_countdown.png"); Program.Log("selftest: countdown step: clip " + (surface.IsOpen ? "OPEN (hides the camera)" : "none, theme over the live view") + ", theme " + settings.CountdownTheme); }
       if (state?.Feature == FeatureType.Attract && now > 3500 && age > 3000)
       {
@@ -360,9 +362,9 @@ internal sealed class KioskWindow : Window
          { Snap("kiosk_attract.png"); Program.Log("selftest: attract clip " + (surface.IsOpen ? $"open, at {surface.PositionMs:0} ms, loops {surface.Loops}" : "NOT open")); }
          // Tapping the centre starts a session; it repeats on every frame while attract stays up
          // past three seconds.
-         Bus.Publish(EventType.ButtonPress, "0.5,0.5"); // trigger a session
+         Bus.Publish(EventType.TouchDown, "0.5,0.5"); // trigger a session
       }
-      if (state?.Feature == FeatureType.Choice && age > 3000 && shots.Add("sel-tap"))
+      if (state?.Feature == FeatureType.Selection && age > 3000 && shots.Add("sel-tap"))
       {
          Snap("kiosk_selection.png");
          Program.Log("selftest: selection buttons " + string.Join(", ", Engine.Buttons.Select(b => b.Label)));
@@ -385,7 +387,7 @@ internal sealed class KioskWindow : Window
       // Green screen check (--green): logs the top-left pixel of the first photo
       // once it is taken.
       if (GreenTest && !greenChecked && Engine.Session.RawPhotos.Count > 0
-         && state?.Feature is not (FeatureType.Capture or FeatureType.Countdown))
+         && state?.Feature is not (FeatureType.WebcamPhoto or FeatureType.LiveView))
       {
          greenChecked = true;
          string shot = Engine.Session.RawPhotos[0];
@@ -403,7 +405,7 @@ internal sealed class KioskWindow : Window
       }
       // Decorating: place a sticker, enlarge the brush, place another sticker,
       // pick the second colour and draw a line of dots, then Done.
-      if (state?.Feature == FeatureType.Draw && age > 1000 && now - drawAt > 220)
+      if (state?.Feature == FeatureType.Signature && age > 1000 && now - drawAt > 220)
       {
          drawAt = now;
          switch (drawStep++)
@@ -439,7 +441,7 @@ internal sealed class KioskWindow : Window
       // After Done, once the decorate screen is gone: the print and the marks kept for it.
       if (drawStep > 17 && !drawChecked)
       {
-         bool ok = state?.Feature != FeatureType.Draw;
+         bool ok = state?.Feature != FeatureType.Signature;
          if (ok)
          {
             drawChecked = true;
@@ -467,14 +469,14 @@ internal sealed class KioskWindow : Window
       // After Continue: the form as saved in the session
       if (formStep > 7 && !formChecked && Engine.Session.Dir != "" && File.Exists(Path.Combine(Engine.Session.Dir, "form.json")))
       { formChecked = true; Program.Log("selftest: form saved " + File.ReadAllText(Path.Combine(Engine.Session.Dir, "form.json")) + "; email for sending: " + Engine.Session.FormEmail); }
-      if (state?.Feature is FeatureType.MotionBurst or FeatureType.MotionVideo && age > 700)
+      if (state?.Feature is FeatureType.BurstGif or FeatureType.Boomerang && age > 700)
       {
          Snap("kiosk_motion_burst.png");
       }
-      if (state?.Feature == FeatureType.BoomerangSynthesising) Snap("kiosk_motion_building.png");
+      if (state?.Feature == FeatureType.MotionBuild) Snap("kiosk_motion_building.png");
       // Motion result (--motion=): how many frames, the sizes of the GIF and the
       // MP4, and whether a print was made.
-      if (MotionTest != null && state?.Feature == FeatureType.Result && age > 1500)
+      if (MotionTest != null && state?.Feature == FeatureType.ShareMenu && age > 1500)
       {
          Snap("kiosk_motion_result_a.png");
          if (age > 1900)
@@ -542,18 +544,18 @@ internal sealed class KioskWindow : Window
          ai++;
       }
       // The result screen just after it appears
-      if (state?.Feature == FeatureType.Result && age > 120 && age < 300) Snap("kiosk_result_reveal.png");
+      if (state?.Feature == FeatureType.ShareMenu && age > 120 && age < 300) Snap("kiosk_result_reveal.png");
       // The countdown clip once it has played a while
-      if (state?.Feature == FeatureType.VideoClip && age > 1500) Snap("kiosk_countdown.png");
+      if (state?.Feature == FeatureType.Animation && age > 1500) Snap("kiosk_countdown.png");
       // The preview
-      if (state?.Feature == FeatureType.Preview && age > 800) Snap("kiosk_preview.png");
+      if (state?.Feature == FeatureType.PreviewRaw && age > 800) Snap("kiosk_preview.png");
       // The Compliment clip, after the shots are done
       if (state?.Name == "Compliment" && age > 1700) Snap("kiosk_compliment.png");
       // The end of the countdown clip
       if (state?.Name?.StartsWith("Countdown") == true && surface.PositionMs > 3350) Snap("kiosk_countdown_end.png");
       // Filters check (--filters): tap Sepia on the review screen and see what it
       // does to the print.
-      if (FiltersTest && state?.Feature == FeatureType.Filter && reviews == 0 && ft < 2)
+      if (FiltersTest && state?.Feature == FeatureType.ReviewTemplate && reviews == 0 && ft < 2)
       {
          if (ft == 0 && age > 1500 && Engine.Buttons.Any(b => b.Label == "Sepia"))
          {
@@ -572,7 +574,7 @@ internal sealed class KioskWindow : Window
          return;
       }
       // Otherwise review: retake the first photo, then continue.
-      else if (state?.Feature == FeatureType.Filter && age > 1500 && reviews == 0)
+      else if (state?.Feature == FeatureType.ReviewTemplate && age > 1500 && reviews == 0)
       {
          reviews = 1;
          Snap("kiosk_review.png");
@@ -580,7 +582,7 @@ internal sealed class KioskWindow : Window
          // With more than one photo each has its own retake button.
          Tap(Engine.Session.RawPhotos.Count > 1 ? "Retake 1" : "Retake");
       }
-      else if (state?.Feature == FeatureType.Filter && age > 800 && reviews == 1)
+      else if (state?.Feature == FeatureType.ReviewTemplate && age > 800 && reviews == 1)
       {
          reviews = 2;
          Snap("kiosk_review_after_retake.png");
@@ -588,10 +590,10 @@ internal sealed class KioskWindow : Window
          Tap("Continue");
       }
       // The result screen with the gallery hint (--gallery=)
-      if (GalleryTest && state?.Feature == FeatureType.Result && age > 1000 && age < 1300) Snap("kiosk_gallery_hint.png");
+      if (GalleryTest && state?.Feature == FeatureType.ShareMenu && age > 1000 && age < 1300) Snap("kiosk_gallery_hint.png");
       // Gallery check: "Text me" on the result screen, consent, a number and Send.
       if (GalleryTest
-         && state?.Feature == FeatureType.Result && gt == 0 && age > 4600 && Engine.Session.QrImage != "")
+         && state?.Feature == FeatureType.ShareMenu && gt == 0 && age > 4600 && Engine.Session.QrImage != "")
       {
          if (Engine.Buttons.Any(b => b.Label == "Text me"))
          {
@@ -613,7 +615,7 @@ internal sealed class KioskWindow : Window
       // Printing check (--fake-printer=): print from the result screen, with the
       // style and copies pickers when asked for (--print-style, --copies), and
       // follow the print through to the thanks screen and back to attract.
-      if (FakePrinterTest is not null && (pt > 0 || (state?.Feature == FeatureType.Result && age > 1500)))
+      if (FakePrinterTest is not null && (pt > 0 || (state?.Feature == FeatureType.ShareMenu && age > 1500)))
       {
          if (pt == 0)
          {
@@ -731,7 +733,7 @@ internal sealed class KioskWindow : Window
       }
       // wa steps go 1 to 13, one every 400 ms; the check closes early at 4 without --keyboard, at
       // 9 without --limit.
-      if (state?.Feature == FeatureType.Result && age > 1500 && wa == 0 && MotionTest is null && !GalleryTest)
+      if (state?.Feature == FeatureType.ShareMenu && age > 1500 && wa == 0 && MotionTest is null && !GalleryTest)
       {
          Snap("kiosk_result.png");
          Program.Log($"selftest: reached result screen; buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}");

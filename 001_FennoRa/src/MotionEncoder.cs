@@ -19,7 +19,7 @@ internal sealed class MotionEncoder : IMotion
             bmp.Freeze();
             bitmaps.Add(bmp);
             var p = Path.Combine(dir, $"motion_{i + 1:00}.jpg");
-            Platform.SavePng(bmp, p);
+            File.WriteAllBytes(p, Platform.EncodeJpeg(bmp));
             jpgs.Add(p);
         }
         var order = Enumerable.Range(0, frames.Count).ToList();

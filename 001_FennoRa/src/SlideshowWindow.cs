@@ -186,7 +186,7 @@ internal sealed class SlideshowWindow : Window
             // frame.
             var (main, thump, code) = await Task.Run(() => (video ? null : Decode(slide.Path, px), video ? Decode(slide.Thumb, 640) : null, Decode(slide.Qr, 512)));
             if (closed) return;
-            if (slide.Kind == SlideKind.Photo && main == null) { Program.Log($"slideshow: skipped {slide.Id} (couldn't open {Path.GetFileName(slide.Path)})"); Again(1000); return; }   // gone or half-written; don't sit a whole slide-time on it
+            if (slide.Kind == SlideKind.Image && main == null) { Program.Log($"slideshow: skipped {slide.Id} (couldn't open {Path.GetFileName(slide.Path)})"); Again(1000); return; }   // gone or half-written; don't sit a whole slide-time on it
 
             UIElement content;
             if (slide.Kind == SlideKind.Video)
@@ -207,7 +207,7 @@ internal sealed class SlideshowWindow : Window
             waiting.Visibility = Visibility.Collapsed;
             // Transition time is added so the slide is held for the full set seconds after fading
             // in. For example, 5s plus 800ms gives 5800ms.
-            Again(slide.Kind == SlideKind.Photo
+            Again(slide.Kind == SlideKind.Image
                 ? Math.Clamp(s.SlideshowSeconds, 2, 60) * 1000 + Math.Max(0, s.SlideshowTransitionMs)
                 : 90000);   // a video plays itself out (MediaEnded) — this is just the backstop if that never fires
         }
