@@ -86,7 +86,7 @@ internal static class GuestData
         // Full paths, compared ignoring case, so a relative or differently cased job path still
         // protects its folder.
         var waiting = Outbox.All()
-            .Where(j => j.Status is OutboxStatus.Queued or OutboxStatus.Held)
+            .Where(j => j.Status is OutboxStatus.Waiting or OutboxStatus.Held)
             .Select(j => Path.GetFullPath(j.SessionDir))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var problems = new List<string>();

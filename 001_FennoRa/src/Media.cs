@@ -154,8 +154,8 @@ internal static class Media
                 st.MediaFolder = st.Feature switch
                 {
                     FeatureType.Attract => "Attract",
-                    FeatureType.ModeSelect => "Selection",
-                    FeatureType.Custom => name.Contains("countdown") ? "Countdown"
+                    FeatureType.Selection => "Selection",
+                    FeatureType.Animation => name.Contains("countdown") ? "Countdown"
                         : name.Contains("compliment") || name.Contains("look great") ? "Compliment"
                         : name.Contains("pose") ? "Poses"
                         : "Prompts",

@@ -106,7 +106,7 @@ sealed class FakePrinter(string mode) : IPrinter
             // A job that never reached the spool may be sent again; one that did, not.
             "dead" => PrintResult.NotQueued("Selftest printer driver error"),
             "flaky" when n == 1 => PrintResult.NotQueued("Selftest printer driver error"),
-            _ => new PrintResult(true),
+            _ => new PrintResult(true, null),
         };
     }
 }

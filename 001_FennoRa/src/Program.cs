@@ -9,6 +9,9 @@ internal static class Program
     private static readonly object LogLock = new();
     private static bool quiet;
 
+    /// <summary>The settings file the program starts with, in its folder.</summary>
+    public const string SettingsFile = "settings.json";
+
     /// <summary>True while the booth runs its own self-check (<c>--selftest</c>); set before any window is built.</summary>
     public static bool SelfTest { get; private set; }
 
@@ -33,7 +36,20 @@ internal static class Program
         Directory.SetCurrentDirectory(AppContext.BaseDirectory);
         quiet = args.Contains("--mcp");
         SelfTest = args.Contains("--selftest");
+        // The migrations run before anything reads the data folders or the settings.
+        if (Rebrand.MigrateData() is { Length: > 0 } moved) Log(moved);
+        Media.MigrateFiles();
+        var settings = Settings.Load(SettingsFile);
+        Media.MigrateSettings(settings);
+        // An agent's MCP client starts "FennoRa.exe --mcp" and talks JSON-RPC over stdin/stdout: no window.
+        if (quiet) return Mcp.Serve(settings, Console.In, Console.Out);
+
         var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
+        app.Resources = (ResourceDictionary)Application.LoadComponent(new Uri("/FennoRa;component/src/Theme.xaml", UriKind.Relative));
+        Outbox.Start(() => settings);
+        Webhooks.Start(() => settings);
+        LocalApi.Start(() => settings, SelfTest ? "kiosk" : "operator");
+        // The first window joins here: the booth alone for --selftest, otherwise the operator window as the main window.
         return app.Run();
     }
 }
