@@ -19,7 +19,7 @@ sealed class ScreenLayout {
   public readonly UIElement[] Pages;
 
   public ScreenLayout(Settings settings) {
-    Pages = Screens.Select(s => (UIElement)new Pane(settings, s.Regions, s.Note)).ToArray();
+    Pages = Screens.Select(s => (UIElement)new Pane(settings, s.Metas, s.Note)).ToArray();
   }
 
   /// <summary>One box in the pane: its settings key (screen/Name), the media
@@ -31,7 +31,7 @@ sealed class ScreenLayout {
 
   /// <summary>The Screens in pages: a title, a note shown above the preview,
   /// and the regions laid out on it.</summary>
-  public static readonly (string Title, string? Note, Meta[] Regions)[] Screens = [
+  public static readonly (string Name, string? Note, Meta[] Metas)[] Screens = [
     ("Animation Screens", "Not used by the booth yet: animations still play full screen.",
       [new("animation/Animation", null, Hint: "Plays the workflow's animation"),
        new("animation/Branding Logo", "Branding")]),

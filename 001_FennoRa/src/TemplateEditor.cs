@@ -53,13 +53,13 @@ internal sealed class TemplateEditor : DockPanel
         foreach (var c in new UIElement[]
         {
             Ui.Label("Size"), size,
-            Ui.Btn("Load template", LoadPreset, style: "Ghost", icon: "\uE8E5"),
-            Ui.Btn("Photo slot", AddSlot, style: "Ghost", icon: "\uE710"),
-            Ui.Btn("Text", () => { canvas.Select(AddText("Your text", CW * .1, CH * .1, CW * .8, CH * .08)); Sync(); }, style: "Ghost", icon: "\uE8D2"),
-            Ui.Btn("Add PNG", ImportImages, style: "Ghost", icon: "\uEB9F"),
-            Ui.Btn("Delete", () => { if (canvas.Selected is { } s) { canvas.Canvas.Children.Remove(s); Sync(); Rebuild(); } }, style: "Ghost", icon: "\uE74D"),
-            Ui.Btn("Clear background", () => { tpl.Background = tpl.Overlay = ""; Rebuild(); }, style: "Ghost", icon: "\uE894"),
-            Ui.Btn("Export ZIP", ExportZip, style: "Ghost", icon: "\uE898")
+            Ui.Btn("Load template", LoadPreset, style: "Ghost", glyph: "\uE8E5"),
+            Ui.Btn("Photo slot", AddSlot, style: "Ghost", glyph: "\uE710"),
+            Ui.Btn("Text", () => { canvas.Select(AddText("Your text", CW * .1, CH * .1, CW * .8, CH * .08)); Sync(); }, style: "Ghost", glyph: "\uE8D2"),
+            Ui.Btn("Add PNG", ImportImages, style: "Ghost", glyph: "\uEB9F"),
+            Ui.Btn("Delete", () => { if (canvas.Selected is { } s) { canvas.Canvas.Children.Remove(s); Sync(); Rebuild(); } }, style: "Ghost", glyph: "\uE74D"),
+            Ui.Btn("Clear background", () => { tpl.Background = tpl.Overlay = ""; Rebuild(); }, style: "Ghost", glyph: "\uE894"),
+            Ui.Btn("Export ZIP", ExportZip, style: "Ghost", glyph: "\uE898")
         })
         {
             if (c is FrameworkElement fe) fe.Margin = new(0, 0, 8, 8);
@@ -68,7 +68,7 @@ internal sealed class TemplateEditor : DockPanel
         DockPanel.SetDock(tools, Dock.Top);
         Children.Add(tools);
 
-        DockPanel props = Ui.Row(Ui.Label("Selected:"), Ui.Label("X"), px, Ui.Label("Y"), py, Ui.Label("W"), pw,
+        var props = Ui.Row(Ui.Label("Selected:"), Ui.Label("X"), px, Ui.Label("Y"), py, Ui.Label("W"), pw,
             Ui.Label("H"), ph, Ui.Label("Rotation"), pr,
             new TextBlock
             {
@@ -305,7 +305,7 @@ internal sealed class TemplateEditor : DockPanel
     // legacy .txt coordinates, or our own .preset.
     public bool LoadPresetFile(string path)
     {
-        static double D(string? v) => double.TryParse(v, out var d) ? d : 0;
+        static double D(string? v) => double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0;
         Dictionary<string, string> kv = new();
         string Kv(string k) => kv.TryGetValue(k, out var v) ? v : "";
         var src = path;
@@ -317,15 +317,31 @@ internal sealed class TemplateEditor : DockPanel
             // are copied out of it by Keep before use.
             var tmp = Path.Combine(Path.GetTempPath(), "cbtpl_" + DateTime.Now.Ticks);
             try { Platform.ExtractZip(path, tmp); } catch { return false; }
-            // In a ZIP the first coordinates.txt or .preset found at any depth decides the format,
-            // and its folder becomes the base for finding the background and overlay.
+            // In a ZIP the first coordinates.txt, coordinates.json (our own export) or .preset found
+            // at any depth decides the format, and its folder becomes the base for finding the
+            // background and overlay.
             src = Directory.EnumerateFiles(tmp, "*", SearchOption.AllDirectories)
                       .FirstOrDefault(f => Path.GetFileName(f).Equals("coordinates.txt", StringComparison.OrdinalIgnoreCase) ||
+                                           Path.GetFileName(f).Equals("coordinates.json", StringComparison.OrdinalIgnoreCase) ||
                                            f.EndsWith(".preset", StringComparison.OrdinalIgnoreCase)) ?? "";
             if (src == "") return false;
         }
 
         var dir = Path.GetDirectoryName(Path.GetFullPath(src))!;
+
+        if (src.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
+        {
+            // Our own export holds the whole template; its files lie beside it and are kept under
+            // Templates/<zip name>, as an imported PhotoBooth template's are.
+            if (System.Text.Json.JsonSerializer.Deserialize<PrintTemplate>(File.ReadAllText(src)) is not { } saved) return false;
+            var kept = Path.Combine("Templates", Path.GetFileNameWithoutExtension(path));
+            string Bring(string stored) => ResolveAsset(stored, dir) is { Length: > 0 } file ? Keep(file, kept) : "";
+            foreach (var image in saved.Elements.Where(e => e.Kind == "image")) image.Path = Bring(image.Path);
+            (tpl.Width, tpl.Height, tpl.Background, tpl.Overlay, tpl.Elements) = (saved.Width, saved.Height, Bring(saved.Background), Bring(saved.Overlay), saved.Elements);
+            size.SelectedIndex = Array.FindIndex(Sizes, s => s.W == tpl.Width && s.H == tpl.Height);
+            Rebuild();
+            return true;
+        }
 
         if (src.EndsWith(".preset", StringComparison.OrdinalIgnoreCase))
         {
@@ -391,8 +407,9 @@ internal sealed class TemplateEditor : DockPanel
         using (StreamWriter w = new(zip.CreateEntry("coordinates.json").Open()))
             w.Write(System.Text.Json.JsonSerializer.Serialize(tpl, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
         // Missing or empty asset paths are left out. Entries are stored under bare file names, so
-        // two assets with the same name would collide.
-        foreach (var p in new[] { tpl.Background, tpl.Overlay }.Where(File.Exists))
+        // two assets with the same name would collide. The PNGs placed on the print go too, so the
+        // ZIP loads back on another PC.
+        foreach (var p in new[] { tpl.Background, tpl.Overlay }.Concat(tpl.Elements.Where(e => e.Kind == "image").Select(e => e.Path)).Distinct().Where(File.Exists))
             zip.CreateEntryFromFile(p, Path.GetFileName(p));
     }
 }

@@ -18,10 +18,10 @@ internal sealed class WorkflowEditor : DockPanel
     // under its enum name.
     private static readonly FeatOpt[] Curated =
     [
-        new("None", FeatureType.NoOp), new("Function", FeatureType.RunFunction), new("Animation", FeatureType.PlayVideo), new("Boomerang", FeatureType.Boomerang),
-        new("Selection", FeatureType.Menu), new("Live View", FeatureType.LiveView), new("Photo", FeatureType.CapturePhoto), new("Preview", FeatureType.Preview),
-        new("Draw", FeatureType.Draw), new("Print", FeatureType.Print), new("More shots?", FeatureType.Decision), new("Render template", FeatureType.RenderTemplate),
-        new("Review template", FeatureType.ReviewTemplate), new("Result screen", FeatureType.ResultScreen), new("End", FeatureType.Success),
+        new("None", FeatureType.NoFeature), new("Function", FeatureType.Function), new("Animation", FeatureType.Animation), new("Boomerang", FeatureType.Boomerang),
+        new("Selection", FeatureType.Selection), new("Live View", FeatureType.LiveView), new("Photo", FeatureType.WebcamPhoto), new("Preview", FeatureType.PreviewRaw),
+        new("Draw", FeatureType.Signature), new("Print", FeatureType.PrintCopies), new("More shots?", FeatureType.MoreShots), new("Render template", FeatureType.RenderTemplate),
+        new("Review template", FeatureType.ReviewTemplate), new("Result screen", FeatureType.ShareMenu), new("End", FeatureType.End),
     ];
 
     public WorkflowEditor(Workflow wf, Func<Workflow>? defaults = null)
@@ -107,7 +107,7 @@ internal sealed class WorkflowEditor : DockPanel
         grid.SelectionChanged += (_, _) => ShowStep(grid.SelectedItem as WorkflowState);
         // The editor opens on the first animation step so the preview has something to play. If
         // there is no such step, the selection stays null.
-        grid.SelectedItem = wf.States.FirstOrDefault(s => s.Feature == FeatureType.PlayVideo);
+        grid.SelectedItem = wf.States.FirstOrDefault(s => s.Feature == FeatureType.Animation);
     }
 
     /// <summary>Opens a step's file picker — tests call this to exercise the real popup.</summary>
@@ -280,7 +280,7 @@ internal sealed class WorkflowEditor : DockPanel
         // With no step selected, the preview shows a prompt instead.
         if (s is null) { preview.Show(null, "Pick a step with an animation to preview it here."); return; }
         // Besides animation and boomerang steps, any step whose path is a video gets a preview.
-        if (s.Feature is FeatureType.PlayVideo or FeatureType.Boomerang || ClipPreview.IsVideo(s.BackgroundPath))
+        if (s.Feature is FeatureType.Animation or FeatureType.Boomerang || ClipPreview.IsVideo(s.BackgroundPath))
             preview.Show(s.BackgroundPath);
         else preview.Show(null, $"\"{s.Name}\" is a {s.Feature} step — no animation to preview.");
     }
@@ -318,13 +318,13 @@ internal sealed class WorkflowEditor : DockPanel
     {
         private static readonly System.Collections.Generic.Dictionary<FeatureType, Brush> Map = new()
         {
-            [FeatureType.RunFunction] = Frozen(0xA78BFA), [FeatureType.PlayVideo] = Frozen(0xFACC15),
-            [FeatureType.CapturePhoto] = Frozen(0x4ADE80), [FeatureType.RetakePhoto] = Frozen(0x4ADE80),
-            [FeatureType.Preview] = Frozen(0x2DD4BF), [FeatureType.Review] = Frozen(0x2DD4BF),
-            [FeatureType.Draw] = Frozen(0xF59E0B), [FeatureType.Print] = Frozen(0x22C55E), [FeatureType.Success] = Frozen(0xF87171),
-            [FeatureType.Menu] = Frozen(0x60A5FA), [FeatureType.LiveView] = Frozen(0x38BDF8), [FeatureType.Attract] = Frozen(0xE879F9),
-            [FeatureType.Decision] = Frozen(0xCBD5E1), [FeatureType.RenderTemplate] = Frozen(0x2DD4BF),
-            [FeatureType.ReviewTemplate] = Frozen(0x60A5FA), [FeatureType.ResultScreen] = Frozen(0x22C55E),
+            [FeatureType.Function] = Frozen(0xA78BFA), [FeatureType.Animation] = Frozen(0xFACC15),
+            [FeatureType.WebcamPhoto] = Frozen(0x4ADE80), [FeatureType.DslrPhoto] = Frozen(0x4ADE80),
+            [FeatureType.PreviewRaw] = Frozen(0x2DD4BF), [FeatureType.PreviewFinal] = Frozen(0x2DD4BF),
+            [FeatureType.Signature] = Frozen(0xF59E0B), [FeatureType.PrintCopies] = Frozen(0x22C55E), [FeatureType.End] = Frozen(0xF87171),
+            [FeatureType.Selection] = Frozen(0x60A5FA), [FeatureType.LiveView] = Frozen(0x38BDF8), [FeatureType.Attract] = Frozen(0xE879F9),
+            [FeatureType.MoreShots] = Frozen(0xCBD5E1), [FeatureType.RenderTemplate] = Frozen(0x2DD4BF),
+            [FeatureType.ReviewTemplate] = Frozen(0x60A5FA), [FeatureType.ShareMenu] = Frozen(0x22C55E),
         };
 
         public object Convert(object v, Type t, object p, System.Globalization.CultureInfo c) =>
@@ -383,7 +383,7 @@ internal sealed class WorkflowEditor : DockPanel
         // With nothing selected, the new step goes at the end. Otherwise it goes just below the
         // selection and becomes selected.
         int at = grid.SelectedIndex < 0 ? wf.States.Count : grid.SelectedIndex + 1;
-        wf.States.Insert(at, new WorkflowState { Name = "New step", Feature = FeatureType.NoOp, Trigger = TriggerType.None, TimeoutMs = 3000 });
+        wf.States.Insert(at, new WorkflowState { Name = "New step", Feature = FeatureType.NoFeature, Trigger = TriggerType.Time, TimeoutMs = 3000 });
         grid.SelectedIndex = at;
     }
 
