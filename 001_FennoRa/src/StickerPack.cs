@@ -122,7 +122,7 @@ internal static class StickerPack
                 {
                     double a = i * Math.PI / 5 - Math.PI / 2;
                     double r = i % 2 == 0 ? 220 : 92;
-                    return $"{256 + r * Math.Cos(a):0.#},{266 + r * Math.Sin(a):0.#}";
+                    return string.Create(CultureInfo.InvariantCulture, $"{256 + r * Math.Cos(a):0.#},{266 + r * Math.Sin(a):0.#}");
                 });
                 dc.DrawGeometry(B(255, 205, 40), outline, G("M " + string.Join(" L ", points) + " Z"));
                 break;
