@@ -77,8 +77,8 @@ internal sealed partial class OperatorWindow : Window
         ]),
         new("Screen Layout", "The button animations, and where each button, header and clip sits on the guest screens.",
         [
-            new("Button Animations", () => new ButtonAnimations(settings)),
-            .. ScreenLayout.Screens.Select((screen, i) => new PageDef(screen.Title, () => (screens ??= new ScreenLayout(settings)).Pages[i])),
+            new("Button Animations", () => new ButtonAnimations(settings, ResetLayoutPages)),
+            .. ScreenLayout.Screens.Select((screen, i) => new PageDef(screen.Name, () => (screens ??= new ScreenLayout(settings)).Pages[i])),
         ]),
         new("Workflow", "The steps the booth runs: Workflow 1 up to the mode buttons, then the flow of each mode.",
         [
