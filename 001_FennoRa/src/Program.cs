@@ -46,6 +46,8 @@ internal static class Program
 
         var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
         app.Resources = (ResourceDictionary)Application.LoadComponent(new Uri("/FennoRa;component/src/Theme.xaml", UriKind.Relative));
+        // A first run gets the starter props for the decorate step; a props folder that exists is left as it is.
+        StickerPack.EnsureStarter(Media.Dir("Props"), onlyIfNewFolder: true);
         Outbox.Start(() => settings);
         Webhooks.Start(() => settings);
         LocalApi.Start(() => settings, SelfTest ? "kiosk" : "operator");
