@@ -83,7 +83,9 @@ internal sealed class EditItem : Grid
     {
         picked = on;
         frame.Visibility = on || showFrame ? Visibility.Visible : Visibility.Collapsed;
-        sizer.Visibility = turner.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
+        sizer.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
+        // Screen regions are never turned on the booth, so they get no turn handle.
+        turner.Visibility = on && Kind != "region" ? Visibility.Visible : Visibility.Collapsed;
     }
 
     protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
