@@ -20,7 +20,7 @@ internal sealed partial class OperatorWindow : Window
 
     Settings settings;
     string settingsPath;
-    License license;
+    License license = null!;
     readonly string machineId = Platform.MachineId();
     Group[] groups = [];
     ListBox nav = null!;
@@ -42,7 +42,6 @@ internal sealed partial class OperatorWindow : Window
         this.settings = settings;
         // Kept as a full path: Save compares it with the full path of settings.json.
         this.settingsPath = Path.GetFullPath(settingsPath);
-        license = License.LoadDefault(settings.LicensePath, machineId);
         Title = "FennoRa Operator";
         Icon = Platform.AppIcon();
         Background = Ui.Res("Bg");
@@ -104,9 +103,11 @@ internal sealed partial class OperatorWindow : Window
         cache.Clear();
         refreshers.Clear();
         screens = null;
+        // The licence is read again too: a loaded settings file can name another licence file.
+        license = License.LoadDefault(settings.LicensePath, machineId);
         groups = Groups();
 
-        nav = new ListBox { Background = Brushes.Transparent, BorderThickness = new(0), Margin = new(8, 0, 8, 0) };
+        nav = new ListBox { Background = Brushes.Transparent, Foreground = Ui.Res("Text"), BorderThickness = new(0), Margin = new(8, 0, 8, 0) };
         navIndexMap.Clear();
         for (int g = 0; g < groups.Length; g++)
         {
