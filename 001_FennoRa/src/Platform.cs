@@ -116,8 +116,8 @@ internal static class Platform
     /// </summary>
     public static string MachineId()
     {
-        using var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
-            .OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+        using var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        using var key = machine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
         return key?.GetValue("MachineGuid") as string is { Length: > 0 } id ? id : Environment.MachineName;
     }
 
