@@ -144,7 +144,7 @@ internal sealed class EventLog : IEvents
 		// Hours group on local clock hour across all days, so 09:15 on two event days both land in
 		// "09:00"; hours with no sessions get no row.
 		return new Report(visits.Count, Tally(visits.Select(l => Str(l, "mode") == "" ? "Other" : Str(l, "mode"))), visits.GroupBy(l => l.T.Hour).OrderBy(g => g.Key).Select(g => ($"{g.Key:00}:00", g.Count())).ToList(),
-			lines.Count(l => l.Event == "PrintResult" && Str(l, "queued") == "True"), lines.Where(l => l.Event == "CopiesConfirmed").Sum(l => Int32.TryParse(Str(l, "copies"), out Int32 n) ? n : 0), lines.Count(l => l.Event == "PrintResult" && Str(l, "problem") != ""), Tally(sentOn.Select(l => l.Event == "EmailSent" ? "Email" : l.Event == "SMSSent" ? "Text" : "WhatsApp")), lines.Count(l => l.Event == "SendDelivered"), lines.Count(l => l.Event == "SendFailed"), lines.Count(l => l.Event == "SendUndone"), lines.Count(l => l.Event == "QRGenerated"), Tally(sentOn.Select(l => Str(l, "ai"))), lines.Count(l => l.Event == "AiApproved"), lines.Count(l => l.Event == "AiRejected"), Tally(lines.Where(l => l.Event == "BackgroundSelected").Select(l => Str(l, "background"))), Tally(lines.Where(l => l.Event == "ContinueClicked").Select(l => Str(l, "filter")).Where(f => f != "" && f != "Colour")), lines.Count(l => l.Event == "FormCompleted"), lines.Count(l => l.Event == "FormCompleted" && OptedIn(l)), lines.Count(l => l.Event == "FormSkipped"));
+			lines.Count(l => l.Event == "PrintResult" && Str(l, "queued") == "True"), lines.Where(l => l.Event == "CopiesConfirmed").Sum(l => Int32.TryParse(Str(l, "copies"), out Int32 n) ? n : 0), lines.Count(l => l.Event == "PrintResult" && Str(l, "problem") != ""), Tally(sentOn.Select(l => l.Event == "EmailSent" ? "Email" : l.Event == "SMSSent" ? "Text" : "WhatsApp")), lines.Count(l => l.Event == "SendDelivered"), lines.Count(l => l.Event == "SendFailed"), lines.Count(l => l.Event == "SendUndone"), lines.Count(l => l.Event == "QRGenerated"), Tally(sentOn.Select(l => Str(l, "style"))), lines.Count(l => l.Event == "AiApproved"), lines.Count(l => l.Event == "AiRejected"), Tally(lines.Where(l => l.Event == "BackgroundSelected").Select(l => Str(l, "background"))), Tally(lines.Where(l => l.Event == "ContinueClicked").Select(l => Str(l, "filter")).Where(f => f != "" && f != "Colour")), lines.Count(l => l.Event == "FormCompleted"), lines.Count(l => l.Event == "FormCompleted" && OptedIn(l)), lines.Count(l => l.Event == "FormSkipped"));
 	}
 
 	public sealed record Stats(Int32 Sessions, Dictionary<String, Int32> Modes, Int32 Prints, Int32 Copies, Int32 PrintProblems, Dictionary<String, Int32> Sends, Int32 Undone, (String Name, Int32 Count)? TopFilter, Double AvgResultSeconds, Int32 Delivered, Int32 Failed);
@@ -182,10 +182,10 @@ internal sealed class EventLog : IEvents
 	internal static List<(String Name, Int32 Count)> Tally(IEnumerable<String> keys) => keys.Where(k => k != "").GroupBy(k => k).Select(g => (g.Key, Count: g.Count())).OrderByDescending(x => x.Count).ToList();
 
 	/// <summary>
-	/// Counts as opted in when any entry of the optIn array is JSON true, e.g. [false, true] is yes
+	/// Counts as opted in when any tick box in the answers array is JSON true, e.g. [false, true] is yes
 	/// and ["true"] is not.
 	/// </summary>
-	internal static Boolean OptedIn(Line l) => l.Props.ValueKind == JsonValueKind.Object && l.Props.TryGetProperty("optIn", out JsonElement flags) && flags.ValueKind == JsonValueKind.Array && flags.EnumerateArray().Any(x => x.ValueKind == JsonValueKind.True);
+	internal static Boolean OptedIn(Line l) => l.Props.ValueKind == JsonValueKind.Object && l.Props.TryGetProperty("answers", out JsonElement flags) && flags.ValueKind == JsonValueKind.Array && flags.EnumerateArray().Any(x => x.ValueKind == JsonValueKind.True);
 
 	// Values are read as text whatever they were written as ("450" and 450 are the same fact).
 	internal static String Str(Line l, String name) => l.Props.ValueKind == JsonValueKind.Object && l.Props.TryGetProperty(name, out JsonElement e) ? e.ToString() : "";

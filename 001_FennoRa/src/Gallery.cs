@@ -295,7 +295,7 @@ internal static class Gallery
     }
 
     /// <summary>Host (and port) part only - the configured path is used separately as the root.</summary>
-    private static string Host(string server) =>
+    internal static string Host(string server) =>
         server.Replace("ftp://", "", StringComparison.OrdinalIgnoreCase)
               .Replace("ftps://", "", StringComparison.OrdinalIgnoreCase)
               .Trim('/');

@@ -119,16 +119,16 @@ internal static class GuestData
                 var answers = new Dictionary<string, string>();
                 foreach (var a in root.GetProperty("answers").EnumerateArray())
                 {
-                    var l = a.GetProperty("label").GetString() ?? "";
+                    var l = a.GetProperty("field").GetString() ?? "";
                     // The first label seen fixes the column order; a session repeating a label
                     // keeps only its last value.
                     if (!labels.Contains(l))
                         labels.Add(l);
-                    answers[l] = a.GetProperty("value").GetString() ?? "";
+                    answers[l] = a.GetProperty("answer").GetString() ?? "";
                 }
                 rowsData.Add((root.GetProperty("session").GetString() ?? "",
-                    root.GetProperty("at").GetString() ?? "",
-                    root.TryGetProperty("eventName", out var ev) ? ev.GetString() ?? "" : "", answers));
+                    root.GetProperty("time").GetString() ?? "",
+                    root.TryGetProperty("event", out var ev) ? ev.GetString() ?? "" : "", answers));
             }
             catch (Exception e) when (e is IOException or JsonException or KeyNotFoundException)
             {

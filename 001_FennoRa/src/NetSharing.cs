@@ -115,7 +115,7 @@ sealed class NetSharing(Settings settings) : ISharing
     {
         try
         {
-            var host = s.FtpServer.Replace("ftp://", "", StringComparison.OrdinalIgnoreCase).Trim('/');
+            var host = Gallery.Host(s.FtpServer);
             string dir = s.FtpPath.Trim('/');
             var req = (System.Net.FtpWebRequest)System.Net.WebRequest.Create(dir == "" ? $"ftp://{host}/{name}" : $"ftp://{host}/{dir}/{name}");
             req.Method = System.Net.WebRequestMethods.Ftp.UploadFile;

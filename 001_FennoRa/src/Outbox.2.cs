@@ -166,7 +166,7 @@ internal static class Outbox
         if (error != null) return error;
         Update(jobId, j =>
         {
-            j.Messages.Add(new OutboxMessage { Channel = channel, To = norm, Message = message });
+            j.Messages.Add(new OutboxMessage { Channel = channel, To = norm, Message = message, Queued = DateTime.Now });
             if (channel == "Text") j.WantsPage = true;
             j.Rearm();
         });
@@ -614,7 +614,7 @@ internal static class Outbox
         // profile printer falls back to the default printer.
         var r = Printer.Print(job.Image, 1, profile.Printer != "" ? profile.Printer : s.PrinterName,
             (profile.Rotate90 ? 90 : 0) + (profile.Reverse ? 180 : 0));
-        Event(job, "PrintResult", new { Queued = r.Queued, Problem = r.Problem, Ai = true });
+        Event(job, "PrintResult", new { queued = r.Queued, problem = r.Problem, Ai = true });
         if (!r.Queued)
             return r.Problem ?? "it didn't reach the printer";
         Program.Log("outbox: " + job.Id + " AI print queued" + (r.Problem != null ? " (" + r.Problem + ")" : ""));
