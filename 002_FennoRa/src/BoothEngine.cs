@@ -447,8 +447,9 @@ public sealed class BoothEngine
             return;
         }
         Session.MotionFrames = r.Frames;
-        Session.MotionGif = r.Gif;
-        Session.MotionVideo = r.Video;
+        // A builder that made no GIF or no video leaves that one empty, so nothing offers it.
+        Session.MotionGif = r.Gif ?? "";
+        Session.MotionVideo = r.Video ?? "";
         // A boomerang's middle frame stands in for the photo; a GIF keeps every frame.
         Session.RawPhotos = Session.Boomerang ? new List<string> { r.Frames[r.Frames.Count / 2] } : r.Frames.ToList();
         ComposeFinal();
@@ -1271,9 +1272,10 @@ public sealed class BoothEngine
 
     private void ComposeFinal()
     {
-        // Only one compose runs at a time. A request while one is running is dropped, which is why
-        // a filter tap during composing does nothing.
-        if (Session.RawPhotos.Count == 0 || svc.Imaging == null || composeTask != null) return;
+        // Only one compose runs at a time for a session. A request while one is running is dropped,
+        // which is why a filter tap during composing does nothing; one left by a reset session
+        // never holds up the next guest's.
+        if (Session.RawPhotos.Count == 0 || svc.Imaging == null || Composing) return;
         var imaging = svc.Imaging;
         var tpl = Template();
         var photos = Session.RawPhotos.ToList();
@@ -1749,6 +1751,8 @@ public sealed class BoothEngine
 
     private static bool Matches(BoothEvent e, TriggerType t) => e.Type switch
     {
+        // Event is the wildcard: any event the engine hears counts.
+        _ when t == TriggerType.Event => true,
         EventType.TouchDown => t == TriggerType.Touch,
         EventType.PersonDetected => t == TriggerType.PersonDetected,
         EventType.PersonLeft => t == TriggerType.PersonLeft,

@@ -518,9 +518,10 @@ public class Settings
 
     /// <summary>Brings a settings file from an older build up to date: the old portal
     /// address, licence file and event name, and the template and print-profile lists
-    /// grown to four, the fourth a copy of the first.</summary>
+    /// grown to four, the fourth a copy of the first, and the AI styles merged with the catalogue.</summary>
     public Settings Upgrade()
     {
+        AiCatalog.Merge(AiStyles);
         // The trailing slash is trimmed before comparing, so the old address matches whether or
         // not it was saved with a slash.
         if (PortalUrl.TrimEnd('/') == "https://portal.former-vendor.example")

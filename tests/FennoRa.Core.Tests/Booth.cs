@@ -15,9 +15,12 @@ sealed class TestCamera : ICamera
 sealed class TestImaging : IImaging
 {
     public readonly List<string> Filters = new();
+    /// <summary>When set, the next compose waits for it.</summary>
+    public ManualResetEventSlim? Hold;
     public bool Encode(Frame img, string outPath) { File.WriteAllBytes(outPath, img.Bgra); return true; }
     public bool Compose(PrintTemplate template, IReadOnlyList<string> photos, string outPath, string filter = "")
     {
+        Interlocked.Exchange(ref Hold, null)?.Wait();
         lock (Filters) Filters.Add(filter);
         File.WriteAllLines(outPath, photos);
         return true;
@@ -30,6 +33,58 @@ sealed class TestImaging : IImaging
         File.WriteAllText(outPath, marks.Count.ToString());
         return true;
     }
+}
+
+/// <summary>The printer: takes every job.</summary>
+sealed class TestPrinter : IPrinter
+{
+    public readonly List<(string Image, int Copies)> Jobs = new();
+    public IReadOnlyList<string> ListPrinters() => [];
+    public PrintResult Print(string imagePath, int copies, string printerName, int rotateDegrees = 0)
+    {
+        lock (Jobs) Jobs.Add((imagePath, copies));
+        return new PrintResult(true, null);
+    }
+}
+
+/// <summary>The motion encoder: the frames as files and a GIF, but no video.</summary>
+sealed class TestMotion : IMotion
+{
+    public IReadOnlyList<Frame> Frames = [];
+    public MotionResult Build(IReadOnlyList<Frame> frames, bool boomerang, int playMs, int videoLoops, string dir)
+    {
+        Frames = frames;
+        var files = frames.Select((f, i) => Path.Combine(dir, $"frame_{i}.png")).ToList();
+        files.ForEach(f => File.WriteAllText(f, ""));
+        return new MotionResult(files, Path.Combine(dir, "animation.gif"), null);
+    }
+}
+
+/// <summary>The delivery outbox: records what is queued and lets a send be cancelled.</summary>
+sealed class TestOutbox : IOutbox
+{
+    public readonly List<string> Calls = new();
+    public string GalleryLink(GalleryPost post) => "https://gallery.test/" + post.SessionId;
+    public void Publish(GalleryPost post) => Calls.Add("Publish");
+    public string Send(GalleryPost post, string channel, string to, string message = "", int holdSeconds = 0)
+    {
+        Calls.Add($"Send {channel} {to} {holdSeconds}");
+        return "m1";
+    }
+    public bool Cancel(string sessionId, string messageId) { Calls.Add("Cancel " + messageId); return true; }
+    public void Ai(GalleryPost post, string style, bool print = false) => Calls.Add($"Ai {style} {print}");
+    public bool IsPublished(string sessionId) => true;
+    public bool PhoneSendsPaused(int perHour) => false;
+}
+
+/// <summary>Direct sharing; the engine only asks that one is there.</summary>
+sealed class TestSharing : ISharing
+{
+    public bool Email(string to, string imagePath) => true;
+    public bool Sms(string to, string text) => true;
+    public bool WhatsApp(string to, string imagePath) => true;
+    public string Upload(string imagePath) => "";
+    public string Publish(GalleryPost post) => "";
 }
 
 /// <summary>The booth screen: draws nothing, keeps the texts, and has a finger the test moves.</summary>
@@ -119,7 +174,7 @@ sealed class Booth
     /// <summary>Waits out the 400 ms guard, then taps the button's centre as the guest would.</summary>
     public void Tap(string label)
     {
-        RunUntil(() => Engine.Buttons.Any(b => b.Label == label), "button " + label);
+        RunUntil(() => Shows(label), "button " + label);
         Frame(450);
         var (x, y) = Engine.Buttons.First(b => b.Label == label).Rect.Centre;
         Bus.Publish(EventType.TouchDown, string.Create(CultureInfo.InvariantCulture, $"{x},{y}"));
@@ -128,4 +183,21 @@ sealed class Booth
 
     /// <summary>Taps a row of buttons in order.</summary>
     public void Tap(params string[] labels) { foreach (var l in labels) Tap(l); }
+
+    /// <summary>Types on the on-screen keyboard, key by key.</summary>
+    public void Type(string text) { foreach (char c in text) Tap(c.ToString()); }
+
+    /// <summary>A Single Shot from attract to its result screen.</summary>
+    public Booth ToResult()
+    {
+        Start().Tap("Single Shot");
+        RunTo("Review template");
+        Tap("Continue");
+        return this;
+    }
+
+    public bool Shows(string label) => Engine.Buttons.Any(b => b.Label == label);
+
+    /// <summary>Sets what the email share needs.</summary>
+    public static void Email(Settings s) { s.SmtpFrom = "booth@test"; s.SmtpHost = "smtp.test"; }
 }
