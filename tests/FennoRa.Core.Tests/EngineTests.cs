@@ -55,12 +55,13 @@ public class EngineFlowTests
     }
 
     [Fact]
-    public void Gif_BuildsFromABurst_PostsToTheGallery_AndOffersNoVideoItHasNot()
+    public void Gif_BuildsFromAClampedBurst_PostsToTheGallery_AndOffersNoVideoItHasNot()
     {
         var outbox = new TestOutbox();
         var motion = new TestMotion();
         var booth = new Booth(s =>
         {
+            s.GifFrames = 999;
             s.GalleryEnabled = true; s.SharingBaseUrl = "https://gallery.test"; s.FtpServer = "ftp.test";
             s.WhatsAppPhoneNumberId = "1"; s.WhatsAppToken = "token"; s.WhatsAppTemplate = "photo"; s.WhatsAppVideoTemplate = "video";
         });
@@ -68,7 +69,7 @@ public class EngineFlowTests
         booth.Start().Tap("GIF");
         booth.RunUntil(() => booth.Shows("Done"), "the GIF's result screen");
 
-        Assert.Equal(4, motion.Frames.Distinct().Count());
+        Assert.Equal(MotionLimits.GifFrames.Max, motion.Frames.Distinct().Count());
         var session = booth.Engine.Session;
         Assert.True(session.IsMotion);
         Assert.Contains(new BoothEvent(EventType.OutputReady, session.MotionGif), booth.Published);
