@@ -51,7 +51,6 @@ internal static class Program
         Outbox.Start(() => settings);
         Webhooks.Start(() => settings);
         LocalApi.Start(() => settings, SelfTest ? "kiosk" : "operator");
-        // The first window joins here: the booth alone for --selftest, otherwise the operator window as the main window.
         // --selftest: the booth alone, windowed, as the main window, so the app ends when its check closes it.
         if (SelfTest) return app.Run(new KioskWindow(settings, selftest: true));
         return app.Run();
