@@ -173,6 +173,26 @@ public class EngineRuleTests
     }
 
     [Fact]
+    public void PayStep_WaitsUnpaid_UntilTheTerminalAccepts()
+    {
+        var booth = new Booth(s => s.ModeWorkflows[0].States.Insert(0, new WorkflowState
+            { Id = 99, Name = "Pay", Feature = FeatureType.PayPerPlay, Trigger = TriggerType.Payment, Options = { PriceCents = 300 } }));
+        var terminal = new PaymentTerminal(booth.Bus);
+        booth.Services.Payment = terminal;
+        booth.Start().Tap("Single Shot");
+        Assert.Equal("Pay", booth.State);
+        Assert.Equal(300, terminal.AmountCents);
+        booth.Bus.Publish(EventType.TouchDown, "0.5,0.5");
+        for (int i = 0; i < 20; i++) booth.Frame(5000);
+        Assert.Equal("Pay", booth.State);
+        Assert.False(booth.Engine.Session.Paid);
+
+        terminal.Accept();
+        Assert.NotEqual("Pay", booth.State);
+        Assert.True(booth.Engine.Session.Paid);
+    }
+
+    [Fact]
     public void EventTrigger_AdvancesOnAnyEvent()
     {
         var booth = new Booth(s => s.Workflow.States[0].Trigger = TriggerType.Event);
