@@ -3,9 +3,6 @@ namespace FennoRa;
 /// <summary>Folders the program keeps beside the ones its parts name themselves.</summary>
 internal static class Paths
 {
-    /// <summary>Scratch folder for files made for a moment (a test print, a shrunk email photo); created when asked for.</summary>
+    /// <summary>Scratch folder for files made for a moment (a shrunk email photo); created when asked for.</summary>
     public static string Temp => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "FennoRa")).FullName;
-
-    /// <summary>The folder of the daily print-*.txt logs that the Home page counts prints from.</summary>
-    public static string PrintLog => Path.Combine(Rebrand.DataDir, "Logs");
 }

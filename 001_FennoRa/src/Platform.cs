@@ -174,12 +174,4 @@ internal static class Platform
 
     /// <summary>Unpacks the ZIP into dir; throws when it can't.</summary>
     public static void ExtractZip(string zip, string dir) => ZipFile.ExtractToDirectory(zip, dir, overwriteFiles: true);
-
-    /// <summary>The parts joined into one path, with its folder created.</summary>
-    public static string Combine(params string[] parts)
-    {
-        var path = Path.Combine(parts);
-        if (Path.GetDirectoryName(path) is { Length: > 0 } dir) Directory.CreateDirectory(dir);
-        return path;
-    }
 }
