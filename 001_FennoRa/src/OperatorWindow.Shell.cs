@@ -55,6 +55,9 @@ internal sealed partial class OperatorWindow : Window
         Closed += (_, _) => timer.Stop();
     }
 
+    /// <summary>The settings the window holds now; Load and Reset replace the object.</summary>
+    public Settings CurrentSettings => settings;
+
     /// <summary>The groups and their pages, built over the current settings. A page is one line in its group:
     /// new("Name", Builder), under the group and page names that Navigate calls and the hints use.</summary>
     Group[] Groups() =>

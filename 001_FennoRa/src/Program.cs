@@ -48,11 +48,15 @@ internal static class Program
         app.Resources = (ResourceDictionary)Application.LoadComponent(new Uri("/FennoRa;component/src/Theme.xaml", UriKind.Relative));
         // A first run gets the starter props for the decorate step; a props folder that exists is left as it is.
         StickerPack.EnsureStarter(Media.Dir("Props"), onlyIfNewFolder: true);
-        Outbox.Start(() => settings);
-        Webhooks.Start(() => settings);
-        LocalApi.Start(() => settings, SelfTest ? "kiosk" : "operator");
+        // The services read the settings the operator window holds now: its Load and Reset put a new object there.
+        OperatorWindow? operatorWindow = null;
+        Func<Settings> live = () => operatorWindow?.CurrentSettings ?? settings;
+        Outbox.Start(live);
+        Webhooks.Start(live);
+        LocalApi.Start(live, SelfTest ? "kiosk" : "operator");
         // --selftest: the booth alone, windowed, as the main window, so the app ends when its check closes it.
         if (SelfTest) return app.Run(new KioskWindow(settings, selftest: true));
-        return app.Run(new OperatorWindow(settings, SettingsFile));
+        operatorWindow = new OperatorWindow(settings, SettingsFile);
+        return app.Run(operatorWindow);
     }
 }
