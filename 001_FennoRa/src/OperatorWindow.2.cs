@@ -60,7 +60,7 @@ internal sealed partial class OperatorWindow : Window
         var pick = new ComboBox { Width = 260, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, ItemsSource = items.Select(i => i.Title).ToList() };
         // An unknown or empty saved theme name gives -1, which is raised to 0 and so selects
         // "Plain".
-        pick.SelectedIndex = Math.Max(0, items.FindIndex(i => string.Equals(i.Name, Conv.Str(settings.Properties[nameof(Settings.KeyboardTheme)]), StringComparison.OrdinalIgnoreCase)));
+        pick.SelectedIndex = Math.Max(0, items.FindIndex(i => string.Equals(i.Name, settings.KeyboardTheme, StringComparison.OrdinalIgnoreCase)));
         var preview = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         Border? backdrop = new()
         {
@@ -76,9 +76,9 @@ internal sealed partial class OperatorWindow : Window
             // all[N - 1]. Index 0 (or none) means no theme.
             KeyboardTheme? theme = pick.SelectedIndex >= 1 ? all[pick.SelectedIndex - 1] : null;
             preview.Children.Clear();
-            // Themes without their own background get the same dark backdrop colour as the default
-            // border.
-            Brush bg = theme?.Background is not null ? KeyboardTheme.BackgroundBrush(theme) : new SolidColorBrush(System.Windows.Media.Color.FromRgb(15, 23, 42));
+            // Themes have no background of their own, so every one gets the same dark backdrop
+            // colour as the default border.
+            Brush bg = new SolidColorBrush(System.Windows.Media.Color.FromRgb(15, 23, 42));
             if (backdrop != null)
             {
                 backdrop.Background = bg;
@@ -91,11 +91,12 @@ internal sealed partial class OperatorWindow : Window
 
             if (about != null)
             {
-                about.Text = theme?.About ?? "No custom keys: the plain keyboard and keypad.";
+                about.Text = theme?.Description ?? "No custom keys: the plain keyboard and keypad.";
             }
         }
 
-        pick.SelectionChanged += (_, _) => ShowChosen();
+        // The chosen theme is stored by its folder name; "Plain" stores an empty name.
+        pick.SelectionChanged += (_, _) => { settings.KeyboardTheme = items[Math.Max(0, pick.SelectedIndex)].Name; ShowChosen(); };
         ShowChosen();
         return Ui.Card("Booth keyboard", Ui.Hint("The look of the keyboard and number keypad guests use for email, WhatsApp and texts. Ten themes, from neon to chalkboard."),
             Ui.Fields(("Theme", pick, null)), about, backdrop);
@@ -109,55 +110,55 @@ internal sealed partial class OperatorWindow : Window
 
         void UpdateShape()
         {
-            (_, int width, int height, string label) = DisplayPrefs.Resolve(settings);
+            Displays.Info display = Displays.Find(settings.BoothDisplay) ?? Displays.All()[0];
+            (int width, int height, string label) = (display.Width, display.Height, display.Label);
             // Screens whose sides differ by less than 5% of the longer side count as square. For
             // example, 1920 × 1080 differs by 840, which is more than 96, so it is landscape. 1080
             // × 1060 differs by 20, which is less than 54, so it is square.
             bool square = Math.Abs(width - height) < Math.Max(width, height) * 0.05;
             string orientation = square ? "square (treated as landscape)" : (width > height ? "landscape" : "portrait");
-            bool differs = DisplayPrefs.Differs(settings, width, height);
+            // The same ratio test as Start Booth: the display and the layout differ by more than
+            // 0.02 in width / height.
+            bool differs = Math.Abs((double)width / height - settings.LayoutWidth / settings.LayoutHeight) > 0.02;
             TextBlock textBlock = shape;
             textBlock.Text = label + " · screen " + width + " × " + height + " (" + orientation + ")" + (differs ? " · layout authored for a different shape; press Fit" : "");
-            textBlock.Foreground = differs ? Ui.Res("Warning") : Ui.Res("TextMuted");
+            textBlock.Foreground = differs ? Ui.Res("Warn") : Ui.Res("TextMuted");
         }
 
         void Detect()
         {
-            DisplayChoice[] displays = DisplayPrefs.Screens();
+            List<Displays.Info> displays = Displays.All();
             pick.Items.Clear();
-            foreach (DisplayChoice display in displays)
+            foreach (Displays.Info display in displays)
             {
                 pick.Items.Add(display);
             }
 
-            // A display with a device name is matched to the saved device name, ignoring case. One
-            // without a name is matched on the saved index, which defaults to -1 and so matches
-            // nothing. When nothing matches, the first detected display is selected.
-            DisplayChoice? current = displays.FirstOrDefault(d => (d.Device != ""
-                ? string.Equals(d.Device, Conv.Str(settings.Properties[nameof(Settings.DisplayDevice)]), StringComparison.OrdinalIgnoreCase)
-                : d.Index == Conv.Int(settings.Properties[nameof(Settings.DisplayIndex)], -1))) ?? displays[0];
+            // A display is matched to the saved device name, ignoring case. When nothing matches,
+            // the first detected display is selected.
+            Displays.Info? current = displays.FirstOrDefault(d => string.Equals(d.Device, settings.BoothDisplay, StringComparison.OrdinalIgnoreCase)) ?? displays[0];
             pick.SelectedItem = current;
             UpdateShape();
         }
 
-        pick.SelectionChanged += (_, _) => UpdateShape();
+        // The chosen display is stored as its device name, which Start Booth opens the booth on.
+        pick.SelectionChanged += (_, _) => { if (pick.SelectedItem is Displays.Info chosen) { settings.BoothDisplay = chosen.Device; } UpdateShape(); };
         Detect();
         UpdateShape();
 
         Button fit = Ui.Btn("Fit layout to this display", () =>
         {
-            DisplayChoice? display = pick.SelectedItem as DisplayChoice;
-            // The picked display is written to settings before Resolve, because Resolve reads the
-            // display from settings, not from the combo box.
-            settings.Properties[nameof(Settings.DisplayIndex)] = display?.Index ?? -1;
-            settings.Properties[nameof(Settings.DisplayDevice)] = display?.Device ?? "";
-            settings.Properties[nameof(Settings.DisplayLabel)] = display?.Label ?? "";
-            (_, int width, int height, _) = DisplayPrefs.Resolve(settings);
-            DisplayPrefs.FitSettings(settings, width, height);
+            if (pick.SelectedItem is not Displays.Info display)
+            {
+                return;
+            }
+
+            (int width, int height) = (display.Width, display.Height);
+            settings.FitLayout(width, height);
             // Fitting rewrites the layout settings, so the cached Screen Layout pages are dropped
             // and rebuilt from the fitted values.
             ResetLayoutPages();
-            Ui.Toast("Fitted to " + width + " × " + height + (width > height ? " landscape" : height > width ? " portrait" : " square") + ". Buttons keep roughly their relative spot, and moved to a portrait arrangement if it's vertical, otherwise back to landscape. Review the Screen Layout page, then Open my booth.", persist: true);
+            Toast("Fitted to " + width + " × " + height + (width > height ? " landscape" : height > width ? " portrait" : " square") + ". Buttons keep roughly their relative spot, and moved to a portrait arrangement if it's vertical, otherwise back to landscape. Review the Screen Layout page, then Open my booth.");
             UpdateShape();
         }, "Accent", "\uE740");
         fit.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
@@ -186,7 +187,7 @@ internal sealed partial class OperatorWindow : Window
             Ui.Switch("Always print 1 extra copy", settings, nameof(Settings.ExtraCopy)),
             Ui.Switch("Let guests choose Colour or Black & white when they tap Print", settings, nameof(Settings.PrintStyleChoice)),
             Ui.Fields(
-                ("Default printer", PrinterPicker(() => Conv.Str(settings.Properties[nameof(Settings.PrintPrinter)]), value => settings.Properties[nameof(Settings.PrintPrinter)] = value), "Used by any mode that doesn't pick its own printer."),
+                ("Default printer", PrinterPicker(() => settings.PrinterName, value => settings.PrinterName = value), "Used by any mode that doesn't pick its own printer."),
                 ("Copies per print", Ui.Stepper(settings, nameof(Settings.PrintCopies), 1, 10, 1), "Print size and layout are set per mode on the Print Layout tab."),
                 ("Prints per guest", Ui.Stepper(settings, nameof(Settings.PrintsPerSession), 1, 5, 1), "How many times a guest can tap Print on the result screen (\"Print another\"). Each time prints the copies above. 1 = one print per session. Keyfob \"Reprint last\" always works."),
                 ("Copies a guest can choose", Ui.Stepper(settings, nameof(Settings.GuestCopiesUpTo), 1, 6, 1), "Print opens a \"How many prints?\" screen (1 up to this) showing the print; the guest's choice replaces Copies per print. 1 = no question: Print prints straight away."))));
@@ -265,13 +266,12 @@ internal sealed partial class OperatorWindow : Window
         url.TextChanged += (_, _) => RefreshQr();
         RefreshQr();
 
-        var where = Ui.Hint(""); void ShowWhere() { where.Text = "FTP '" + settings.FtpProfile + "' uploads to '" + OutboxWorker.HostForProfile(settings.FtpProfile) + "' · also mirrored to '" + OutboxWorker.MirrorHost()! + "' (Mac app → ngrok, phone app → phone address)"; }
-        refreshers.Add(ShowWhere);
+        var where = Ui.Hint("");
 
         var result = Ui.Hint("Publishes a sample page with the details above (saved or not) so you can open it on your phone."); var link = new TextBlock { Margin = new Thickness(0, 0, 0, 10), TextWrapping = TextWrapping.Wrap };
-        Button? test = null; test = Ui.Btn("Publish a test page", () =>
+        Button? test = null; Action publishTest = null!; test = Ui.Btn("Publish a test page", () =>
         {
-            if (System.Windows.MessageBox.Show("This puts a sample gallery page on your website (" + WebShare.TestUrl() + ") using the address above.\n\nContinue?", "FennoRa Operator", MessageBoxButton.OKCancel, MessageBoxImage.Information) != MessageBoxResult.OK)
+            if (System.Windows.MessageBox.Show("This puts a sample gallery page on your website (" + url.Text.Trim() + ") using the address above.\n\nContinue?", "FennoRa Operator", MessageBoxButton.OKCancel, MessageBoxImage.Information) != MessageBoxResult.OK)
             {
                 return;
             }
@@ -281,7 +281,7 @@ internal sealed partial class OperatorWindow : Window
             string baseUrl = url.Text.Trim();                      // the test page picks up what's in the box now, saved or not
             // Without a web address and an FTP host there is nothing to upload to, so no upload is
             // attempted.
-            if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(Conv.Str(settings.Properties[nameof(Settings.FtpHost)])))
+            if (string.IsNullOrWhiteSpace(baseUrl) || string.IsNullOrWhiteSpace(settings.FtpServer))
             {
                 link.Text = "The gallery's web address and the FTP details are needed.";
                 return;
@@ -289,34 +289,9 @@ internal sealed partial class OperatorWindow : Window
 
             // The button stays disabled until the background upload reports back, so a second test
             // cannot start while one is in flight.
-            test.IsEnabled = false;
-            result.Text = "Publishing…";
-            link.Text = "";
-            Task.Run(() =>
-            {
-                string message;
-                string pageUrl = WebShare.TestUrl();
-                try
-                {
-                    var generator = new QRCodeGenerator();
-                    byte[] qrBytes = new PngByteQRCode(generator.CreateQrCode(pageUrl, QRCodeGenerator.ECCLevel.Q)).GetGraphic(14);
-                    byte[] page = TemplateRenderer.RenderPage(settings, OutboxWorker.TestSession(), [], "", qrBytes);
-                    FtpUploader.Upload(page, "gallery/test.html", settings);
-                    message = "Test page is up. Scan the QR code (or open it on your phone):";
-                }
-                catch (Exception ex)
-                {
-                    message = "Upload failed: " + ex.Message;
-                    // After a failure the link is cleared, so no address is shown for a page that
-                    // may not exist.
-                    pageUrl = "";
-                }
-
-                // The upload runs off the UI thread, so the results are marshalled back through
-                // the dispatcher.
-                Dispatcher.Invoke(() => { result.Text = message; link.Text = pageUrl; test.IsEnabled = true; });
-            });
+            publishTest();
         }, "Accent", "\uE898"); test.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        publishTest = TabGallery(where, test, result, link);
 
         return Ui.Page(
             Ui.Card("Hosted gallery", Ui.Hint("Each guest gets their own page on your website with their photo, GIF or boomerang, plus download and share buttons. The result screen shows a QR code for it, and guests can have the link texted to them (Text messages page). Page addresses can't be guessed, so only people with the link can see them."),
@@ -338,7 +313,7 @@ internal sealed partial class OperatorWindow : Window
         var count = Ui.Hint("");
         void RefreshCount()
         {
-            List<(string Session, string Url)> published = OutboxWorker.PublishedSessions();
+            List<Gallery.GalleryPage> published = Gallery.Pages();
             count.Text = published.Count == 0 ? "No guest pages published yet." : published.Count + " guest pages are up on the website.";
         }
 
@@ -353,23 +328,18 @@ internal sealed partial class OperatorWindow : Window
                 return;
             }
 
-            (string Session, string Url)? found = OutboxWorker.ResolveSession(which.Text);
-            // ResolveSession accepts either a pasted link or a session number. Null means no
-            // published page matches, and nothing is removed.
-            if (found is not { } page)
-            {
-                status.Text = "No published page matches that. Check the pasted link, or the session number shown under the guest's photo.";
-                return;
-            }
+            // Remove accepts either a pasted link or a session number, and returns why nothing was
+            // removed, or null once the page is gone.
+            string page = which.Text.Trim();
 
             // The button is disabled while the removal runs in the background, and enabled again
             // on the UI thread when it finishes.
             remove!.IsEnabled = false;
-            status.Text = "Removing " + page.Session + "…";
+            status.Text = "Removing " + page + "…";
             Task.Run(() =>
             {
-                WebShare.RemoveGuestPage(page.Url);
-                Dispatcher.Invoke(() => { remove.IsEnabled = true; status.Text = "Removed " + page.Session + ". " + page.Url; RefreshCount(); });
+                string? problem = Gallery.Remove(settings, page);
+                Dispatcher.Invoke(() => { remove.IsEnabled = true; status.Text = problem ?? "Removed " + page + "."; RefreshCount(); });
             });
         }, "Ghost", "");
         expire = Ui.Btn("Remove expired pages now", () =>
@@ -380,7 +350,8 @@ internal sealed partial class OperatorWindow : Window
             {
                 // Pruning talks to the website, so it runs off the UI thread and only the returned
                 // message is shown.
-                string message = OutboxWorker.PruneExpiredGalleries();
+                int removed = Gallery.RemoveExpired(settings, DateTime.Now);
+                string message = settings.GalleryKeepDays <= 0 ? "Pages are kept (Keep pages for is 0)." : removed == 0 ? "No expired pages to remove." : "Removed " + removed + " expired page" + (removed == 1 ? "." : "s.");
                 Dispatcher.Invoke(() => { expire.IsEnabled = true; status.Text = message; RefreshCount(); });
             });
         }, "Ghost", "");
@@ -398,22 +369,21 @@ internal sealed partial class OperatorWindow : Window
     private UIElement LimitsCard()
     {
         var used = new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 8) };
-        Button? lift = Ui.Btn("Lift for 1 hour", () => { Outbox.Instance.LiftLimitsFor(TimeSpan.FromHours(1)); RefreshUsed(); Ui.Toast("Limits lifted for an hour."); }, "Ghost", Glyphs.Refresh);
-        Button? restore = Ui.Btn("Restore limit", () => { Outbox.Instance.ClearLiftedLimits(); RefreshUsed(); Ui.Toast("Limit restored."); }, "Ghost", Glyphs.Refresh);
-        DateTime last = DateTime.MinValue;
+        Button? lift = Ui.Btn("Lift for 1 hour", () => { Outbox.LiftedUntil = DateTime.Now.AddHours(1); RefreshUsed(); Toast("Limits lifted for an hour."); }, "Ghost", "\uE72C");
+        Button? restore = Ui.Btn("Restore limit", () => { Outbox.LiftedUntil = null; RefreshUsed(); Toast("Limit restored."); }, "Ghost", "\uE72C");
         void RefreshUsed()
         {
-            Outbox oNow = Outbox.Instance;
-            // The hourly ceiling is derived from the text budget, and the used count is taken for
-            // the current UTC hour.
-            int used1 = oNow.HourUsed(DateTime.UtcNow), ceiling = oNow.HourCeiling(Budget().Texts);
-            used.Text = "This hour: " + used1 + " of " + (oNow.LimitsActive() ? ceiling.ToString() : "no limit") + " texts and WhatsApps."
-                      + (oNow.LimitsLifted() ? " Limits are currently lifted (back on in " + (int)Math.Ceiling((oNow.LimitLiftUntil - DateTime.UtcNow).TotalMinutes) + " min)." : "")
-                      + (last.AddMinutes(15) > DateTime.UtcNow ? " Suppressed in the last 15 min: " + oNow.Suppressed15 + "." : "");
-            Visibility show = oNow.LimitsLifted() ? Visibility.Visible : Visibility.Collapsed;
+            // The hourly ceiling is the per-hour setting, and the used count is taken over the
+            // last hour. LiftedUntil is local time, so it is compared with local time.
+            int used1 = Outbox.PhoneSendsLastHour(), ceiling = settings.PhoneSendsPerHour;
+            DateTime? liftedUntil = Outbox.LiftedUntil;
+            bool active = ceiling > 0, lifted = liftedUntil != null;
+            used.Text = "This hour: " + used1 + " of " + (active ? ceiling.ToString() : "no limit") + " texts and WhatsApps."
+                      + (lifted ? " Limits are currently lifted (back on in " + (int)Math.Ceiling((liftedUntil!.Value - DateTime.Now).TotalMinutes) + " min)." : "");
+            Visibility show = lifted ? Visibility.Visible : Visibility.Collapsed;
             // "Lift" is offered only while limits apply and are not already lifted. "Restore"
             // appears only while they are lifted.
-            lift!.Visibility = oNow.LimitsActive() && !oNow.LimitsLifted() ? Visibility.Visible : Visibility.Collapsed;
+            lift!.Visibility = active && !lifted ? Visibility.Visible : Visibility.Collapsed;
             restore!.Visibility = show;
         }
 

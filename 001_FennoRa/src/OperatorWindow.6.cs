@@ -5,50 +5,19 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Media.Imaging;
-using QRCoder;
 
 namespace FennoRa;
 
-public partial class OperatorWindow
+internal sealed partial class OperatorWindow
 {
-    void TabGallery()
+    /// <summary>
+    /// The Gallery page's "where it goes" line and its test publish, over the controls GalleryPage builds. Returns the test
+    /// publish for the page's button.
+    /// </summary>
+    Action TabGallery(TextBlock where, Button test, TextBlock result, TextBlock link)
     {
-        // --- The QR for the guests ---
-        // We make it with the Windows picture recipe rather than any of QRCoder's loaders, which
-        // would pull in WinForms.
-        var url = (TextBox)F("gw_url");
-        var frame = (Border)F("gw_qrframe");
-        var empty = (TextBlock)F("gw_qrempty");
-        var qr = (System.Windows.Controls.Image)F("gw_qr");
-        void Draw()
-        {
-            // A blank or whitespace-only address shows the empty hint instead of a QR, and clears
-            // the old image so a stale code is never left on screen.
-            bool none = url.Text.Trim() == "";
-            frame.Visibility = none ? Visibility.Collapsed : Visibility.Visible;
-            empty.Visibility = none ? Visibility.Visible : Visibility.Collapsed;
-            if (none) { qr.Source = null; return; }
-            using var gen = new QRCodeGenerator();
-            using var data = gen.CreateQrCode(url.Text.Trim(), QRCodeGenerator.ECCLevel.M);
-            // 8 pixels per module, with the quiet-zone margin that phone scanners expect around
-            // the code.
-            var png = new PngByteQRCode(data).GetGraphic(8, drawQuietZones: true);
-            var img = new BitmapImage();
-            img.BeginInit();
-            img.StreamSource = new MemoryStream(png);
-            // OnLoad decodes the whole PNG during EndInit, so the bitmap no longer needs the
-            // stream afterwards.
-            img.CacheOption = BitmapCacheOption.OnLoad;
-            img.EndInit();
-            qr.Source = img;
-        }
-        // The QR is redrawn on every keystroke; nothing here draws it before the first change.
-        url.TextChanged += (_, _) => Draw();
-
         // Says, as plainly as we can say it, where a guest's page will go up and where it'll
         // open from.
-        var where = (TextBlock)F("gw_where");
         void Where()
         {
             // Skipped while the text is hidden, so it only updates when Where is called while
@@ -63,9 +32,6 @@ public partial class OperatorWindow
         }
 
         // --- publish a test page, to open on a phone ---
-        var test = (Button)F("gw_test");
-        var result = (TextBlock)F("gw_testresult");
-        var link = (TextBlock)F("gw_testlink");
         async void PublishTest()
         {
             test.IsEnabled = false;
@@ -99,7 +65,9 @@ public partial class OperatorWindow
             }
             test.IsEnabled = true;
         }
-        test.Click += (_, _) => PublishTest();
+        // The line is filled now and again each time the page is shown.
         Where();
+        refreshers.Add(Where);
+        return PublishTest;
     }
 }
