@@ -8,7 +8,7 @@ using System.Windows.Documents;
 
 namespace FennoRa;
 
-internal sealed partial class OperatorWindow
+internal sealed partial class OperatorWindow : Window
 {
     /// <summary>
     /// The Gallery page's "where it goes" line and its test publish, over the controls GalleryPage builds. Returns the test
