@@ -16,7 +16,7 @@ sealed partial class OperatorWindow : Window
   {
     internal void ExportAnswers()
     {
-      string csv = GuestData.FormsCsv(brq.settings, out int count);
+      string csv = GuestData.FormsCsv(outer.settings, out int count);
       // Nothing to save: no dialog is shown when the CSV holds no answers.
       if (count == 0)
       {
@@ -26,7 +26,7 @@ sealed partial class OperatorWindow : Window
       // An event name that is empty or only spaces falls back to "Guest form"; e.g. "Gala" gives
       // "Gala answers 2024-05-01.csv".
       var dlg = new SaveFileDialog { Title = "Save guest form answers", Filter = "CSV|*.csv",
-        FileName = $"{(brq.settings.EventName.Trim() == "" ? "Guest form" : brq.settings.EventName.Trim())} answers {DateTime.Now:yyyy-MM-dd}.csv" };
+        FileName = $"{(outer.settings.EventName.Trim() == "" ? "Guest form" : outer.settings.EventName.Trim())} answers {DateTime.Now:yyyy-MM-dd}.csv" };
       if (dlg.ShowDialog() != true) return;
       // Written with a UTF-8 byte order mark so spreadsheet programs detect the encoding of
       // accented answers.
@@ -36,8 +36,8 @@ sealed partial class OperatorWindow : Window
 
     internal void RemoveField(FormField field)
     {
-      brq.settings.FormFields.Remove(field);
-      ShowFields();
+      outer.settings.FormFields.Remove(field);
+      Load();
     }
   }
 
@@ -182,7 +182,7 @@ sealed partial class OperatorWindow : Window
 
     internal void ShowStepState()
     {
-      int count = owner.settings.ModeWorkflows.Count(w => w.States.Any(s => s.Feature == FeatureType.Decorate));
+      int count = owner.settings.ModeWorkflows.Count(w => w.States.Any(s => s.Feature == FeatureType.Signature));
       stepState.Text = count == 0 ? "Not in any workflow yet: guests won't see the Decorate screen until you add it."
         : count == owner.settings.ModeWorkflows.Length ? "In the Single, Multi and Strip workflows, just before the result screen."
         : $"In {count} of the 3 mode workflows (see the Workflow tab).";
@@ -192,10 +192,10 @@ sealed partial class OperatorWindow : Window
     {
       // Count with a side-effecting predicate: every workflow is visited and the result is how
       // many actually gained the step, so 0 means it was already everywhere.
-      int added = owner.settings.ModeWorkflows.Count(AddsDecorateStep);
+      int added = owner.settings.ModeWorkflows.Count(w => w.AddDecorateStep());
       // Workflow thumbnails are cached; dropping them makes the Workflow tab redraw with the
       // changed decorate step.
-      owner.cache.Keys.Where(IsWorkflowThumb).ToList().ForEach(k => owner.cache.Remove(k));
+      owner.cache.Keys.Where(k => k.StartsWith("Workflow/")).ToList().ForEach(k => owner.cache.Remove(k));
       ShowStepState();
       owner.Toast(added == 0 ? "It's already in all three" : "Decorate step added: press Save");
     }
@@ -204,8 +204,8 @@ sealed partial class OperatorWindow : Window
     {
       // Same pattern as AddStep: each workflow is visited, and the count is only those that lost
       // the step.
-      int removed = owner.settings.ModeWorkflows.Count(RemovesDecorateStep);
-      owner.cache.Keys.Where(IsWorkflowThumb).ToList().ForEach(k => owner.cache.Remove(k));
+      int removed = owner.settings.ModeWorkflows.Count(w => w.RemoveDecorateStep());
+      owner.cache.Keys.Where(k => k.StartsWith("Workflow/")).ToList().ForEach(k => owner.cache.Remove(k));
       ShowStepState();
       if (removed > 0) owner.Toast("Decorate step removed: press Save");
     }
@@ -287,8 +287,8 @@ sealed partial class OperatorWindow : Window
       owner.license = License.LoadDefault(owner.settings.LicensePath, owner.machineId);
       (string text, Brush colour) = owner.license.Status switch
       {
-        LicenseStatus.Ok => ("Licensed", Ui.Res("Accent")),
-        LicenseStatus.NoFile => ("No licence", Ui.Res("Warn")),
+        LicenseStatus.Valid => ("Licensed", Ui.Res("Accent")),
+        LicenseStatus.Missing => ("No licence", Ui.Res("Warn")),
         LicenseStatus.Expired => ("Licence expired", Ui.Res("Warn")),
         LicenseStatus.WrongMachine => ("Licensed to another machine", Ui.Res("Warn")),
         _ => ("Licence problem: " + owner.license.StatusText, Ui.Res("Warn")),
@@ -319,7 +319,7 @@ sealed partial class OperatorWindow : Window
         {
           LicenseStatus.WrongMachine => $"That licence is for another booth (machine {lic.Machine}). This booth's Machine ID is {owner.machineId}: quote it to get a licence for this booth.",
           LicenseStatus.Expired => "That licence expired on " + lic.Expires + ". Import a renewed licence file.",
-          LicenseStatus.NoFile => "Couldn't read that file.",
+          LicenseStatus.Missing => "Couldn't read that file.",
           _ => "That isn't a valid FennoRa licence file (it may have been edited). Use the file exactly as it was sent.",
         };
         action.Foreground = Ui.Res("Warn");

@@ -17,20 +17,237 @@ internal sealed partial class OperatorWindow : Window
 {
     // ============================================================================ Outbox
 
-    private sealed partial class iy
+    /// <summary>
+    /// The Sharing › Outbox page: a summary of the queue and one card per session, with its
+    /// messages, drawn again from the outbox when it changes.
+    /// </summary>
+    private sealed class OutboxSection
     {
+        public OperatorWindow window;
+        public TextBlock summary;
+        public StackPanel list;
+        /// <summary>Contact boxes with edits not saved yet, which a redraw must not wipe.</summary>
+        public HashSet<TextBox> dirty = new();
+        public string shown = "";
+        public DateTime last = DateTime.MinValue;
+
+        /// <summary>The country code for numbers typed with a leading 0, shared with WhatsApp.</summary>
+        internal string CountryCode() => window.settings.WhatsAppCountryCode;
+
+        /// <summary>Every delivery that waits for its next try goes now, and every failed one starts again.</summary>
+        internal void RetryAll()
+        {
+            Outbox.RetryAllNow();
+            foreach (OutboxJob j in Outbox.All().Where(j => j.Status == OutboxStatus.Failed))
+            {
+                Outbox.Retry(j);
+            }
+            Render(true);
+        }
+
+        internal void Render(bool forceStatic = false)
+        {
+            // Unforced repaints closer than 2 seconds apart are skipped, unless the focused box is
+            // one with unsaved edits.
+            if (!forceStatic && !(Keyboard.FocusedElement is TextBox focused && dirty.Contains(focused)) && DateTime.UtcNow - last < TimeSpan.FromSeconds(2))
+            {
+                return;                                            // let a live page breathe between repaints (keeps progress events on screen)
+            }
+
+            last = DateTime.UtcNow;
+            List<OutboxJob> jobs = Outbox.All();
+            // Waiting and held jobs are still to go, and the rest that are not done need a fix.
+            // The seconds until the next try are clamped at 0 once that time has passed.
+            int pending = jobs.Count(j => j.Status is OutboxStatus.Waiting or OutboxStatus.Held), needsHelp = jobs.Count(j => j.Status is OutboxStatus.NeedsFix or OutboxStatus.Failed);
+            DateTime? resumeAt = jobs.Where(j => j.Status == OutboxStatus.Waiting).Select(j => (DateTime?)j.NextTry).Min();
+            int restIn = resumeAt is DateTime at ? Math.Max(0, (int)Math.Ceiling((at - DateTime.Now).TotalSeconds)) : 0;
+            var parts = new List<string>();
+            if (pending > 0)
+            {
+                parts.Add(pending + " waiting");
+            }
+
+            if (needsHelp > 0)
+            {
+                parts.Add(needsHelp + " need a fix");
+            }
+
+            if (parts.Count == 0)
+            {
+                parts.Add("Nothing to send");
+            }
+
+            int shippedToday = jobs.Sum(j => j.Messages.Count(m => m.SentAt?.Date == DateTime.Today));
+            if (shippedToday > 0)
+            {
+                parts.Add(shippedToday + " sent today");
+            }
+
+            if (jobs.Exists(j => j.Messages.Exists(m => m.Channel == "Text" && !m.Sent)))
+            {
+                string provider = SmsProviders.Find(window.settings.SmsProvider)?.Name ?? "Your provider";
+                // Only FennoRa's own credits are known here. A negative count means the provider
+                // does not report credit. The short provider name is the part before any "(".
+                int credits = window.settings.SmsProvider == "credits" ? Credits.Last()?.Text ?? -1 : -1;
+                parts.Add(credits >= 0 ? "about " + credits + " whole text messages left (" + provider + ")" : provider.Split('(')[0].Trim() + " doesn't report credit: top up and watch it on AI FX › Webhooks, every text counts there");
+            }
+
+            string next = restIn > 0 ? "next try in " + restIn + "s" : "trying now";
+            summary.Text = string.Join("  ·  ", parts) + "   (" + next + ")";
+            // The cards are rebuilt only when the queue description changes, so a contact being
+            // corrected is not wiped by a routine refresh.
+            if (!forceStatic && shown == Describe(jobs))
+            {
+                return;                                            // nothing changed: leave the fields (and any card being filled in) alone
+            }
+
+            shown = Describe(jobs);
+            // The cards are recreated here, so edit tracking for the old text boxes is reset
+            // with them.
+            dirty.Clear();
+            list.Children.Clear();
+            if (jobs.Count == 0)
+            {
+                list.Children.Add(Ui.Card("Empty", Ui.Hint("Guest photos, emails, WhatsApps and texts will appear here and be sent automatically. Nothing here means all clear.")));
+                return;
+            }
+
+            foreach (OutboxJob job in Enumerable.Reverse(jobs))                  // oldest first, so the head of the queue is on top
+            {
+                list.Children.Add(JobCard(job));
+            }
+        }
+
+        /// <summary>A fingerprint of everything the cards show, so they are rebuilt only when it changes.</summary>
+        private static string Describe(List<OutboxJob> jobs) =>
+            string.Join("|", jobs.Select(j => $"{j.Id}:{j.Status}:{j.Error}:{j.Link}:" + string.Join(",", j.Messages.Select(m => $"{m.Id}/{m.To}/{m.Sent}/{m.Blocked}/{m.Error}"))));
+
+        /// <summary>One session's card: its state, its messages, a new recipient and its actions.</summary>
+        private Border JobCard(OutboxJob job)
+        {
+            var actions = new JobActions { j = job, outbox = this };
+            string state = job.Status switch
+            {
+                OutboxStatus.Done => "Done",
+                OutboxStatus.NeedsFix => "Needs a fix",
+                OutboxStatus.Failed => "Failed: press Retry",
+                OutboxStatus.Held => "Waiting for your approval (AI FX › Approve)",
+                _ => job.Attempts > 0 ? $"Waiting · next try {job.NextTry:HH:mm:ss}" : "Waiting",
+            };
+            var lines = new List<UIElement> { Ui.Hint(state + (job.AiStyle != "" ? "  ·  AI FX " + job.AiStyle : "") + (job.WantsPage ? job.Published ? "  ·  page online" : "  ·  page not online yet" : "")) };
+            if (job.Error != "" && job.Status != OutboxStatus.Done)
+            {
+                TextBlock error = Ui.Hint(job.Error);
+                error.Foreground = Ui.Res("Warn");
+                lines.Add(error);
+            }
+            foreach (OutboxMessage m in job.Messages)
+            {
+                lines.Add(MessageRow(new MessageItem { m = m, job = job, outbox = this }));
+            }
+            if (job.Status != OutboxStatus.Done)
+            {
+                lines.Add(RecipientRow(job));
+            }
+            var buttons = new List<UIElement>();
+            if (job.Status != OutboxStatus.Done)
+            {
+                buttons.Add(Ui.Btn("Retry", actions.Retry, "Ghost", "\uE72C"));
+            }
+            if (job.Link != "")
+            {
+                buttons.Add(Ui.Btn("Open link", actions.OpenLink, "Ghost", null));
+            }
+            if (File.Exists(job.Image) || File.Exists(job.AiSource))
+            {
+                buttons.Add(Ui.Btn("Open image", actions.OpenImage, "Ghost", null));
+            }
+            buttons.Add(Ui.Btn("Delete", actions.Delete, "Danger", "\uE74D"));
+            lines.Add(Ui.Row(buttons.ToArray()));
+            return Ui.Card($"{job.Created:ddd HH:mm}  ·  {job.Id}", lines.ToArray());
+        }
+
+        /// <summary>
+        /// One message: a sent one is shown; an unsent one can have its contact corrected and sent
+        /// again, or be removed.
+        /// </summary>
+        private UIElement MessageRow(MessageItem item)
+        {
+            string what = item.m.Channel + " to " + Contact.Display(item.m.Channel, item.m.To);
+            if (item.m.Sent)
+            {
+                return Ui.Hint("✓ " + what + (item.m.SentAt is DateTime at ? $" · sent {at:HH:mm}" : ""));
+            }
+            var contact = new MessageContact { item = item, box = new TextBox { Text = Contact.Display(item.m.Channel, item.m.To), Width = 260, Margin = new Thickness(0, 0, 8, 0) } };
+            contact.box.TextChanged += contact.OnBoxChanged;
+            var panel = new StackPanel { Children = { Ui.Row(new TextBlock { Text = item.m.Channel, Width = 90, VerticalAlignment = VerticalAlignment.Center }, contact.box,
+                Ui.Btn("Save & resend", contact.Save, item.m.Blocked ? "Accent" : "Ghost", null), Ui.Btn("Remove", contact.Remove, "Ghost", null)) } };
+            if (item.m.Error != "")
+            {
+                TextBlock error = Ui.Hint(item.m.Error);
+                error.Foreground = Ui.Res("Warn");
+                panel.Children.Add(error);
+            }
+            return panel;
+        }
+
+        /// <summary>Adds another recipient to a session that still has something to send.</summary>
+        private UIElement RecipientRow(OutboxJob job)
+        {
+            var adder = new RecipientAdder { job = job, outbox = this, box = new TextBox { Width = 260, Margin = new Thickness(8, 0, 8, 0) } };
+            adder.channel = new ComboBox { ItemsSource = Contact.Channels, SelectedIndex = 0, Width = 110 };
+            adder.valid = () => Contact.Check(adder.Channel(), adder.box.Text, CountryCode(), out string to, out _) == null ? to : null;
+            adder.recheck = adder.Recheck;
+            adder.add = Ui.Btn("Add recipient", adder.Add, "Ghost", "\uE710");
+            adder.channel.SelectionChanged += adder.OnChannelChanged;
+            adder.box.TextChanged += adder.OnBoxChanged;
+            adder.box.TextChanged += (_, _) => adder.recheck();
+            adder.Recheck();
+            return Ui.Row(adder.channel, adder.box, adder.add);
+        }
+    }
+
+    /// <summary>One message of a session in the outbox, as its card shows it.</summary>
+    private sealed class MessageItem
+    {
+        public OutboxMessage m;
+        public OutboxJob job;
+        public OutboxSection outbox;
+    }
+
+    /// <summary>The contact of one unsent message: corrected and sent again, or removed.</summary>
+    private sealed class MessageContact
+    {
+        public MessageItem item;
+        public TextBox box;
+
+        internal void OnBoxChanged(object sender, TextChangedEventArgs e) => item.outbox.dirty.Add(box);
+
+        internal void Save()
+        {
+            string failure = Outbox.ChangeContact(item.job.Id, item.m.Id, box.Text, item.outbox.CountryCode());
+            if (failure != null)
+            {
+                item.outbox.window.Toast(failure);
+                return;
+            }
+            item.outbox.dirty.Remove(box);
+            item.outbox.window.Toast("Saved · sending now");
+            item.outbox.Render(true);
+        }
+
         internal void Remove()
         {
-            if (MessageBox.Show($"Remove this {bly.m.Channel.ToLowerInvariant()} to {Contact.Display(bly.m.Channel, bly.m.To)}? It won't be sent.",
+            if (MessageBox.Show($"Remove this {item.m.Channel.ToLowerInvariant()} to {Contact.Display(item.m.Channel, item.m.To)}? It won't be sent.",
                     "Outbox", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
             {
                 return;
             }
-            Outbox.RemoveMessage(bly.job.Id, bly.m.Id);
+            Outbox.RemoveMessage(item.job.Id, item.m.Id);
             // The removed message's box is dropped from the unsaved set before the refresh, so it
             // isn't kept as pending input.
-            bly.blw.dirty.Remove(box);
-            bly.blw.blo(true);
+            item.outbox.dirty.Remove(box);
+            item.outbox.Render(true);
         }
     }
 
@@ -42,7 +259,7 @@ internal sealed partial class OperatorWindow : Window
         public Action recheck;
         public TextBox box;
         public OutboxJob job;
-        public iv outbox;
+        public OutboxSection outbox;
 
         internal string Channel() => channel.SelectedItem as string ?? "Email";
 
@@ -72,30 +289,30 @@ internal sealed partial class OperatorWindow : Window
             string kind = channel.SelectedItem as string ?? "Email";
             // Only text messages carry the configured SMS wording, with the event name filled in.
             // Other channels get an empty message.
-            string text = kind == "Text" ? outbox.bli.settings.SmsMessage.Replace("{event}", outbox.bli.settings.EventName) : "";
-            string failure = Outbox.AddRecipient(job.Id, kind, box.Text, text, outbox.blj());
+            string text = kind == "Text" ? outbox.window.settings.SmsMessage.Replace("{event}", outbox.window.settings.EventName) : "";
+            string failure = Outbox.AddRecipient(job.Id, kind, box.Text, text, outbox.CountryCode());
             if (failure != null)
             {
-                outbox.bli.Toast(failure);
+                outbox.window.Toast(failure);
                 return;
             }
             // After a successful add, the box no longer counts as unsaved input. On failure it
             // stays marked, so the typed address isn't silently discarded.
             outbox.dirty.Remove(box);
-            outbox.bli.Toast("Added · sending now");
-            outbox.blo(true);
+            outbox.window.Toast("Added · sending now");
+            outbox.Render(true);
         }
     }
 
     private sealed class JobActions
     {
         public OutboxJob j;
-        public iv outbox;
+        public OutboxSection outbox;
 
         internal void Retry()
         {
             Outbox.Retry(j);
-            outbox.blo(true);
+            outbox.Render(true);
         }
 
         internal void OpenLink()
@@ -127,13 +344,13 @@ internal sealed partial class OperatorWindow : Window
                 return;
             }
             Outbox.Delete(j);
-            outbox.blo(true);
+            outbox.Render(true);
         }
     }
 
     // ============================================================================ Text messages
 
-    private sealed class SmsPage
+    private sealed class SmsSection
     {
         public OperatorWindow window;
         public ContentControl creds;
@@ -243,7 +460,7 @@ internal sealed partial class OperatorWindow : Window
 
     // ============================================================================ Email
 
-    private sealed class EmailPage
+    private sealed class EmailSection
     {
         public OperatorWindow window;
         public TextBlock signedIn;
@@ -375,7 +592,7 @@ internal sealed partial class OperatorWindow : Window
 
     // ============================================================================ AI styles
 
-    private sealed partial class jh
+    private sealed partial class AiStylesSection
     {
         public OperatorWindow window;
         public ComboBox model;
@@ -403,6 +620,7 @@ internal sealed partial class OperatorWindow : Window
         internal void OnSizeChanged(object sender, SelectionChangedEventArgs e)
         {
             window.settings.AiImageSize = (string)size.SelectedItem;
+            UpdatePayHint();
         }
 
         internal ImageSource Thumb(string path)
@@ -446,18 +664,21 @@ internal sealed partial class OperatorWindow : Window
             // changed. Otherwise the list falls back to "All".
             string current = filter.SelectedItem as string ?? "All";
             var items = new[] { "Offered to guests", "All" }
-                .Concat(window.settings.AiStyles.Select(s => zx(s)).Distinct())
+                .Concat(window.settings.AiStyles.Select(s => CategoryOf(s)).Distinct())
                 .ToList();
             filter.ItemsSource = items;
             filter.SelectedItem = items.Contains(current) ? current : "All";
         }
+
+        /// <summary>The filter pill a style is listed under; styles added here have no category.</summary>
+        internal static string CategoryOf(AiStyle st) => st.Category == "" ? "Your own" : st.Category;
 
         internal void ShowTiles()
         {
             string wanted = filter.SelectedItem as string ?? "All";
             grid.Children.Clear();
             foreach (var style in window.settings.AiStyles.Where(s =>
-                         wanted == "All" || (wanted == "Offered to guests" ? s.On || justOff.Contains(s) : zx(s) == wanted)))
+                         wanted == "All" || (wanted == "Offered to guests" ? s.On || justOff.Contains(s) : CategoryOf(s) == wanted)))
             {
                 grid.Children.Add(TileFor(style));
             }
@@ -496,7 +717,7 @@ internal sealed partial class OperatorWindow : Window
 
         internal Border TileFor(AiStyle st)
         {
-            var tile = new jj { bor = this, st = st };
+            var tile = new StyleTile { owner = this, st = st };
             var picture = new Image
             {
                 Source = Thumb(tile.st.Tile),
@@ -533,7 +754,7 @@ internal sealed partial class OperatorWindow : Window
             };
             // The circle has its own handler, separate from the tile's click handler that opens
             // the editor.
-            hit.MouseLeftButtonUp += tile.bos;
+            hit.MouseLeftButtonUp += tile.OnToggleClick;
             frame.Children.Add(hit);
             var name = new TextBlock
             {
@@ -544,7 +765,7 @@ internal sealed partial class OperatorWindow : Window
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 Margin = new Thickness(0, 6, 0, 0),
             };
-            tile.b = new Border
+            tile.border = new Border
             {
                 Child = new StackPanel { Children = { frame, name } },
                 Padding = new Thickness(5),
@@ -560,18 +781,18 @@ internal sealed partial class OperatorWindow : Window
                 FocusVisualStyle = null,
                 Tag = tile.st,
             };
-            tile.b.GotKeyboardFocus += tile.bot;
-            tile.b.LostKeyboardFocus += tile.bou;
-            tile.b.KeyDown += tile.bov;
-            tile.b.MouseLeftButtonUp += tile.bow;
-            return tile.b;
+            tile.border.GotKeyboardFocus += tile.OnGotFocus;
+            tile.border.LostKeyboardFocus += tile.OnLostFocus;
+            tile.border.KeyDown += tile.OnKey;
+            tile.border.MouseLeftButtonUp += tile.OnClick;
+            return tile.border;
         }
 
         internal void ShowEditor()
         {
             editor.Content = selected == null
                 ? Ui.Card("Style", new UIElement[] { Ui.Hint("Click a tile above to see and edit the prompt behind it, switch it on for guests, or test it on a photo.") })
-                : bnx(selected);
+                : StyleCard(selected);
         }
     }
 }

@@ -21,7 +21,7 @@ namespace FennoRa;
 sealed partial class OperatorWindow : Window
 {
     /// <summary>The AI FX page: style cards, the guest checklist and how renders are paid for.</summary>
-    private sealed partial class jh
+    private sealed partial class AiStylesSection
     {
         internal Border StyleCard(AiStyle st)
         {
@@ -30,7 +30,7 @@ sealed partial class OperatorWindow : Window
             offer.Click += editor.OnOfferClick;
             var tile = new Image
             {
-                Source = bnq(editor.st.Tile),
+                Source = Thumb(editor.st.Tile),
                 Width = 200,
                 Height = 200,
                 Stretch = Stretch.UniformToFill,
@@ -74,11 +74,11 @@ sealed partial class OperatorWindow : Window
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 12, 0)
             };
-            editor.before = zy();
-            editor.after = zy();
+            editor.before = TestImage();
+            editor.after = TestImage();
             if (photo != "")
                 editor.before.Source = Platform.LoadBitmap(photo);
-            editor.status = Ui.Hint(bnn.settings.AiUseCredits
+            editor.status = Ui.Hint(window.settings.AiUseCredits
                 ? "Uses FennoRa credits: each render costs AI credits."
                 : "Uses the Google details above, saved or not. Each render is charged by Google.");
             editor.again = Ui.Btn("Render a new one", editor.RenderAgain, "Ghost", null);
@@ -89,7 +89,7 @@ sealed partial class OperatorWindow : Window
             // listed.
             editor.channel = new ComboBox
             {
-                ItemsSource = Contact.Channels.Where(c => c != "Text" || bnn.settings.GalleryReady).ToList(),
+                ItemsSource = Contact.Channels.Where(c => c != "Text" || window.settings.GalleryReady).ToList(),
                 SelectedIndex = 0,
                 Width = 130
             };
@@ -107,7 +107,7 @@ sealed partial class OperatorWindow : Window
                     "The scene keeps its bodies, clothes, pose and look; only the faces change. The prompt becomes optional extra instructions."),
                 ("Aspect ratio", editor.ratio,
                     "For test renders here. Guests' AI photos are always made in the shape of the photo slot on Print Layout › AI-FX singleshot (now "
-                    + AiRender.SlotRatio(bnn.settings.Templates[3]) + ")."),
+                    + AiRender.SlotRatio(window.settings.Templates[3]) + ")."),
                 ("Reference images", editor.refs, "Up to 4: a logo, outfit, scene or art style for the AI to copy."),
                 ("Branding overlay", overlay, "Optional transparent PNG laid over the finished image.")
             });
@@ -143,19 +143,22 @@ sealed partial class OperatorWindow : Window
             });
         }
 
+        /// <summary>One of the two test pictures, before and after, side by side in the style card.</summary>
+        internal static Image TestImage() => new Image { Width = 300, Height = 300, Stretch = Stretch.Uniform };
+
         internal void OnModelChanged(object sender, SelectionChangedEventArgs e)
         {
             // justOff is emptied on every model change. The grid redraw that follows therefore
             // starts with no styles marked as just switched off.
             justOff.Clear();
-            bns();
+            ShowTiles();
         }
 
         internal void UpdatePayHint()
         {
-            int perPhoto = Credits.PerPhoto(bnn.settings);
+            int perPhoto = Credits.PerPhoto(window.settings);
             Credits.Balance balance = Credits.Last();
-            if (!bnn.settings.AiUseCredits)
+            if (!window.settings.AiUseCredits)
             {
                 payHint.Text = "Google bills your own account for each render.";
             }
@@ -163,10 +166,10 @@ sealed partial class OperatorWindow : Window
             {
                 // An empty or whitespace-only booth key adds a leading instruction. The price and
                 // balance are still shown after it.
-                string needKey = bnn.settings.BoothKey.Trim() == "" ? "Add this booth's key on Advanced › Licence › FennoRa account first. " : "";
+                string needKey = window.settings.BoothKey.Trim() == "" ? "Add this booth's key on Advanced › Licence › FennoRa account first. " : "";
                 payHint.Text = string.Concat(
                     needKey,
-                    $"Each AI photo costs {perPhoto} credit{(perPhoto == 1 ? "" : "s")} with this model at {bnn.settings.AiImageSize} (1 per photo at 1K or 2K, 2 at 4K; Nano Banana Pro costs 3 times as much).",
+                    $"Each AI photo costs {perPhoto} credit{(perPhoto == 1 ? "" : "s")} with this model at {window.settings.AiImageSize} (1 per photo at 1K or 2K, 2 at 4K; Nano Banana Pro costs 3 times as much).",
                     balance != null ? $" Balance: {balance.Ai} AI credits, about {balance.Ai / perPhoto} photos (checked {balance.At:HH:mm})." : "",
                     " No Google account needed.");
             }
@@ -176,7 +179,7 @@ sealed partial class OperatorWindow : Window
         {
             // Index 0 of the pay-with list means credits, and any other index means the Google
             // account. The list order must stay in step with this.
-            bnn.settings.AiUseCredits = payWith.SelectedIndex == 0;
+            window.settings.AiUseCredits = payWith.SelectedIndex == 0;
             UpdatePayHint();
         }
 
@@ -185,27 +188,22 @@ sealed partial class OperatorWindow : Window
             UpdatePayHint();
         }
 
-        internal void OnSizeChanged(object sender, SelectionChangedEventArgs e)
-        {
-            UpdatePayHint();
-        }
-
         internal void UpdateReady()
         {
-            bool key = bnn.settings.AiReady;
-            bool button = bnn.settings.Region("selection/AI FX").On;
-            bool whatsApp = bnn.settings.WhatsAppPhoneNumberId.Trim() != ""
-                && bnn.settings.WhatsAppToken.Trim() != ""
-                && bnn.settings.WhatsAppTemplate.Trim() != "";
-            bool email = bnn.settings.EmailReady;
+            bool key = window.settings.AiReady;
+            bool button = window.settings.Region("selection/AI FX").On;
+            bool whatsApp = window.settings.WhatsAppPhoneNumberId.Trim() != ""
+                && window.settings.WhatsAppToken.Trim() != ""
+                && window.settings.WhatsAppTemplate.Trim() != "";
+            bool email = window.settings.EmailReady;
             // Text counts as a send channel only when the online gallery is also ready. This
             // matches the channel list offered in the style card.
-            bool text = bnn.settings.SmsReady && bnn.settings.GalleryReady;
-            int offered = bnn.settings.AiStyles.Count(s => s.On);
+            bool text = window.settings.SmsReady && window.settings.GalleryReady;
+            int offered = window.settings.AiStyles.Count(s => s.On);
             // This string is a snapshot of every input that decides the checklist. The checklist
             // is rebuilt only when one of them changes. Any new condition added below must also go
             // into this string, or its changes will not show.
-            string state = $"{key}{offered}{whatsApp}{email}{text}{button}{bnn.settings.AiUseCredits}";
+            string state = $"{key}{offered}{whatsApp}{email}{text}{button}{window.settings.AiUseCredits}";
             if (state == shown)
                 return;
             shown = state;
@@ -222,7 +220,7 @@ sealed partial class OperatorWindow : Window
                 Margin = new Thickness(0, 0, 0, 8),
                 Foreground = allSet ? Ui.Accent : Ui.Res("Warn")
             });
-            if (bnn.settings.AiUseCredits)
+            if (window.settings.AiUseCredits)
                 Need(key, "FennoRa credits (a booth key on Advanced › Licence)", ("Open Licence", OpenLicence));
             else
                 Need(key, "Google API key (below)");
@@ -264,15 +262,15 @@ sealed partial class OperatorWindow : Window
             ready.Children.Add(line);
         }
 
-        internal void OpenLicence() => bnn.Navigate("Advanced", "Licence");
+        internal void OpenLicence() => window.Navigate("Advanced", "Licence");
 
-        internal void OpenWhatsApp() => bnn.Navigate("Sharing", "WhatsApp");
+        internal void OpenWhatsApp() => window.Navigate("Sharing", "WhatsApp");
 
-        internal void OpenEmail() => bnn.Navigate("Sharing", "Email");
+        internal void OpenEmail() => window.Navigate("Sharing", "Email");
 
-        internal void OpenText() => bnn.Navigate("Sharing", "Text messages");
+        internal void OpenText() => window.Navigate("Sharing", "Text messages");
 
-        internal void OpenSelection() => bnn.Navigate("Screen Layout", "Selection Screen");
+        internal void OpenSelection() => window.Navigate("Screen Layout", "Selection Screen");
 
         internal void RefreshReady()
         {
@@ -302,22 +300,22 @@ sealed partial class OperatorWindow : Window
                 Tile = kept,
                 References = { kept }
             };
-            bnn.settings.AiStyles.Add(style);
+            window.settings.AiStyles.Add(style);
             selected = style;
-            bnr();
-            bns();
-            bnw();
-            bnn.Toast("Face swap added: test it below with a photo of people");
+            FillFilter();
+            ShowTiles();
+            ShowEditor();
+            window.Toast("Face swap added: test it below with a photo of people");
         }
 
         internal void AddStyle()
         {
             var style = new AiStyle { Name = "New style", On = true };
-            bnn.settings.AiStyles.Add(style);
+            window.settings.AiStyles.Add(style);
             selected = style;
-            bnr();
-            bns();
-            bnw();
+            FillFilter();
+            ShowTiles();
+            ShowEditor();
         }
     }
 
@@ -326,14 +324,14 @@ sealed partial class OperatorWindow : Window
     {
         public AiStyle st;
         public Border border;
-        public jh owner;
+        public AiStylesSection owner;
 
         internal void OnToggleClick(object sender, MouseButtonEventArgs e)
         {
             // Marking the event handled stops the click on the toggle from also reaching the tile
             // and selecting it.
             e.Handled = true;
-            owner.bnu(st);
+            owner.Toggle(st);
         }
 
         internal void OnGotFocus(object sender, KeyboardFocusChangedEventArgs e)
@@ -356,7 +354,7 @@ sealed partial class OperatorWindow : Window
             if (e.Key == Key.Space)
             {
                 e.Handled = true;
-                owner.bnu(st);
+                owner.Toggle(st);
                 return;
             }
             if (e.Key == Key.Enter)
@@ -364,8 +362,8 @@ sealed partial class OperatorWindow : Window
                 e.Handled = true;
                 owner.selected = st;
                 owner.focusAfter = st;
-                owner.bns();
-                owner.bnw();
+                owner.ShowTiles();
+                owner.ShowEditor();
             }
         }
 
@@ -373,8 +371,8 @@ sealed partial class OperatorWindow : Window
         {
             owner.selected = st;
             owner.focusAfter = st;
-            owner.bns();
-            owner.bnw();
+            owner.ShowTiles();
+            owner.ShowEditor();
         }
     }
 
@@ -395,7 +393,7 @@ sealed partial class OperatorWindow : Window
         public ComboBox channel;
         public TextBlock queued;
         public TextBox to;
-        public jh owner;
+        public AiStylesSection owner;
 
         internal void OnOfferClick(object sender, RoutedEventArgs e)
         {
@@ -405,7 +403,7 @@ sealed partial class OperatorWindow : Window
                 owner.justOff.Remove(st);
             else
                 owner.justOff.Add(st);
-            owner.bns();
+            owner.ShowTiles();
         }
 
         internal void ChangeTile()
@@ -419,8 +417,8 @@ sealed partial class OperatorWindow : Window
             if (!dialog.ShowDialog().GetValueOrDefault())
                 return;
             st.Tile = TemplateEditor.Keep(dialog.FileName, "AI Tiles");
-            owner.bns();
-            owner.bnw();
+            owner.ShowTiles();
+            owner.ShowEditor();
         }
 
         internal void OnLookChanged(object sender, SelectionChangedEventArgs e)
@@ -453,7 +451,7 @@ sealed partial class OperatorWindow : Window
                     Height = 72,
                     Background = Brushes.Black,
                     CornerRadius = new CornerRadius(6),
-                    Child = new Image { Source = owner.bnq(item.path), Stretch = Stretch.Uniform }
+                    Child = new Image { Source = owner.Thumb(item.path), Stretch = Stretch.Uniform }
                 });
                 cell.Children.Add(remove);
                 refs.Children.Add(cell);
@@ -512,12 +510,12 @@ sealed partial class OperatorWindow : Window
             // Anything but Yes, including closing the box, keeps the style.
             if (MessageBox.Show("Remove the style \"" + st.Name + "\"?", "AI FX", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
                 return;
-            owner.bnn.settings.AiStyles.Remove(st);
+            owner.window.settings.AiStyles.Remove(st);
             // The selection is cleared because it may point at the removed style.
             owner.selected = null;
-            owner.bnr();
-            owner.bns();
-            owner.bnw();
+            owner.FillFilter();
+            owner.ShowTiles();
+            owner.ShowEditor();
         }
 
         internal async Task RenderAsync(bool fresh)
@@ -529,7 +527,7 @@ sealed partial class OperatorWindow : Window
             }
             // The cache path is built from the settings, the style and the photo. Reuse is keyed
             // to that combination, so the status text can promise that nothing was charged.
-            string cached = AiTestCache.PathFor(owner.bnn.settings, st, owner.photo);
+            string cached = AiTestCache.PathFor(owner.window.settings, st, owner.photo);
             // A cached result is reused only when Render (fresh = false) is pressed. Render a new
             // one always skips it and pays for a new render.
             if (!fresh && File.Exists(cached))
@@ -545,7 +543,7 @@ sealed partial class OperatorWindow : Window
             // output file in the temp folder.
             string outPath = Path.Combine(Path.GetTempPath(), $"fennora_ai_test_{DateTime.Now:HHmmssfff}.jpg");
             var timer = Stopwatch.StartNew();
-            string error = await AiRender.Sta(() => AiRender.Run(owner.bnn.settings, st, owner.photo, outPath, null, null));
+            string error = await AiRender.Sta(() => AiRender.Run(owner.window.settings, st, owner.photo, outPath, null, null));
             status.Text = error != null ? "Not rendered: " + error : $"Done in {timer.Elapsed.TotalSeconds:0} s.";
             if (error == null)
             {
@@ -574,8 +572,8 @@ sealed partial class OperatorWindow : Window
                 Title = "Test photo",
                 Filter = "Photos|*.jpg;*.jpeg;*.png"
             };
-            if (Directory.Exists(owner.bnn.settings.OutputDir))
-                dialog.InitialDirectory = Path.GetFullPath(owner.bnn.settings.OutputDir);
+            if (Directory.Exists(owner.window.settings.OutputDir))
+                dialog.InitialDirectory = Path.GetFullPath(owner.window.settings.OutputDir);
             if (!dialog.ShowDialog().GetValueOrDefault())
                 return;
             owner.photo = dialog.FileName;
@@ -592,7 +590,7 @@ sealed partial class OperatorWindow : Window
                 queued.Text = "Choose a photo first.";
                 return;
             }
-            string problem = Contact.Check(channelName, to.Text, owner.bnn.settings.WhatsAppCountryCode, out string address, out string suggestion);
+            string problem = Contact.Check(channelName, to.Text, owner.window.settings.WhatsAppCountryCode, out string address, out string suggestion);
             if (problem != null)
             {
                 queued.Text = problem + (suggestion != null ? " Did you mean " + suggestion + "?" : "");
@@ -601,7 +599,7 @@ sealed partial class OperatorWindow : Window
             // The folder id has one-second resolution. Two test sends in the same second share a
             // folder, and the copy overwrites the earlier photo.
             string id = "aitest_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
-            string folder = Path.Combine(owner.bnn.settings.OutputDir, id);
+            string folder = Path.Combine(owner.window.settings.OutputDir, id);
             Directory.CreateDirectory(folder);
             string copy = Path.Combine(folder, "photo" + Path.GetExtension(owner.photo));
             // The photo is copied into its own folder, so the queued job does not depend on the
@@ -610,7 +608,7 @@ sealed partial class OperatorWindow : Window
             var post = new GalleryPost(folder, id, copy, "", "");
             Outbox.Ai(post, st.Name, false);
             Outbox.Send(post, channelName, address,
-                channelName == "Text" ? owner.bnn.settings.SmsMessage.Replace("{event}", owner.bnn.settings.EventName) : "", 0);
+                channelName == "Text" ? owner.window.settings.SmsMessage.Replace("{event}", owner.window.settings.EventName) : "", 0);
             queued.Text = "Queued for " + Contact.Display(channelName, address) + ". It renders, then sends; follow it on Sharing › Outbox.";
         }
     }
@@ -628,14 +626,5 @@ sealed partial class OperatorWindow : Window
             editor.st.References.Remove(path);
             editor.ShowReferences();
         }
-    }
-
-    private sealed partial class jn
-    {
-        public OperatorWindow owner;
-        public TextBlock gifInfo;
-        public TextBlock boomInfo;
-        public ScrollViewer page;
-        public TextBlock delivery;
     }
 }

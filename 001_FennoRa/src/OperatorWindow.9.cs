@@ -16,8 +16,14 @@ sealed partial class OperatorWindow : Window
 {
     #region GIFs + boomerangs
 
-    sealed partial class MotionPage
+    sealed class MotionSection
     {
+        public OperatorWindow outer;
+        public TextBlock gifInfo;
+        public TextBlock boomInfo;
+        public ScrollViewer page;
+        public TextBlock delivery;
+
         public void UpdateEstimates()
         {
             var settings = outer.settings;
@@ -96,7 +102,7 @@ sealed partial class OperatorWindow : Window
     #endregion
     #region Slideshow
 
-    sealed class SlideshowPage
+    sealed class SlideshowSection
     {
         public OperatorWindow outer = null!;
         public TextBlock running = null!, note = null!, photoSummary = null!;
@@ -239,7 +245,7 @@ sealed partial class OperatorWindow : Window
                 var tile = new StackPanel { Width = 168, Margin = new Thickness(0, 0, 14, 14) };
                 tile.Children.Add(new Border { CornerRadius = new CornerRadius(6), ClipToBounds = true, Background = Ui.Res("LineStrong"),
                     Child = img, Opacity = hiddenNow ? .4 : 1 });
-                tile.Children.Add(new TextBlock { Text = shownSlide.Taken.ToString("ddd HH:mm") + (shownSlide.Kind == SlideKind.Motion ? " · motion" : shownSlide.Path.Contains("ai_") ? " · AI" : ""), FontSize = 12, Margin = new Thickness(0, 6, 0, 0) });
+                tile.Children.Add(new TextBlock { Text = shownSlide.Taken.ToString("ddd HH:mm") + (shownSlide.Kind == SlideKind.Video ? " · motion" : shownSlide.Path.Contains("ai_") ? " · AI" : ""), FontSize = 12, Margin = new Thickness(0, 6, 0, 0) });
                 tile.Children.Add(new TextBlock { Text = state, FontSize = 12, Foreground = state == "Showing" ? Ui.Res("Accent") : Ui.Res("Warn") });
                 tile.Children.Add(controls);
                 photos.Children.Add(tile);
@@ -270,7 +276,7 @@ sealed partial class OperatorWindow : Window
     #endregion
     #region AI-approval outbox
 
-    sealed class OutboxPage
+    sealed class AiApproveSection
     {
         public OperatorWindow outer = null!;
         public TextBlock summary = null!;
@@ -299,7 +305,7 @@ sealed partial class OperatorWindow : Window
                 string goes = string.Join(", ", j.Messages.Select(m => m.Channel).Distinct().Append(j.AiPrint ? "print" : "").Where(x => x != ""));
 
                 var photo = new Border { Width = 300, Height = 300, Background = Ui.Res("Bg"), CornerRadius = new(8), ClipToBounds = true,
-                    Child = new Image { Source = Picture(j.Image), Stretch = Stretch.Uniform } };
+                    Child = new Image { Source = Platform.LoadBitmap(j.Image), Stretch = Stretch.Uniform } };
                 // The full path is needed because the shell opens the file with its default app. A
                 // deleted image is ignored.
                 photo.MouseLeftButtonUp += (_, _) => { if (File.Exists(j.Image)) Process.Start(new ProcessStartInfo(Path.GetFullPath(j.Image)) { UseShellExecute = true }); };
@@ -415,7 +421,7 @@ sealed partial class OperatorWindow : Window
     #endregion
     #region Form questions
 
-    sealed partial class FormPage
+    sealed partial class GuestFormSection
     {
         public StackPanel rows = null!;
         public OperatorWindow outer = null!;

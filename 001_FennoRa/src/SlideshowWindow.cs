@@ -21,15 +21,15 @@ internal sealed class SlideshowWindow : Window
 
     /// <summary>Opens it, or comes back if one's already up. Returns null when another copy of FennoRa
     /// already owns the display.</summary>
-    public static SlideshowWindow? Open(Func<Settings> settings, bool preview = false)
+    public static SlideshowWindow? Open(Func<Settings> settings, bool preview = false, bool takeOver = false)
     {
         if (Current != null) return Current;
         // initiallyOwned: true, so the creating thread holds it for the window's life. The Closed
         // handler releases it on that same UI thread.
         var one = new Mutex(true, @"Local\FennoRa.Slideshow", out var created);
         // Another process holds the name, so this one gives up rather than opening a second
-        // full-screen window.
-        if (!created) { one.Dispose(); return null; }
+        // full-screen window; takeOver first gives that copy a few seconds to let go.
+        if (!created && !(takeOver && one.WaitOne(TimeSpan.FromSeconds(3)))) { one.Dispose(); return null; }
         var window = new SlideshowWindow(settings, preview, one);
         Current = window;
         // A preview is a plain window shown at once. The real one is shown only by Place, and only
