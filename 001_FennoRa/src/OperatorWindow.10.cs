@@ -436,6 +436,39 @@ sealed partial class OperatorWindow : Window
     {
       Eula.Show(owner, Eula.Text(), false);
     }
+
+    /// One line of the licence's details: a muted label and its value.
+    static UIElement Line(string label, string value) =>
+      new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 2), Children = {
+        new TextBlock { Text = label, Width = 140, Foreground = Ui.Res("TextMuted") }, new TextBlock { Text = value, TextWrapping = TextWrapping.Wrap } } };
+
+    /// A detail the licence leaves empty shows as a dash.
+    static string Or(string value) => value == "" ? "—" : value;
+  }
+
+  /// Advanced › Licence: the licence's state and details, import (browse or drop), activation, de-licensing,
+  /// the FennoRa account with its credits, and the licence agreement.
+  UIElement LicencePage()
+  {
+    var section = new LicenceSection { owner = this, action = Ui.Hint(""), balance = Ui.Hint(""),
+      status = new TextBlock { FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) },
+      details = new StackPanel { Margin = new Thickness(0, 0, 0, 8) } };
+    section.activate = Ui.Btn("Activate in the browser", section.Activate, "Accent", "\uE774");
+    section.import = Ui.Btn("Import licence file", section.Browse, "Ghost", "\uE8E5");
+    section.delicense = Ui.Btn("De-license this booth", section.Delicense, "Danger", "\uE74D");
+    section.check = Ui.Btn("Check balance", section.CheckCredits, "Ghost", "\uE72C");
+    section.Refresh();
+    testImportLicence = section.Import;
+    var licence = Ui.Card("Licence", section.status, section.details,
+      Ui.Fields(("Machine ID", new TextBox { Text = machineId, IsReadOnly = true, Width = 420, HorizontalAlignment = HorizontalAlignment.Left }, "A licence file is made for this booth's Machine ID. Quote it when you buy one.")),
+      Ui.Row(section.activate, section.import, section.delicense), section.action, Ui.Hint("Or drop the licence file on this card."));
+    licence.AllowDrop = true;
+    licence.Drop += section.Drop;
+    return Ui.Page(licence,
+      Ui.Card("FennoRa account",
+        Ui.Fields(("Booth key", Ui.Password(settings, nameof(Settings.BoothKey)), "From your FennoRa account. AI photos and texts sent by FennoRa are paid from its credits. Stored encrypted on this PC.")),
+        Ui.Row(section.check, Ui.Btn("Buy credits", section.BuyCredits, "Ghost", "\uE719")), section.balance),
+      Ui.Card("Licence agreement", Ui.Row(Ui.Btn("Show EULA", section.ShowEula, "Ghost", null))));
   }
 
   /// The last lines of the booth's log.
@@ -449,5 +482,17 @@ sealed partial class OperatorWindow : Window
         ? string.Join("\n", File.ReadLines("fennora.log").TakeLast(300))
         : "No log yet — camera, printer and sharing problems are recorded here.";
     }
+  }
+
+  /// Advanced › Log: the last lines of fennora.log, read again while the page is open.
+  UIElement LogPage()
+  {
+    var section = new LogSection { log = new TextBox { IsReadOnly = true, FontFamily = new FontFamily("Consolas"), FontSize = 12, Height = 560,
+      HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } };
+    section.ShowLog();
+    section.log.Loaded += (_, _) => section.log.ScrollToEnd();
+    // The log is being written while it is read: a line caught half-way is simply read on the next tick.
+    refreshers.Add(() => { if (section.log.IsVisible) try { section.ShowLog(); } catch (IOException) { } });
+    return Ui.Page(Ui.Card("Log", Ui.Hint("The last 300 lines of fennora.log, beside FennoRa's program file. Newest at the bottom."), section.log));
   }
 }
