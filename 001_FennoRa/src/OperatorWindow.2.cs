@@ -168,15 +168,6 @@ internal sealed partial class OperatorWindow : Window
             shape, fit);
     }
 
-    /// <summary>Forget the cached Screen Layout pages so the next visit rebuilds them around the current settings object.</summary>
-    private void ResetLayoutPages()
-    {
-        // The matching keys are copied to a list first, so the cache is not changed while it is
-        // being enumerated.
-        cache.Keys.Where(k => k.StartsWith("Screen Layout/", StringComparison.Ordinal)).ToList().ForEach(k => cache.Remove(k));
-        screens = null;
-    }
-
     private UIElement PrintSettingsPage()
     {
         var printers = new List<string> { "(system default)" };
@@ -403,102 +394,23 @@ internal sealed partial class OperatorWindow : Window
     /// </summary>
     private UIElement OutboxPage()
     {
-        var summary = new TextBlock { FontSize = 15, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 16, 0) };
-        var list = new StackPanel();
-        var dirty = new HashSet<TextBox>();
-        var shown = "";
-        DateTime last = DateTime.MinValue;
+        var outbox = new OutboxSection
+        {
+            window = this,
+            summary = new TextBlock { FontSize = 15, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 16, 0) },
+            list = new StackPanel(),
+        };
 
         UIElement page = Ui.Page(
             Ui.Card("Outbox", Ui.Hint("Everything guests asked for: their gallery page, emails, WhatsApps and texts. With no internet at the venue it all waits here and goes out by itself when it's back (retries every few minutes, and straight away when Windows reconnects). Texts are sent once the page is online. AI FX photos are rendered by Google first; the page and messages then carry the AI picture. A contact that can't work, like a mistyped email or a landline number, is held as \"needs a fix\": correct it below and press Save & resend. Finished items, with contacts, are deleted after the days set on AI FX › Styles."),
-                Ui.Row(summary, Ui.Btn("Retry all now", () => { Outbox.Instance.RetryDeadNow(); Render(); }, "Ghost", "\uE72C"))),
+                Ui.Row(outbox.summary, Ui.Btn("Retry all now", outbox.RetryAll, "Ghost", "\uE72C"))),
             LimitsCard(),
-            list);
+            outbox.list);
         // The first render is forced, so the page is filled even within 2 seconds of an earlier
         // render and whatever the focus.
-        Render(forceStatic: true);
-        refreshers.Add(() => { if (page.IsVisible) { Render(); } });
+        outbox.Render(forceStatic: true);
+        refreshers.Add(() => { if (page.IsVisible) { outbox.Render(); } });
         return page;
-
-        void Render(bool forceStatic = false)
-        {
-            // Unforced repaints closer than 2 seconds apart are skipped, unless the focused box is
-            // one with unsaved edits.
-            if (!forceStatic && !(Keyboard.FocusedElement is TextBox focused && dirty.Contains(focused)) && DateTime.UtcNow - last < TimeSpan.FromSeconds(2))
-            {
-                return;                                            // let a live page breathe between repaints (keeps progress events on screen)
-            }
-
-            last = DateTime.UtcNow;
-            Outbox outbox = Outbox.Instance;
-            List<Outbox.OutboxItem> items = outbox.SnapshotItems();
-            // Items not marked dead are waiting, and the rest need a fix. The seconds until the
-            // next try are clamped at 0 once that time has passed.
-            int pending = items.Count(i => !i.Dead), needsHelp = items.Count - pending, restIn = Math.Max(0, (int)Math.Ceiling((outbox.ResumeAt - DateTime.UtcNow).TotalSeconds));
-            var parts = new List<string>();
-            if (pending > 0)
-            {
-                parts.Add(pending + " waiting");
-            }
-
-            if (needsHelp > 0)
-            {
-                parts.Add(needsHelp + " need a fix");
-            }
-
-            if (parts.Count == 0)
-            {
-                parts.Add("Nothing to send");
-            }
-
-            if (Outbox.Instance.ShippedToday > 0)
-            {
-                parts.Add(Outbox.Instance.ShippedToday + " sent today");
-            }
-
-            if (items.Exists(i => i.Kind == Outbox.Kind.Sms))
-            {
-                SmsProviders.Provider provider = SmsProviders.Download(Conv.Str(settings.Properties[nameof(Settings.SmsProvider)]));
-                int credits = outbox.SmsCreditsKnown();
-                // A negative credit count means the provider does not report credit. The short
-                // provider name is the part before any "(".
-                parts.Add(credits >= 0 ? "about " + credits + " whole text messages left (" + provider.Name + ")" : provider.Name.Split('(')[0].Trim() + " doesn't report credit: top up and watch it on AI FX › Webhooks, every text counts there");
-            }
-
-            string next = restIn > 0 ? "next try in " + restIn + "s" : "trying now";
-            Dispatcher.Invoke(() => { summary.Text = string.Join("  ·  ", parts) + "   (" + next + ")"; });
-            // The cards are rebuilt only when the queue description changes, so a contact being
-            // corrected is not wiped by a routine refresh.
-            if (!forceStatic && shown == Describe(items))
-            {
-                return;                                            // nothing changed: leave the fields (and any card being filled in) alone
-            }
-
-            shown = Describe(items);
-            Dispatcher.Invoke(() =>
-            {
-                // The cards are recreated here, so edit tracking for the old text boxes is reset
-                // with them.
-                dirty.Clear();
-                list.Children.Clear();
-                if (items.Count == 0)
-                {
-                    list.Children.Add(Ui.Card("Empty", Ui.Hint("Guest photos, emails, WhatsApps and texts will appear here and be sent automatically. Nothing here means all clear.")));
-                    return;
-                }
-
-                foreach (Outbox.OutboxItem item in items)                  // oldest first, so the head of the queue is on top
-                {
-                    list.Children.Add(item.Kind switch
-                    {
-                        Outbox.Kind.GalleryPage => GalleryCard(item),
-                        Outbox.Kind.GuestEmail => EmailCard(item),
-                        Outbox.Kind.GuestSms => SmsCard(item),
-                        _ => WhatsAppCard(item),
-                    });
-                }
-            });
-        }
     }
 
     /// <summary>"Text messages" page: provider and its details, the message, the country-code default, and a live test send.</summary>
@@ -507,64 +419,25 @@ internal sealed partial class OperatorWindow : Window
         var pick = new ComboBox { MinWidth = 380, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, ItemsSource = SmsProviders.All.Select(p => p.Name + " · " + p.Region).ToList() };
         var creds = new ContentControl();
         var help = Ui.Hint("");
-        // A saved provider tag that matches nothing gives -1. LoadPage then falls back to the
-        // first provider.
-        pick.SelectedIndex = Array.FindIndex(SmsProviders.All, p => p.Tag == Conv.Str(settings.Properties[nameof(Settings.SmsProvider)]));
+        var sms = new SmsSection { window = this, pick = pick, creds = creds, help = help };
+        // A saved provider id that matches nothing gives -1, and the credentials ask for a
+        // provider to be chosen.
+        pick.SelectedIndex = Array.FindIndex(SmsProviders.All, sms.IsChosen);
 
-        void LoadPage()
-        {
-            SmsProviders.Provider page = SmsProviders.All[Math.Max(0, pick.SelectedIndex)];
-            // Each provider's fields are bound to their own settings key built from the provider
-            // tag, so switching providers keeps each one's details.
-            creds.Content = Ui.Fields(page.Fields.Select(f => (f.Label, (UIElement)Ui.Text(settings, SmsProviders.Key(page.Tag, f.Key), 460, f.Secret), f.Hint)).ToArray());
-            help.Text = "Get " + page.Fields[0].Label.ToLowerInvariant()
-                      + (page.Fields.Length > 1 ? " and " + page.Fields[1].Label.ToLowerInvariant() : "")
-                      + (page.GuestSenderName == "" ? " from your provider's dashboard. You can buy a number to send texts from on it; it can't receive guest replies (STOP/HELP is answered for you)." : " from your provider's dashboard.");
-        }
-
-        pick.SelectionChanged += (_, _) => LoadPage();
-        LoadPage();
+        // Picking a provider stores it and shows its own details.
+        pick.SelectionChanged += sms.OnProviderPicked;
+        sms.ShowCredentials();
 
         var number = new TextBox { Width = 220 };
         var status = Ui.Hint("Sends a test text with a sample link, using the details above (saved or not).");
-        Button? test = null;
-        test = Ui.Btn("Send test text", () =>
-        {
-            test.IsEnabled = false;
-            Outbox outbox = Outbox.Instance;
-            // The result callback may arrive on another thread, so both the status text and the
-            // button go back through the dispatcher.
-            _ = Task.Run(() => status.Dispatcher.Invoke(() => status.Text = outbox.TrySendTestSms(settings, number.Text, (ok, message) =>
-                {
-                    status.Dispatcher.Invoke(() => { status.Text = message; test.IsEnabled = true; });
-                    // Failure toasts stay for 10 seconds. Successful ones use the default
-                    // duration.
-                    Ui.Toast(message, temporary: !ok ? TimeSpan.FromSeconds(10) : null);
-                })));
-        }, "Accent", "\uE724");
+        Button test = Ui.Btn("Send test text", sms.SendTest, "Accent", "\uE724");
 
         TextBox message = Ui.TextArea(settings, nameof(Settings.SmsMessage));
         var count = new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 6, 0, 0) };
+        (sms.number, sms.status, sms.test, sms.message, sms.count) = (number, status, test, message, count);
 
-        void UpdateCount()
-        {
-            // Leading and trailing spaces are not counted in the length, but the scan for Unicode
-            // below does look at them.
-            int length = message.Text.Trim().Length;
-            // Only plain 7-bit characters keep the 160-character text. One character above 127
-            // anywhere (an emoji or an accent) switches the whole message to the 70-character
-            // Unicode size.
-            bool plain = true; foreach (char ch in message.Text) { if (ch > 127) { plain = false; break; } }
-            int per = plain ? 160 : 70;
-            // This is ceiling division, so any started text counts. For example, 200 plain
-            // characters need (200 + 159) / 160 = 2 texts, and 71 Unicode characters need (71 +
-            // 69) / 70 = 2. An empty or all-space message counts as 0 texts.
-            int parts = length == 0 ? 0 : (length + per - 1) / per;
-            count.Text = length + " of " + (plain ? 160 : 70) + " characters on one text" + (parts > 1 ? "; this message sends as " + parts + " texts" : "") + (plain ? "" : " (Unicode because of an emoji or accent)");
-        }
-
-        message.TextChanged += (_, _) => UpdateCount();
-        UpdateCount();
+        message.TextChanged += sms.OnMessageChanged;
+        sms.UpdateCount();
 
         var draftBox = new StackPanel();
         draftBox.Children.Add(message);

@@ -11,9 +11,10 @@ internal sealed partial class OperatorWindow : Window
 
     UIElement EmailPage()
     {
-        // Offers the Microsoft 365 path next to the mail-server fields; BrowseMsFolder decides
-        // what the button does.
-        var browse = Ui.Btn("Use Microsoft 365 / Outlook", BrowseMsFolder, "Ghost");
+        var email = new EmailSection { window = this };
+        // Offers the Microsoft 365 path next to the mail-server fields; UseMicrosoft switches to it
+        // and builds the page again.
+        var browse = Ui.Btn("Use Microsoft 365 / Outlook", email.UseMicrosoft, "Ghost");
         var authPick = new Ctrl.ComboBox
         {
             ItemsSource = new[] { "Mail server: username and password", "Microsoft 365 / Outlook (OAuth2, Microsoft Graph)" },
@@ -30,15 +31,14 @@ internal sealed partial class OperatorWindow : Window
         var codeBox = new Ctrl.TextBlock { FontSize = 30, FontWeight = FontWeights.Bold,
             Margin = new Thickness(0, 6, 0, 6), Visibility = Visibility.Collapsed, IsHitTestVisible = true };
         var signStatus = Ui.Hint("");
-        // Holds the sign-in that is in progress so a later step can cancel it. It stays null while
-        // no sign-in is running.
-        CancellationTokenSource? signing = null;
-        ShowAccount();
+        (email.authPick, email.passwordCard, email.signedIn, email.codeBox, email.signStatus) = (authPick, passwordCard, signedIn, codeBox, signStatus);
+        email.ShowSignedIn();
         // The variable is declared before it is assigned so that code which runs later from the
         // button can refer to the button itself.
         Ctrl.Button signIn = null!;
-        signIn = Ui.Btn("Sign in with Microsoft", SignIn, "Accent");
-        var signOut = Ui.Btn("Sign out", SignOut, "Ghost", null);
+        signIn = Ui.Btn("Sign in with Microsoft", email.SignIn, "Accent");
+        var signOut = Ui.Btn("Sign out", email.SignOut, "Ghost", null);
+        email.signIn = signIn;
         var microsoftCard = Ui.Card("Microsoft sign-in (OAuth2, Microsoft Graph)",
             Ui.Hint("Email is sent through Microsoft Graph (Mail.Send) as the From address above. That can be the signed-in mailbox itself, or a shared mailbox such as photos@… that the signed-in account has Send As on (Mail.Send.Shared): guests then see that address and replies land in it. Photos are resized to fit Microsoft's 4 MB message limit; a GIF that's too big goes as the print plus the gallery link. No SMTP server or Authenticated SMTP is needed."),
             Ui.Fields(("Application (client) ID", Ui.Text(settings, nameof(Settings.SmtpOAuthClientId)), "From your app registration (steps below)."),
@@ -46,18 +46,20 @@ internal sealed partial class OperatorWindow : Window
                       ("Account", new StackPanel { Children = { signedIn, Ui.Row(signIn, signOut), codeBox, signStatus } }, null)),
             Ui.Section("One-time setup in Microsoft Entra (your Microsoft 365 admin)"),
             Ui.Hint("1. entra.microsoft.com › Applications › App registrations › New registration. Name it FennoRa; Supported account types: this organisation only; Redirect URI: Public client/native › https://login.microsoftonline.com/common/oauth2/nativeclient. Register.\n2. Copy the Application (client) ID and Directory (tenant) ID into the fields above.\n3. Authentication › Advanced settings › Allow public client flows: Yes. Save.\n4. API permissions › Add a permission › Microsoft Graph › Delegated: User.Read, Mail.Send, Mail.Send.Shared, offline_access, openid, email. Grant admin consent.\n5. To send from a shared mailbox (e.g. photos@…), give the signing-in account Send As on it (Microsoft 365 admin › Teams & groups › Shared mailboxes › the mailbox › Send as). Allow about 5 minutes before the first test, or Microsoft answers ErrorSendAsDenied (the booth keeps retrying meanwhile).\n6. Press Sign in with Microsoft, enter the code, sign in and accept the permissions. The booth keeps the sign-in (renewed automatically, encrypted on this PC); the password is never stored. After any change to the permissions, sign out and in again."));
-        // The handler is attached before the first ApplyAuthState call. The initial state is then
+        email.microsoftCard = microsoftCard;
+        // The handler is attached before the first ShowAuth call. The initial state is then
         // applied once by hand, because setting SelectedIndex in the initializer happened before
         // any handler existed.
-        authPick.SelectionChanged += (_, _) => ApplyAuthState();
-        ApplyAuthState();
+        authPick.SelectionChanged += email.OnAuthPicked;
+        email.ShowAuth();
 
         var to = new Ctrl.TextBox { Width = 300, Margin = new Thickness(0, 0, 10, 0) };
         var testStatus = Ui.Hint("Sends a test email with a small picture using the details above (no need to Save first).");
-        // Declared first for the same reason as signIn: SendTestEmail needs to be able to refer to
+        // Declared first for the same reason as signIn: SendTest needs to be able to refer to
         // the button it belongs to.
         Ctrl.Button test = null!;
-        test = Ui.Btn("Send test email", SendTestEmail, "Accent");
+        test = Ui.Btn("Send test email", email.SendTest, "Accent");
+        (email.to, email.testStatus, email.test) = (to, testStatus, test);
 
         return Ui.Page(
             Ui.Card("Email delivery",
@@ -128,17 +130,20 @@ internal sealed partial class OperatorWindow : Window
 
     UIElement AiStylesPage()
     {
+        var ai = new AiStylesSection { window = this };
         // The box is editable so a model name that isn't in AiRender.Models can still be typed in.
         // For the same reason it is seeded through Text rather than SelectedItem.
         var model = new Ctrl.ComboBox { IsEditable = true, ItemsSource = AiRender.Models, Text = settings.AiModel,
             MaxWidth = 420, HorizontalAlignment = HorizontalAlignment.Stretch };
         // Typing in an editable ComboBox doesn't raise SelectionChanged. The inner text box's
-        // TextChanged bubbles up as a routed event, so it is caught here instead.
-        model.AddHandler(Ctrl.Primitives.TextBoxBase.TextChangedEvent, new Ctrl.TextChangedEventHandler((_, _) => RenderReady()));
+        // TextChanged bubbles up as a routed event, so it is caught here instead: the model is
+        // stored and the price in the pay hint follows it.
+        model.AddHandler(Ctrl.Primitives.TextBoxBase.TextChangedEvent, new Ctrl.TextChangedEventHandler(ai.OnModelChanged));
+        model.AddHandler(Ctrl.Primitives.TextBoxBase.TextChangedEvent, new Ctrl.TextChangedEventHandler(ai.OnKeyChanged));
+        model.SelectionChanged += ai.OnModelChanged;
         var size = new Ctrl.ComboBox { ItemsSource = AiRender.Sizes, SelectedItem = settings.AiImageSize,
                                        Width = 120, HorizontalAlignment = HorizontalAlignment.Left };
-        size.SelectionChanged += (_, _) => SizeNote();
-        AiStyle? selected = null;
+        size.SelectionChanged += ai.OnSizeChanged;
         var filter = new Ctrl.ListBox { Style = Ui.StyleRes("Pills"), Margin = new Thickness(0, 0, 0, 12) };
         var grid = new Ctrl.WrapPanel();
         var count = new Ctrl.TextBlock { Foreground = Ui.Res("TextMuted"), Margin = new Thickness(0, 0, 0, 10) };
@@ -147,14 +152,14 @@ internal sealed partial class OperatorWindow : Window
         // reload every thumbnail.
         var thumbs = new Dictionary<string, ImageSource>();
         var justOff = new HashSet<AiStyle>();
-        AiStyle? focusAfter = null; var photo = "";
+        (ai.model, ai.size, ai.filter, ai.grid, ai.count, ai.editor, ai.thumbs, ai.justOff, ai.photo) = (model, size, filter, grid, count, editor, thumbs, justOff, "");
         // Changing the category pill rebuilds the style grid. FillFilter runs after this is
         // attached, so any selection it makes also builds the grid.
-        filter.SelectionChanged += (_, _) => BuildStyles();
-        selected = settings.AiStyles.FirstOrDefault(s => s.On);   // the picker opens to your first enabled style, not the top of the grid
-        FillFilter();
-        BuildStyles();
-        ShowEditor();
+        filter.SelectionChanged += (_, _) => ai.ShowTiles();
+        ai.selected = settings.AiStyles.FirstOrDefault(s => s.On);   // the picker opens to your first enabled style, not the top of the grid
+        ai.FillFilter();
+        ai.ShowTiles();
+        ai.ShowEditor();
 
         var payWith = new Ctrl.ComboBox
         {
@@ -163,26 +168,10 @@ internal sealed partial class OperatorWindow : Window
             Width = 260, HorizontalAlignment = HorizontalAlignment.Left,
         };
         var payHint = Ui.Hint("");
-        payWith.SelectionChanged += (_, _) =>
-        {
-            // Trim makes a key made only of spaces count as no key at all.
-            payHint.Text = !settings.AiUseCredits && settings.AiApiKey.Trim().Length == 0
-                ? "You've chosen to use Google's API with your own key, but there's no key below, so the AI FX button won't appear on the booth. Paste a key below, or use AI photos instead?"
-                : "";
-            // The ComboBox order has to match this mapping: index 0 means credits and index 1
-            // means the operator's own key. It mirrors the SelectedIndex set above.
-            settings.AiUseCredits = payWith.SelectedIndex == 0;
-            Notes.Reavaluate();
-            RenderReady();
-        };
-
-        // This is a second handler on the same routed event. Both run, so each keystroke in the
-        // model box calls RenderReady twice, and Notes is re-evaluated once.
-        model.AddHandler(Ctrl.Primitives.TextBoxBase.TextChangedEvent, new Ctrl.TextChangedEventHandler((_, _) => { Notes.Reavaluate(); RenderReady(); }));
-        // Also a second handler on the size box, added after SizeNote's handler, so it runs after
-        // SizeNote.
-        size.SelectionChanged += (_, _) => { Notes.Reavaluate(); RenderReady(); };
-        ShowPayHint();
+        (ai.payWith, ai.payHint) = (payWith, payHint);
+        // The choice is stored first, so the hint describes the new choice.
+        payWith.SelectionChanged += ai.OnPayWithChanged;
+        ai.UpdatePayHint();
 
         var keyCard = Ui.Card("Google AI",
             Ui.Fields(("Pay with", Ui.Row(payWith), null),
@@ -198,19 +187,19 @@ internal sealed partial class OperatorWindow : Window
         // RenderReady fills this panel with whether the AI FX button will appear and what is still
         // missing.
         var readyCard = Ui.Card("On the booth", ready);
-        var shown = "";
-        RenderReady();
-        // Runs when the page is shown again. The grid is emptied before BuildStyles, so tiles
-        // aren't appended twice. shown is cleared unless it holds that exact message.
-        refreshers.Add(() => { grid.Children.Clear(); BuildStyles(); if (shown != "You're not doing anything.") shown = ""; SetSellingBanner(); RenderReady(); });
+        (ai.ready, ai.readyCard, ai.shown) = (ready, readyCard, "");
+        ai.UpdateReady();
+        // The checklist is checked again while the page shows, so a change on another page (a
+        // send channel, the booth key) or here shows in it.
+        refreshers.Add(ai.RefreshReady);
 
-        var addFaceSwap = Ui.Btn("Add a face swap…", AddFaceSwapBackdrop, "Ghost");
+        var addFaceSwap = Ui.Btn("Add a face swap…", ai.AddFaceSwap, "Ghost");
         return Ui.Page(
             readyCard,
             Ui.Card("Style tiles",
                 Ui.Hint("Guests tap AI FX on the selection screen, pick a tile, take their photo and leave their number; the AI version is rendered by Google and sent to them a minute or two later, so nobody waits at the booth. That's why the button needs a way to send it as well as the key: \"On the booth\" above shows what's still missing. Move or restyle the button on Screen Layout › Selection. It uses the Single Shot workflow's countdown and compliment."),
                 filter, count, grid,
-                Ui.Btn("Add your own style", NewStyle, "Ghost", "\uE710")),
+                Ui.Btn("Add your own style", ai.AddStyle, "Ghost", "\uE710")),
             Ui.Card("Face swap",
                 Ui.Hint("Pick a picture with people in it (a film poster, a famous painting, a superhero, your client's mascot) and guests' faces are put into it. Use pictures you have the rights to. It becomes a tile in the Face Swap category."),
                 Ui.Row(addFaceSwap)),
@@ -224,54 +213,41 @@ internal sealed partial class OperatorWindow : Window
     {
         var gifInfo = Ui.Hint("");
         var boomInfo = Ui.Hint("");
-        // Declared before assignment so that functions called after the page exists can refer to
-        // it. It remains null until Ui.Page returns.
-        UIElement? page = null;
-        ShowInfo();
-        // OnShown runs each time the page is shown again, so the fields reread settings that may
-        // have changed elsewhere.
-        refreshers.Add(OnShown);
+        var motion = new MotionSection { outer = this, gifInfo = gifInfo, boomInfo = boomInfo };
+        // The page is set once Ui.Page returns; until then UpdateIfShown is not called.
+        motion.UpdateEstimates();
+        // The estimates follow the steppers while the page is shown.
+        refreshers.Add(motion.UpdateIfShown);
 
-        var restore = Ui.Btn("Restore defaults", () =>
-        {
-            // Every motion setting is reset to its MotionLimits default in one step. A new motion
-            // setting needs a matching line here, or Restore will leave it untouched.
-            settings.GifFrames = MotionLimits.GifFrames;
-            settings.GifIntervalMs = MotionLimits.GifIntervalMs;
-            settings.GifPlayMs = MotionLimits.GifPlayMs;
-            settings.BoomerangFrames = MotionLimits.BoomerangFrames;
-            settings.BoomerangIntervalMs = MotionLimits.BoomerangIntervalMs;
-            settings.BoomerangPlayMs = MotionLimits.BoomerangPlayMs;
-            settings.MotionVideoLoops = MotionLimits.VideoLoops;
-            OnShown();           // read the values back into the fields
-            Notify("Motion capture", settings, "Animation defaults restored.", warning: true);
-        }, "Ghost", "\uE72C");
+        // Restores every motion setting to its default and builds the page again around them.
+        var restore = Ui.Btn("Restore defaults", motion.Reset, "Ghost", "\uE72C");
         // Without this, the button stretches across the page width like the cards above it.
         restore.HorizontalAlignment = HorizontalAlignment.Left;
 
         var delivery = new TextBlock { FontSize = 14, TextWrapping = TextWrapping.Wrap };
-        ShowDelivery();
+        motion.delivery = delivery;
+        motion.UpdateDelivery();
         // The delivery text depends on settings kept on other pages, so it is recomputed on every
         // return to this page.
-        refreshers.Add(() => ShowDelivery());
+        refreshers.Add(motion.UpdateDeliveryIfShown);
 
-        page = Ui.Page(
+        var page = motion.page = Ui.Page(
             Ui.Card("How guests get them", delivery),
             Ui.Card("GIF",
                 Ui.Hint("After the countdown the booth takes a few photos in a row, with a flash for each, and loops them as a GIF."),
-                Ui.Fields(MotionStepper("Photos", nameof(Settings.GifFrames), MotionLimits.GifFrames, 1, "How many photos make the GIF"),
-                          MotionStepper("Time between photos", nameof(Settings.GifIntervalMs), MotionLimits.GifIntervalMs, 100, "Milliseconds; enough time for guests to change pose"),
-                          MotionStepper("Show each photo for", nameof(Settings.GifPlayMs), MotionLimits.GifPlayMs, 50, "Milliseconds per photo when it plays")),
+                Ui.Fields(motion.Stepper("Photos", nameof(Settings.GifFrames), MotionLimits.GifFrames, 1, "How many photos make the GIF"),
+                          motion.Stepper("Time between photos", nameof(Settings.GifIntervalMs), MotionLimits.GifIntervalMs, 100, "Milliseconds; enough time for guests to change pose"),
+                          motion.Stepper("Show each photo for", nameof(Settings.GifPlayMs), MotionLimits.GifPlayMs, 50, "Milliseconds per photo when it plays")),
                 gifInfo),
             Ui.Card("Boomerang",
                 Ui.Hint("A quick burst of frames, played forwards then backwards in a loop."),
-                Ui.Fields(MotionStepper("Frames", nameof(Settings.BoomerangFrames), MotionLimits.BoomerangFrames, 1, "More frames make a longer, smoother boomerang"),
-                          MotionStepper("Time between frames", nameof(Settings.BoomerangIntervalMs), MotionLimits.BoomerangIntervalMs, 10, "Milliseconds; the webcam gives a new frame about every 33 ms"),
-                          MotionStepper("Show each frame for", nameof(Settings.BoomerangPlayMs), MotionLimits.BoomerangPlayMs, 10, "Milliseconds; lower than the gap above speeds it up, higher is slow motion")),
+                Ui.Fields(motion.Stepper("Frames", nameof(Settings.BoomerangFrames), MotionLimits.BoomerangFrames, 1, "More frames make a longer, smoother boomerang"),
+                          motion.Stepper("Time between frames", nameof(Settings.BoomerangIntervalMs), MotionLimits.BoomerangIntervalMs, 10, "Milliseconds; the webcam gives a new frame about every 33 ms"),
+                          motion.Stepper("Show each frame for", nameof(Settings.BoomerangPlayMs), MotionLimits.BoomerangPlayMs, 10, "Milliseconds; lower than the gap above speeds it up, higher is slow motion")),
                 boomInfo),
             Ui.Card("Video for WhatsApp",
                 Ui.Hint("WhatsApp can't send GIFs, so guests get an MP4. Phones don't loop videos, so it repeats the animation a few times."),
-                Ui.Fields(MotionStepper("Repeats in the video", nameof(Settings.MotionVideoLoops), MotionLimits.VideoLoops, 1, "Times the animation plays in the MP4"))),
+                Ui.Fields(motion.Stepper("Repeats in the video", nameof(Settings.MotionVideoLoops), MotionLimits.VideoLoops, 1, "Times the animation plays in the MP4"))),
             Ui.Hint("Changes apply from the booth's next session. Press Save to keep them."),
             restore);
         return page;
@@ -281,60 +257,41 @@ internal sealed partial class OperatorWindow : Window
     {
         var pick = new Ctrl.ComboBox { MinWidth = 440, HorizontalAlignment = HorizontalAlignment.Left, DisplayMemberPath = "Label" };
         var note = new Ctrl.TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 6, 0, 0) };
-        // Choosing a TV saves straight away, without waiting for Save, so the slideshow picks up
-        // the screen at once. This also fires when PopulateDisplays changes the selection.
-        pick.SelectionChanged += (_, _) =>
-        {
-            if (pick.SelectedItem is DisplayChoice c) { settings.SlideshowScreen = c.Device; settings.Save(); }
-            // Runs even when nothing is selected. NoteFor receives null in that case, for example
-            // after the display list is cleared.
-            note.Text = Slideshow.NoteFor((DisplayChoice?)pick.SelectedItem);
-        };
+        var show = new SlideshowSection { outer = this, pick = pick, note = note };
+        // Choosing a TV stores it as the slideshow's display; the slideshow reads the settings
+        // live, so it picks up the screen at once. This also fires when Load changes the selection.
+        pick.SelectionChanged += show.Pick;
         // Called after the handler is attached, so the initial selection also sets the note and
         // stores the screen.
-        PopulateDisplays();
+        show.Load();
 
         var running = new Ctrl.TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
 
-        var start = Ui.Btn("Start now", () =>
-        {
-            // Starting the slideshow also turns on "open with the booth" and saves it, so the
-            // switch below matches what is running.
-            settings.SlideshowEnabled = true;
-            settings.Save();
-            // With a running host, the session is told that the settings changed before it opens
-            // the slideshow. Without a host, only a slideshow window that is already open is
-            // reloaded.
-            if (AppHost.Current is { } app) { app.Session.OnSlideshowSettingsChanged(); app.Session.OpenSlideshow(); }
-            else SlideshowWindow.Current?.Reload();
-        }, "Accent");
+        var start = Ui.Btn("Start now", show.StartIt, "Accent");
 
         var stop = Ui.Btn("Stop", () => SlideshowWindow.Current?.Close(), "Ghost");
 
-        var showIt = Ui.Btn("Preview in a window", () => new SlideshowWindow(new Settings(), preview: true).Show(), "Ghost");
+        var showIt = Ui.Btn("Preview in a window", show.Preview, "Ghost");
 
         var photos = new WrapPanel();
         var photoSummary = new Ctrl.TextBlock { FontSize = 14, VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 16, 0) };
-        var shown = "";
-        // DateTime.MinValue means no time has been recorded yet, so the first comparison against
-        // it always counts as older.
-        var last = DateTime.MinValue;
+        (show.running, show.start, show.stop, show.photos, show.photoSummary) = (running, start, stop, photos, photoSummary);
 
-        var page = Ui.Page(
+        var page = show.page = Ui.Page(
             Ui.Card("Slideshow",
                 Ui.Hint("A live slideshow of this event's photos, GIFs, boomerangs and AI photos on a TV, while guests use the booth. New photos go on next. AI photos show only once they're rendered. Everyone in the room will see them: for weddings and private events, consider \"Approve first\" below."),
                 Ui.Fields(("With the booth", Ui.Switch("Open the slideshow when the booth starts", settings, nameof(Settings.SlideshowEnabled)), "It closes with the booth."),
-                          ("TV", Ui.Row(pick, Ui.Btn("Detect displays", PopulateDisplays, "Ghost")), null),
+                          ("TV", Ui.Row(pick, Ui.Btn("Detect displays", show.Load, "Ghost")), null),
                           ("", note, null)),
                 Ui.Row(start, stop, showIt, running)),
             Ui.Card("Wireless TV (Miracast)",
                 Ui.Hint("Most smart TVs and Miracast dongles can be a wireless second screen, with no internet needed. On this PC press Windows + K and choose the TV. Then press Windows + P and choose Extend (a copy of the booth screen won't do). Press Detect displays above and choose it. Expect a short delay, and keep the TV within a few metres. Chromecast is planned for a later version.")),
             Ui.Card("Timing and look",
                 Ui.Fields(("Each photo", Ui.Stepper(settings, nameof(Settings.SlideshowSeconds), 2, 60), "Seconds on screen. GIFs and boomerangs play their video through."),
-                          ("Transition", Combo(Slideshow.Transitions, nameof(Settings.SlideshowTransition)), "Fade, slide in from the right, or fade with a slow zoom."),
+                          ("Transition", show.Option(Slideshow.Transitions, nameof(Settings.SlideshowTransition)), "Fade, slide in from the right, or fade with a slow zoom."),
                           ("Transition time", Ui.Stepper(settings, nameof(Settings.SlideshowTransitionMs), 0, 2000, 100), "Milliseconds."),
-                          ("Fit", Combo(Slideshow.Fits, nameof(Settings.SlideshowFit)), "Blur: the whole photo on a blurred copy of itself (best for portrait photos on a landscape TV). Fill: fills the screen, trimming the edges. Black: the whole photo on black."),
+                          ("Fit", show.Option(Slideshow.Fits, nameof(Settings.SlideshowFit)), "Blur: the whole photo on a blurred copy of itself (best for portrait photos on a landscape TV). Fill: fills the screen, trimming the edges. Black: the whole photo on black."),
                           ("Order", Ui.Switch("Shuffle (newest first when off)", settings, nameof(Settings.SlideshowShuffle)), "Every photo shows once before any repeats."),
                           ("Photos from", Ui.Stepper(settings, nameof(Settings.SlideshowHours), 0, 168), "The last N hours, so an earlier event in the same folder doesn't show. 0 = everything in the folder."))),
             Ui.Card("On screen",
@@ -343,13 +300,14 @@ internal sealed partial class OperatorWindow : Window
                           ("QR code", Ui.Switch("Show the guest's gallery QR code", settings, nameof(Settings.SlideshowShowQr)), "Guests can scan their own photo off the TV. Needs the hosted gallery (Sharing › Gallery)."))),
             Ui.Card("Photos",
                 Ui.Fields(("Approve first", Ui.Switch("Nothing goes on the TV until it's approved here", settings, nameof(Settings.SlideshowApproveFirst)), null)),
-                Ui.Row(photoSummary, Ui.Btn("Approve all", () => { settings.ApprovedSlides.Clear(); settings.Save(); BuildPhotos(true); }, "Ghost")),
+                Ui.Row(photoSummary, Ui.Btn("Approve all", show.ApproveAll, "Ghost")),
                 photos),
             Ui.Hint("Settings apply to the next photo. Press Save to keep them."));
         // Fills the photo list once up front. The refresher below does this again when the page is
         // shown later.
-        BuildPhotos(true);
-        refreshers.Add(OnShown);
+        show.LoadPhotos(true);
+        show.Tick();
+        refreshers.Add(show.Tick);
         return page;
     }
 
