@@ -360,8 +360,9 @@ internal sealed partial class OperatorWindow : Window
     private UIElement LimitsCard()
     {
         var used = new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 8) };
-        Button? lift = Ui.Btn("Lift for 1 hour", () => { Outbox.LiftedUntil = DateTime.Now.AddHours(1); RefreshUsed(); Toast("Limits lifted for an hour."); }, "Ghost", "\uE72C");
-        Button? restore = Ui.Btn("Restore limit", () => { Outbox.LiftedUntil = null; RefreshUsed(); Toast("Limit restored."); }, "Ghost", "\uE72C");
+        Button? lift = null, restore = null;
+        lift = Ui.Btn("Lift for 1 hour", () => { Outbox.LiftedUntil = DateTime.Now.AddHours(1); RefreshUsed(); Toast("Limits lifted for an hour."); }, "Ghost", "\uE72C");
+        restore = Ui.Btn("Restore limit", () => { Outbox.LiftedUntil = null; RefreshUsed(); Toast("Limit restored."); }, "Ghost", "\uE72C");
         void RefreshUsed()
         {
             // The hourly ceiling is the per-hour setting, and the used count is taken over the
