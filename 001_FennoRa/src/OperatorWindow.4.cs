@@ -17,29 +17,14 @@ internal sealed partial class OperatorWindow : Window
     {
         var list = new WrapPanel();
         var summary = Ui.Hint("");
-        var shown = "";
-        void refresh(bool force)
-        {
-            // The queue's fingerprint is the sorted write times of the PNGs, joined into one
-            // string. Adding, removing or rewriting a file changes it, so the periodic refresh
-            // rebuilds the cards only when the folder really changed.
-            string files = string.Join(",", Directory.GetFiles(Media.Dir(Media.AiQueueFolder), "*.png").Select(File.GetLastWriteTimeUtc).OrderBy(t => t));
-            // A forced refresh (first build, or after an approve action) always rebuilds, even
-            // when the fingerprint matches.
-            if (!force && files == shown) return;
-            shown = files;
-            list.Children.Clear();
-            var queued = Media.AiQueued();
-            summary.Text = queued.Count == 0 ? "Nothing waiting for review."
-                : queued.Count == 1 ? "1 photo waiting for your approval."
-                : $"{queued.Count} photos waiting for your approval.";
-            foreach (var path in queued) list.Children.Add(AiQueueCard(path, refresh));
-        }
+        // The held AI jobs in the outbox, each with Approve and Reject; the queue's fingerprint
+        // (the held job ids) decides when the cards are rebuilt.
+        var approve = new AiApproveSection { outer = this, list = list, summary = summary };
         var approveAll = Ui.Btn("Approve all", () =>
         {
             // Reads the queue fresh at click time rather than using the cards on screen, so photos
             // that arrived since the last redraw are approved too.
-            foreach (var path in Media.AiQueued()) AiQueueAct(path, true, refresh);
+            approve.ApproveAll();
             Toast("Approved");
         }, "Ghost", "");
         var page = Ui.Page(
@@ -47,10 +32,10 @@ internal sealed partial class OperatorWindow : Window
                 Ui.Hint("Google's safety filters catch most problems, but AI can still produce something unflattering or off-brand. With this on, each AI photo waits here (after Google makes it) until you approve it; then it's emailed, texted and printed as usual. Switching it off sends anything waiting. Photos nobody reviews are deleted after AI FX › Styles › Keep queued photos."),
                 Ui.Row(summary, approveAll)),
             list);
-        refresh(true);
-        // Registered refreshers run with force off, so they redraw only on a folder change; the
-        // explicit call above builds the page once immediately.
-        refreshers.Add(() => refresh(false));
+        approve.Load(true);
+        // Registered refreshers run with force off, so they redraw only when the held jobs change;
+        // the explicit call above builds the page once immediately.
+        refreshers.Add(approve.Tick);
         return page;
     }
 
@@ -58,56 +43,22 @@ internal sealed partial class OperatorWindow : Window
     {
         var secret = Ui.Password(settings, "WebhookSecret");
         var hookStatus = Ui.Hint("");
+        var hooks = new WebhooksPage { outer = this, secret = secret, hookStatus = hookStatus };
+        // Webhooks.Test refuses an address that isn't https (or this machine) and says why; the
+        // button stays disabled until the test returns.
         Button? test = null;
-        test = Ui.Btn("Send a test event", () =>
-        {
-            string url = settings.WebhookUrl.Trim();
-            if (url == "") { hookStatus.Text = "Add the address first."; return; }
-            // Accepts https anywhere, and plain http only for a loopback host, so a test event
-            // never goes unencrypted off this machine. A relative or malformed address fails
-            // TryCreate and gets the same message.
-            if (!Uri.TryCreate(url, UriKind.Absolute, out var endpoint)
-                || (endpoint.Scheme != Uri.UriSchemeHttps && !(endpoint.IsLoopback && endpoint.Scheme == Uri.UriSchemeHttp)))
-            { MessageBox.Show("Webhook addresses must start with https:// (or point at this machine).", "Fennora"); return; }
-            // The button stays disabled until the continuation re-enables it, so a second test
-            // cannot overlap the first.
-            hookStatus.Text = "Sending…"; test!.IsEnabled = false;
-            // Logged before sending, so the audit trail records the address being used even if
-            // delivery fails.
-            Settings.AuditLog(settings, "SettingChanged", "WebhookUrl");
-            // Captures the settings reference the test is built from, so the background task does
-            // not read the window's field later.
-            Settings cfg = settings;
-            // The post runs off the UI thread; the continuation goes back through the dispatcher
-            // because the button and status text belong to the UI thread. t.Result assumes
-            // Test/PostJson did not throw, since a faulted task rethrows here.
-            _ = Task.Run(() => Webhook.Test(cfg, endpoint).PostJson(System.Text.Json.JsonSerializer.Serialize(new
-            { @event = "Test", at = DateTime.UtcNow.ToString("O") }, Settings.WebhookJson)))
-                .ContinueWith(t => Dispatcher.BeginInvoke(() =>
-                { test!.IsEnabled = true; hookStatus.Text = t.Result ? "Delivered: check your receiver." : "Not delivered. Check the address and that the booth is online."; }),
-                System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
-        }, "Ghost", "");
-        var generate = Ui.Btn("Make a secret", () => secret.Password = Webhook.NewSecret(), "Ghost", null);
+        test = Ui.Btn("Send a test event", hooks.TestIt, "Ghost", "");
+        hooks.test = test;
+        var generate = Ui.Btn("Make a secret", hooks.NewSecret, "Ghost", null);
         var token = Ui.Password(settings, "ApiToken");
         var apiStatus = Ui.Hint("");
-        void refreshApi()
-        {
-            bool on = settings.ApiEnabled && Api.IsHealthy;
-            // "Off" wins over any start error. An enabled API that has no error but is not healthy
-            // yet shows empty text until a later refresh.
-            apiStatus.Text = !settings.ApiEnabled ? "Off."
-                : Api.Error is { } err ? "Couldn't start: " + err
-                : on ? $"On at port {settings.ApiPort}." :
-                       "";
-        }
-        refreshApi();
+        (hooks.token, hooks.apiStatus) = (token, apiStatus);
+        hooks.Status();
         // Re-evaluated by the window's refreshers, because the API can start or fail after this
         // page is built.
-        refreshers.Add(refreshApi);
-        var generateToken = Ui.Btn("Make a token", () =>
-        { token.Password = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant(); refreshApi(); }, "Ghost", null);
-        var copyToken = Ui.Btn("Copy token", () =>
-        { if ((token.Password ?? "").Length > 0) Clipboard.SetText(token.Password!); }, "Ghost", null);
+        refreshers.Add(hooks.StatusIfShown);
+        var generateToken = Ui.Btn("Make a token", hooks.NewToken, "Ghost", null);
+        var copyToken = Ui.Btn("Copy token", hooks.CopyToken, "Ghost", null);
         return Ui.Page(
             Ui.Card("Webhook",
                 Ui.Hint("Every event the booth logs (SessionStarted, PrintResult, EmailSent, GalleryPublished, FormCompleted, AiApproved…) is sent to this address as JSON, for Zapier, Make, a CRM or your own server. Like the event log, it never carries guests' contact details unless you allow form answers below."),
@@ -170,135 +121,15 @@ internal sealed partial class OperatorWindow : Window
     UIElement GuestFormPage()
     {
         var rows = new StackPanel();
-        void refreshRows()
-        {
-            rows.Children.Clear();
-            for (int i = 0; i < settings.FormFields.Count; i++)
-            {
-                // idx is copied per iteration because handlers run later; they rewrite only the
-                // row at that index. After a Remove every row is rebuilt, so the indices stay in
-                // step with the list.
-                int idx = i; var f = settings.FormFields[i];
-                void changed(string? newType = null, string? newLabel = null)
-                {
-                    // Replaces the whole list instead of editing in place, so whatever observes
-                    // the FormFields property sees a new value. A null argument keeps the existing
-                    // type or label.
-                    settings.FormFields = settings.FormFields.Select((x, j) => j != idx ? x
-                        : new FormField(newType ?? x.Type, newLabel ?? x.Label, x.Required, x.Length)).ToList();
-                    settings.Save(); Settings.AuditLog(settings, "SettingChanged", "FormFields");
-                }
-                var type = new ComboBox { Width = 130 };
-                foreach (var t in FormField.Types) type.Items.Add(new ComboBoxItem { Content = t, Tag = t });
-                // First throws if a stored type is not in FormField.Types, so every saved type
-                // must be one of the offered values.
-                type.SelectedItem = type.Items.Cast<ComboBoxItem>().First(item => (string)item.Tag == f.Type);
-                // Changing the type does not rebuild the row, so the Lines picker appears or
-                // disappears only on the next rebuild.
-                type.SelectionChanged += (_, _) => changed(newType: (string)((ComboBoxItem)type.SelectedItem!).Tag);
-                var label = new TextBox { Text = f.Label, FontWeight = FontWeights.SemiBold };
-                AutomationProperties.SetName(label, "Question " + (i + 1));
-                // Saved on focus loss rather than on every keystroke; the label is trimmed, and an
-                // empty label is stored as empty.
-                label.LostFocus += (_, _) => changed(newLabel: label.Text.Trim());
-                var length = new ComboBox { Width = 96 };
-                for (int k = 1; k <= 60; k++) length.Items.Add(k);
-                // Only lengths 1 to 60 are listed. A stored length outside that range leaves
-                // nothing selected, and SelectedItem is then null.
-                length.SelectedItem = f.Length;
-                length.SelectionChanged += (_, _) =>
-                {
-                    settings.FormFields = settings.FormFields.Select((x, j) => j != idx ? x : x with { Length = (int)length.SelectedItem }).ToList();
-                    settings.Save(); Settings.AuditLog(settings, "SettingChanged", "FormFields");
-                };
-                var toggle = new CheckBox { IsChecked = f.Required, Content = "Must answer", Margin = new Thickness(2, 8, 0, 0) };
-                toggle.Checked += (_, _) =>
-                {
-                    settings.FormFields = settings.FormFields.Select((x, j) => j != idx ? x : x with { Required = true }).ToList();
-                    // Both Required handlers rebuild the rows after saving, so the whole form
-                    // redraws from the saved list.
-                    settings.Save(); Settings.AuditLog(settings, "SettingChanged", "FormFields"); refreshRows();
-                };
-                toggle.Unchecked += (_, _) =>
-                {
-                    settings.FormFields = settings.FormFields.Select((x, j) => j != idx ? x : x with { Required = false }).ToList();
-                    settings.Save(); Settings.AuditLog(settings, "SettingChanged", "FormFields"); refreshRows();
-                };
-                // The card is built with a placeholder hint, which is then removed so the fields
-                // can be added in its place; this relies on the card's StackPanel holding the
-                // title at index 0 and the hint at index 1.
-                var card = Ui.Card("Question " + (i + 1), Ui.Hint(""));
-                ((StackPanel)card.Child).Children.RemoveAt(1);
-                ((StackPanel)card.Child).Children.Add(Ui.Fields(("Type", type, null),
-                    ("Question", label, null)));
-                // Only Text questions get the Lines picker.
-                if (f.Type == "Text") ((StackPanel)card.Child).Children.Add(Ui.Fields(("Lines", length, null)));
-                ((StackPanel)card.Child).Children.Add(toggle);
-                var remove = Ui.Btn("Remove", () =>
-                {
-                    settings.FormFields = settings.FormFields.Where((_, j) => j != idx).ToList();
-                    settings.Save(); Settings.AuditLog(settings, "SettingChanged", "FormFields"); refreshRows();
-                }, "Ghost");
-                ((StackPanel)card.Child).Children.Add(Ui.Row(remove));
-                rows.Children.Add(card);
-            }
-        }
-        refreshRows();
-        var add = Ui.Btn("Add question", () =>
-        {
-            // New questions are Text, optional and unlabelled in effect, and are added to the
-            // existing list directly, not through a replaced copy as the edits are.
-            settings.FormFields.Add(new FormField("Text", "New question", false));
-            settings.Save(); Settings.AuditLog(settings, "SettingChanged", "FormFields"); refreshRows();
-        }, "Ghost");
         var exportStatus = Ui.Hint("");
-        var export = Ui.Btn("Export answers (CSV)…", () =>
-        {
-            // Checked before any dialog opens, so with no answers the operator sees no file
-            // picker.
-            if (GuestForm.Exportable().Count == 0)
-            {
-                exportStatus.Text = "No answers yet. They're recorded from now on, with each guest's session; Options › General › Guest data deletes them too.";
-                return;
-            }
-            // Called by the export only after the file is chosen. It returns true only when Export
-            // was pressed and the password is non-empty; Cancel, closing the window, or an empty
-            // password all stop the export, and an empty one also explains why.
-            bool AskPass(out string password)
-            {
-                var pass = new PasswordBox { Width = 320, Margin = new Thickness(0, 10, 0, 0) };
-                AutomationProperties.SetName(pass, "Export password");
-                bool ok = false;
-                Window? dlg = null;
-                dlg = new Window
-                {
-                    Title = "Export password", Width = 396, Height = 232, MinWidth = 380, MaxWidth = 460,
-                    Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                    ResizeMode = ResizeMode.NoResize, Background = Ui.Res("Bg"), Content = Ui.Page(
-                        Ui.Fields(("Choose a password", pass,
-                            "This file holds guests' personal data. Unzip it with this password, and choose it the same way you store it for guests asking to be deleted under UK GDPR.")),
-                        (UIElement)Ui.Row(Ui.Btn("Export", () => { ok = true; dlg!.Close(); },
-                            "Accent", "\uE838"), Ui.Btn("Cancel", () => dlg!.Close(), "Ghost")))
-                };
-                // The dark title bar is applied once the window has a native handle, which
-                // SourceInitialized guarantees.
-                dlg.SourceInitialized += (_, _) => Native.DarkTitleBar(dlg);
-                pass.Focus(); dlg.ShowDialog();
-                password = ok ? pass.Password : "";
-                if (ok && password.Length == 0) MessageBox.Show("An empty password leaves the file readable by anyone who finds it, on the PC or later.", "Guest form", MessageBoxButton.OK, MessageBoxImage.Information);
-                return ok && password.Length > 0;
-            }
-            var dialog = new Microsoft.Win32.SaveFileDialog
-            {
-                Title = "Export guest form answers", Filter = "Encrypted ZIP|*.zip",
-                FileName = $"booth-guest-answers-{DateTime.Now:yyyy-MM-dd}",
-                DefaultExt = ".zip", AddExtension = true
-            };
-            if (dialog.ShowDialog() != true) return;
-            // Any false result, including a refused password, is reported as cancelled.
-            var (ok, _, path, _, detail) = GuestForm.Export(dialog.FileName, AskPass);
-            exportStatus.Text = ok ? "Exported: " + detail : "Export cancelled.";
-        }, "Accent");
+        // One row per question: its label, kind and Required tick, bound to the question itself,
+        // and Remove; Load draws the rows again after a change to the list.
+        var form = new GuestFormSection { outer = this, rows = rows, exportStatus = exportStatus };
+        form.Load();
+        // New questions are Text and optional, up to the six the booth's screen fits.
+        var add = Ui.Btn("Add question", form.Add, "Ghost");
+        // With no answers there is nothing to save, and no file picker opens.
+        var export = Ui.Btn("Export answers (CSV)…", form.ExportAnswers, "Accent");
         return Ui.Page(
             Ui.Card("Guest form", Ui.Switch("Ask guests a few questions before their session", settings, "FormEnabled"),
                 Ui.Fields(("Title", Ui.Text(settings, "FormTitle", 420), null),
@@ -376,17 +207,19 @@ internal sealed partial class OperatorWindow : Window
     UIElement GreenScreenPage()
     {
         var gs = new GreenScreen(() => settings, null);
+        // The backgrounds in words, and the keyed test picture, come from the section; the page
+        // shows each background as a thumbnail with Remove.
+        var keyed = new GreenScreenSection { owner = this, gs = gs, list = Ui.Hint(""), shown = "" };
         var colourBox = new ComboBox { Width = 160, HorizontalAlignment = HorizontalAlignment.Left,
             ItemsSource = new[] { "Green", "Blue" } };
         Ui.Bind(colourBox, Selector.SelectedItemProperty, settings, "GreenScreenColour");
         var list = Ui.Hint("");
         void refreshList()
         {
+            keyed.ShowBackgrounds();
             list.Inlines.Clear();
-            int mine = 0;
             foreach (var file in Directory.GetFiles(Media.Dir("Green screen")))
             {
-                mine++;
                 string name = Path.GetFileName(file) ?? "";
                 var card = new Border { Width = 168, Margin = new Thickness(0, 0, 10, 10),
                     BorderThickness = new Thickness(1), BorderBrush = Ui.Res("Line"),
@@ -423,27 +256,18 @@ internal sealed partial class OperatorWindow : Window
                 });
                 var close = Ui.Btn("Remove", () =>
                 {
-                    try { File.Delete(file); } catch (Exception ex) { RecoveryLog.Note("Couldn't remove hidden background " + file, ex); }
-                    // The name is dropped from the used list even when the delete fails, and the
-                    // list is then rebuilt from what is still on disk.
-                    settings.GreenScreenUsed.Remove(name); settings.Save(); refreshList();
+                    try { File.Delete(file); } catch (Exception ex) { Program.Log("Couldn't remove hidden background " + file + ": " + ex.Message); }
+                    // The list is then rebuilt from what is still on disk.
+                    refreshList();
                 }, "Ghost");
                 label.Children.Add(close);
                 stack.Children.Add(label);
                 card.Child = stack;
                 list.Inlines.Add(new System.Windows.Documents.InlineUIContainer(card));
             }
-            // Setting Text replaces the empty inline list with this message.
-            if (mine == 0) list.Text = "No backgrounds yet. Add images of your venue or theme. Guests can only use these, never a photo you didn't put here.";
         }
         refreshList();
-        var add = Ui.Btn("Add backgrounds…", () =>
-        {
-            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = Media.OpenFilter(new[] { Media.Image }), Multiselect = true };
-            if (dialog.ShowDialog() != true) return;
-            foreach (var f in dialog.FileNames) Media.Copy(f, Media.Dir("Green screen"));
-            refreshList(); Toast("Backgrounds added");
-        }, "Accent");
+        var add = Ui.Btn("Add backgrounds…", () => { keyed.AddBackgrounds(); refreshList(); }, "Accent");
         var open = Ui.Btn("Open folder", () => OpenFolder(Media.Dir("Green screen")), "Ghost");
 
         var previewBox = new Border { Height = 320, Width = 568, CornerRadius = new CornerRadius(10),
@@ -452,42 +276,16 @@ internal sealed partial class OperatorWindow : Window
         var preview = new System.Windows.Controls.Image { Stretch = Stretch.Uniform };
         previewBox.Child = preview;
         var status = Ui.Hint("Stand in front of the screen and press Test. Then adjust tolerance and softness: the picture updates.");
-        WebcamSession? shot = null;
-        string shown = "";
-        var rekey = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
-        rekey.Tick += (_, _) =>
-        {
-            // Re-keys the last frame only when the green-screen settings signature changed and a
-            // session exists, at most every 400 ms.
-            if (settings.GreenScreenSig == shown || shot == null) return;
-            shown = settings.GreenScreenSig; refreshList();
-            status.Text = "Re-checking the last frame…";
-            // The callback makes the run back off while a file dialog is open or a slider is being
-            // dragged.
-            shot.RunOnce(() => FennoRaApp.Instance.AudioWindow || (bool)preview.GetValue(Effects.UserAdjustingSlider) == true);
-        };
-        void startRekey() { if (!rekey.IsEnabled) { shown = settings.GreenScreenSig; rekey.Start(); } }
-        void stopRekey() { rekey.Stop(); shot?.Dispose(); shot = null; }
-        // Leaving the page stops the timer and frees the camera session.
-        previewBox.Unloaded += (_, _) => stopRekey();
+        (keyed.preview, keyed.status) = (preview, status);
+        // Re-keys the last frame only when colour, tolerance, softness or the first background
+        // changed, at most every 400 ms.
+        keyed.rekey = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+        keyed.rekey.Tick += keyed.Rekey;
+        // Leaving the page stops the timer.
+        previewBox.Unloaded += keyed.StopRekey;
 
-        var test = Ui.Btn("Test with the camera", () =>
-        {
-            var preferred = ("USB Video", "Integrated Webcam");
-            // Picks the first webcam whose name contains either preferred substring, ignoring
-            // case. If none matches, the count equals the list length and the check below falls
-            // back to device 0.
-            int index = Platform.ListWebcams().TakeWhile(d => !d.Contains(preferred.Item1, StringComparison.OrdinalIgnoreCase)
-                && !d.Contains(preferred.Item2, StringComparison.OrdinalIgnoreCase)).Count();
-            int picked = index < Platform.ListWebcams().Count ? index : 0;
-            // A session on a different device is dropped, so the ??= below opens the newly picked
-            // camera.
-            if (shot != null && shot.DeviceIndex != picked) stopRekey();
-            shot ??= new WebcamSession(picked);
-            startRekey();
-            status.Text = shot.RunOnce(() => FennoRaApp.Instance.AudioWindow || (bool)preview.GetValue(Effects.UserAdjustingSlider) == true)
-                ? "Frame captured and analysed." : "That camera isn't available right now.";
-        }, "Ghost", "");
+        var test = Ui.Btn("Test with the camera", keyed.TestWithCamera, "Ghost", "");
+        keyed.test = test;
 
         return Ui.Page(
             Ui.Card("Green screen",
@@ -498,7 +296,7 @@ internal sealed partial class OperatorWindow : Window
                           ("Softness", Ui.Stepper(settings, "GreenScreenSoftness", 0, 100, 5),
                           "How gradual the edge is around hair and shoulders.")),
                 Ui.Hint("Applies to Single Shot, Multi Shot, Strip, GIF and Boomerang: the live view, each photo and every GIF frame. Light the screen evenly and keep guests a metre or more in front of it.")),
-            Ui.Card("Backgrounds", list,
+            Ui.Card("Backgrounds", keyed.list, list,
                 Ui.Row(add, open),
                 Ui.Hint("Landscape images at least 1920×1080 work best. They're cropped to fill the camera's picture.")),
             Ui.Card("Test", test, previewBox, status));
@@ -506,6 +304,7 @@ internal sealed partial class OperatorWindow : Window
 
     UIElement DrawingPage()
     {
+        var props = new PropsSection { owner = this, strip = new WrapPanel(), stickerCount = Ui.Hint(""), stepState = Ui.Hint("") };
         var palette = new WrapPanel();
         for (int i = 0; i < 8; i++)
         {
@@ -517,100 +316,23 @@ internal sealed partial class OperatorWindow : Window
                 Fill = new SolidColorBrush(Color.FromRgb((byte)(c >> 24), (byte)(c >> 16), (byte)(c >> 8)))
             };
             AutomationProperties.SetName(cb, "Brush colour " + (idx + 1));
-            cb.Click += (_, _) =>
-            {
-                // The new palette takes this box's fresh state and the saved state of the other
-                // seven, stored as comma-joined indices such as "0,2,5".
-                var on = Enumerable.Range(0, 8).Where(k => k == idx ? cb.IsChecked == true : settings.PaletteOn(k));
-                settings.DrawingPalette = string.Join(",", on); settings.Save();
-                Settings.AuditLog(settings, "SettingChanged", "DrawingPalette");
-            };
+            // The box's fresh state is stored as that colour's flag; the other seven keep theirs.
+            cb.Click += (_, _) => props.SetBrush(idx, cb);
             palette.Children.Add(cb);
         }
-        var strip = new WrapPanel();
-        var stickerCount = Ui.Hint("");
-        void refreshStickers()
-        {
-            strip.Children.Clear();
-            var files = Media.Transparent(Directory.GetFiles(Media.Dir("Props"))).ToList();
-            // Only transparent images count as stickers; the text below tells an empty folder
-            // apart from one holding only opaque images.
-            stickerCount.Text = files.Count == 0 ? "" : files.Count + (files.Count == 1 ? " sticker" : " stickers");
-            foreach (var path in files)
-            {
-                string name = Path.GetFileName(path) ?? "";
-                var row = new Grid { Width = 158, Height = 132, Margin = new Thickness(0, 0, 12, 12),
-                    Background = Ui.Res("Card") };
-                row.Clip = new RectangleGeometry(new Rect(0, 0, 158, 132), 6, 6);
-                var thumb = new System.Windows.Controls.Image { Height = 86, Width = 146, Stretch = Stretch.Uniform };
-                BitmapSource? bitmap = null;
-                // An unreadable prop still gets a tile, just without a thumbnail, so it can be
-                // removed.
-                try { bitmap = Platform.ToBitmap(Media.PropImage(path)); } catch { }
-                if (bitmap != null) thumb.Source = bitmap;
-                var caption = new System.Windows.Controls.TextBlock
-                {
-                    Text = name.Length > 24 ? name[..22] + "…" : name, FontSize = 11,
-                    Foreground = Ui.Res("TextMuted"), TextTrimming = TextTrimming.CharacterEllipsis,
-                    VerticalAlignment = VerticalAlignment.Bottom, HorizontalAlignment = HorizontalAlignment.Center,
-                    Margin = new Thickness(8, 0, 8, 7), Width = 142
-                };
-                var close = Ui.Btn("Remove", () =>
-                {
-                    try { File.Delete(path); } catch (Exception ex) { RecoveryLog.Note("Couldn't remove prop " + path, ex); }
-                    settings.PropsUsed.Remove(name); settings.Save(); refreshStickers();
-                }, "Ghost");
-                row.Children.Add(thumb); row.Children.Add(caption); row.Children.Add(close);
-                strip.Children.Add(row);
-            }
-            if (files.Count == 0) stickerCount.Text = Directory.GetFiles(Media.Dir("Props")).Length == 0
-                ? "Drop transparent PNGs into the folder, then refresh."
-                : "The folder only has images without transparency, so guests can't put them on their photo. Cut them out first. A phone camera's photos won't work.";
-        }
-        refreshStickers();
-        var add = Ui.Btn("Add stickers…", () =>
-        {
-            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = Media.OpenFilter(new[] { Media.Transparency }), Multiselect = true };
-            if (dialog.ShowDialog() != true) return;
-            foreach (var f in dialog.FileNames) Media.Copy(f, Media.Dir("Props"));
-            refreshStickers();
-        }, "Accent");
+        var strip = props.strip;
+        var stickerCount = props.stickerCount;
+        // The stickers in the Props folder, as tiles, and how many there are.
+        props.ShowStickers();
+        var add = Ui.Btn("Add stickers…", props.AddStickers, "Accent");
         var open = Ui.Btn("Open folder", () => OpenFolder(Media.Dir("Props")), "Ghost");
-        var defaults = Ui.Btn("Restore the starter pack", () =>
-        {
-            MediaDefaults.Install(System.IO.Directory.GetCurrentDirectory());
-            MediaDefaults.AssignSlots();
-            refreshStickers();
-            Toast("Starter pack restored");
-        }, "Ghost");
+        var defaults = Ui.Btn("Restore the starter pack", props.RestoreStarter, "Ghost");
 
-        var stepState = Ui.Hint("");
-        void refreshStep()
-        {
-            string[] chain = settings.PreviewChain;
-            // Lists only Single, Multi and Strip that have the step in their chain, in that fixed
-            // order.
-            string modes = string.Join(", ", new[] { MainWindow.Single, MainWindow.Multi, MainWindow.Strip }
-                .Where(m => chain.Contains(m)).Select(m => MainWindow.ModeLabels[m]));
-            stepState.Text = modes.Length == 0
-                ? "The Decorate step is off for every mode. Guests never see it."
-                : $"On for {modes}.";
-        }
-        refreshStep();
-        var addStep = Ui.Btn("Add the Decorate step to Single, Multi and Strip", () =>
-        {
-            AddStepToModes(MainWindow.Single, MainWindow.Multi, MainWindow.Strip);
-            refreshStep(); FennoRaApp.Instance.MainWin?.ApplyModeList();
-            Toast("Decorate step added");
-        }, "Accent");
-        var remove = Ui.Btn("Remove it", () =>
-        {
-            // Copies the overrides dictionary and sets the Decorate entry to null rather than
-            // editing the shared one.
-            settings.ChainOverrides = new Dictionary<string, string[]?>(settings.ChainOverrides) { [MainWindow.Decorate] = null };
-            settings.Save(); Settings.AuditLog(settings, "SettingChanged", "DecorationStep");
-            refreshStep(); FennoRaApp.Instance.MainWin?.ApplyModeList();
-        }, "Ghost");
+        var stepState = props.stepState;
+        // Counts the mode workflows (Single, Multi, Strip) that have the Decorate step.
+        props.ShowStepState();
+        var addStep = Ui.Btn("Add the Decorate step to Single, Multi and Strip", props.AddStep, "Accent");
+        var remove = Ui.Btn("Remove it", props.RemoveStep, "Ghost");
 
         return Ui.Page(
             Ui.Card("Decorate step",
@@ -631,6 +353,7 @@ internal sealed partial class OperatorWindow : Window
         var status = new TextBlock { Foreground = Ui.Res("Accent"), Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap };
         var preview = new ClipPreview(300) { VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(16, 0, 0, 0) };
         preview.Show(null, "Import a clip and it plays here.");
+        var media = new MediaSection { owner = this, status = status, preview = preview };
         var bin = Ui.Btn("Open import folder", () => OpenFolder(Media.Root), "Ghost", "\uE838");
         bin.HorizontalAlignment = HorizontalAlignment.Left; bin.Margin = new Thickness(0, 0, 0, 6);
         var children = new List<UIElement> { Ui.Hint($"Each import is copied into its own folder in {Media.Root}, and only shows up where that part of the booth is set up."), bin };
@@ -644,14 +367,9 @@ internal sealed partial class OperatorWindow : Window
                 // Takes the pattern part of a "Label|*.a;*.b" filter and shows it as ".a .b".
                 string kinds = m.Filter.Split('|')[1].Replace("*", "").Replace(";", " ");
                 var countText = new TextBlock { FontSize = 12, Foreground = Ui.Res("TextMuted"), FontWeight = FontWeights.Normal, Margin = new Thickness(0, 4, 0, 0) };
-                void refreshCount()
-                {
-                    // Counts only files that FileKind accepts, so stray files in the folder are
-                    // not shown.
-                    int n = Directory.EnumerateFiles(dir).Count(FileKind.Is);
-                    countText.Text = n == 0 ? $"Empty. Import any {kinds}." : $"{(n == 1 ? "1 file" : $"{n} files")} available.";
-                }
-                refreshCount();
+                // Counts the folder's files of its own kinds; the import copies into the folder.
+                var folder = new MediaFolderSection { folder = m, countText = countText, kinds = kinds, dir = dir, page = media };
+                folder.ShowCount();
                 var tile = new StackPanel { HorizontalAlignment = HorizontalAlignment.Left };
                 tile.Children.Add(Ui.Icon(m.Glyph, 26, Ui.Res("Accent")));
                 tile.Children.Add(new TextBlock { Text = m.Label, FontSize = 15, Margin = new Thickness(0, 12, 0, 0) });
@@ -661,26 +379,7 @@ internal sealed partial class OperatorWindow : Window
                 var button = new Button { Content = tile, Height = 144, Margin = new Thickness(0, 0, 14, 14),
                     Padding = new Thickness(20, 16, 20, 16), HorizontalContentAlignment = HorizontalAlignment.Left,
                     Background = Ui.Res("Card"), ToolTip = "Import into " + dir };
-                button.Click += (_, _) =>
-                {
-                    // Flags a dialog as open so background work can back off. It is cleared
-                    // through the dispatcher after the click finishes, including when the picker
-                    // is cancelled.
-                    FennoRaApp.Instance.AudioWindow = true;
-                    try
-                    {
-                        var dialog = new Microsoft.Win32.OpenFileDialog
-                        {
-                            Title = "Import " + m.Label,
-                            Filter = Media.OpenFilter(new[] { m.Filter }, andVideos: m.Filter == Media.Video || m.Filter == Media.Audio),
-                            Multiselect = true,
-                            Tag = new[] { dir },
-                        };
-                        if (dialog.ShowDialog() != true) return;
-                        new ImportDialog(dialog.FileNames, refreshCount) { Owner = this }.ShowDialog();
-                    }
-                    finally { Dispatcher.BeginInvoke(() => FennoRaApp.Instance.AudioWindow = false); }
-                };
+                button.Click += folder.Import;
                 grid.Children.Add(button);
             }
             children.Add(grid);
