@@ -265,4 +265,42 @@ internal sealed partial class OperatorWindow : Window
                     $"shortcuts {restored.Shortcuts.Count}, printProfiles {restored.PrintProfiles.Length}");
         Close();
     }
+
+    /// <summary>With --operator-selftest the self-test starts once the window has first been drawn.</summary>
+    protected override async void OnContentRendered(EventArgs e)
+    {
+        base.OnContentRendered(e);
+        if (Program.OperatorSelfTest) await SelfTestAsync();
+    }
+
+    /// <summary>Saves the whole window as a PNG in the working folder.</summary>
+    private void Snap(string file)
+    {
+        var window = (FrameworkElement)Content;
+        var shot = new RenderTargetBitmap((int)window.ActualWidth, (int)window.ActualHeight, 96, 96, PixelFormats.Pbgra32);
+        shot.Render(window);
+        Platform.SavePng(shot, file);
+    }
+
+    /// <summary>How many of the clips on the page on show have opened, e.g. "5 of 6 opened".</summary>
+    private string ClipsOpened()
+    {
+        var clips = new List<MediaElement>();
+        void Find(DependencyObject parent)
+        {
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is MediaElement clip) clips.Add(clip);
+                Find(child);
+            }
+        }
+        if (host.Content is DependencyObject page) Find(page);
+        // A clip has a picture size only once its file has opened.
+        return $"{clips.Count(c => c.NaturalVideoWidth > 0)} of {clips.Count} opened";
+    }
+
+    /// <summary>Base64url without padding (as in a JSON web token) of a string's UTF-8 bytes.</summary>
+    private static string B64Url(string text) =>
+        Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }

@@ -15,6 +15,9 @@ internal static class Program
     /// <summary>True while the booth runs its own self-check (<c>--selftest</c>); set before any window is built.</summary>
     public static bool SelfTest { get; private set; }
 
+    /// <summary>True when the operator window checks itself (<c>--operator-selftest</c>): it shoots every page, checks the helpers behind them and closes.</summary>
+    public static bool OperatorSelfTest { get; private set; }
+
     /// <summary>The program's version, like "V1.2.3".</summary>
     public static string Version { get; } = "V" + (Assembly.GetExecutingAssembly().GetName().Version ?? new Version(1, 0, 0)).ToString(3);
 
@@ -36,6 +39,7 @@ internal static class Program
         Directory.SetCurrentDirectory(AppContext.BaseDirectory);
         quiet = args.Contains("--mcp");
         SelfTest = args.Contains("--selftest");
+        OperatorSelfTest = args.Contains("--operator-selftest");
         // The migrations run before anything reads the data folders or the settings.
         if (Rebrand.MigrateData() is { Length: > 0 } moved) Log(moved);
         Media.MigrateFiles();
