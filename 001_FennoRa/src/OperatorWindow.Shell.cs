@@ -112,6 +112,8 @@ internal sealed partial class OperatorWindow : Window
         ]),
         new("Advanced", "The licence, FennoRa credits and the program's log.",
         [
+            new("Licence", LicencePage),
+            new("Log", LogPage),
         ]),
     ];
 
