@@ -184,7 +184,7 @@ internal sealed partial class OperatorWindow : Window
         // Whether the AI FX button will actually appear on the selection screen,
         // and what's still missing when it won't.
         var ready = new StackPanel();
-        // RenderReady fills this panel with whether the AI FX button will appear and what is still
+        // UpdateReady fills this panel with whether the AI FX button will appear and what is still
         // missing.
         var readyCard = Ui.Card("On the booth", ready);
         (ai.ready, ai.readyCard, ai.shown) = (ready, readyCard, "");
