@@ -70,12 +70,31 @@ internal sealed partial class OperatorWindow : Window
         ]),
         new("Options", "How the booth behaves: display, printing, camera, green screen, decorate, guest form and more.",
         [
+            new("General", GeneralPage),
+            new("Print Settings", PrintSettingsPage),
+            new("Camera", CameraPage),
+            new("Green screen", GreenScreenPage),
+            new("Decorate", DrawingPage),
+            new("Guest form", GuestFormPage),
+            new("Disclaimer", DisclaimerPage),
+            new("GIFs & boomerangs", MotionPage),
+            new("Slideshow", SlideshowPage),
+            new("Add Files", AddFilesPage),
         ]),
         new("Sharing", "How guests get their photos: email, WhatsApp, text messages, the gallery and the outbox.",
         [
+            new("Email", EmailPage),
+            new("WhatsApp", WhatsAppPage),
+            new("Text messages", SmsPage),
+            new("Gallery", GalleryPage),
+            new("FTP", FtpPage),
+            new("Outbox", OutboxPage),
         ]),
         new("AI FX", "AI styles, approving AI photos, and the webhooks, local API and MCP.",
         [
+            new("Styles", AiStylesPage),
+            new("Approve", AiApprovePage),
+            new("Webhooks", IntegrationsPage),
         ]),
         new("Screen Layout", "The button animations, and where each button, header and clip sits on the guest screens.",
         [
@@ -96,6 +115,8 @@ internal sealed partial class OperatorWindow : Window
         ]),
         new("Advanced", "The licence, FennoRa credits and the program's log.",
         [
+            new("Licence", LicencePage),
+            new("Log", LogPage),
         ]),
     ];
 
