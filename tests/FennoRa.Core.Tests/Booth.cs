@@ -129,6 +129,10 @@ sealed class Booth
     public readonly List<BoothEvent> Published = new();
     BoothEngine? engine;
 
+    // The tests run side by side and one holds a compose on purpose: enough pool threads that the
+    // engine's background work starts at once, before the booth's fast clock reaches its idle reset.
+    static Booth() => ThreadPool.SetMinThreads(Math.Max(16, Environment.ProcessorCount), 16);
+
     public Booth(Action<Settings>? setup = null)
     {
         setup?.Invoke(Settings);

@@ -211,6 +211,7 @@ public class EngineRuleTests
         {
             booth.Start().Tap("Single Shot");
             booth.RunTo("Render onto template");
+            booth.RunUntil(() => booth.Imaging.Hold == null, "the first guest's compose held");
             booth.Engine.Restart();
             booth.Start().Tap("Single Shot");
             booth.RunTo("Review template");
