@@ -70,7 +70,7 @@ internal sealed partial class OperatorWindow : Window
             settings.BoomerangPlayMs = defaults.BoomerangPlayMs;
             settings.MotionVideoLoops = defaults.MotionVideoLoops;
             // The page is cached, and reads the Settings object directly rather than capturing values.
-            outer.cache.Remove("Options/" + outer.pills.SelectedIndex);
+            outer.cache.Remove("Sharing/" + outer.pills.SelectedIndex);
             outer.ShowPage();
             outer.Toast("GIF and boomerang defaults restored · not saved yet");
         }
