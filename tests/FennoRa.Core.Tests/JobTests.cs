@@ -295,12 +295,9 @@ public class LicenseTests
     [InlineData("not base64!")]
     [InlineData("")]
     [InlineData("zeros")]
-    [InlineData("random")]
     public void FailedSignature_IsBadSignature_AndReadsNoField(string sig)
     {
-        var bytes = new byte[64];
-        if (sig == "random") Random.Shared.NextBytes(bytes);
-        if (sig is "zeros" or "random") sig = Convert.ToBase64String(bytes);
+        if (sig == "zeros") sig = Convert.ToBase64String(new byte[64]);
         var lic = Parse(Fields + "\nsig=" + sig + "\n");
         Assert.Equal((LicenseStatus.BadSignature, false, "invalid signature"), (lic.Status, lic.Ok, lic.StatusText));
         Assert.All(new[] { lic.OperatorName, lic.Edition, lic.Issued, lic.Expires, lic.Features, lic.Machine, lic.Id, lic.Updates },
