@@ -13,22 +13,16 @@ internal static class Eula
     public static string Text() =>
         File.Exists(FileName) ? File.ReadAllText(FileName) : "The licence agreement (" + FileName + ") is missing from this installation.";
 
-    /// <summary>
-    /// Shows the text in a window over the owner. With accept, the reader must press I agree;
-    /// otherwise Close ends it. Returns whether the reader agreed (always true without accept).
-    /// </summary>
-    public static bool Show(Window owner, string text, bool accept)
+    /// <summary>Shows the text in a window over the owner to read; Close ends it. No caller asks the reader to accept, so accept changes nothing.</summary>
+    public static void Show(Window owner, string text, bool accept)
     {
-        bool agreed = !accept;
         Window? dlg = null;
         var body = new TextBox
         {
             Text = text, IsReadOnly = true, TextWrapping = TextWrapping.Wrap, BorderThickness = new Thickness(0),
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Background = Ui.Res("Card"), Foreground = Ui.Res("Text"), Padding = new Thickness(12),
         };
-        var buttons = accept
-            ? Ui.Row(Ui.Btn("I agree", () => { agreed = true; dlg!.Close(); }, "Accent"), Ui.Btn("Decline", () => dlg!.Close(), "Ghost"))
-            : Ui.Row(Ui.Btn("Close", () => dlg!.Close(), "Ghost"));
+        var buttons = Ui.Row(Ui.Btn("Close", () => dlg!.Close(), "Ghost"));
         buttons.HorizontalAlignment = HorizontalAlignment.Right;
         DockPanel.SetDock(buttons, Dock.Bottom);
         dlg = new Window
@@ -37,6 +31,5 @@ internal static class Eula
             Background = Ui.Res("Bg"), Content = new DockPanel { Margin = new Thickness(16), Children = { buttons, body } },
         };
         dlg.ShowDialog();
-        return agreed;
     }
 }

@@ -120,6 +120,7 @@ sealed class NetSharing(Settings settings) : ISharing
             var req = (System.Net.FtpWebRequest)System.Net.WebRequest.Create(dir == "" ? $"ftp://{host}/{name}" : $"ftp://{host}/{dir}/{name}");
             req.Method = System.Net.WebRequestMethods.Ftp.UploadFile;
             req.Credentials = new System.Net.NetworkCredential(s.FtpUser, s.FtpPassword);
+            req.EnableSsl = s.FtpSsl;
             using (var stream = req.GetRequestStream()) stream.Write(File.ReadAllBytes(path));
             using var _ = req.GetResponse();
         }

@@ -156,9 +156,11 @@ internal sealed partial class OperatorWindow : Window
           image.Freeze();
         }
         catch (Exception) { continue; }
-        strip.Children.Add(new Border { Width = 72, Height = 72, Margin = new Thickness(0, 0, 8, 8), CornerRadius = new CornerRadius(8), Background = Ui.Res("Bg"),
+        // Each sticker has its own Remove, which deletes its file from the Props folder.
+        var remove = Ui.Btn("Remove", () => { try { File.Delete(file); } catch (IOException) { } ShowStickers(); }, "Ghost");
+        strip.Children.Add(new StackPanel { Margin = new Thickness(0, 0, 8, 8), Children = { new Border { Width = 72, Height = 72, CornerRadius = new CornerRadius(8), Background = Ui.Res("Bg"),
           ToolTip = Path.GetFileNameWithoutExtension(file),
-          Child = new Image { Source = image, Stretch = Stretch.Uniform, Margin = new Thickness(6) } });
+          Child = new Image { Source = image, Stretch = Stretch.Uniform, Margin = new Thickness(6) } }, remove } });
       }
       stickerCount.Text = stickers.Count != 0
         ? $"{stickers.Count} sticker{(stickers.Count == 1 ? "" : "s")}." + (stickers.Count > 9 ? " The booth's tray shows as many as fit across the screen." : "")
@@ -489,7 +491,7 @@ internal sealed partial class OperatorWindow : Window
   {
     var section = new LogSection { log = new TextBox { IsReadOnly = true, FontFamily = new FontFamily("Consolas"), FontSize = 12, Height = 560,
       HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto } };
-    section.ShowLog();
+    try { section.ShowLog(); } catch (IOException) { }
     section.log.Loaded += (_, _) => section.log.ScrollToEnd();
     // The log is being written while it is read: a line caught half-way is simply read on the next tick.
     refreshers.Add(() => { if (section.log.IsVisible) try { section.ShowLog(); } catch (IOException) { } });

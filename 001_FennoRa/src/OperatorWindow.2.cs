@@ -141,10 +141,11 @@ internal sealed partial class OperatorWindow : Window
             UpdateShape();
         }
 
-        // The chosen display is stored as its device name, which Start Booth opens the booth on.
-        pick.SelectionChanged += (_, _) => { if (pick.SelectedItem is Displays.Info chosen) { settings.BoothDisplay = chosen.Device; } UpdateShape(); };
         Detect();
         UpdateShape();
+        // The chosen display is stored as its device name, which Start Booth opens the booth on. It is
+        // wired after the first detection, so opening the page stores nothing.
+        pick.SelectionChanged += (_, _) => { if (pick.SelectedItem is Displays.Info chosen) { settings.BoothDisplay = chosen.Device; } UpdateShape(); };
 
         Button fit = Ui.Btn("Fit layout to this display", () =>
         {

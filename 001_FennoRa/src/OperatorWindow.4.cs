@@ -218,7 +218,7 @@ internal sealed partial class OperatorWindow : Window
         {
             keyed.ShowBackgrounds();
             list.Inlines.Clear();
-            foreach (var file in Directory.GetFiles(Media.Dir("Green screen")))
+            foreach (var file in Media.Files("Green screen"))
             {
                 string name = Path.GetFileName(file) ?? "";
                 var card = new Border { Width = 168, Margin = new Thickness(0, 0, 10, 10),

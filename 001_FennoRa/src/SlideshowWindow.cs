@@ -29,7 +29,9 @@ internal sealed class SlideshowWindow : Window
         var one = new Mutex(true, @"Local\FennoRa.Slideshow", out var created);
         // Another process holds the name, so this one gives up rather than opening a second
         // full-screen window; takeOver first gives that copy a few seconds to let go.
-        if (!created && !(takeOver && one.WaitOne(TimeSpan.FromSeconds(3)))) { one.Dispose(); return null; }
+        try { created = created || takeOver && one.WaitOne(TimeSpan.FromSeconds(3)); }
+        catch (AbandonedMutexException) { created = true; }   // the copy that held it died: it is ours now
+        if (!created) { one.Dispose(); return null; }
         var window = new SlideshowWindow(settings, preview, one);
         Current = window;
         // A preview is a plain window shown at once. The real one is shown only by Place, and only
