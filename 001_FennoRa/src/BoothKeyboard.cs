@@ -12,12 +12,10 @@ internal static class BoothKeyboard
 
     /// <summary>
     /// Some letters and an email key from the keyboard, then digits and Enter from the number keypad. A key the theme has art for shows
-    /// that PNG; the others are drawn plain in the theme's text colour, as the booth falls back to.
+    /// that PNG; the others are drawn plain with white text, as the booth falls back to.
     /// </summary>
     public static IEnumerable<Border> PreviewKeys(KeyboardTheme? theme)
     {
-        uint text = theme?.TextColor ?? 0xFFFFFFFF;
-        var ink = new SolidColorBrush(Color.FromArgb((byte)text, (byte)(text >> 24), (byte)(text >> 16), (byte)(text >> 8)));
         foreach (var (label, art) in new[] { "Q", "W", "E", "@", ".com" }.Select(k => (k, theme?.Key(k)))
                      .Concat(new[] { "1", "2", "3", "Enter" }.Select(k => (k, theme?.Pad(k)))))
         {
@@ -30,7 +28,7 @@ internal static class BoothKeyboard
             else
             {
                 key.Background = new SolidColorBrush(Slate);
-                key.Child = new TextBlock { Text = label, Foreground = ink, FontSize = 16, FontWeight = FontWeights.SemiBold,
+                key.Child = new TextBlock { Text = label, Foreground = Brushes.White, FontSize = 16, FontWeight = FontWeights.SemiBold,
                     HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             }
             yield return key;

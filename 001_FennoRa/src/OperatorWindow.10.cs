@@ -343,7 +343,7 @@ internal sealed partial class OperatorWindow : Window
       catch (IOException) { }
       // Only asks for confirmation when a valid licence is already in place; the self-test run
       // skips the dialog so it never blocks.
-      if (owner.license.Ok && !Program.SelfTest &&
+      if (owner.license.Ok && !Program.OperatorSelfTest &&
           MessageBox.Show($"Replace this booth's licence?\n\nNow: {owner.license.Edition}, {(owner.license.Expires == "" ? "perpetual" : "expires " + owner.license.Expires)}\n" +
             $"New: {lic.Edition}, {(lic.Expires == "" ? "perpetual" : "expires " + lic.Expires)}",
             "Import licence", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
@@ -483,6 +483,7 @@ internal sealed partial class OperatorWindow : Window
       log.Text = File.Exists("fennora.log")
         ? string.Join("\n", File.ReadLines("fennora.log").TakeLast(300))
         : "No log yet — camera, printer and sharing problems are recorded here.";
+      log.ScrollToEnd();
     }
   }
 

@@ -145,7 +145,7 @@ internal sealed partial class OperatorWindow : Window
         {
             if (SlideshowWindow.Target(outer.settings) is null) { outer.Toast("Choose a connected TV first (not the booth's display)"); return; }
             // A null result means another owner already holds the slideshow.
-            if (SlideshowWindow.Open(() => outer.settings) is null) outer.Toast("The slideshow is already running in the booth");
+            if (SlideshowWindow.Open(() => outer.settings, preview: true) is null) outer.Toast("The slideshow is already running in the booth");
         }
 
         /// <summary>
