@@ -438,14 +438,6 @@ internal sealed partial class OperatorWindow : Window
     {
       Eula.Show(owner, Eula.Text(), false);
     }
-
-    /// One line of the licence's details: a muted label and its value.
-    static UIElement Line(string label, string value) =>
-      new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 2), Children = {
-        new TextBlock { Text = label, Width = 140, Foreground = Ui.Res("TextMuted") }, new TextBlock { Text = value, TextWrapping = TextWrapping.Wrap } } };
-
-    /// A detail the licence leaves empty shows as a dash.
-    static string Or(string value) => value == "" ? "—" : value;
   }
 
   /// Advanced › Licence: the licence's state and details, import (browse or drop), activation, de-licensing,

@@ -192,9 +192,7 @@ internal sealed partial class OperatorWindow : Window
         {
             bool key = window.settings.AiReady;
             bool button = window.settings.Region("selection/AI FX").On;
-            bool whatsApp = window.settings.WhatsAppPhoneNumberId.Trim() != ""
-                && window.settings.WhatsAppToken.Trim() != ""
-                && window.settings.WhatsAppTemplate.Trim() != "";
+            bool whatsApp = window.WhatsAppReady();
             bool email = window.settings.EmailReady;
             // Text counts as a send channel only when the online gallery is also ready. This
             // matches the channel list offered in the style card.
