@@ -57,11 +57,13 @@ public class DeliveryTests
         Outbox.Send(post, "Email", "guest@example.com");
         var t0 = DateTime.Now;
         Outbox.Tick(s, t0);
-        Assert.Equal((OutboxStatus.Waiting, 1, t0.AddSeconds(30)), (Job(post).Status, Job(post).Attempts, Job(post).NextTry));
+        var job = Job(post);
+        Assert.Equal((OutboxStatus.Waiting, 1, t0.AddSeconds(30)), (job.Status, job.Attempts, job.NextTry));
         Outbox.Tick(s, t0.AddSeconds(29));
         Assert.Equal(1, Job(post).Attempts);
         Outbox.Tick(s, t0.AddSeconds(31));
-        Assert.Equal((2, t0.AddSeconds(91)), (Job(post).Attempts, Job(post).NextTry));
+        job = Job(post);
+        Assert.Equal((2, t0.AddSeconds(91)), (job.Attempts, job.NextTry));
 
         Outbox.Update(post.SessionId, j => j.Attempts = OutboxJob.MaxAttempts - 1);
         Outbox.Tick(s, t0.AddHours(1));
@@ -78,14 +80,16 @@ public class DeliveryTests
         string email = booth.Send(post, "Email", "guest@example.com", "", 5);
         Outbox.Tick(s, DateTime.Now);
         // Held for the undo: not tried, so no attempt counts against it.
-        Assert.Equal((OutboxStatus.Waiting, 0, ""), (Job(post).Status, Job(post).Attempts, Job(post).Messages.Single().Error));
+        var job = Job(post);
+        Assert.Equal((OutboxStatus.Waiting, 0, ""), (job.Status, job.Attempts, job.Messages.Single().Error));
         Assert.True(booth.Cancel(post.SessionId, email));
         Outbox.Tick(s, DateTime.Now.AddSeconds(6));
-        Assert.Equal((OutboxStatus.Done, 0), (Job(post).Status, Job(post).Messages.Count));
+        job = Job(post);
+        Assert.Equal((OutboxStatus.Done, 0), (job.Status, job.Messages.Count));
 
         booth.Send(post, "Text", "07700 900123", "Your photos: {link}");
         Outbox.Tick(s, DateTime.Now);
-        var job = Job(post);
+        job = Job(post);
         Assert.Equal(OutboxStatus.Waiting, job.Status);
         Assert.Equal((false, ""), (job.Messages.Single().Sent, job.Messages.Single().Error));   // not tried without its link
         Assert.StartsWith("Gallery:", job.Error);
@@ -114,8 +118,9 @@ public class DeliveryTests
         Outbox.Ai(post, "No such style");
         Outbox.Send(post, "Email", "guest@example.com");
         Outbox.Tick(s, DateTime.Now);
-        Assert.Equal(OutboxStatus.Failed, Job(post).Status);
-        Assert.Contains("no longer exists", Job(post).Error);
-        Assert.False(Job(post).Messages.Single().Sent);
+        var job = Job(post);
+        Assert.Equal(OutboxStatus.Failed, job.Status);
+        Assert.Contains("no longer exists", job.Error);
+        Assert.False(job.Messages.Single().Sent);
     }
 }

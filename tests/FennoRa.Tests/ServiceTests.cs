@@ -110,7 +110,8 @@ public class ServiceTests
             using var http = new HttpClient();
             string token = s.ApiToken;
             var (code, body) = Call(http, HttpMethod.Get, url + "/api/v1/stats/", token);
-            Assert.Equal((HttpStatusCode.OK, "all", 1), (code, JsonDocument.Parse(body).RootElement.GetProperty("period").GetString(), JsonDocument.Parse(body).RootElement.GetProperty("sessions").GetInt32()));
+            var stats = JsonDocument.Parse(body).RootElement;
+            Assert.Equal((HttpStatusCode.OK, "all", 1), (code, stats.GetProperty("period").GetString(), stats.GetProperty("sessions").GetInt32()));
             Assert.Equal(HttpStatusCode.BadRequest, Call(http, HttpMethod.Get, url + "/api/v1/stats?day=13-12-2026", token).Item1);
             Assert.Equal(HttpStatusCode.NotFound, Call(http, HttpMethod.Get, url + "/api/v1/other", token).Item1);
             Assert.Equal(HttpStatusCode.MethodNotAllowed, Call(http, HttpMethod.Post, url + "/api/v1/status", token, "{}").Item1);
