@@ -132,10 +132,10 @@ namespace FennoRa
 			if (!typed.StartsWith('+'))
 			{
 				// With no +, a leading 00 is an international prefix. A single leading 0 is
-				// replaced by the booth's country code, so countryCode must be given for those
-				// inputs.
+				// replaced by the booth's country code; without one the 0 stays and the number is
+				// refused below.
 				if (digits.StartsWith("00")) digits = digits[2..];
-				else if (digits.StartsWith('0')) digits = new string(countryCode!.Where(char.IsDigit).ToArray()) + digits[1..];
+				else if (digits.StartsWith('0') && new string((countryCode ?? "").Where(char.IsDigit).ToArray()) is { Length: > 0 } code) digits = code + digits[1..];
 			}
 
 			// International number: country code plus subscriber number — 8 to 15 digits in all.

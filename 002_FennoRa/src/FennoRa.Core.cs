@@ -330,10 +330,10 @@ public sealed class Session
     /// else the finished image, else the last photo captured.
     public string ShareFile(bool video) => (IsMotion, video)
         switch {
-            (false, _) when FinalImage != "" => FinalImage,
-            (false, _)                       => RawPhotos.LastOrDefault() ?? "",
-            (true,  false)                   => MotionGif,
-            _                                => MotionVideo,
+            (true,  false) when MotionGif != ""   => MotionGif,
+            (true,  true)  when MotionVideo != "" => MotionVideo,
+            _ when FinalImage != ""               => FinalImage,
+            _                                     => RawPhotos.LastOrDefault() ?? "",
         };
 }
 /// <summary>

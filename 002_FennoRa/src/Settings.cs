@@ -47,8 +47,8 @@ public static class ScreenLayouts
         ["result/Text Button"] = new ScreenRegion(1200, 480, 290, 110),
         ["print/Preview - Colour"] = new ScreenRegion(118, 173, 236, 315),
         ["print/Preview - Filter 1"] = new ScreenRegion(472, 173, 236, 315),
-        ["print/Preview - Filter 2"] = new ScreenRegion(1180, 173, 236, 315),
-        ["print/Preview - Filter 3"] = new ScreenRegion(826, 173, 236, 315),
+        ["print/Preview - Filter 2"] = new ScreenRegion(826, 173, 236, 315),
+        ["print/Preview - Filter 3"] = new ScreenRegion(1180, 173, 236, 315),
         ["print/Flash - Header"] = new ScreenRegion(0, 0, Width, 123),
         ["print/Flash - Cancel"] = new ScreenRegion(0, 614, Width, 123),
     };

@@ -66,6 +66,8 @@ public class JobTests
         Assert.Equal("447700900123", Contact.ToInternational("+44 (7700) 900-123", "1"));
         Assert.Equal("447700900123", Contact.ToInternational("0044 7700 900123", "1"));
         Assert.NotNull(Contact.Check(Contact.Text, "020 7946 0000", "44", out _, out _));
+        // A booth with no country code can't read a number written the local way.
+        Assert.NotNull(Contact.Check(Contact.Text, "07700 900123", null, out _, out _));
         Assert.NotNull(Contact.Check(Contact.WhatsApp, "0770a", "44", out _, out _));
         Assert.Null(Contact.Check(Contact.Email, "Ann@GMIAL.com", "", out string email, out string? guess));
         Assert.Equal(("Ann@gmial.com", "Ann@gmail.com"), (email, guess));
