@@ -96,10 +96,11 @@ internal static class BoothLook
         };
         // Restarting from zero on MediaEnded makes the muted preview loop forever.
         media.MediaEnded += (_, _) => { media.Position = TimeSpan.Zero; media.Play(); };
-        // With Manual behaviour nothing plays by itself, so playback starts on Loaded and pauses
-        // on Unloaded to stop hidden previews from decoding.
+        // With Manual behaviour nothing plays by itself, so playback starts on Loaded and the
+        // clip is closed on Unloaded, which releases its decoder and file; a preview shown again
+        // opens it anew on Play.
         media.Loaded += (_, _) => media.Play();
-        media.Unloaded += (_, _) => media.Pause();
+        media.Unloaded += (_, _) => media.Close();
         return media;
     }
 

@@ -151,9 +151,8 @@ internal sealed class EventLog : IEvents
 
 	public static Stats Summarise(IReadOnlyList<Line> lines)
 	{
-		// The key is mapped to "Other" after grouping, so empty mode and a literal "Other" mode
-		// can produce the same key and make ToDictionary throw.
-		Dictionary<String, Int32> modes = lines.Where(l => l.Event == "SessionStarted").GroupBy(l => Str(l, "mode")).ToDictionary(g => g.Key == "" ? "Other" : g.Key, g => g.Count());
+		// An empty mode is counted as "Other" before grouping, together with a mode named "Other".
+		Dictionary<String, Int32> modes = lines.Where(l => l.Event == "SessionStarted").GroupBy(l => Str(l, "mode") is "" ? "Other" : Str(l, "mode")).ToDictionary(g => g.Key, g => g.Count());
 
 		List<Line> printed = lines.Where(l => l.Event == "PrintResult" && Str(l, "queued") == "True").ToList();
 		Int32 copies = lines.Where(l => l.Event == "CopiesConfirmed").Sum(l => Int32.TryParse(Str(l, "copies"), out Int32 n) ? n : 0);

@@ -46,8 +46,8 @@ internal static class Gallery
             var gif = post.Gif is { } g && File.Exists(g) ? NameUp(Path.GetFileName(g), File.ReadAllBytes(g)) : "";
             var mp4 = post.Video is { } v && File.Exists(v) ? NameUp(Path.GetFileName(v), File.ReadAllBytes(v)) : "";
             // Thumbnails always come from a still image: the photo when there is one, otherwise
-            // the GIF.
-            var thumbSrc = photo != "" ? post.Image : post.Gif; // gallery thumbnails are plain photos
+            // the GIF; a session with neither (a video alone) gets none.
+            var thumbSrc = photo != "" ? post.Image : gif != "" ? post.Gif : ""; // gallery thumbnails are plain photos
             if (thumbSrc != "") NameUp("thumb.jpg", Platform.Jpeg(thumbSrc, 480));
             var page = SessionPage(s.EventName, link, photo, gif, mp4, s.GalleryEventPage,
                 // Only promise a deadline when the gallery really does delete things.
@@ -147,15 +147,16 @@ internal static class Gallery
 
     private static readonly object pagesGate = new();
 
-    public static List<GalleryPage> Pages()
+    public static List<GalleryPage> Pages(bool toChange = false)
     {
         lock (pagesGate)
         {
             // A missing or unreadable pages file counts as empty rather than stopping a publish or
-            // a sweep.
+            // a sweep. Only a file that can't be read just now (locked) throws when the list is
+            // read to be changed, so the empty list is never saved over the pages in it.
             try { return File.Exists(PagesFile)
                 ? JsonSerializer.Deserialize<List<GalleryPage>>(File.ReadAllText(PagesFile)) ?? new() : new(); }
-            catch (Exception) { return new(); }
+            catch (Exception e) when (!toChange || e is JsonException) { return new(); }
         }
     }
 
@@ -173,7 +174,7 @@ internal static class Gallery
 
     private static void Record(GalleryPage page)
     {
-        var pages = Pages();
+        var pages = Pages(toChange: true);
         // The existing entry is looked up before it is removed, so that its first Published time
         // can be carried over to the replacement.
         var keep = pages.FirstOrDefault(p => p.Folder == page.Folder && p.Slug == page.Slug);
@@ -286,7 +287,7 @@ internal static class Gallery
             }
             // The pages file is read again here rather than reused from the caller, so records
             // changed since the caller's snapshot are not lost.
-            var rest = Pages();
+            var rest = Pages(toChange: true);
             rest.RemoveAll(x => x.Folder == p.Folder && x.Slug == p.Slug);
             SavePages(rest);
             return null;

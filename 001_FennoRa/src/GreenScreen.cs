@@ -44,7 +44,9 @@ internal sealed class GreenScreen(Func<Settings> settings, Func<string>? folder 
 
     public Frame Live(Frame camera, string? background, bool mirrored)
     {
-        var key = $"{background}|{mirrored}";
+        // The keying settings are part of the key, so a change to them shows on the same frame.
+        var s = settings();
+        var key = $"{background}|{mirrored}|{s.GreenScreenColour}|{s.GreenScreenTolerance}|{s.GreenScreenSoftness}";
         // The cache holds only when the very same frame object comes back; a new frame with
         // identical pixels is keyed again.
         if (ReferenceEquals(camera, liveIn) && key == liveKey && liveOut is not null)

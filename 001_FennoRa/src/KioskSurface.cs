@@ -146,6 +146,8 @@ internal sealed class KioskSurface : FrameworkElement, IRenderSurface, IVideoPla
             if (f != null && ClipPreview.IsVideo(f)) preload.Enqueue(f);
         }
         var started = System.Diagnostics.Stopwatch.StartNew();
+        // A preload still running hands its queue to the new timer; only one timer ticks.
+        preloadTimer?.Stop();
         preloadTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
         preloadTimer.Tick += (_, _) =>
         {

@@ -728,7 +728,9 @@ internal sealed class KioskWindow : Window
          else if (pt == 5 && now - ptAt > 700) { Snap("kiosk_thanks.png"); Program.Log($"selftest: thanks screen, buttons: {Engine.Buttons.Count}"); pt = 6; }
          else if (pt == 6 && Engine.Phase == EnginePhase.Idle) { Program.Log($"selftest: back to attract {(now - ptAt) / 1000:0.0} s after Done"); LogEvents(testSession); Close(); }
          // The printing check takes over the rest of the flow; the WhatsApp steps below never run
-         // with a fake printer.
+         // with a fake printer, nor does the timeout at the end. A step that waits 90 s for its
+         // button (no still-here prompt) ends the run instead.
+         if (now - ptAt > 90000) { Program.Log($"selftest: timed out in {state?.Name}"); Close(); }
          return;
       }
       // wa steps go 1 to 13, one every 400 ms; the check closes early at 4 without --keyboard, at

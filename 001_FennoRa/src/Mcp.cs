@@ -32,10 +32,9 @@ internal static class Mcp
             // Blank lines between messages are skipped rather than answered with a parse error.
             if (line.Trim() == "") continue;
             JsonNode? reply;
-            // Valid JSON that is not an object (an array or a bare value) throws
-            // InvalidOperationException from AsObject, so it gets the same parse error as broken
-            // JSON, with a null id.
-            try { reply = Handle(s, JsonNode.Parse(line)!.AsObject()); }
+            // Valid JSON that is not an object (an array, a bare value or null) gets the same parse
+            // error as broken JSON, with a null id.
+            try { reply = Handle(s, JsonNode.Parse(line) as JsonObject ?? throw new JsonException("Not a JSON object")); }
             catch (Exception e) when (e is JsonException or InvalidOperationException)
             { reply = Error(null, -32700, "Parse error"); }
             // Every reply is flushed at once, because the client waits for each line before it
@@ -52,7 +51,7 @@ internal static class Mcp
     // streaming, just one POST, one answer. Null for a notification.
     public static string? HandleHttp(Settings s, string body)
     {
-        try { return Handle(s, JsonNode.Parse(body)!.AsObject())?.ToJsonString(); }
+        try { return Handle(s, JsonNode.Parse(body) as JsonObject ?? throw new JsonException("Not a JSON object"))?.ToJsonString(); }
         catch (Exception e) when (e is JsonException or InvalidOperationException)
         { return Error(null, -32700, "Parse error").ToJsonString(); }
     }
@@ -122,7 +121,8 @@ internal static class Mcp
                         }),
                     });
                 }
-                catch (ArgumentException e)
+                // An argument of the wrong JSON type (a number for "day") is a tool error as well.
+                catch (Exception e) when (e is ArgumentException or InvalidOperationException)
                 {
                     return Result(id, new()
                     {

@@ -43,8 +43,9 @@ internal static class Outbox
             if (job is null)
             {
                 // Without a post there are no session files to build a job from, so the call does
-                // nothing.
-                if (post is null)
+                // nothing. Nor does it when the job's file is there but can't be read just now: a
+                // fresh job saved over it would lose its messages and progress.
+                if (post is null || File.Exists(FileOf(id)))
                     return null;
                 job = new OutboxJob
                 {
@@ -139,7 +140,7 @@ internal static class Outbox
     public static string? ChangeContact(string jobId, string messageId, string newTo, string countryCode)
     {
         string? error = null;
-        Update(jobId, j =>
+        var job = Update(jobId, j =>
         {
             var m = j.Messages.FirstOrDefault(x => x.Id == messageId);
             if (m is null) { error = "That message is no longer in the outbox."; return; }
@@ -152,6 +153,8 @@ internal static class Outbox
             m.Blocked = false; m.Error = "";
             j.Rearm();
         });
+        // A job deleted meanwhile (cleaned up or rejected) ran no change at all.
+        if (job is null) error = "That message is no longer in the outbox.";
         if (error == null) wake.Set();
         return error;
     }
@@ -164,12 +167,13 @@ internal static class Outbox
     {
         string? error = Contact.Check(channel, to, countryCode, out var norm, out _);
         if (error != null) return error;
-        Update(jobId, j =>
+        var job = Update(jobId, j =>
         {
             j.Messages.Add(new OutboxMessage { Channel = channel, To = norm, Message = message, Queued = DateTime.Now });
             if (channel == "Text") j.WantsPage = true;
             j.Rearm();
         });
+        if (job is null) return "That photo is no longer in the outbox.";
         wake.Set();
         return null;
     }
@@ -250,7 +254,7 @@ internal static class Outbox
         var jobs = new List<OutboxJob>();
         if (!Directory.Exists(Dir)) return jobs;
         foreach (var f in Directory.GetFiles(Dir, "*.json"))
-            try { if (JsonSerializer.Deserialize<OutboxJob>(File.ReadAllText(f), Json) is { } job) jobs.Add(job); }
+            try { if (JsonSerializer.Deserialize<OutboxJob>(Read(f), Json) is { } job) jobs.Add(job); }
             catch (Exception e) { Program.Log("outbox: unreadable " + f + ": " + e.Message); }
         // Newest first for display; Tick re-sorts to oldest first for sending.
         return jobs.OrderByDescending(j => j.Created).ToList();
@@ -306,8 +310,18 @@ internal static class Outbox
 
     private static OutboxJob? Load(string id)
     {
-        try { return File.Exists(FileOf(id)) ? JsonSerializer.Deserialize<OutboxJob>(File.ReadAllText(FileOf(id)), Json) : null; }
+        try { return File.Exists(FileOf(id)) ? JsonSerializer.Deserialize<OutboxJob>(Read(FileOf(id)), Json) : null; }
         catch (Exception) { return null; }
+    }
+
+    /// <summary>
+    /// A job file's text, read with FileShare.Delete, so a Save that moves the new file over it
+    /// meanwhile still succeeds.
+    /// </summary>
+    private static string Read(string file)
+    {
+        using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete));
+        return reader.ReadToEnd();
     }
 
     private static void Save(OutboxJob j)
@@ -525,7 +539,7 @@ internal static class Outbox
                 {
                     // The GIF is attached only when it exists and fits; otherwise the still image
                     // is sent. The link is added only once the page is published.
-                    var mailed = net.SendEmailDetailed(to, job.Gif != "" && !huge ? job.Gif : job.Image, job.Published ? job.Link : "");
+                    var mailed = net.SendEmailDetailed(to, job.Gif != "" && File.Exists(job.Gif) && !huge ? job.Gif : job.Image, job.Published ? job.Link : "");
                     err = mailed.Error;
                     if (mailed.RetryAfter is { } after && after > wait) wait = after;
                     // A rejected address is blocked rather than retried, because the same address

@@ -153,7 +153,7 @@ sealed class ScreenLayout {
         // listed wins and the dropdown shows the name once, ignoring case.
         var files = m.Folder == null
           ? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-          : Media.Files(m.Folder).GroupBy(f => Path.GetFileName(f)).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+          : Media.Files(m.Folder).GroupBy(f => Path.GetFileName(f), StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         // A saved file missing from the folder is still offered under its own name, so opening the
         // page never silently drops the choice. Filter regions skip this because their value is a
         // filter name, not a path.

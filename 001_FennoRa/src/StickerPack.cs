@@ -31,12 +31,14 @@ internal static class StickerPack
             return listed;
         string wasDir = dir;
         DateTime wasAt = DateTime.UtcNow;
-        listedDir = wasDir;
-        listedAt = wasAt;
+        // The folder and time are kept only with the list read from it, so a read that throws
+        // leaves the cache on the folder its list came from.
         listed = Directory.Exists(dir)
             ? Directory.EnumerateFiles(dir, "*.png")
                 .OrderBy(Path.GetFileName, StringComparer.OrdinalIgnoreCase).ToList()
             : [];
+        listedDir = wasDir;
+        listedAt = wasAt;
         return listed;
     }
 
@@ -135,6 +137,7 @@ internal static class StickerPack
                 break;
             case "Bow Tie":
                 dc.DrawGeometry(B(214, 30, 60), outline, G("M 198,256 L 56,168 L 56,344 Z"));
+                dc.DrawGeometry(B(214, 30, 60), outline, G("M 314,256 L 456,168 L 456,344 Z"));
                 dc.DrawRoundedRectangle(B(180, 20, 48), outline, new Rect(212, 206, 88, 100), 20, 20);
                 break;
         }

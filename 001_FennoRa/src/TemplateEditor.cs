@@ -174,6 +174,11 @@ internal sealed class TemplateEditor : DockPanel
         var dir = Media.Dir(folder);
         Directory.CreateDirectory(dir);
         var dst = Path.Combine(dir, Path.GetFileName(file));
+        // Another picture already kept under the same name gets a numbered name instead of being
+        // overwritten, so the templates that use it keep their image; the same picture again
+        // keeps its name.
+        for (var n = 2; File.Exists(dst) && !File.ReadAllBytes(dst).AsSpan().SequenceEqual(File.ReadAllBytes(file)); n++)
+            dst = Path.Combine(dir, $"{Path.GetFileNameWithoutExtension(file)} ({n}){Path.GetExtension(file)}");
         // The copy is skipped when the file is already in place, because copying a file onto
         // itself would fail.
         if (!string.Equals(Path.GetFullPath(file), Path.GetFullPath(dst), StringComparison.OrdinalIgnoreCase))

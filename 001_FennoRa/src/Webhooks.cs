@@ -56,7 +56,10 @@ internal static class Webhooks
             {
                 var file = Path.Combine(folder, sessionId, "form.json");
                 if (File.Exists(file))
-                    answers = JsonDocument.Parse(File.ReadAllText(file)).RootElement.GetProperty("answers").Clone();
+                {
+                    using var form = JsonDocument.Parse(File.ReadAllText(file));
+                    answers = form.RootElement.GetProperty("answers").Clone();
+                }
             }
             catch (Exception e) when (e is IOException or JsonException or KeyNotFoundException)
             {

@@ -35,6 +35,12 @@ public class DataTests
         Assert.Contains("\"Sessions by mode\",\"Single Shot\",2", csv);
         Assert.Contains("\"Shared by\",\"Email\",2", csv);
         Assert.Contains("\"Guest form\",\"Opted in\",1", csv);
+
+        // The Home page's summary counts a session with no mode under Other, with those whose mode is named Other.
+        W("d", "SessionStarted", new { mode = "" });
+        W("e", "SessionStarted", new { mode = "Other" });
+        var stats = EventLog.Summarise(EventLog.Read(dir));
+        Assert.Equal((5, 2, 2), (stats.Sessions, stats.Modes["Other"], stats.Modes["Single Shot"]));
     }
 
     [Fact]

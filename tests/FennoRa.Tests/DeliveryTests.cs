@@ -1,6 +1,6 @@
 namespace FennoRa.Tests;
 
-/// <summary>The delivery outbox: what the booth queues through OutboxService, as the worker's Tick sends it.</summary>
+/// <summary>The delivery outbox: what the booth queues through OutboxService, as the worker's Tick sends it; and the gallery page it publishes.</summary>
 public class DeliveryTests
 {
     static Settings Email(Settings s, int port)
@@ -122,5 +122,33 @@ public class DeliveryTests
         Assert.Equal(OutboxStatus.Failed, job.Status);
         Assert.Contains("no longer exists", job.Error);
         Assert.False(job.Messages.Single().Sent);
+    }
+
+    [Fact]
+    public void Gallery_PublishesAVideoOnlySession_AndNeverSavesOverALockedPagesList()
+    {
+        using var ftp = new FtpReceiver();
+        var s = Sandbox.New();
+        (s.GalleryEnabled, s.SharingBaseUrl, s.FtpServer, s.EventName) = (true, "https://photos.example.com", ftp.Server, "Our wedding");
+        GalleryPost VideoOnly(DateTime taken)
+        {
+            string dir = Path.GetDirectoryName(Sandbox.Session(s, taken).Image)!;
+            File.WriteAllBytes(Path.Combine(dir, "animation.mp4"), [4, 5, 6]);
+            // The GIF was never written.
+            return new GalleryPost(dir, Path.GetFileName(dir), "", Path.Combine(dir, "animation.gif"), Path.Combine(dir, "animation.mp4"));
+        }
+        var first = VideoOnly(new DateTime(2026, 12, 13, 18, 0, 0));
+        string? link = Gallery.Publish(s, first, out string? error);
+        Assert.Null(error);
+        Assert.StartsWith("https://photos.example.com/our-wedding/20261213_180000-", link);
+        Assert.Equal(new byte[] { 4, 5, 6 }, ftp.Files.Single(f => f.Key.EndsWith("/animation.mp4")).Value);
+        Assert.Contains(ftp.Files.Keys, k => k.EndsWith("/index.html"));
+        string folder = Gallery.Pages().Single().Folder;
+
+        // While the pages list is locked the publish fails, and the list keeps its page.
+        using (new FileStream(Gallery.PagesFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Null(Gallery.Publish(s, VideoOnly(new DateTime(2026, 12, 13, 19, 0, 0)), out error));
+        Assert.NotNull(error);
+        Assert.Equal(folder, Gallery.Pages().Single().Folder);
     }
 }

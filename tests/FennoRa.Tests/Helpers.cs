@@ -112,3 +112,69 @@ sealed class HttpReceiver : IDisposable
 
     public void Dispose() => listener.Close();
 }
+
+/// <summary>An FTP server on 127.0.0.1 that takes any login and keeps each file uploaded to it (passive mode), by its path.</summary>
+sealed class FtpReceiver : IDisposable
+{
+    readonly TcpListener listener = new(IPAddress.Loopback, 0);
+    public ConcurrentDictionary<string, byte[]> Files { get; } = new();
+    public string Server => "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+
+    public FtpReceiver()
+    {
+        listener.Start();
+        Task.Run(Serve);
+    }
+
+    async Task Serve()
+    {
+        while (true)
+        {
+            TcpClient client;
+            try { client = await listener.AcceptTcpClientAsync(); } catch (Exception) { return; }
+            _ = Task.Run(() => Session(client));
+        }
+    }
+
+    async Task Session(TcpClient client)
+    {
+        using var _ = client;
+        var stream = client.GetStream();
+        var reader = new StreamReader(stream, Encoding.ASCII);
+        var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+        TcpListener? data = null;
+        await writer.WriteLineAsync("220 test");
+        for (string? line; (line = await reader.ReadLineAsync()) != null;)
+        {
+            string verb = line.Split(' ')[0].ToUpperInvariant(), arg = line.Length > verb.Length ? line[(verb.Length + 1)..] : "";
+            switch (verb)
+            {
+                case "USER": await writer.WriteLineAsync("331 Password"); break;
+                case "PASS": await writer.WriteLineAsync("230 Logged in"); break;
+                case "PWD": await writer.WriteLineAsync("257 \"/\""); break;
+                case "MKD": await writer.WriteLineAsync($"257 \"{arg}\""); break;
+                case "PASV":
+                    data = new TcpListener(IPAddress.Loopback, 0);
+                    data.Start();
+                    int port = ((IPEndPoint)data.LocalEndpoint).Port;
+                    await writer.WriteLineAsync($"227 Entering Passive Mode (127,0,0,1,{port / 256},{port % 256})");
+                    break;
+                case "STOR":
+                    await writer.WriteLineAsync("150 Go ahead");
+                    using (var upload = await data!.AcceptTcpClientAsync())
+                    {
+                        var bytes = new MemoryStream();
+                        await upload.GetStream().CopyToAsync(bytes);
+                        Files[arg] = bytes.ToArray();
+                    }
+                    data.Stop();
+                    await writer.WriteLineAsync("226 Stored");
+                    break;
+                case "QUIT": await writer.WriteLineAsync("221 Bye"); return;
+                default: await writer.WriteLineAsync("200 OK"); break;   // OPTS, TYPE
+            }
+        }
+    }
+
+    public void Dispose() => listener.Stop();
+}
