@@ -1,6 +1,6 @@
 namespace FennoRa;
 
-/// <summary>Tipos de feature de un estado del workflow.</summary>
+/// <summary>The kinds of feature of a workflow state.</summary>
 public enum FeatureType
 {
     Attract,
@@ -32,7 +32,7 @@ public enum FeatureType
     MotionBuild,
 }
 
-/// <summary>Eventos que alimentan triggers y transiciones. "Event" es el comodín.</summary>
+/// <summary>The events that feed triggers and transitions. "Event" is the wildcard.</summary>
 public enum TriggerType
 {
     Time,
@@ -45,12 +45,12 @@ public enum TriggerType
     /// Transitions on Event fire for any bus event, so they should be listed after the more
     /// specific triggers they would otherwise mask.
     /// </summary>
-    Event,            // comodín: cualquier evento del bus cuenta
+    Event,            // wildcard: any bus event counts
     Payment,
     SpaceBar,
 }
 
-/// <summary>Lo que una transición hace al dispararse.</summary>
+/// <summary>What a transition does when it fires.</summary>
 public enum TransitionApi
 {
     GoToNext,
@@ -58,27 +58,27 @@ public enum TransitionApi
     EndWorkflow,
 }
 
-/// <summary>Estado de la licencia offline.</summary>
+/// <summary>The state of the offline licence.</summary>
 public enum LicenseStatus
 {
     /// <summary>
     /// Valid is the zero value, so a default(LicenseStatus) reads as valid.
     /// </summary>
     Valid,
-    Missing,        // no hay archivo de licencia
+    Missing,        // there is no licence file
     BadFormat,
     BadSignature,
     Expired,
-    WrongMachine,   // huella de esta PC incompatible
+    WrongMachine,   // this PC's fingerprint does not match
 }
 
-/// <summary>Fase del motor: inactivo o ejecutando un estado.</summary>
+/// <summary>The engine's phase: idle or running a state.</summary>
 public enum EnginePhase { Idle, RunningState }
 
-/// <summary>Tipo de contenido de un slide.</summary>
+/// <summary>The kind of content of a slide.</summary>
 public enum SlideKind { Image, Video }
 
-/// <summary>Evento del bus.</summary>
+/// <summary>An event on the bus.</summary>
 public enum EventType
 {
     TouchDown,

@@ -7,37 +7,37 @@ using System.Text.RegularExpressions;
 
 namespace FennoRa;
 
-/// <summary>Slide de la presentación: la sesión, el contenido que se muestra, su miniatura
-/// y su QR de descarga.</summary>
+/// <summary>A slide of the slideshow: the session, the content shown, its thumbnail
+/// and its download QR.</summary>
 public sealed record Slide(string Id, string Path, SlideKind Kind, string Thumb, string Qr,
     DateTime Taken);
 
-/// <summary>Marcas editables de la presentación: ocultas y aprobadas, por id de sesión.</summary>
+/// <summary>The slideshow's editable marks: hidden and approved, by session id.</summary>
 public class SlideshowMarks
 {
     public List<string> Hidden { get; set; } = new();
     public List<string> Approved { get; set; } = new();
 }
 
-/// <summary>Orden y selección de la presentación a partir de las carpetas de sesión.
-/// Cada sesión muestra su contenido editado (ai_ o final_) o su clip.</summary>
+/// <summary>The slideshow's order and selection, from the session folders.
+/// Each session shows its edited content (ai_ or final_) or its clip.</summary>
 public static class Slideshow
 {
-    /// <summary>Modos y encajes de presentación.</summary>
+    /// <summary>The slideshow's transitions and fits.</summary>
     public static readonly string[] Transitions = { "None", "Fade", "Slide", "Zoom" };
 
     public static readonly string[] Fits = { "Blur", "Fill", "Black" };
 
-    /// <summary>Nombre de carpeta de sesión: yyyyMMdd_HHmmss.</summary>
+    /// <summary>A session folder's name: yyyyMMdd_HHmmss.</summary>
     static readonly Regex SessionId = new(@"^\d{8}_\d{6}$");
 
-    /// <summary>Slide de una sesión: la foto ai_ más reciente gana sobre el clip (boomerang o
-    /// animation, con su GIF de miniatura), y éste sobre el final_ más reciente. Null si la
-    /// carpeta no es de sesión o no tiene contenido.</summary>
+    /// <summary>A session's slide: the newest ai_ photo wins over the clip (boomerang or
+    /// animation, with its GIF as thumbnail), and the clip over the newest final_. Null if the
+    /// folder is not a session's or has no content.</summary>
     public static Slide SlideFor(string dir)
     {
-        // Contenido más reciente de una forma: gana la última escritura, no el orden
-        // alfabético de los nombres.
+        // The newest file of a pattern: the last write wins, not the alphabetical order
+        // of the names.
         string Newest(string pattern) => new DirectoryInfo(dir).GetFiles(pattern)
             .OrderByDescending(m => m.LastWriteTimeUtc).FirstOrDefault()?.FullName ?? "";
 
@@ -67,16 +67,16 @@ public static class Slideshow
         return new Slide(id, final, SlideKind.Image, final, qr, taken);
     }
 
-    /// <summary>Sesiones de la carpeta, de más nueva a más vieja, con <paramref name="hours"/>
-    /// &gt; 0 acotadas a la ventana (0 = todas las que hay).</summary>
+    /// <summary>The folder's sessions, newest first; with <paramref name="hours"/>
+    /// &gt; 0 limited to that window (0 = all there are).</summary>
     public static List<Slide> All(string folder, int hours, DateTime now) =>
         !Directory.Exists(folder) ? new List<Slide>() :
         Directory.GetDirectories(folder).Select(SlideFor).OfType<Slide>()
             .Where(x => hours <= 0 || x.Taken >= now.AddHours(-hours))
             .OrderByDescending(x => x.Taken).ToList();
 
-    /// <summary>Lo que se debe mostrar: todo lo no oculto y, con approveFirst, solo lo
-    /// aprobado.</summary>
+    /// <summary>What is to be shown: all that is not hidden and, with approveFirst, only what
+    /// is approved.</summary>
     public static List<Slide> Showing(string folder, int hours, bool approveFirst,
         DateTime now)
     {
@@ -86,13 +86,13 @@ public static class Slideshow
             !m.Hidden.Contains(x.Id) && (!approveFirst || m.Approved.Contains(x.Id))).ToList();
     }
 
-    /// <summary>Showing con los ajustes de la presentación.</summary>
+    /// <summary>Showing with the slideshow's settings.</summary>
     public static List<Slide> Showing(Settings s, DateTime now) =>
         Showing(s.OutputDir, s.SlideshowHours, s.SlideshowApproveFirst, now);
 
     static string MarksPath(string folder) => System.IO.Path.Combine(folder, "slideshow.json");
 
-    /// <summary>Carga las marcas; archivo ausente o corrupto = nadie marcado.</summary>
+    /// <summary>Loads the marks; a missing or corrupt file = nothing marked.</summary>
     public static SlideshowMarks LoadMarks(string folder)
     {
         try
@@ -107,8 +107,8 @@ public static class Slideshow
         catch (Exception) { return new SlideshowMarks(); }
     }
 
-    /// <summary>Marca o desmarca ids a lote y reescribe el archivo. hide/approve en null no
-    /// tocan esa lista.</summary>
+    /// <summary>Marks or unmarks a batch of ids and rewrites the file. hide/approve left null
+    /// leave that list alone.</summary>
     public static void Mark(string folder, IEnumerable<string> ids,
         bool? hide = null, bool? approve = null)
     {
@@ -131,8 +131,8 @@ public static class Slideshow
     }
 }
 
-/// <summary>Estado del recorrido de la presentación: decide qué slide sigue. Random
-/// inyectable para que los tests sean deterministas.</summary>
+/// <summary>The slideshow's playback state: decides which slide comes next. The Random
+/// can be passed in so that tests are deterministic.</summary>
 public sealed class SlideshowPlayer
 {
     readonly Random rng;
@@ -143,31 +143,31 @@ public sealed class SlideshowPlayer
     readonly HashSet<string> known = new();
     readonly Queue<string> deck = new();
 
-    /// <summary>La siguiente sesión a mostrar. Sesiones nuevas caen delante del recorrido en
-    /// curso; con shuffle no repite de corrido al reciclar el mazo. Sin slides, null. La
-    /// primera llamada ancla el recorrido: lo que ya había no cuenta como nuevo.</summary>
+    /// <summary>The next session to show. New sessions go ahead of the round in
+    /// progress; with shuffle, refilling the deck never shows one twice in a row. No slides, null. The
+    /// first call anchors the round: what was already there does not count as new.</summary>
     public Slide Next(IReadOnlyList<Slide> slides, bool shuffle)
     {
         if (slides.Count == 0) return null;
-        // Indexado por id: una sesión puede borrarse entre refrescados del pool mientras su
-        // id sigue estando en el mazo.
+        // Indexed by id: a session can be deleted between refreshes of the pool while its
+        // id is still in the deck.
         var byId = slides.ToDictionary(x => x.Id);
         // On the first call every session is known, so nothing counts as new and playback starts
         // from the deck.
         if (!started) { started = true; known.UnionWith(byId.Keys); }
-        else if (slides.FirstOrDefault(x => !known.Contains(x.Id)) is { } novedad)
+        else if (slides.FirstOrDefault(x => !known.Contains(x.Id)) is { } unseen)
         {
             // Slides come newest first, so this is the most recent unseen session. Only one new
             // session is taken per call, and the rest come on later calls.
-            known.Add(novedad.Id);                 // la más reciente de las nuevas
-            return Pick(novedad);
+            known.Add(unseen.Id);                 // the newest of the new ones
+            return Pick(unseen);
         }
         // Marks the current pool as known after the deck path, so sessions seen there are never
         // treated as new later.
         known.UnionWith(byId.Keys);
-        // Las ids obsoletas se descartan al sacarlas: el segundo reciclado garantiza un
-        // slide vigente.
-        for (var vuelta = 0; vuelta < 2; vuelta++)
+        // Stale ids are dropped as they are taken out: the second refill guarantees a
+        // current slide.
+        for (var pass = 0; pass < 2; pass++)
         {
             while (deck.Count > 0)
                 if (byId.TryGetValue(deck.Dequeue(), out var x)) return Pick(x);
@@ -180,13 +180,13 @@ public sealed class SlideshowPlayer
                     var j = rng.Next(i + 1);
                     (ids[i], ids[j]) = (ids[j], ids[i]);
                 }
-                // No repite de corrido al cruzar ciclos: si toca la misma que se acaba de
-                // mostrar, cambia su lugar con la última del mazo.
+                // No repeat across rounds: if the one just shown comes up first, it swaps
+                // places with the last of the deck.
                 if (ids.Count > 1 && ids[0] == last)
                     (ids[0], ids[^1]) = (ids[^1], ids[0]);
             }
             // Without shuffle, the deck refills in pool order, newest first.
-            foreach (var id in ids) deck.Enqueue(id);         // reciclar
+            foreach (var id in ids) deck.Enqueue(id);         // refill
         }
         // Not reached while slides is non-empty.
         return null;

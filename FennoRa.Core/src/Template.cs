@@ -4,9 +4,9 @@ using System.Linq;
 
 namespace FennoRa;
 
-/// <summary>Un elemento de la plantilla (z-orden = lista). Kind: png/text = imagen o
-/// texto fijos; slot = casillero para foto. X..H en píxeles del lienzo. Rot en grados.
-/// PrintTemplate.Slots cae a la cinta de siempre si la plantilla no trae slots.</summary>
+/// <summary>An element of the template (z-order = list order). Kind: png/text = a fixed image or
+/// text; slot = a place for a photo. X..H in canvas pixels. Rot in degrees.
+/// PrintTemplate.Slots falls back to the usual strip if the template has no slots.</summary>
 public class TemplateElement
 {
     public string Kind { get; set; } = "slot";
@@ -19,10 +19,10 @@ public class TemplateElement
     public double Rot { get; set; }
 }
 
-/// <summary>Plantilla de hoja para imprimir / compartir una composición sobre un lienzo en
-/// píxeles (<see cref="Width"/>x<see cref="Height"/>). Si <see cref="Elements"/> trae slots,
-/// se respetan (en el orden que traigan); si no, se calcula la cinta de siempre.
-/// Strings vacíos = default: sin fondo / sin overlay.</summary>
+/// <summary>A sheet template to print / share a composition on a canvas in
+/// pixels (<see cref="Width"/>x<see cref="Height"/>). If <see cref="Elements"/> has slots,
+/// they are kept (in their own order); if not, the usual strip is worked out.
+/// Empty strings = default: no background / no overlay.</summary>
 public class PrintTemplate
 {
     public int Width { get; set; } = 1200;
@@ -30,11 +30,11 @@ public class PrintTemplate
     public string Background { get; set; } = "";
     public string Overlay { get; set; } = "";
 
-    /// <summary>Elementos en orden de z (el último queda arriba). Sin slots = cinta de siempre.</summary>
+    /// <summary>Elements in z-order (the last one is on top). No slots = the usual strip.</summary>
     public List<TemplateElement> Elements { get; set; } = new();
 
-    /// <summary>Slots (en px) para <paramref name="photoCount"/> fotos: los de la plantilla
-    /// si los trae, o una cinta vertical.</summary>
+    /// <summary>Slots (in px) for <paramref name="photoCount"/> photos: the template's own
+    /// if it has them, or a vertical strip.</summary>
     public List<TemplateElement> Slots(int photoCount)
     {
         var tslots = Elements.Where(e => e.Kind == "slot").ToList();
@@ -58,8 +58,8 @@ public class PrintTemplate
     static TemplateElement Caption(double x, double y, double w, double h) =>
         new() { Kind = "text", X = x, Y = y, W = w, H = h, Text = "CAPTURE·ME" };
 
-    /// <summary>Plantillas de fábrica por modo: 0 = horizontal con una foto, 1 = vertical con
-    /// cuatro fotos y pie, cualquier otro = tira con cuatro fotos y pie.</summary>
+    /// <summary>Factory templates by mode: 0 = landscape with one photo, 1 = portrait with
+    /// four photos and a caption, any other = a strip with four photos and a caption.</summary>
     public static PrintTemplate Default(int mode) => mode switch
     {
         0 => new PrintTemplate { Width = 1800, Height = 1200,
