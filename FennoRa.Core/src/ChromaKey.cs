@@ -44,9 +44,9 @@ namespace FennoRa
 			int i = 0;
 			for (int p = 0; p < pixels; p++, i += 4)
 			{
-				int r = fg[i], g = fg[i + 1], b = fg[i + 2];
-				int key = blue ? r : g;
-				int other = blue ? Math.Max(b, g) : Math.Max(b, r);
+				int b = fg[i], g = fg[i + 1], r = fg[i + 2];
+				int key = blue ? b : g;
+				int other = blue ? Math.Max(r, g) : Math.Max(r, b);
 				// Example: tolerance 50 gives start 27, and softness 50 gives width 50. A pixel
 				// whose key channel leads the other channels by 77 or more is fully replaced.
 				int screenness = Amount(key - other, start, width);
@@ -57,15 +57,15 @@ namespace FennoRa
 				{
 					// Spill — the bleed onto hair, shoulders and the edge of the subject —
 					// takes on the level of what isn't screen.
-					if (blue) r = other; else g = other;
+					if (blue) b = other; else g = other;
 				}
 
 				// k is the share of the subject and screenness is the share of the backdrop. The
 				// two always sum to 255, so the result stays within a byte.
 				int k = 255 - screenness;
-				output[i + 0] = (byte)((r * k + bg[i + 0] * screenness) / 255);
+				output[i + 0] = (byte)((b * k + bg[i + 0] * screenness) / 255);
 				output[i + 1] = (byte)((g * k + bg[i + 1] * screenness) / 255);
-				output[i + 2] = (byte)((b * k + bg[i + 2] * screenness) / 255);
+				output[i + 2] = (byte)((r * k + bg[i + 2] * screenness) / 255);
 				// The output is always opaque; whatever alpha fg had is dropped.
 				output[i + 3] = 255;
 			}

@@ -13,17 +13,18 @@ public static class PhotoFilters
     /// to choose from remains.</summary>
     public static List<string> Offered(Settings s)
     {
-        var layouts = new[] { "print/Preview - Filter 1", "print/Preview - Filter 2", "print/Preview - Filter 3" }
+        var filters = new[] { "print/Preview - Filter 1", "print/Preview - Filter 2", "print/Preview - Filter 3" }
             // Only what we ship is claimed: filter regions naming other effects
             // keep their template area but get no button.
             .Select(s.Region).Where(r => r.On && All.Contains(r.File)).Select(r => r.File).Distinct().ToList();
         // With no filter region on, nothing is offered at all, not even Colour on its own.
-        return layouts.Count > 0 ? layouts.Prepend(Colour).ToList() : layouts;
+        return filters.Count > 0 ? filters.Prepend(Colour).ToList() : filters;
     }
 
-    // Rounds and clamps to a byte; Rec. 601 luma of a BGRA pixel.
+    // Rounds and clamps to a byte.
     static byte B(double v) => (byte)Math.Clamp(Math.Round(v), 0, 255);
     /// <summary>
+    /// Rec. 601 luma of a BGRA pixel.
     /// Pixels are BGRA: i is blue, i+1 green, i+2 red, and alpha at i+3 is never changed.
     /// </summary>
     static double Luma(byte[] p, int i) => 0.299 * p[i + 2] + 0.587 * p[i + 1] + 0.114 * p[i];

@@ -86,10 +86,10 @@ public static class ScreenLayouts
 
     // The former default backgrounds, kept to recognise an untouched install when the
     // defaults are upgraded: at 1536x864 and at 864x1536.
-    private static readonly (string Key, ScreenRegion Old864, ScreenRegion Old1536)[] OldDefaults =
+    private static readonly (string Key, ScreenRegion OldLandscape, ScreenRegion OldPortrait)[] OldDefaults =
     {
-        ("review/Header", new ScreenRegion(0, 8, 1536, 80), new ScreenRegion(0, 30, 864, 90)),
-        ("result/Header", new ScreenRegion(0, 16, 1536, 80), new ScreenRegion(0, 40, 864, 90)),
+        ("review/Header", new ScreenRegion(0, 8, Width, 80), new ScreenRegion(0, 30, Height, 90)),
+        ("result/Header", new ScreenRegion(0, 16, Width, 80), new ScreenRegion(0, 40, Height, 90)),
     };
 
     /// <summary>The default background set: the landscape one at 1536×864 and the narrow
@@ -157,12 +157,10 @@ public static class ScreenLayouts
         bool portrait = h > w;
         double rw = portrait ? Height : Width, rh = portrait ? Width : Height;
         int count = 0;
-        foreach (var (key, old864, old1536) in OldDefaults)
+        foreach (var (key, oldLandscape, oldPortrait) in OldDefaults)
         {
             if (!layout.TryGetValue(key, out var r)) continue;
-            // Old864 holds the landscape rectangle and Old1536 the portrait one. The names follow
-            // the height of each canvas.
-            var old = portrait ? old1536 : old864;
+            var old = portrait ? oldPortrait : oldLandscape;
             // A region is moved only if all four edges still match the former default scaled to w
             // × h. Any edit by the user leaves it alone.
             if (Near(r.X, old.X * w / rw) && Near(r.Y, old.Y * h / rh)
