@@ -18,8 +18,8 @@ namespace FennoRa
 		/// <summary>
 		/// Checks what a guest typed before the booth accepts it, and explains what's wrong in
 		/// plain words. Returns null when it's usable; otherwise a message to show next to the
-		/// field. Email gets a check that it is actually an address rather than the old "contains
-		/// an @ and a dot". UK numbers are held to the UK mobile plan rather than whatever
+		/// field. Email gets a check that it is actually an address, not just that it "contains
+		/// an @ and a dot". UK numbers are held to the UK mobile plan, not to whatever
 		/// happens to parse.
 		/// <paramref name="normalized"/> is what to store and send — an email address with its
 		/// domain in lower case, a phone number in international form.
@@ -139,9 +139,8 @@ namespace FennoRa
 			}
 
 			// International number: country code plus subscriber number — 8 to 15 digits in all.
-			int n = digits.Length;
 			// The result has no +, and it is rejected if it still begins with 0 after conversion.
-			return n is >= 8 and <= 15 && digits[0] != '0' ? digits : null;
+			return digits.Length is >= 8 and <= 15 && digits[0] != '0' ? digits : null;
 		}
 
 		/// <summary>

@@ -1,9 +1,10 @@
 namespace FennoRa;
 
-/// <summary>Internal simple publish/subscribe.</summary>
+/// <summary>An event on the bus: its type and payload.</summary>
 public readonly record struct BoothEvent(EventType Type, string Payload = "");
 
 /// <summary>
+/// Internal simple publish/subscribe.
 /// Handlers run on the publisher's thread, in subscription order, and an exception stops delivery
 /// to the rest.
 /// </summary>

@@ -337,7 +337,7 @@ public sealed class Session
         };
 }
 /// <summary>
-/// The name and Centre suggest coordinates normalised to the screen. Contains includes the edges,
+/// A rectangle in coordinates normalised to the screen. Contains includes the edges,
 /// so a tap exactly on a border is a hit.
 /// </summary>
 public readonly record struct NRect(float X, float Y, float W, float H)

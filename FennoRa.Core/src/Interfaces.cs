@@ -96,8 +96,8 @@ public interface IRenderSurface
     bool DrawClip(string path, float x, float y, float w, float h);
     void DrawRect(float x, float y, float w, float h, uint rgba);
     /// <summary>
-    /// The radius is named rNorm, unlike the other draw calls, which take separate width and
-    /// height.
+    /// rNorm is the radius as a share of the screen's shorter side; the other draw calls take
+    /// separate width and height.
     /// </summary>
     void DrawDisc(float x, float y, float rNorm, uint rgba);
     /// <summary>

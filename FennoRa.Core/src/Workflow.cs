@@ -91,7 +91,7 @@ public class Workflow
             default:
                 // Past the last screen there is no next state, so the session ends even without
                 // EndWorkflow.
-                return from + 1 < States.Count ? from + 1 : (int?)null;
+                return from + 1 < States.Count ? from + 1 : null;
         }
     }
 
