@@ -269,17 +269,16 @@ public sealed class BoothEngine
         float gap = SW(g, 0.025f);
         w = SW(g, w);
         h = SH(g, h);
-        const float maxW = 0.96f;
         // Shrinks the whole row when it is too wide for 96% of the screen. Three buttons 0.3 wide
         // with 0.025 gaps take 0.95 and keep their size. Four take 1.275 and are scaled by about
         // 0.75.
-        float s = System.Math.Min(1f, maxW / (n * w + (n - 1) * gap));
+        float s = FitScale(n, w, gap);
         w *= s;
         gap *= s;
         // Whatever width is left is split evenly on both sides, so the row is centred.
         float x = (1f - (n * w + (n - 1) * gap)) / 2f;
-        return System.Linq.Enumerable.ToArray(
-            System.Linq.Enumerable.Range(0, n).Select(i => new NRect(x + i * (w + gap), y, w, h)));
+        return Enumerable.Range(0, n)
+            .Select(i => new NRect(x + i * (w + gap), y, w, h)).ToArray();
     }
 
     /// How nearly two layout numbers agree.
@@ -348,7 +347,7 @@ public sealed class BoothEngine
     /// Labels left blank are dropped and at most six fields are kept. FormAnswers is indexed by
     /// this list, so it must be built from the same filter.
     /// </summary>
-    private List<FormField> Fields => settings.FormFields.Where(f => f.Label.Trim() != "").Take(6).ToList();
+    private List<FormField> Fields => settings.FormFields.Where(f => f.Label.Trim() != "").Take(Settings.MaxFormFields).ToList();
     private System.Action formThen;
     private int formEdit = -1;                // which field the keyboard is filling
 
@@ -588,7 +587,7 @@ public sealed class BoothEngine
                 string v = Session.FormAnswers[i];
                 var box = new NRect(x1, y, w, h);
                 // Fields other than email and phone use the email field image.
-                ThemedBox(g, box, f.Kind == "Email" ? "field_email" : f.Kind == "Phone" ? "field_phone" : "field_email",
+                ThemedBox(g, box, f.Kind == "Phone" ? "field_phone" : "field_email",
                     v == "" ? "Tap to type" : v, 32);
                 buttons.Add(new ScreenButton(f.Label, box, () => formEdit = n));
             }
@@ -630,10 +629,10 @@ public sealed class BoothEngine
         {
             string letters = KeyRows[row];
             float start = (1 - (letters.Length * keyW + (letters.Length - 1) * gap)) / 2;
-            for (int i2 = 0; i2 < letters.Length; i2++)
+            for (int j = 0; j < letters.Length; j++)
             {
-                string ch = letters[i2].ToString();
-                KeyButton(g, new NRect(start + i2 * (keyW + gap), gridTop + row * (keyH + SH(g, 0.008f)), keyW, keyH),
+                string ch = letters[j].ToString();
+                KeyButton(g, new NRect(start + j * (keyW + gap), gridTop + row * (keyH + SH(g, 0.008f)), keyW, keyH),
                     ch, Keys?.Key(ch), Slate, 32, () => { if (Session.FormAnswers[i].Length < 80) Session.FormAnswers[i] += ch; });
             }
         }
@@ -770,14 +769,13 @@ public sealed class BoothEngine
                 pic.X + pic.W / 2, pic.Y + pic.H / 2 - SH(g, 0.03f), 44, 0xFFFFFFFF);
             g.DrawText(on ? f + " ✓" : f, cell.X + cell.W / 2, pic.Y + pic.H + SH(g, 0.006f),
                        on ? 26 : 24, 0xFFFFFFFF);
-            var pick = f;
             buttons.Add(new ScreenButton(f, cell, () =>
             {
                 // Ignores a tap while composing, and a tap on the filter already in use, so it
                 // never starts a needless compose.
-                if (Composing || Session.Filter == pick) return;
-                Session.Filter = pick;
-                Emit("FilterSelected", new { filter = pick });
+                if (Composing || Session.Filter == f) return;
+                Session.Filter = f;
+                Emit("FilterSelected", new { filter = f });
                 ComposeFinal();
             }));
         }
@@ -876,16 +874,16 @@ public sealed class BoothEngine
         }
 
         // Each named button knows its own region, which the layout can move.
-        var playReg = Reg("result/Print Button");
+        var printReg = Reg("result/Print Button");
         var emailReg = Reg("result/Email Button");
         var waReg = Reg("result/WhatsApp Button");
         var textReg = Reg("result/Text Button");
         var doneReg = Reg("result/Done Button");
         // The order of this list is the order passed to CloseUp, and its results are read back by
         // the same index.
-        var visible = new[]
+        var resultButtons = new[]
         {
-            (playReg, !Session.IsMotion && settings.PrintingEnabled && svc.Printer != null && playReg.On,
+            (printReg, !Session.IsMotion && settings.PrintingEnabled && svc.Printer != null && printReg.On,
              (System.Action<NRect>)(r =>
                 {
                     int done = Session.PrintCount;
@@ -899,7 +897,7 @@ public sealed class BoothEngine
                         g.DrawText("That didn't print", r.X + r.W / 2, r.Y + r.H * 0.66f - SH(g, 0.012f), 22, 0xFFFFFFFF);
                         buttons.Add(new ScreenButton("Try again", r, RequestPrint));
                     }
-                    else if (done == 0) LayoutButton(g, playReg, r, "Print", Blue, 34, RequestPrint);
+                    else if (done == 0) LayoutButton(g, printReg, r, "Print", Blue, 34, RequestPrint);
                     else if (done < PrintsAllowed)
                     {
                         g.DrawRect(r.X, r.Y, r.W, r.H, Blue);
@@ -925,9 +923,9 @@ public sealed class BoothEngine
             })))
         };
         // Hidden buttons still take part, so the visible ones can close up around their gaps.
-        var lay = CloseUp(visible.Select(v => (R(v.Item1), v.Item2)).ToList());
-        for (int i = 0; i < visible.Length; i++)
-            if (visible[i].Item2) visible[i].Item3(lay[i]);
+        var lay = CloseUp(resultButtons.Select(v => (R(v.Item1), v.Item2)).ToList());
+        for (int i = 0; i < resultButtons.Length; i++)
+            if (resultButtons[i].Item2) resultButtons[i].Item3(lay[i]);
 
         // The QR code is how the guest takes the photo home without typing anywhere.
         var qrReg = Reg("result/QR Code");
@@ -967,10 +965,10 @@ public sealed class BoothEngine
         string label, string doneLabel, uint color, System.Action onTap)
     {
         // Once sent, the button shows who it last went to; at the limit it does nothing.
-        var sent = Session.Sent.LastOrDefault(s => s.Item1 == channel);
-        if (sent.Item2 == null) { LayoutButton(g, reg, r, label, color, 34, onTap); return; }
+        var sent = Session.Sent.LastOrDefault(s => s.Channel == channel);
+        if (sent.To == null) { LayoutButton(g, reg, r, label, color, 34, onTap); return; }
         bool full = AtLimit(channel);
-        string shown = full ? "Limit reached" : Contact.Mask(channel, sent.Item2);
+        string shown = full ? "Limit reached" : Contact.Mask(channel, sent.To);
         g.DrawRect(r.X, r.Y, r.W, r.H, full ? 0x1E293BFFu : Slate);
         g.DrawText(doneLabel, r.X + r.W / 2, r.Y + r.H * 0.3f - SH(g, 0.015f), 30, 0xFFFFFFFF);
         g.DrawText(shown, r.X + r.W / 2, r.Y + r.H * 0.66f - SH(g, 0.012f), 22,
@@ -1080,7 +1078,7 @@ public sealed class BoothEngine
         // The mode's own printer is named, else the general printer, else none.
         string printer = mode >= 0 && mode < settings.PrintProfiles.Length && settings.PrintProfiles[mode].Printer != ""
             ? settings.PrintProfiles[mode].Printer
-            : settings.PrinterName != "" ? settings.PrinterName : "";
+            : settings.PrinterName;
         g.DrawText($"{copiesChosen} print{(copiesChosen == 1 ? "" : "s")}" + (printer != "" ? " on " + printer : ""),
                    cx, y + h + SH(g, 0.03f), 26, 0xFFFFFFFF);
         float bw = SW(g, 0.16f), bh = SH(g, 0.11f), by = tall ? 0.8f : 0.66f, gap = SW(g, 0.02f);
@@ -1199,9 +1197,8 @@ public sealed class BoothEngine
         string name = lastPrinter;
         int rot = lastRotation;
         // Copies are the guest's choice, or the setting with at least one. One more is added
-        // unless ExtraCopy is explicitly false, so an unset value adds it too. With 2 chosen and
-        // the extra on, 3 go to the printer.
-        int copies = (chosen ?? System.Math.Max(1, settings.PrintCopies)) + (settings.ExtraCopy != false ? 1 : 0);
+        // when ExtraCopy is on: with 2 chosen and the extra on, 3 go to the printer.
+        int copies = (chosen ?? System.Math.Max(1, settings.PrintCopies)) + (settings.ExtraCopy ? 1 : 0);
         // The session is captured, so a result arriving after a reset lands on the session that
         // printed. Notices show only while that session is still current.
         var sess = Session;
@@ -1322,7 +1319,7 @@ public sealed class BoothEngine
     private PrintTemplate Template()
     {
         int i = motionTemplate >= 0 ? motionTemplate
-              : ReferenceEquals(active, aiFlow) ? 3
+              : ReferenceEquals(active, aiFlow) ? Settings.AiTemplate
               : System.Array.IndexOf(settings.ModeWorkflows, active);
         // Motion templates come first, AI uses index 3, and the modes use their own index.
         // Anything out of range falls back to template 0.
@@ -1405,12 +1402,12 @@ public sealed class BoothEngine
 
     private void StartGallery()
     {
-        var out_ = svc.Outbox;
+        var outbox = svc.Outbox;
         // The gallery post is tried once per session. A missing link is not tried again.
-        if (!settings.GalleryReady || out_ == null || Session.Id == "" || galleryStarted) return;
+        if (!settings.GalleryReady || outbox == null || Session.Id == "" || galleryStarted) return;
         galleryStarted = true;
         var post = Post();
-        string link = out_.GalleryLink(post);
+        string link = outbox.GalleryLink(post);
         if (link == null) return;
         // The link is known at once, so the code can be shown while the upload runs.
         Session.ShareUrl = link;
@@ -1425,7 +1422,7 @@ public sealed class BoothEngine
         }
         // Publishing runs after the code is shown. The page may not be live yet, which the result
         // screen polls for.
-        out_.Publish(post);
+        outbox.Publish(post);
     }
 
     /// <summary>
@@ -1441,19 +1438,19 @@ public sealed class BoothEngine
         if (!MaySend("Text", to, "Your link is on its way by text")) return;
         Session.Sent.Add(("Text", to));
         // A text carries only the gallery link.
-        Offer(svc.Outbox.Send(Post(), "Text", to, settings.SmsMessage.Replace("{event}", settings.EventName), 5),
+        Offer(svc.Outbox.Send(Post(), "Text", to, settings.SmsMessage.Replace("{event}", settings.EventName), UndoSeconds),
               "Text", "Your link is on its way by text");
     }
 
-    /// Shown while the profile's phone sends are paused.
+    /// Shown while the phone sends are paused.
     const string PhonePausedText = "Texts are paused for a few minutes, so scan the QR code instead";
 
     /// True while phone numbers are being held back for sending too many recently.
     private bool PhonePaused => svc.Outbox?.PhoneSendsPaused(settings.PhoneSendsPerHour) == true;
 
-    /// True once this session has used all the sends the profile allows on a channel.
+    /// True once this session has used all the sends the settings allow on a channel.
     private bool AtLimit(string channel) => settings.SendsPerChannel > 0
-        && Session.Sent.Count(s => s.Item1 == channel) >= settings.SendsPerChannel;
+        && Session.Sent.Count(s => s.Channel == channel) >= settings.SendsPerChannel;
 
     private bool MaySend(string channel, string to, string banner)
     {
@@ -1525,7 +1522,7 @@ public sealed class BoothEngine
         if (!svc.Outbox.Cancel(sess, id))
         { Notice("Too late, it's already on its way", 3000); return; }
         // The undone send no longer counts towards the limit.
-        int last = Session.Sent.FindLastIndex(s => s.Item1 == channel);
+        int last = Session.Sent.FindLastIndex(s => s.Channel == channel);
         if (last >= 0) Session.Sent.RemoveAt(last);
         Notice("Cancelled: nothing was sent", 3000);
         Emit("SendUndone", new { channel });
@@ -1539,12 +1536,12 @@ public sealed class BoothEngine
         Session.Sent.Add(("Email", to));
         if (svc.Outbox != null)
         {
-            Offer(svc.Outbox.Send(Post(), "Email", to, "", 5), "Email", "Your photo is on its way by email");
+            Offer(svc.Outbox.Send(Post(), "Email", to, "", UndoSeconds), "Email", "Your photo is on its way by email");
             return;
         }
         // Without an outbox the share goes straight out. There is no undo, and the result comes
         // back as a notice.
-        var sharing = svc.Sharing; string img = Session.ShareFile(false);     // no profile: direct
+        var sharing = svc.Sharing; string img = Session.ShareFile(false);
         if (sharing == null || img == "") return;
         Notice("Sending…", 15000);
         Task.Run(() => sharing.Email(to, img))
@@ -1562,7 +1559,7 @@ public sealed class BoothEngine
         Session.Sent.Add(("WhatsApp", to));
         if (svc.Outbox != null)
         {
-            Offer(svc.Outbox.Send(Post(), "WhatsApp", to, "", 5), "WhatsApp", "Your photo is on its way to WhatsApp");
+            Offer(svc.Outbox.Send(Post(), "WhatsApp", to, "", UndoSeconds), "WhatsApp", "Your photo is on its way to WhatsApp");
             return;
         }
         var sharing = svc.Sharing; string img = Session.ShareFile(true);
@@ -1690,7 +1687,7 @@ public sealed class BoothEngine
                 drawOnFinal = Session.FinalImage != "";
                 drawOn = drawOnFinal ? Session.FinalImage : Session.RawPhotos.LastOrDefault() ?? "";
                 // The brush starts on the first colour that is switched on.
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < Settings.BrushColors.Length; i++)
                     if (settings.PaletteOn(i)) { brushColor = Settings.BrushColors[i]; break; }
                 break;
         }
@@ -2273,11 +2270,10 @@ public sealed class BoothEngine
         {
             float chipW = System.Math.Min(0.9f, SW(g, 0.5f));
             float chipH = SH(g, 0.055f);
-            string fixedTo = suggestion;
             var chip = new NRect((1 - chipW) / 2, 0.14f + boxH + SH(g, 0.005f), chipW, chipH);
-            ThemedBox(g, chip, "chip_suggestion", "Did you mean " + fixedTo + "?", 26, chip: true);
-            buttons.Add(new ScreenButton("Did you mean " + fixedTo + "?", chip,
-                                         () => emailText = fixedTo));
+            ThemedBox(g, chip, "chip_suggestion", "Did you mean " + suggestion + "?", 26, chip: true);
+            buttons.Add(new ScreenButton("Did you mean " + suggestion + "?", chip,
+                                         () => emailText = suggestion));
         }
 
         // Ten keys to a row, scaled down when the screen is too narrow for them.
@@ -2314,7 +2310,7 @@ public sealed class BoothEngine
             }));
     }
 
-    // The virtual keypad is optimised for this: only digits and +.
+    // The phone number pad: only digits and +.
     private readonly string[] keypadKeys = { "1", "2", "3", "4", "5", "6", "7", "8", "9", "+", "0", "Delete" };
 
     private void RenderKeypad(IRenderSurface g)
@@ -2423,25 +2419,25 @@ public sealed class BoothEngine
             }
         }
 
-        float paletteW = System.Math.Min(0.2f, SW(g, 0.12f));
+        float doneW = System.Math.Min(0.2f, SW(g, 0.12f));
         const float stripX = 0.05f;
-        float rowY = SH(g, 0.085f);
-        float rowY1 = stickers.Count > 0 ? 0.755f : 0.86f;
+        float stripH = SH(g, 0.085f);
+        float stripY = stickers.Count > 0 ? 0.755f : 0.86f;
         const float rightEdge = 0.95f;
-        float stripRight = rightEdge - paletteW - 0.02f;
+        float stripRight = rightEdge - doneW - 0.02f;
         // Only the colours switched on are shown, packed from the left.
         if (brushes)
         {
             // Counts the colours switched on, so the swatches share the width left after room for
             // the edit buttons.
-            int shown = System.Linq.Enumerable.Count(System.Linq.Enumerable.Range(0, 8), settings.PaletteOn);
-            float palette = System.Math.Min(SW(g, 0.07f),
+            int shown = Enumerable.Range(0, Settings.BrushColors.Length).Count(settings.PaletteOn);
+            float swatchW = System.Math.Min(SW(g, 0.07f),
                 (stripRight - stripX - SW(g, 0.3f)) / System.Math.Max(1, shown));
             int slot = 0;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Settings.BrushColors.Length; i++)
             {
                 if (!settings.PaletteOn(i)) continue;
-                var box = new NRect(stripX + slot++ * palette, rowY1, palette * 0.82f, rowY);
+                var box = new NRect(stripX + slot++ * swatchW, stripY, swatchW * 0.82f, stripH);
                 uint c = Settings.BrushColors[i];
                 g.DrawRect(box.X, box.Y, box.W, box.H, c);
                 buttons.Add(new ScreenButton($"Colour {i + 1}", box, () =>
@@ -2450,22 +2446,22 @@ public sealed class BoothEngine
                     selectedMark = -1;
                 }));
                 if (c == brushColor && pendingSticker == null && selectedMark < 0)
-                    g.DrawRect(box.X, rowY1 + rowY + SH(g, 0.004f), box.W, SH(g, 0.01f), 0xFFFFFFFF);
+                    g.DrawRect(box.X, stripY + stripH + SH(g, 0.004f), box.W, SH(g, 0.01f), 0xFFFFFFFF);
             }
         }
-        float w1 = SW(g, 0.09f);
+        float editW = SW(g, 0.09f);
         if (selectedMark >= 0 && selectedMark < marks.Count)
         {
             int k = selectedMark;
-            Button(g, new NRect(stripRight - 3 * w1 - 2 * SW(g, 0.01f), rowY1, w1, rowY), "Smaller", Slate, 22,
+            Button(g, new NRect(stripRight - 3 * editW - 2 * SW(g, 0.01f), stripY, editW, stripH), "Smaller", Slate, 22,
                    () => marks[k] = marks[k] with { Size = System.Math.Max(0.06f, marks[k].Size * 0.85f) });
-            Button(g, new NRect(stripRight - 2 * w1 - SW(g, 0.01f), rowY1, w1, rowY), "Bigger", Slate, 22,
+            Button(g, new NRect(stripRight - 2 * editW - SW(g, 0.01f), stripY, editW, stripH), "Bigger", Slate, 22,
                    () => marks[k] = marks[k] with { Size = System.Math.Min(1.2f, marks[k].Size * 1.18f) });
-            Button(g, new NRect(stripRight - w1, rowY1, w1, rowY), "Remove", Red, 22,
+            Button(g, new NRect(stripRight - editW, stripY, editW, stripH), "Remove", Red, 22,
                    () => { marks.RemoveAt(k); selectedMark = -1; });
         }
         else if (marks.Count > 0)
-            Button(g, new NRect(stripRight - w1, rowY1, w1, rowY), "Clear", Slate, 22,
+            Button(g, new NRect(stripRight - editW, stripY, editW, stripH), "Clear", Slate, 22,
                    () => { marks = new(); selectedMark = -1; });
         // One row of stickers.
         if (stickers.Count > 0)
@@ -2486,7 +2482,7 @@ public sealed class BoothEngine
                 }));
             }
         }
-        Button(g, new NRect(0.95f - paletteW, stickers.Count > 0 ? 0.875f : rowY1, paletteW, SH(g, 0.1f)), "Done", Green, 30,
+        Button(g, new NRect(rightEdge - doneW, stickers.Count > 0 ? 0.875f : stripY, doneW, SH(g, 0.1f)), "Done", Green, 30,
                FinishDrawing);
 
         // Pressing on a sticker and dragging moves it. Pressing empty space puts down

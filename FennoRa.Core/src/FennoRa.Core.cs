@@ -308,7 +308,7 @@ public sealed class Session
     /// Each entry records one delivery as (what was sent, where it went), so the same file can
     /// appear once for each recipient.
     /// </summary>
-    public List<(string What, string To)> Sent = new();   // what this session actually sent, and to whom
+    public List<(string Channel, string To)> Sent = new();   // what this session actually sent, and to whom
 
     public string Filter = "Colour";
     /// <summary>
