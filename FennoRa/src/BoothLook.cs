@@ -236,7 +236,7 @@ internal static class BoothLook
         {
             // A nearly opaque dark sheet stands in for the filter overlay sitting above the live
             // view.
-            canvas.Children.Add(new System.Windows.Shapes.Rectangle { Width = baseW, Height = baseH, Fill = Rgba(0x0F172AF2) });
+            canvas.Children.Add(new Rectangle { Width = baseW, Height = baseH, Fill = Rgba(0x0F172AF2) });
             (double X, double Y, double W, double H)[] slots = ratio > 1
                 ? [(0.15, 0.14, 0.7, 0.3), (0.15, 0.48, 0.7, 0.3)]
                 : [(0.08, 0.17, 0.39, 0.58), (0.53, 0.17, 0.39, 0.58)];
@@ -255,7 +255,7 @@ internal static class BoothLook
                 // Width and height are taken from a 16:9 design: on a 1920x1080 layout the button
                 // is 307 by 108, and in portrait the width stays at 0.16 of the height-derived
                 // value while the height shrinks by the aspect.
-                double cbw = 0.16 * baseW * 1.7777777777777777 / Math.Max(baseW / baseH, 1), cbh = 0.10 * baseH * Math.Min(baseW / baseH, 1);
+                double cbw = 0.16 * baseW * (16.0 / 9) / Math.Max(baseW / baseH, 1), cbh = 0.10 * baseH * Math.Min(baseW / baseH, 1);
                 Add(PlainButton("Cancel", Slate, 32, px), (baseW - cbw) / 2, (ratio > 1 ? 0.84 : 0.83) * baseH, cbw, cbh);
             }
             return new Viewbox { Stretch = Stretch.Fill, Child = canvas };

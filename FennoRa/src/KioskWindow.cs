@@ -431,8 +431,8 @@ internal sealed class KioskWindow : Window
                else if (drawStep == 18)
                {
                   Snap("kiosk_decorate_done.png");
-                  var ms = Engine.Marks;
-                  Program.Log($"selftest: decorated: {ms.Count(m => m.Sticker != "")} sticker(s) at " + string.Join(" ", ms.Where(m => m.Sticker != "").Select(m => $"({m.U:0.00},{m.V:0.00}) size {m.Size:0.00}")) + $", {ms.Count(m => m.Sticker == "")} brush dot(s)");
+                  var marks = Engine.Marks;
+                  Program.Log($"selftest: decorated: {marks.Count(m => m.Sticker != "")} sticker(s) at " + string.Join(" ", marks.Where(m => m.Sticker != "").Select(m => $"({m.U:0.00},{m.V:0.00}) size {m.Size:0.00}")) + $", {marks.Count(m => m.Sticker == "")} brush dot(s)");
                   Tap("Done");   // ...and Done
                }
                break;
@@ -441,8 +441,7 @@ internal sealed class KioskWindow : Window
       // After Done, once the decorate screen is gone: the print and the marks kept for it.
       if (drawStep > 17 && !drawChecked)
       {
-         bool ok = state?.Feature != FeatureType.Signature;
-         if (ok)
+         if (state?.Feature != FeatureType.Signature)
          {
             drawChecked = true;
             Program.Log($"selftest: after Done: print {Path.GetFileName(Engine.Session.FinalImage)}, {Engine.Session.FinalMarks.Count} mark(s) kept for any print made again");
@@ -483,65 +482,65 @@ internal sealed class KioskWindow : Window
          {
             Snap("kiosk_motion_result_b.png");
             var s = Engine.Session;
-            int giffFrames = -1;
+            int gifFrames = -1;
             try
             {
                // A missing GIF leaves the frame count at -1, and FileKb also gives -1 for a
                // missing file.
                if (s.MotionGif != "") using (var gs = File.OpenRead(s.MotionGif))
-                  giffFrames = new GifBitmapDecoder(gs, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames.Count;
+                  gifFrames = new GifBitmapDecoder(gs, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames.Count;
             }
             catch (Exception e) { Program.Log("selftest: gif unreadable: " + e.Message); }
             Program.Log($"selftest: motion {(s.Boomerang ? "boomerang" : "GIF")}: {s.MotionFrames.Count} frames; " +
-               $"GIF {FileKb(s.MotionGif)} KB, {giffFrames} frames; MP4 {FileKb(s.MotionVideo)} KB; print {(s.FinalImage != "" ? Path.GetFileName(s.FinalImage) : "none")}; buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}");
+               $"GIF {FileKb(s.MotionGif)} KB, {gifFrames} frames; MP4 {FileKb(s.MotionVideo)} KB; print {(s.FinalImage != "" ? Path.GetFileName(s.FinalImage) : "none")}; buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}");
             Close();
          }
       }
       // AI photo flow: pick a tile, take the photo, retake it, then send by
       // WhatsApp with consent and a number.
-      if (state?.Feature == FeatureType.AiPicker && age > 1200 && ai == 0)
+      if (state?.Feature == FeatureType.AiPicker && age > 1200 && aiStep == 0)
       {
          Snap("kiosk_ai_picker.png");
          var tile = Engine.Buttons.FirstOrDefault(b => b.Label is not "‹ Back" and not "Surprise me" and not "More ›");
          Program.Log($"selftest: AI picker offers {Engine.Buttons.Count(b => b.Label is not "‹ Back" and not "More ›")} tile(s); picking {tile?.Label}");
          if (tile is not null) Tap(tile.Label);
-         // ai moves 0 → 1 → 2 → 20 → 3..7 through picker, photo, retake and the send steps.
-         ai = 1; aiAt = now;
+         // aiStep moves 0 → 1 → 2 → 20 → 3..7 through picker, photo, retake and the send steps.
+         aiStep = 1; aiAt = now;
       }
-      else if (state?.Feature == FeatureType.AiPicker && ai == 1 && now - aiAt > 400)
+      else if (state?.Feature == FeatureType.AiPicker && aiStep == 1 && now - aiAt > 400)
       {
          Snap("kiosk_ai_picked.png");
          Tap("Take my photo");
-         ai = 2;
+         aiStep = 2;
       }
-      if (state?.Feature == FeatureType.AiSend && ai == 2 && age > 1200)
+      if (state?.Feature == FeatureType.AiSend && aiStep == 2 && age > 1200)
       {
          // Retake the photo once to exercise the retake path.
          Program.Log($"selftest: AI send screen; retaking {Path.GetFileName(Engine.Session.RawPhotos.LastOrDefault() ?? "(no photo)")}");
          Tap("Retake");
-         ai = 20;
+         aiStep = 20;
       }
-      else if (state?.Feature == FeatureType.AiSend && ai == 20 && age > 1200)
+      else if (state?.Feature == FeatureType.AiSend && aiStep == 20 && age > 1200)
       {
          Snap("kiosk_ai_send.png");
          Program.Log($"selftest: AI send buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}; {Engine.Session.RawPhotos.Count} photo(s)");
          Tap("WhatsApp");
-         ai = 3; aiAt = now;
+         aiStep = 3; aiAt = now;
       }
-      else if (ai is >= 3 and < 7 && now - aiAt > 400)
+      else if (aiStep is >= 3 and < 7 && now - aiAt > 400)
       {
          aiAt = now;
-         if (ai == 3 && Engine.Buttons.Any(b => b.Label == "I agree")) Tap("I agree");
+         if (aiStep == 3 && Engine.Buttons.Any(b => b.Label == "I agree")) Tap("I agree");
          // The same digits are tapped in the gallery and WhatsApp checks.
-         if (ai == 4) foreach (char c in "07700900123") Tap(c.ToString());
-         if (ai == 5) Tap("Send");
-         if (ai == 6)
+         if (aiStep == 4) foreach (char c in "07700900123") Tap(c.ToString());
+         if (aiStep == 5) Tap("Send");
+         if (aiStep == 6)
          {
             Snap("kiosk_ai_sent.png");
             Program.Log($"selftest: AI flow reached '{state?.Name}'; buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}");
             Close();
          }
-         ai++;
+         aiStep++;
       }
       // The result screen just after it appears
       if (state?.Feature == FeatureType.ShareMenu && age > 120 && age < 300) Snap("kiosk_result_reveal.png");
@@ -555,21 +554,21 @@ internal sealed class KioskWindow : Window
       if (state?.Name?.StartsWith("Countdown") == true && surface.PositionMs > 3350) Snap("kiosk_countdown_end.png");
       // Filters check (--filters): tap Sepia on the review screen and see what it
       // does to the print.
-      if (FiltersTest && state?.Feature == FeatureType.ReviewTemplate && reviews == 0 && ft < 2)
+      if (FiltersTest && state?.Feature == FeatureType.ReviewTemplate && reviews == 0 && filterStep < 2)
       {
-         if (ft == 0 && age > 1500 && Engine.Buttons.Any(b => b.Label == "Sepia"))
+         if (filterStep == 0 && age > 1500 && Engine.Buttons.Any(b => b.Label == "Sepia"))
          {
             Snap("kiosk_review_filters_before.png");
             Program.Log($"selftest: review filter buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}; print {Path.GetFileName(Engine.Session.FinalImage)}");
             Tap("Sepia");
-            ft = 1; ftAt = now;
+            filterStep = 1; filterAt = now;
             return;
          }
-         if (ft == 1 && now - ftAt > 2500)
+         if (filterStep == 1 && now - filterAt > 2500)
          {
             Snap("kiosk_review_filters.png");
             Program.Log($"selftest: after tapping Sepia: filter {Engine.Session.Filter}, print {Path.GetFileName(Engine.Session.FinalImage)}; buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}");
-            ft = 2;
+            filterStep = 2;
          }
          return;
       }
@@ -593,199 +592,199 @@ internal sealed class KioskWindow : Window
       if (GalleryTest && state?.Feature == FeatureType.ShareMenu && age > 1000 && age < 1300) Snap("kiosk_gallery_hint.png");
       // Gallery check: "Text me" on the result screen, consent, a number and Send.
       if (GalleryTest
-         && state?.Feature == FeatureType.ShareMenu && gt == 0 && age > 4600 && Engine.Session.QrImage != "")
+         && state?.Feature == FeatureType.ShareMenu && galleryStep == 0 && age > 4600 && Engine.Session.QrImage != "")
       {
          if (Engine.Buttons.Any(b => b.Label == "Text me"))
          {
             Snap("kiosk_gallery_result.png");
             Program.Log($"selftest: gallery link {Engine.Session.ShareUrl}; buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}");
             Tap("Text me");
-            gt = 1; gtAt = now;
+            galleryStep = 1; galleryAt = now;
          }
       }
-      else if (gt is > 0 and < 6 && now - gtAt > 500)
+      else if (galleryStep is > 0 and < 6 && now - galleryAt > 500)
       {
-         gtAt = now;
-         if (gt == 1 && Engine.Buttons.Any(b => b.Label == "I agree")) Tap("I agree");
-         if (gt == 2) { foreach (char c in "07700900123") Tap(c.ToString()); Snap("kiosk_gallery_keypad.png"); }
-         if (gt == 3) Tap("Send");
-         if (gt == 5) { Snap("kiosk_gallery_sent.png"); Program.Log($"selftest: gallery text flow done; buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}"); Close(); }
-         gt++;
+         galleryAt = now;
+         if (galleryStep == 1 && Engine.Buttons.Any(b => b.Label == "I agree")) Tap("I agree");
+         if (galleryStep == 2) { foreach (char c in "07700900123") Tap(c.ToString()); Snap("kiosk_gallery_keypad.png"); }
+         if (galleryStep == 3) Tap("Send");
+         if (galleryStep == 5) { Snap("kiosk_gallery_sent.png"); Program.Log($"selftest: gallery text flow done; buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}"); Close(); }
+         galleryStep++;
       }
       // Printing check (--fake-printer=): print from the result screen, with the
       // style and copies pickers when asked for (--print-style, --copies), and
       // follow the print through to the thanks screen and back to attract.
-      if (FakePrinterTest is not null && (pt > 0 || (state?.Feature == FeatureType.ShareMenu && age > 1500)))
+      if (FakePrinterTest is not null && (printStep > 0 || (state?.Feature == FeatureType.ShareMenu && age > 1500)))
       {
-         if (pt == 0)
+         if (printStep == 0)
          {
             Program.Log($"selftest: print button '{PrintLabel()}'; longest frame while composing {longestBusyFrame:0} ms");
             longestBusyFrame = 0;
             testSession = Engine.Session.Id;
             Tap("Print");
-            // pt is a step code: 40s for print style, 30s and 301–304 for copies, 1–6 for the
+            // printStep is a step code: 40s for print style, 30s and 301–304 for copies, 1–6 for the
             // print, 21 and 22 for a reprint and a resend.
-            pt = PrintStyleTest ? 40 : CopiesTest ? 30 : 1; ptAt = now;
+            printStep = PrintStyleTest ? 40 : CopiesTest ? 30 : 1; printAt = now;
          }
          // Print style screen: tap Black & white.
-         else if (pt == 40 && now - ptAt > 400 && PicksLabel("Black & white") is not null)
+         else if (printStep == 40 && now - printAt > 400 && ButtonStartingWith("Black & white") is not null)
          {
             Snap("kiosk_print_style.png");
-            Program.Log($"selftest: print style screen after {now - ptAt:0} ms: {string.Join(", ", Engine.Buttons.Select(b => b.Label))}; tapping Black & white");
-            Tap("Black & white"); pt = 41; ptAt = now;
+            Program.Log($"selftest: print style screen after {now - printAt:0} ms: {string.Join(", ", Engine.Buttons.Select(b => b.Label))}; tapping Black & white");
+            Tap("Black & white"); printStep = 41; printAt = now;
          }
-         else if (pt == 41 && now - ptAt > 150)
+         else if (printStep == 41 && now - printAt > 150)
          {
-            Program.Log($"selftest: after Black & white: filter '{Engine.Session.Filter}', print {Path.GetFileName(Engine.Session.FinalImage)}, style screen {(PicksLabel("Black & white") is null ? "closed" : "STILL OPEN")}, copies screen {(PicksLabel("Print 1") is not null ? "next" : "off")}");
-            if (PicksLabel("Print 1") is not null) { Snap("kiosk_style_then_copies.png"); Tap("Print 1"); }
-            pt = 1; ptAt = now;
+            Program.Log($"selftest: after Black & white: filter '{Engine.Session.Filter}', print {Path.GetFileName(Engine.Session.FinalImage)}, style screen {(ButtonStartingWith("Black & white") is null ? "closed" : "STILL OPEN")}, copies screen {(ButtonStartingWith("Print 1") is not null ? "next" : "off")}");
+            if (ButtonStartingWith("Print 1") is not null) { Snap("kiosk_style_then_copies.png"); Tap("Print 1"); }
+            printStep = 1; printAt = now;
          }
          // Copies: three + presses, then one −, then Cancel.
-         else if (pt == 30 && now - ptAt > 500)
+         else if (printStep == 30 && now - printAt > 500)
          {
-            Snap("kiosk_copies.png"); Tap("+"); pt = 301; ptAt = now;
+            Snap("kiosk_copies.png"); Tap("+"); printStep = 301; printAt = now;
          }
-         else if (pt is 301 or 302 && now - ptAt > 200) { Tap("+"); pt++; ptAt = now; }
-         else if (pt == 303 && now - ptAt > 200)
+         else if (printStep is 301 or 302 && now - printAt > 200) { Tap("+"); printStep++; printAt = now; }
+         else if (printStep == 303 && now - printAt > 200)
          {
             // The label after three presses shows the count the picker allowed.
-            copiesCapped = PicksLabel("Print ")?.Label ?? "(none)";
+            copiesCapped = ButtonStartingWith("Print ")?.Label ?? "(none)";
             Tap("−");
-            pt = 304; ptAt = now;
+            printStep = 304; printAt = now;
          }
-         else if (pt == 304 && now - ptAt > 200)
+         else if (printStep == 304 && now - printAt > 200)
          {
-            Program.Log($"selftest: copies picker: three + -> '{copiesCapped}', then − -> '{PicksLabel("Print ")?.Label}'; tapping Cancel");
-            Tap("Cancel"); pt = 31; ptAt = now;
+            Program.Log($"selftest: copies picker: three + -> '{copiesCapped}', then − -> '{ButtonStartingWith("Print ")?.Label}'; tapping Cancel");
+            Tap("Cancel"); printStep = 31; printAt = now;
          }
-         else if (pt == 31 && now - ptAt > 400)
+         else if (printStep == 31 && now - printAt > 400)
          {
-            Program.Log($"selftest: after Cancel: picker {(PicksLabel("Cancel") == null ? "closed" : "STILL OPEN")}, printing {Engine.Session.Printing}, prints {Engine.Session.PrintCount}");
-            Tap("Print"); pt = 32; ptAt = now;
+            Program.Log($"selftest: after Cancel: picker {(ButtonStartingWith("Cancel") == null ? "closed" : "STILL OPEN")}, printing {Engine.Session.Printing}, prints {Engine.Session.PrintCount}");
+            Tap("Print"); printStep = 32; printAt = now;
          }
-         else if (pt == 32 && now - ptAt > 400) { Tap("+"); pt = 33; ptAt = now; }
-         else if (pt == 33 && now - ptAt > 200) { Tap("Print 2"); longestBusyFrame = 0; pt = 1; ptAt = now; }
-         else if (pt == 1 && now - ptAt > 300)
+         else if (printStep == 32 && now - printAt > 400) { Tap("+"); printStep = 33; printAt = now; }
+         else if (printStep == 33 && now - printAt > 200) { Tap("Print 2"); longestBusyFrame = 0; printStep = 1; printAt = now; }
+         else if (printStep == 1 && now - printAt > 300)
          {
             // The screen while printing
             Snap("kiosk_printing.png");
             Program.Log($"selftest: during print '{PrintLabel()}'");
-            pt = 2;
+            printStep = 2;
          }
-         else if (pt == 2 && now - ptAt > 1800 && PicksLabel("Try again") != null)
+         else if (printStep == 2 && now - printAt > 1800 && ButtonStartingWith("Try again") != null)
          {
             // Not queued: the screen offers Try again
             Snap("kiosk_print_try_again.png");
             Program.Log($"selftest: print not queued: '{PrintLabel()}' / buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}; tapping Try again");
             Tap("Try again");
-            pt = 22; ptAt = now;
+            printStep = 22; printAt = now;
          }
-         else if (pt == 22 && now - ptAt > 1800)
+         else if (printStep == 22 && now - printAt > 1800)
          {
             // After the resend: log and clear the operator alert
             string alert = BoothEngine.AlertFile(settings);
             Program.Log($"selftest: after Try again '{PrintLabel()}'; operator alert: {(File.Exists(alert) ? File.ReadAllText(alert) : "none")}");
             if (File.Exists(alert)) File.Delete(alert);
-            pt = 3; ptAt = now;
+            printStep = 3; printAt = now;
          }
-         else if (pt == 2 && now - ptAt > 1800)
+         else if (printStep == 2 && now - printAt > 1800)
          {
             Snap($"kiosk_print_{FakePrinterTest}.png");
             string alert = BoothEngine.AlertFile(settings);
             Program.Log($"selftest: after print '{PrintLabel()}'; longest frame while printing {longestBusyFrame:0} ms; operator alert: {(File.Exists(alert) ? File.ReadAllText(alert) : "none")}");
             if (File.Exists(alert)) File.Delete(alert);
             // How far Done sits from Print
-            var pr = PicksLabel("Print"); var dn = PicksLabel("Done");
+            var pr = ButtonStartingWith("Print"); var dn = ButtonStartingWith("Done");
             // Rect values are fractions of the width, so ×100 gives a percentage.
             if (pr != null && dn != null) Program.Log($"selftest: result buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}; gap Print→Done {(dn.Rect.X - pr.Rect.X - pr.Rect.W) * 100f:0.0}% of width");
             // If another copy is offered, print one more
-            if (PicksLabel("Print another") != null)
+            if (ButtonStartingWith("Print another") != null)
             {
                Snap("kiosk_print_another.png");
-               Tap("Print another"); pt = 21; ptAt = now;
+               Tap("Print another"); printStep = 21; printAt = now;
             }
-            else { pt = 3; ptAt = now; }
+            else { printStep = 3; printAt = now; }
          }
-         else if (pt == 21 && PicksLabel("Print 1") != null) Tap("Print 1");  // the copies picker opened again
-         else if (pt == 21 && now - ptAt > 2400)
+         else if (printStep == 21 && ButtonStartingWith("Print 1") != null) Tap("Print 1");  // the copies picker opened again
+         else if (printStep == 21 && now - printAt > 2400)
          {
             // After the second print: whether a third is still offered
-            Program.Log($"selftest: after the second print '{PrintLabel()}' (a third tap: {(PicksLabel("Print another") == null ? "not offered" : "STILL OFFERED")})");
-            pt = 3; ptAt = now;
+            Program.Log($"selftest: after the second print '{PrintLabel()}' (a third tap: {(ButtonStartingWith("Print another") == null ? "not offered" : "STILL OFFERED")})");
+            printStep = 3; printAt = now;
          }
-         else if (pt == 3 && PicksLabel("I'm still here") is { } staying)
+         else if (printStep == 3 && ButtonStartingWith("I'm still here") is not null)
          {
             // Left alone on the result screen: tap I'm still here
             Snap("kiosk_still_there.png");
-            Program.Log($"selftest: 'Still there?' after {(now - ptAt) / 1000:0.0} s without a tap; tapping I'm still here");
-            Tap("I'm still here"); pt = 4; ptAt = now;
+            Program.Log($"selftest: 'Still there?' after {(now - printAt) / 1000:0.0} s without a tap; tapping I'm still here");
+            Tap("I'm still here"); printStep = 4; printAt = now;
          }
-         else if (pt == 4 && now - ptAt > 600)
+         else if (printStep == 4 && now - printAt > 600)
          {
-            Program.Log($"selftest: kept the session: on '{state?.Name}', warning {(PicksLabel("I'm still here") == null ? "gone" : "STILL SHOWING")}; tapping Done");
-            Tap("Done"); pt = 5; ptAt = now;
+            Program.Log($"selftest: kept the session: on '{state?.Name}', warning {(ButtonStartingWith("I'm still here") == null ? "gone" : "STILL SHOWING")}; tapping Done");
+            Tap("Done"); printStep = 5; printAt = now;
          }
-         else if (pt == 5 && now - ptAt > 700) { Snap("kiosk_thanks.png"); Program.Log($"selftest: thanks screen, buttons: {Engine.Buttons.Count}"); pt = 6; }
-         else if (pt == 6 && Engine.Phase == EnginePhase.Idle) { Program.Log($"selftest: back to attract {(now - ptAt) / 1000:0.0} s after Done"); LogEvents(testSession); Close(); }
+         else if (printStep == 5 && now - printAt > 700) { Snap("kiosk_thanks.png"); Program.Log($"selftest: thanks screen, buttons: {Engine.Buttons.Count}"); printStep = 6; }
+         else if (printStep == 6 && Engine.Phase == EnginePhase.Idle) { Program.Log($"selftest: back to attract {(now - printAt) / 1000:0.0} s after Done"); LogEvents(testSession); Close(); }
          // The printing check takes over the rest of the flow; the WhatsApp steps below never run
          // with a fake printer, nor does the timeout at the end. A step that waits 90 s for its
          // button (no still-here prompt) ends the run instead.
-         if (now - ptAt > 90000) { Program.Log($"selftest: timed out in {state?.Name}"); Close(); }
+         if (now - printAt > 90000) { Program.Log($"selftest: timed out in {state?.Name}"); Close(); }
          return;
       }
-      // wa steps go 1 to 13, one every 400 ms; the check closes early at 4 without --keyboard, at
+      // whatsAppStep steps go 1 to 13, one every 400 ms; the check closes early at 4 without --keyboard, at
       // 9 without --limit.
-      if (state?.Feature == FeatureType.ShareMenu && age > 1500 && wa == 0 && MotionTest is null && !GalleryTest)
+      if (state?.Feature == FeatureType.ShareMenu && age > 1500 && whatsAppStep == 0 && MotionTest is null && !GalleryTest)
       {
          Snap("kiosk_result.png");
          Program.Log($"selftest: reached result screen; buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}");
-         if (Engine.Buttons.Any(b => b.Label == "WhatsApp")) { Tap("WhatsApp"); wa = 1; waAt = now; }
+         if (Engine.Buttons.Any(b => b.Label == "WhatsApp")) { Tap("WhatsApp"); whatsAppStep = 1; whatsAppAt = now; }
          else Close();
       }
-      else if (wa > 0 && now - waAt > 400)
+      else if (whatsAppStep > 0 && now - whatsAppAt > 400)
       {
-         waAt = now;
+         whatsAppAt = now;
          // With texts paused (--phone-paused), WhatsApp must open neither the
          // consent screen nor the keypad.
-         if (wa == 1 && Environment.GetCommandLineArgs().Contains("--phone-paused"))
+         if (whatsAppStep == 1 && Environment.GetCommandLineArgs().Contains("--phone-paused"))
          {
             Snap("kiosk_phone_paused.png");
             Program.Log($"selftest: WhatsApp with texts paused opened {(Engine.Buttons.Any(b => b.Label is "I agree" or "0") ? "the consent or keypad (wrong)" : "nothing (banner only)")}");
             Close();
             return;
          }
-         if (wa == 1 && Engine.Buttons.Any(b => b.Label == "I agree")) { Snap("kiosk_whatsapp_consent.png"); Tap("I agree"); }
-         if (wa == 2) foreach (char c in "07700900123") Tap(c.ToString());
-         if (wa == 3) { Snap("kiosk_whatsapp_keypad.png"); Program.Log($"selftest: keypad buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}"); Tap("Cancel"); }
-         if (wa == 4)
+         if (whatsAppStep == 1 && Engine.Buttons.Any(b => b.Label == "I agree")) { Snap("kiosk_whatsapp_consent.png"); Tap("I agree"); }
+         if (whatsAppStep == 2) foreach (char c in "07700900123") Tap(c.ToString());
+         if (whatsAppStep == 3) { Snap("kiosk_whatsapp_keypad.png"); Program.Log($"selftest: keypad buttons {string.Join(", ", Engine.Buttons.Select(b => b.Label))}"); Tap("Cancel"); }
+         if (whatsAppStep == 4)
          {
             Snap("kiosk_whatsapp_cancelled.png");
             if (KeyboardTest is null) Close();
             else Tap("Email");   // the keyboard check carries on from here
          }
-         if (wa == 5) foreach (char c in "name@gmial.com") Tap(c.ToString());
+         if (whatsAppStep == 5) foreach (char c in "name@gmial.com") Tap(c.ToString());
          // The keyboard check: its keys and the spelling suggestion
-         if (wa == 6)
+         if (whatsAppStep == 6)
          {
             Snap($"kiosk_keyboard_{KeyboardTest}.png");
             Program.Log($"selftest: keyboard buttons {string.Join(", ", Engine.Buttons.Take(6).Select(b => b.Label))}… {string.Join(", ", Engine.Buttons.TakeLast(5).Select(b => b.Label))}");
             Tap("Did you mean name@gmail.com?");
          }
-         if (wa == 7) Tap("Send");
-         if (wa == 8) { Snap("kiosk_sent_undo.png"); Program.Log($"selftest: after Send: {string.Join(", ", Engine.Buttons.Select(b => b.Label))}"); Tap("Undo"); }
-         if (wa == 9) { Snap("kiosk_undone.png"); Program.Log($"selftest: after Undo: {string.Join(", ", Engine.Buttons.Select(b => b.Label))}"); if (LimitTest) Tap("Email"); else Close(); }
-         if (wa == 10) foreach (char c in "a@b.com") Tap(c.ToString());
-         if (wa == 11) Tap("Send");
+         if (whatsAppStep == 7) Tap("Send");
+         if (whatsAppStep == 8) { Snap("kiosk_sent_undo.png"); Program.Log($"selftest: after Send: {string.Join(", ", Engine.Buttons.Select(b => b.Label))}"); Tap("Undo"); }
+         if (whatsAppStep == 9) { Snap("kiosk_undone.png"); Program.Log($"selftest: after Undo: {string.Join(", ", Engine.Buttons.Select(b => b.Label))}"); if (LimitTest) Tap("Email"); else Close(); }
+         if (whatsAppStep == 10) foreach (char c in "a@b.com") Tap(c.ToString());
+         if (whatsAppStep == 11) Tap("Send");
          // The limit notice: tap its button, which must not open the keyboard
-         if (wa == 12)
+         if (whatsAppStep == 12)
          {
             Snap("kiosk_limit.png");
-            var qr = Engine.Buttons.FirstOrDefault(b => b.Label.Contains("Limit reached"));
+            var limitButton = Engine.Buttons.FirstOrDefault(b => b.Label.Contains("Limit reached"));
             Program.Log($"selftest: after the limit: {string.Join(", ", Engine.Buttons.Select(b => b.Label))}");
-            if (qr is not null) Tap(qr.Label);
+            if (limitButton is not null) Tap(limitButton.Label);
          }
-         if (wa == 13) { Program.Log($"selftest: tapping the limit button opened the keyboard: {(Engine.Buttons.Any(b => b.Label == "q") ? "YES (wrong)" : "no")}"); LogEvents(Engine.Session.Id); Close(); }
-         wa++;
+         if (whatsAppStep == 13) { Program.Log($"selftest: tapping the limit button opened the keyboard: {(Engine.Buttons.Any(b => b.Label == "q") ? "YES (wrong)" : "no")}"); LogEvents(Engine.Session.Id); Close(); }
+         whatsAppStep++;
       }
       // Whatever state is reached, a run ends after 90 s.
       if (now > 90000) { Program.Log($"selftest: timed out in {state?.Name}"); Close(); }
@@ -798,8 +797,8 @@ internal sealed class KioskWindow : Window
    private FeatureType? lastFeature;
    private int reviews;
    private int clipLoops;
-   private int wa, ai;
-   private double waAt, aiAt;
+   private int whatsAppStep, aiStep;
+   private double whatsAppAt, aiAt;
    private bool greenChecked;
    private double bgSeenAt;
    private double formAt;
@@ -807,13 +806,13 @@ internal sealed class KioskWindow : Window
    private int drawStep;
    private bool formChecked, drawChecked;
    private double drawAt;
-   private int gt, pt;
-   private double gtAt, ptAt;
+   private int galleryStep, printStep;
+   private double galleryAt, printAt;
    private double longestBusyFrame;
    private string testSession = "";
    private string copiesCapped = "";
-   private int ft;
-   private double ftAt;
+   private int filterStep;
+   private double filterAt;
 
    private void Snap(string name)
    {
@@ -840,8 +839,8 @@ internal sealed class KioskWindow : Window
    /// This matches by label prefix, so "Print" also finds "Print another" or "Print 2" if one comes
    /// first.
    /// </summary>
-   private ScreenButton? PicksLabel(string start) => Engine.Buttons.FirstOrDefault(b => b.Label.StartsWith(start));
+   private ScreenButton? ButtonStartingWith(string start) => Engine.Buttons.FirstOrDefault(b => b.Label.StartsWith(start));
    // The label of the first Print button.
-   private string PrintLabel() => PicksLabel("Print")?.Label ?? "(no print button)";
+   private string PrintLabel() => ButtonStartingWith("Print")?.Label ?? "(no print button)";
 
 }

@@ -51,12 +51,12 @@ internal sealed class MotionEncoder : IMotion
     private static async Task<bool> Mp4(List<string> frames, int frameMs, string outPath)
     {
         var composition = new Windows.Media.Editing.MediaComposition();
-        var made = new Dictionary<string, Windows.Storage.StorageFile?>();
+        var storageFiles = new Dictionary<string, Windows.Storage.StorageFile?>();
         foreach (var p in frames)
         {
             // Repeated paths reuse one StorageFile, so each image is resolved only once.
-            if (!made.TryGetValue(p, out var sf))
-                made[p] = sf = await Windows.Storage.StorageFile.GetFileFromPathAsync(Path.GetFullPath(p));
+            if (!storageFiles.TryGetValue(p, out var sf))
+                storageFiles[p] = sf = await Windows.Storage.StorageFile.GetFileFromPathAsync(Path.GetFullPath(p));
             composition.Clips.Add(await Windows.Media.Editing.MediaClip.CreateFromImageFileAsync(sf!,
                 TimeSpan.FromMilliseconds(frameMs)));
         }

@@ -26,13 +26,13 @@ internal sealed class SlideshowWindow : Window
         if (Current != null) return Current;
         // initiallyOwned: true, so the creating thread holds it for the window's life. The Closed
         // handler releases it on that same UI thread.
-        var one = new Mutex(true, @"Local\FennoRa.Slideshow", out var created);
+        var mutex = new Mutex(true, @"Local\FennoRa.Slideshow", out var created);
         // Another process holds the name, so this one gives up rather than opening a second
         // full-screen window; takeOver first gives that copy a few seconds to let go.
-        try { created = created || takeOver && one.WaitOne(TimeSpan.FromSeconds(3)); }
+        try { created = created || takeOver && mutex.WaitOne(TimeSpan.FromSeconds(3)); }
         catch (AbandonedMutexException) { created = true; }   // the copy that held it died: it is ours now
-        if (!created) { one.Dispose(); return null; }
-        var window = new SlideshowWindow(settings, preview, one);
+        if (!created) { mutex.Dispose(); return null; }
+        var window = new SlideshowWindow(settings, preview, mutex);
         Current = window;
         // A preview is a plain window shown at once. The real one is shown only by Place, and only
         // when its display is present.
@@ -57,7 +57,7 @@ internal sealed class SlideshowWindow : Window
 
     private readonly Func<Settings> settings;
     private readonly bool preview;
-    private readonly Mutex one;
+    private readonly Mutex mutex;
     private readonly Grid stage = new() { ClipToBounds = true };
     private readonly TextBlock caption = new()
     {
@@ -76,11 +76,11 @@ internal sealed class SlideshowWindow : Window
     private string onDisplay = "";     // which physical display we last placed the window on
     private bool advancing, closed;
 
-    private SlideshowWindow(Func<Settings> settings, bool preview, Mutex one)
+    private SlideshowWindow(Func<Settings> settings, bool preview, Mutex mutex)
     {
         this.settings = settings;
         this.preview = preview;
-        this.one = one;
+        this.mutex = mutex;
         Title = "FennoRa slideshow"; Icon = Platform.AppIcon(); Background = Brushes.Black;
         ShowActivated = false;   // never steals the keyboard from whatever the venue is doing
         if (preview)
@@ -120,7 +120,7 @@ internal sealed class SlideshowWindow : Window
             Current = null;
             // Released on the UI thread that created the mutex in Open. Releasing it from another
             // thread would throw.
-            one.ReleaseMutex(); one.Dispose();
+            mutex.ReleaseMutex(); mutex.Dispose();
             Program.Log("slideshow: stopped");
         };
     }
@@ -186,7 +186,7 @@ internal sealed class SlideshowWindow : Window
             var video = slide.Kind == SlideKind.Video;
             // A video uses its thumbnail only as the blur backdrop. A photo decodes the full
             // frame.
-            var (main, thump, code) = await Task.Run(() => (video ? null : Decode(slide.Path, px), video ? Decode(slide.Thumb, 640) : null, Decode(slide.Qr, 512)));
+            var (main, thumb, code) = await Task.Run(() => (video ? null : Decode(slide.Path, px), video ? Decode(slide.Thumb, 640) : null, Decode(slide.Qr, 512)));
             if (closed) return;
             if (slide.Kind == SlideKind.Image && main == null) { Program.Log($"slideshow: skipped {slide.Id} (couldn't open {Path.GetFileName(slide.Path)})"); Again(1000); return; }   // gone or half-written; don't sit a whole slide-time on it
 
@@ -202,7 +202,7 @@ internal sealed class SlideshowWindow : Window
             else content = new Image { Source = main };
             // For a video, main is null and the thumbnail is the backdrop. Layer's null check
             // covers a missing thumbnail.
-            Swap(Layer(content, main ?? thump!, s.SlideshowFit), s);
+            Swap(Layer(content, main ?? thumb!, s.SlideshowFit), s);
             caption.Text = s.SlideshowShowCaption ? (s.SlideshowCaption.Trim() != "" ? s.SlideshowCaption.Trim() : s.EventName) : "";
             qr.Source = code;
             qrBox.Visibility = s.SlideshowShowQr && code != null ? Visibility.Visible : Visibility.Collapsed;

@@ -29,7 +29,6 @@ internal static class StickerPack
     {
         if (dir == listedDir && DateTime.UtcNow - listedAt < TimeSpan.FromSeconds(2))
             return listed;
-        string wasDir = dir;
         DateTime wasAt = DateTime.UtcNow;
         // The folder and time are kept only with the list read from it, so a read that throws
         // leaves the cache on the folder its list came from.
@@ -37,7 +36,7 @@ internal static class StickerPack
             ? Directory.EnumerateFiles(dir, "*.png")
                 .OrderBy(Path.GetFileName, StringComparer.OrdinalIgnoreCase).ToList()
             : [];
-        listedDir = wasDir;
+        listedDir = dir;
         listedAt = wasAt;
         return listed;
     }

@@ -3,7 +3,7 @@ using System.Windows.Media.Imaging;
 
 namespace FennoRa;
 
-/// <summary>WPF-backed imaging. Every WIC/GDI+ call happens on an STA thread.</summary>
+/// <summary>WPF-backed imaging. Compose, Thumbnail and Annotate run on an STA thread.</summary>
 sealed class WpfImaging : IImaging
 {
     /// <summary>
@@ -205,14 +205,14 @@ sealed class WpfImaging : IImaging
                     }
                     else
                     {
-                        if (!cache.TryGetValue(m.Sticker, out var stn))
-                            cache[m.Sticker] = stn = Platform.LoadBitmap(m.Sticker);
-                        if (stn != null)
+                        if (!cache.TryGetValue(m.Sticker, out var sticker))
+                            cache[m.Sticker] = sticker = Platform.LoadBitmap(m.Sticker);
+                        if (sticker != null)
                         {
                             // A sticker keeps its aspect ratio at a height of Size * h. The
                             // Math.Max guard keeps a zero-height sticker from dividing by zero.
-                            double sh = m.Size * h, sw = sh * stn.PixelWidth / Math.Max(1, stn.PixelHeight);
-                            dc.DrawImage(stn, new Rect(cx - sw / 2, cy - sh / 2, sw, sh));
+                            double sh = m.Size * h, sw = sh * sticker.PixelWidth / Math.Max(1, sticker.PixelHeight);
+                            dc.DrawImage(sticker, new Rect(cx - sw / 2, cy - sh / 2, sw, sh));
                         }
                     }
                 }
