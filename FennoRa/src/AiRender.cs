@@ -46,7 +46,7 @@ internal static class AiRender
         {
             // Renders without a caller-supplied job are filed under "test" with a fresh GUID, so
             // no two of them share an id.
-            jobId ??= Portal.JobId("test", new[] { Guid.NewGuid().ToString() });
+            jobId ??= Portal.JobId("test", Guid.NewGuid().ToString());
             return RunOnCredits(s, style, photo, outPath, jobId, ratio);
         }
         if (s.AiApiKey.Trim() == "") return "Enter your Google AI API key on the AI FX page first.";
@@ -55,9 +55,9 @@ internal static class AiRender
             // The prompt goes first, then the print, then the scenes. This matches the order sent
             // through the portal.
             var parts = new List<object> { new { type = "text", text = style.FullPrompt() }, Image(photo) };
-            // Take(4) runs before Resolve, so a missing reference uses up one of the four places
+            // Take runs before Resolve, so a missing reference uses up one of the four places
             // rather than letting a fifth one in. The credits path does the same.
-            foreach (string r in style.References.Take(4))
+            foreach (string r in style.References.Take(AiStyle.MaxReferences))
             {
                 string? p = Platform.Resolve(r);
                 if (p != null) parts.Add(Image(p));
@@ -114,7 +114,7 @@ internal static class AiRender
         {
             // The print and the scene references go in at 2048px to trim the upload.
             var ordered = new List<byte[]> { Platform.Jpeg(photo, 2048) };
-            foreach (string r in style.References.Take(4))
+            foreach (string r in style.References.Take(AiStyle.MaxReferences))
             {
                 string? p = Platform.Resolve(r);
                 if (p != null) ordered.Add(Platform.Jpeg(p, 2048));
@@ -141,9 +141,9 @@ internal static class AiRender
         var slot = tpl.Slots(1)[0];
         // A slot turned by about 90 degrees takes the photo with its sides swapped.
         double a = Math.Abs(slot.Rot % 180);
-        bool landscape = a > 45 && a < 135;
+        bool turned = a > 45 && a < 135;
         // Max(1, ...) stops a zero-sized slot from dividing by zero.
-        double want = landscape ? slot.H / Math.Max(1, slot.W) : slot.W / Math.Max(1, slot.H);
+        double want = turned ? slot.H / Math.Max(1, slot.W) : slot.W / Math.Max(1, slot.H);
         // Ratios are compared on a log scale, so 2:1 and 1:2 sit equally far from a square. A
         // 600x400 slot at Rot 0 wants 1.5 and picks "3:2". The same slot at Rot 90 wants 400/600 ≈
         // 0.667 and picks "2:3".
@@ -221,8 +221,8 @@ internal static class AiRender
         }
         // At 96 dpi one device-independent unit equals one pixel, so the Rect of w×h covers the
         // bitmap exactly.
-        const double dip = 96;
-        var bmp = new RenderTargetBitmap(w, h, dip, dip, PixelFormats.Pbgra32);
+        const double dpi = 96;
+        var bmp = new RenderTargetBitmap(w, h, dpi, dpi, PixelFormats.Pbgra32);
         bmp.Render(v);
         return Platform.EncodeJpeg(bmp);
     }

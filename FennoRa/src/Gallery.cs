@@ -37,24 +37,24 @@ internal static class Gallery
             var link = $"{s.SharingBaseUrl.Trim().TrimEnd('/')}/{slug}/{folder}/";
 
             var files = new List<(string Path, byte[] Data)>();
-            string NameUp(string name, byte[] data)
+            string AddFile(string name, byte[] data)
             {
                 files.Add(($"{slug}/{folder}/{name}", data));
                 return name;
             }
-            var photo = post.Image != "" && File.Exists(post.Image) ? NameUp("photo.jpg", Platform.Jpeg(post.Image, 2400)) : "";
-            var gif = post.Gif is { } g && File.Exists(g) ? NameUp(Path.GetFileName(g), File.ReadAllBytes(g)) : "";
-            var mp4 = post.Video is { } v && File.Exists(v) ? NameUp(Path.GetFileName(v), File.ReadAllBytes(v)) : "";
+            var photo = post.Image != "" && File.Exists(post.Image) ? AddFile("photo.jpg", Platform.Jpeg(post.Image, 2400)) : "";
+            var gif = post.Gif is { } g && File.Exists(g) ? AddFile(Path.GetFileName(g), File.ReadAllBytes(g)) : "";
+            var mp4 = post.Video is { } v && File.Exists(v) ? AddFile(Path.GetFileName(v), File.ReadAllBytes(v)) : "";
             // Thumbnails always come from a still image: the photo when there is one, otherwise
             // the GIF; a session with neither (a video alone) gets none.
             var thumbSrc = photo != "" ? post.Image : gif != "" ? post.Gif : ""; // gallery thumbnails are plain photos
-            if (thumbSrc != "") NameUp("thumb.jpg", Platform.Jpeg(thumbSrc, 480));
+            if (thumbSrc != "") AddFile("thumb.jpg", Platform.Jpeg(thumbSrc, 480));
             var page = SessionPage(s.EventName, link, photo, gif, mp4, s.GalleryEventPage,
                 // Only promise a deadline when the gallery really does delete things.
                 until: s.GalleryKeepDays <= 0 ? "" : Taken(folder, DateTime.Now).AddDays(s.GalleryKeepDays)
                     .ToString("d MMMM yyyy", CultureInfo.GetCultureInfo("en-GB")),
                 beacon: StatsBeacon(s.GalleryStatsUrl, post.SessionId));
-            NameUp("index.html", Encoding.UTF8.GetBytes(page));
+            AddFile("index.html", Encoding.UTF8.GetBytes(page));
             if (s.GalleryEventPage)
             {
                 var list = LoadIndex(s.OutputDir);
@@ -127,7 +127,7 @@ internal static class Gallery
         var name = post.SessionId + "-" + suffix;
         Directory.CreateDirectory(post.SessionDir);
         // The name is written to the session folder before anything is uploaded. Every later
-        // publish for the same session reads it back at line 111 and reuses the same link.
+        // publish for the same session reads it back from gallery.txt and reuses the same link.
         File.WriteAllText(file, name);
         return name;
     }
@@ -218,7 +218,7 @@ internal static class Gallery
         if (key == "") return "Paste the guest's link or session number.";
         // A key matches in three ways: a link ending in "/folder", the exact folder name, or a
         // bare session id followed by the random suffix. For example, "20261125_194212" matches
-        // "20261125_194212-k3f9q2mwx7". The trailing '/' was trimmed at line 192, so links pasted
+        // "20261125_194212-k3f9q2mwx7". The trailing '/' was trimmed above, so links pasted
         // with or without it behave the same.
         var hits = Pages().Where(p => key.EndsWith("/" + p.Folder) || p.Folder == key || p.Folder.StartsWith(key + "-")).ToList();
         if (hits.Count == 0) return "No published page matches that. Check the link or the session number (e.g. 20261125_194212).";
@@ -412,11 +412,11 @@ internal static class Gallery
 
         // og:image needs an absolute URL, so the file name is joined to the page link, which ends
         // in '/'.
-        var where = photo != "" ? "<meta property=\"og:image\" content=\"" + E(link + photo) + "\">" : "";
+        var ogImage = photo != "" ? "<meta property=\"og:image\" content=\"" + E(link + photo) + "\">" : "";
         return $"""
             <!doctype html><html lang="en"><head><meta charset="utf-8"><meta name="viewport" content="width=device-width,initial-scale=1">
             <meta name="robots" content="noindex,nofollow"><title>{E(title)} · your photos</title>
-            <meta property="og:title" content="{E(title)}">{where}<style>{Css}</style></head><body>
+            <meta property="og:title" content="{E(title)}">{ogImage}<style>{Css}</style></head><body>
             <header><h1>{E(title)}</h1><p>Thanks for visiting the photo booth!</p></header>
             <main>{content}<div class="actions">{buttons}</div>
             {(eventPage ? "<p class=\"more\"><a href=\"../\">See everyone's photos from " + E(title) + "</a></p>" : "")}</main>
@@ -474,7 +474,7 @@ internal static class Gallery
         // The links are relative because this page is served from the slug folder, next to the
         // session folders.
         var cards = string.Concat(list.Select(f =>
-            $"<a href=\"{E(f)}/\"><img src=\"{E(f)}/thumb.jpg\" alt=\"{E("Photo booth session" + (EventIn(f) is { Length: > 0 } at ? ", " + at : ""))}\" loading=\"lazy\"></a>"));
+            $"<a href=\"{E(f)}/\"><img src=\"{E(f)}/thumb.jpg\" alt=\"{E("Photo booth session" + (TakenLabel(f) is { Length: > 0 } at ? ", " + at : ""))}\" loading=\"lazy\"></a>"));
         return $"""
             <!doctype html><html lang="en"><head><meta charset="utf-8"><meta name="viewport" content="width=device-width,initial-scale=1">
             <meta name="robots" content="noindex,nofollow"><title>{E(title)}</title><style>{Css}</style></head><body>
@@ -485,7 +485,7 @@ internal static class Gallery
 
     /// <summary>"20260424_184211-k3f9q2mwx7" -> "Fri 18:42"; empty when the folder name holds no
     /// date - a blank alt text beats a wrong one.</summary>
-    internal static string EventIn(string folder) =>
+    internal static string TakenLabel(string folder) =>
         folder.Length >= 15 &&
         DateTime.TryParseExact(folder[..15], "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture,
             DateTimeStyles.None, out var t) ? t.ToString("ddd HH:mm", CultureInfo.GetCultureInfo("en-GB")) : "";

@@ -344,7 +344,7 @@ internal static class MicrosoftMail
                 int status = (int)resp.StatusCode;
                 // sendMail answers 202 Accepted on success; 200 is also taken as success.
                 if (status is 200 or 202) return new SendResult(null);
-                (string code, string message2) = GraphError(resp.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+                (string code, string errorMessage) = GraphError(resp.Content.ReadAsStringAsync().GetAwaiter().GetResult());
                 // Only the first attempt retries a 401: the cached token is dropped and the loop
                 // renews it once; a second 401 falls through to Classify as a lost sign-in.
                 if (status == 401 && attempt == 0)   // cached token dead: renew once and retry
@@ -355,7 +355,7 @@ internal static class MicrosoftMail
                 // negative span, which Classify replaces with its sixty-second default.
                 TimeSpan? retryAfter = resp.Headers.RetryAfter?.Delta
                     ?? (resp.Headers.RetryAfter?.Date is { } d ? d - DateTimeOffset.UtcNow : null);
-                return Classify(status, code, message2, retryAfter, from);
+                return Classify(status, code, errorMessage, retryAfter, from);
             }
         }
         // Reached only after both attempts returned 401 and the first one continued.

@@ -54,8 +54,8 @@ sealed class NetSharing(Settings settings) : ISharing
     /// <summary>
     /// The Microsoft path gets a much smaller cap than plain SMTP.
     /// </summary>
-    public long MaxEmailAttachment => s.SmtpAuth == "Microsoft" ? 2_800_000L
-                                                                : 10L * 1024 * 1024;   // well under typical limits
+    public long MaxEmailAttachment => s.SmtpAuth == "Microsoft" ? MicrosoftMail.MaxAttachmentBytes
+                                                                : OutboxJob.MaxAttachmentBytes;   // well under typical limits
 
     /// <summary>The error message, or null when the email went.</summary>
     public string? SendEmail(string to, string imagePath, string link = "")

@@ -435,7 +435,7 @@ internal static class Outbox
                 if (err != null) { Update(id, j => { j.Status = OutboxStatus.Failed; j.Error = err; }); continue; }
 
                 var render = Path.Combine(job.SessionDir, "ai_" + Gallery.Slug(job.AiStyle) + ".jpg");
-                var ratio = AiRender.SlotRatio(s.Templates[3]);
+                var ratio = AiRender.SlotRatio(s.Templates[Settings.AiTemplate]);
                 // The job id includes the source file's write time and the slot ratio. A retouched
                 // photo or a changed layout therefore gets a new id instead of reusing an earlier
                 // render for the same style and file.
@@ -589,7 +589,7 @@ internal static class Outbox
             });
             if (updated is { Status: OutboxStatus.Failed })
                 foreach (var m in updated.Messages.Where(m => !m.Sent))
-                    Event(updated, "SendFailed", new { m.Channel, Error = Scrub(updated!.Error) });
+                    Event(updated, "SendFailed", new { m.Channel, Error = Scrub(updated.Error) });
         }
     }
 
@@ -604,7 +604,7 @@ internal static class Outbox
         try
         {
             // The PNG is only an intermediate file; it is removed once the JPEG has been written.
-            if (!new WpfImaging().Compose(s.Templates[3], new[] { render }, png, ""))
+            if (!new WpfImaging().Compose(s.Templates[Settings.AiTemplate], new[] { render }, png, ""))
                 return render;
             File.WriteAllBytes(jpg, Platform.OnSta(() => Platform.Jpeg(png, 0)));
             File.Delete(png);
@@ -623,7 +623,7 @@ internal static class Outbox
     /// </summary>
     private static string? PrintAi(Settings s, OutboxJob job)
     {
-        var profile = s.PrintProfiles[3];
+        var profile = s.PrintProfiles[Settings.AiTemplate];
         // The two flags add up. Example: Rotate90 and Reverse together give 270 degrees. An empty
         // profile printer falls back to the default printer.
         var r = Printer.Print(job.Image, 1, profile.Printer != "" ? profile.Printer : s.PrinterName,
@@ -639,8 +639,8 @@ internal static class Outbox
     {
         // Events go to the parent of the session folder, and a job with no parent folder is not
         // logged.
-        var session = Path.GetDirectoryName(job.SessionDir);
-        if (session?.Length > 0) EventLog.Write(session, job.Id, name, props);
+        var folder = Path.GetDirectoryName(job.SessionDir);
+        if (folder?.Length > 0) EventLog.Write(folder, job.Id, name, props);
     }
 
     /// <summary>

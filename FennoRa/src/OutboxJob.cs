@@ -60,7 +60,7 @@ public class OutboxJob
     public string Image { get; set; } = "";
     public string Gif { get; set; } = "";
     public string Video { get; set; } = "";
-    /// <summary>Set once the picture has been handed over, so it is not published twice.</summary>
+    /// <summary>Set once the AI picture has been rendered, so it is not rendered twice.</summary>
     public bool Rendered { get; set; }
     /// <summary>The job asks for the AI picture to be printed.</summary>
     public bool AiPrint { get; set; }

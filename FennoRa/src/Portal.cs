@@ -19,7 +19,7 @@ namespace FennoRa;
 /// </summary>
 internal static class Portal
 {
-    /// <summary>The portal's address with no trailing slash. It must be https; Settings.Normalise enforces that.</summary>
+    /// <summary>The portal's address with no trailing slash. It must be https; UrlProblem enforces that.</summary>
     public static string Base(Settings s) => s.PortalUrl.Trim().TrimEnd('/');
 
     /// <summary>
@@ -134,8 +134,8 @@ internal static class Portal
             using var http = Client(s, TimeSpan.FromSeconds(30));
             var body = new { job_id = jobId, to, text };
             using var resp = http.PostAsJsonAsync($"{Base(s)}/api/v1/sms/send", body).Result;
-            var text2 = resp.Content.ReadAsStringAsync().Result;
-            return resp.IsSuccessStatusCode ? null : Problem(resp, text2);
+            var reply = resp.Content.ReadAsStringAsync().Result;
+            return resp.IsSuccessStatusCode ? null : Problem(resp, reply);
         }
         catch (Exception ex)
         {

@@ -18,7 +18,7 @@ internal static class SmsProviders
 
     /// <summary>Length and segments a text uses.</summary>
     /// <returns>The length in units, the segments, and the first character outside the GSM alphabet, if any.</returns>
-    public static (int Length, int Segments, char? Unit) Segments(string text)
+    public static (int Length, int Segments, char? NonGsm) Segments(string text)
     {
         var bad = -1;
         // The scan stops at the first character outside both alphabets, since one such character
@@ -113,7 +113,7 @@ internal static class SmsProviders
                 // unchanged.
                 case "clicksend":
                     Basic(http, account, key);
-                    r = http.PostAsync($"https://rest.clicksend.com/v3/sms/send", JsonContent.Create(new
+                    r = http.PostAsync("https://rest.clicksend.com/v3/sms/send", JsonContent.Create(new
                     {
                         messages = new[] { new { source = "fennora", from = sender, to = "+" + to, body = text } }
                     })).Result;
