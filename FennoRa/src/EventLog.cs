@@ -89,7 +89,7 @@ internal sealed class EventLog : IEvents
 				// Parse, a missing property or a bad timestamp all throw and skip just that line;
 				// blank lines from repaired breaks are dropped the same way.
 				JsonElement record = JsonDocument.Parse(text).RootElement;
-				lines.Add(new Line(DateTime.Parse(record.GetProperty("t").GetString()), record.GetProperty("session").GetString() ?? "", record.GetProperty("event").GetString() ?? "", record.TryGetProperty("props", out JsonElement what) ? what.Clone() : default));
+				lines.Add(new Line(DateTime.Parse(record.GetProperty("t").GetString()), record.GetProperty("session").GetString() ?? "", record.GetProperty("event").GetString() ?? "", record.TryGetProperty("props", out JsonElement props) ? props.Clone() : default));
 			}
 			catch(Exception) { }
 		return lines;
@@ -110,7 +110,7 @@ internal sealed class EventLog : IEvents
 		StringBuilder sb = new StringBuilder();
 		// Counts use the invariant culture so a locale with digit grouping or other digits cannot
 		// change the number in the file.
-		void Row(String section, String item, Int32 w) => sb.AppendLine(GuestData.Cell(section) + "," + GuestData.Cell(item) + "," + w.ToString(CultureInfo.InvariantCulture));
+		void Row(String section, String item, Int32 count) => sb.AppendLine(GuestData.Cell(section) + "," + GuestData.Cell(item) + "," + count.ToString(CultureInfo.InvariantCulture));
 		sb.AppendLine(GuestData.Cell(title));
 		sb.AppendLine("\"Section\",\"Item\",\"Count\"");
 		Row("Sessions", "Total", r.Sessions);

@@ -157,7 +157,7 @@ internal static class LocalApi
                     role,
                     @event = s.EventName,
                     time = DateTimeOffset.Now.ToString("o"),
-                    today = new { sessions = today.Sessions, prints = today.Prints, shares = today.Shares.Sum(x => x.Item2) },
+                    today = new { sessions = today.Sessions, prints = today.Prints, shares = today.Shares.Sum(x => x.Count) },
                     outbox = new { waiting = box.Count(j => j.Status == OutboxStatus.Waiting),
                                    held = box.Count(j => j.Status == OutboxStatus.Held),
                                    needsFix = box.Count(j => j.Status == OutboxStatus.NeedsFix),

@@ -186,7 +186,7 @@ internal static class Mcp
             version = Program.Version,
             eventName = s.EventName,
             now = DateTime.Now.ToString("ddd d MMM yyyy HH:mm"),
-            today = new { sessions = today.Sessions, prints = today.Prints, shares = today.Shares.Sum(x => x.Item2) },
+            today = new { sessions = today.Sessions, prints = today.Prints, shares = today.Shares.Sum(x => x.Count) },
             outbox = new
             {
                 waiting = jobs.Count(j => j.Status == OutboxStatus.Waiting),

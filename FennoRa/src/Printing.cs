@@ -66,7 +66,7 @@ sealed class WpfPrinter : IPrinter
                 queue.Refresh();
                 var notice = Problem(queue);
                 if (notice != null) Program.Log("print: " + notice);
-                return new PrintResult(true, Problem(queue));
+                return new PrintResult(true, notice);
             }
             catch (Exception ex) { Program.Log("print: " + ex.Message); return new PrintResult(queued, ex.Message); }
         });

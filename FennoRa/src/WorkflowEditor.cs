@@ -253,9 +253,9 @@ internal sealed class WorkflowEditor : DockPanel
         panel.Children.Add(new ScrollViewer { Content = list, MaxHeight = 320, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 10, 0, 10) });
 
         var footer = new DockPanel();
-        var done2 = Ui.Btn("Done", () => popup.IsOpen = false);
-        done2.Margin = new Thickness(0); DockPanel.SetDock(done2, Dock.Right);
-        footer.Children.Add(done2);
+        var close = Ui.Btn("Done", () => popup.IsOpen = false);
+        close.Margin = new Thickness(0); DockPanel.SetDock(close, Dock.Right);
+        footer.Children.Add(close);
         if (many)
         {
             // Fill runs again so the checkboxes drop their ticks, since the checkboxes don't read
