@@ -14,7 +14,7 @@ internal sealed partial class OperatorWindow : Window
     /// The Gallery page's "where it goes" line and its test publish, over the controls GalleryPage builds. Returns the test
     /// publish for the page's button.
     /// </summary>
-    Action TabGallery(TextBlock where, Button test, TextBlock result, TextBlock link)
+    Action GalleryPublishTest(TextBlock where, Button test, TextBlock result, TextBlock link)
     {
         // Says, as plainly as we can say it, where a guest's page will go up and where it'll
         // open from.

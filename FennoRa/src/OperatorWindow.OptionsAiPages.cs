@@ -11,7 +11,7 @@ internal sealed partial class OperatorWindow : Window
 {
     UIElement DisclaimerPage() => Ui.Page(
         Ui.Card("Disclaimer", Ui.Switch("Show a disclaimer before a photo is sent (QR, email, text or WhatsApp)", settings, "DisclaimerEnabled"),
-            Ui.Fields(("Disclaimer text", (UIElement)Ui.TextArea(settings, "DisclaimerText"), "Guests tap I agree or Cancel; asked once per session."))));
+            Ui.Fields(("Disclaimer text", Ui.TextArea(settings, "DisclaimerText"), "Guests tap I agree or Cancel; asked once per session."))));
 
     UIElement AiApprovePage()
     {
@@ -43,11 +43,10 @@ internal sealed partial class OperatorWindow : Window
     {
         var secret = Ui.Password(settings, "WebhookSecret");
         var hookStatus = Ui.Hint("");
-        var hooks = new WebhooksPage { outer = this, secret = secret, hookStatus = hookStatus };
+        var hooks = new WebhooksSection { outer = this, secret = secret, hookStatus = hookStatus };
         // Webhooks.Test refuses an address that isn't https (or this machine) and says why; the
         // button stays disabled until the test returns.
-        Button? test = null;
-        test = Ui.Btn("Send a test event", hooks.TestIt, "Ghost", "");
+        var test = Ui.Btn("Send a test event", hooks.TestIt, "Ghost", "");
         hooks.test = test;
         var generate = Ui.Btn("Make a secret", hooks.NewSecret, "Ghost", null);
         var token = Ui.Password(settings, "ApiToken");
@@ -63,14 +62,14 @@ internal sealed partial class OperatorWindow : Window
             Ui.Card("Webhook",
                 Ui.Hint("Every event the booth logs (SessionStarted, PrintResult, EmailSent, GalleryPublished, FormCompleted, AiApproved…) is sent to this address as JSON, for Zapier, Make, a CRM or your own server. Like the event log, it never carries guests' contact details unless you allow form answers below."),
                 Ui.Fields(("Address", Ui.Text(settings, "WebhookUrl", 420), "https:// (e.g. a Zapier \"Catch Hook\" URL). Leave empty to switch webhooks off."),
-                          ("Secret", (UIElement)Ui.Row(secret, generate),
+                          ("Secret", Ui.Row(secret, generate),
                           "Each request has X-FennoRa-Signature: sha256=<HMAC-SHA256 of the body with this secret>, so your receiver can check it came from your booth.")),
                 Ui.Switch("Include guest form answers in FormCompleted (names, emails: personal data)", settings, "WebhookFormAnswers"),
                 Ui.Hint("Only switch that on for a receiver you control and have a data processing agreement for. Failed deliveries are retried 3 times over about 3 minutes."),
                 Ui.Row(test), hookStatus),
             Ui.Card("Local API (read-only)",
                 Ui.Switch("Answer GET /api/v1/status and /api/v1/stats", settings, "ApiEnabled"),
-                Ui.Fields(("Token", (UIElement)Ui.Row(token, generateToken, copyToken),
+                Ui.Fields(("Token", Ui.Row(token, generateToken, copyToken),
                           "Every request needs Authorization: Bearer <token> (16 characters or more). Keep it private."),
                           ("Port", Ui.Stepper(settings, "ApiPort", 1024, 65535, 1), null)),
                 Ui.Switch("Allow other devices on the network (not just this PC)", settings, "ApiLan"),
@@ -254,13 +253,13 @@ internal sealed partial class OperatorWindow : Window
                 {
                     Text = name.Length > 22 ? name[..20] + "…" : name, FontSize = 12, FontWeight = FontWeights.SemiBold
                 });
-                var close = Ui.Btn("Remove", () =>
+                var remove = Ui.Btn("Remove", () =>
                 {
                     try { File.Delete(file); } catch (Exception ex) { Program.Log("Couldn't remove hidden background " + file + ": " + ex.Message); }
                     // The list is then rebuilt from what is still on disk.
                     refreshList();
                 }, "Ghost");
-                label.Children.Add(close);
+                label.Children.Add(remove);
                 stack.Children.Add(label);
                 card.Child = stack;
                 list.Inlines.Add(new System.Windows.Documents.InlineUIContainer(card));
@@ -306,7 +305,7 @@ internal sealed partial class OperatorWindow : Window
     {
         var props = new PropsSection { owner = this, strip = new WrapPanel(), stickerCount = Ui.Hint(""), stepState = Ui.Hint("") };
         var palette = new WrapPanel();
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < Settings.BrushColors.Length; i++)
         {
             int idx = i; uint c = Settings.BrushColors[i];
             var cb = new CheckBox { IsChecked = settings.PaletteOn(idx), Margin = new Thickness(0, 0, 18, 10) };
@@ -320,15 +319,12 @@ internal sealed partial class OperatorWindow : Window
             cb.Click += (_, _) => props.SetBrush(idx, cb);
             palette.Children.Add(cb);
         }
-        var strip = props.strip;
-        var stickerCount = props.stickerCount;
         // The stickers in the Props folder, as tiles, and how many there are.
         props.ShowStickers();
         var add = Ui.Btn("Add stickers…", props.AddStickers, "Accent");
         var open = Ui.Btn("Open folder", () => OpenFolder(Media.Dir("Props")), "Ghost");
         var defaults = Ui.Btn("Restore the starter pack", props.RestoreStarter, "Ghost");
 
-        var stepState = props.stepState;
         // Counts the mode workflows (Single, Multi, Strip) that have the Decorate step.
         props.ShowStepState();
         var addStep = Ui.Btn("Add the Decorate step to Single, Multi and Strip", props.AddStep, "Accent");
@@ -337,7 +333,7 @@ internal sealed partial class OperatorWindow : Window
         return Ui.Page(
             Ui.Card("Decorate step",
                 Ui.Hint("After the photos (and any filter), guests can draw on their print and add props and stickers before it prints and sends. What they add is drawn onto the print itself, so it's in the print, the gallery and every message."),
-                stepState,
+                props.stepState,
                 Ui.Row(addStep, remove)),
             Ui.Card("Drawing", Ui.Switch("Let guests draw on their photo", settings, "DrawingEnabled"),
                 Ui.Fields(("Brush size", Ui.Stepper(settings, "BrushSize", 2, 80, 2), "Pixels at 1080p."))),
@@ -345,7 +341,7 @@ internal sealed partial class OperatorWindow : Window
             Ui.Card("Props & stickers",
                 Ui.Switch("Offer props and stickers", settings, "StickersEnabled"),
                 Ui.Hint("Guests tap a sticker, tap their photo to put it there, drag it into place and make it bigger or smaller. Use transparent PNGs you have the rights to: hats, glasses, speech bubbles, your client's logo."),
-                strip, stickerCount, Ui.Row(add, open, defaults)));
+                props.strip, props.stickerCount, Ui.Row(add, open, defaults)));
     }
 
     UIElement AddFilesPage()

@@ -193,8 +193,6 @@ internal sealed partial class OperatorWindow : Window
             // Only the first 48 get tiles, but the summary above counts every photo.
             foreach (var slide in taken.Take(48))
             {
-                // This copy gives each button's lambda its own slide.
-                var shownSlide = slide;
                 var hiddenNow = marks.Hidden.Contains(slide.Id);
                 var approvedNow = marks.Approved.Contains(slide.Id);
                 string state = hiddenNow ? "Hidden"
@@ -236,16 +234,16 @@ internal sealed partial class OperatorWindow : Window
 
                 var controls = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
                 // Passing null for approval leaves it untouched. Only the hidden flag flips.
-                controls.Children.Add(Ui.Btn(hiddenNow ? "Show" : "Hide", () => { Slideshow.Mark(outer.settings.OutputDir, new[] { shownSlide.Id }, !hiddenNow, null); LoadPhotos(force: true); }, "Ghost"));
+                controls.Children.Add(Ui.Btn(hiddenNow ? "Show" : "Hide", () => { Slideshow.Mark(outer.settings.OutputDir, new[] { slide.Id }, !hiddenNow, null); LoadPhotos(force: true); }, "Ghost"));
                 // Approve is offered only when the gate is on, and never for hidden or already
                 // approved photos.
                 if (gate && !approvedNow && !hiddenNow)
-                    controls.Children.Add(Ui.Btn("Approve", () => { Slideshow.Mark(outer.settings.OutputDir, new[] { shownSlide.Id }, null, true); LoadPhotos(force: true); }, "Accent"));
+                    controls.Children.Add(Ui.Btn("Approve", () => { Slideshow.Mark(outer.settings.OutputDir, new[] { slide.Id }, null, true); LoadPhotos(force: true); }, "Accent"));
 
                 var tile = new StackPanel { Width = 168, Margin = new Thickness(0, 0, 14, 14) };
                 tile.Children.Add(new Border { CornerRadius = new CornerRadius(6), ClipToBounds = true, Background = Ui.Res("LineStrong"),
                     Child = img, Opacity = hiddenNow ? .4 : 1 });
-                tile.Children.Add(new TextBlock { Text = shownSlide.Taken.ToString("ddd HH:mm") + (shownSlide.Kind == SlideKind.Video ? " · motion" : shownSlide.Path.Contains("ai_") ? " · AI" : ""), FontSize = 12, Margin = new Thickness(0, 6, 0, 0) });
+                tile.Children.Add(new TextBlock { Text = slide.Taken.ToString("ddd HH:mm") + (slide.Kind == SlideKind.Video ? " · motion" : slide.Path.Contains("ai_") ? " · AI" : ""), FontSize = 12, Margin = new Thickness(0, 6, 0, 0) });
                 tile.Children.Add(new TextBlock { Text = state, FontSize = 12, Foreground = state == "Showing" ? Ui.Res("Accent") : Ui.Res("Warn") });
                 tile.Children.Add(controls);
                 photos.Children.Add(tile);
@@ -297,10 +295,8 @@ internal sealed partial class OperatorWindow : Window
                 : "Moderation is off: AI photos go straight to guests.";
             list.Children.Clear();
 
-            foreach (var job in held)
+            foreach (var j in held)
             {
-                // This copy gives each tile's handlers their own job.
-                var j = job;
                 // Where it would go.
                 string goes = string.Join(", ", j.Messages.Select(m => m.Channel).Distinct().Append(j.AiPrint ? "print" : "").Where(x => x != ""));
 
@@ -352,7 +348,7 @@ internal sealed partial class OperatorWindow : Window
     #endregion
     #region Webhooks and local API
 
-    sealed class WebhooksPage
+    sealed class WebhooksSection
     {
         public OperatorWindow outer = null!;
         public TextBlock hookStatus = null!, apiStatus = null!;
@@ -432,10 +428,8 @@ internal sealed partial class OperatorWindow : Window
             rows.Children.Clear();
 
             // The list is snapshotted because Remove rebuilds the rows from the live list.
-            foreach (var field in outer.settings.FormFields.ToList())
+            foreach (var f in outer.settings.FormFields.ToList())
             {
-                // This copy gives each row's bindings and Remove their own field.
-                var f = field;
 
                 var kind = new ComboBox { Width = 130, ItemsSource = FormField.Kinds, Margin = new Thickness(8, 0, 8, 0) };
                 Ui.Bind(kind, ComboBox.SelectedItemProperty, f, nameof(FormField.Kind));
@@ -456,9 +450,9 @@ internal sealed partial class OperatorWindow : Window
         {
             // Six is the most the booth screen fits. Add refuses beyond it, but fields already
             // stored aren't trimmed.
-            if (outer.settings.FormFields.Count >= 6)
+            if (outer.settings.FormFields.Count >= Settings.MaxFormFields)
             {
-                outer.Toast($"Up to {6} questions fit on the booth's screen");
+                outer.Toast($"Up to {Settings.MaxFormFields} questions fit on the booth's screen");
                 return;
             }
             outer.settings.FormFields.Add(new FormField { Label = "New question" });

@@ -62,13 +62,13 @@ internal sealed partial class OperatorWindow : Window
         // "Plain".
         pick.SelectedIndex = Math.Max(0, items.FindIndex(i => string.Equals(i.Name, settings.KeyboardTheme, StringComparison.OrdinalIgnoreCase)));
         var preview = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        Border? backdrop = new()
+        Border backdrop = new()
         {
             Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(15, 23, 42)),
             CornerRadius = new CornerRadius(10), Padding = new Thickness(14), Margin = new Thickness(0, 10, 0, 0),
             HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Child = preview,
         };
-        TextBlock? about = new() { FontSize = 12, Foreground = Ui.Res("TextMuted"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 6, 0, 0) };
+        TextBlock about = new() { FontSize = 12, Foreground = Ui.Res("TextMuted"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 6, 0, 0) };
 
         void ShowChosen()
         {
@@ -79,20 +79,14 @@ internal sealed partial class OperatorWindow : Window
             // Themes have no background of their own, so every one gets the same dark backdrop
             // colour as the default border.
             Brush bg = new SolidColorBrush(System.Windows.Media.Color.FromRgb(15, 23, 42));
-            if (backdrop != null)
-            {
-                backdrop.Background = bg;
-            }
+            backdrop.Background = bg;
 
             foreach (Border key in BoothKeyboard.PreviewKeys(theme))
             {
                 preview.Children.Add(key);
             }
 
-            if (about != null)
-            {
-                about.Text = theme?.Description ?? "No custom keys: the plain keyboard and keypad.";
-            }
+            about.Text = theme?.Description ?? "No custom keys: the plain keyboard and keypad.";
         }
 
         // The chosen theme is stored by its folder name; "Plain" stores an empty name.
@@ -120,9 +114,8 @@ internal sealed partial class OperatorWindow : Window
             // The same ratio test as Start Booth: the display and the layout differ by more than
             // 0.02 in width / height.
             bool differs = Math.Abs((double)width / height - settings.LayoutWidth / settings.LayoutHeight) > 0.02;
-            TextBlock textBlock = shape;
-            textBlock.Text = label + " · screen " + width + " × " + height + " (" + orientation + ")" + (differs ? " · layout authored for a different shape; press Fit" : "");
-            textBlock.Foreground = differs ? Ui.Res("Warn") : Ui.Res("TextMuted");
+            shape.Text = label + " · screen " + width + " × " + height + " (" + orientation + ")" + (differs ? " · layout authored for a different shape; press Fit" : "");
+            shape.Foreground = differs ? Ui.Res("Warn") : Ui.Res("TextMuted");
         }
 
         void Detect()
@@ -142,7 +135,6 @@ internal sealed partial class OperatorWindow : Window
         }
 
         Detect();
-        UpdateShape();
         // The chosen display is stored as its device name, which Start Booth opens the booth on. It is
         // wired after the first detection, so opening the page stores nothing.
         pick.SelectionChanged += (_, _) => { if (pick.SelectedItem is Displays.Info chosen) { settings.BoothDisplay = chosen.Device; } UpdateShape(); };
@@ -191,7 +183,7 @@ internal sealed partial class OperatorWindow : Window
             PrintProfile printProfile = settings.PrintProfiles[mode];
             container.Add(Ui.Card(modes[mode] + " printer",
                 Ui.Fields(("Printer", PrinterPicker(() => printProfile.Printer, v => printProfile.Printer = v), null)),
-                mode == 3 ? Ui.Switch("Print 1 copy automatically once the AI-FX photo is ready (on the AI-FX singleshot layout)", settings, nameof(Settings.AiAutoPrint)) : new Border(),
+                mode == Settings.AiTemplate ? Ui.Switch("Print 1 copy automatically once the AI-FX photo is ready (on the AI-FX singleshot layout)", settings, nameof(Settings.AiAutoPrint)) : new Border(),
                 Ui.Row(Ui.Switch("Rotate 90° before printing (IP60)", printProfile, nameof(PrintProfile.Rotate90)), new Border { Width = 32 }, Ui.Switch("Reverse orientation", printProfile, nameof(PrintProfile.Reverse)))));
         }
 
@@ -261,7 +253,7 @@ internal sealed partial class OperatorWindow : Window
         var where = Ui.Hint("");
 
         var result = Ui.Hint("Publishes a sample page with the details above (saved or not) so you can open it on your phone."); var link = new TextBlock { Margin = new Thickness(0, 0, 0, 10), TextWrapping = TextWrapping.Wrap };
-        Button? test = null; Action publishTest = null!; test = Ui.Btn("Publish a test page", () =>
+        Action publishTest = null!; var test = Ui.Btn("Publish a test page", () =>
         {
             if (System.Windows.MessageBox.Show("This puts a sample gallery page on your website (" + url.Text.Trim() + ") using the address above.\n\nContinue?", "FennoRa Operator", MessageBoxButton.OKCancel, MessageBoxImage.Information) != MessageBoxResult.OK)
             {
@@ -283,7 +275,7 @@ internal sealed partial class OperatorWindow : Window
             // cannot start while one is in flight.
             publishTest();
         }, "Accent", "\uE898"); test.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-        publishTest = TabGallery(where, test, result, link);
+        publishTest = GalleryPublishTest(where, test, result, link);
 
         return Ui.Page(
             Ui.Card("Hosted gallery", Ui.Hint("Each guest gets their own page on your website with their photo, GIF or boomerang, plus download and share buttons. The result screen shows a QR code for it, and guests can have the link texted to them (Text messages page). Page addresses can't be guessed, so only people with the link can see them."),
@@ -368,16 +360,15 @@ internal sealed partial class OperatorWindow : Window
         {
             // The hourly ceiling is the per-hour setting, and the used count is taken over the
             // last hour. LiftedUntil is local time, so it is compared with local time.
-            int used1 = Outbox.PhoneSendsLastHour(), ceiling = settings.PhoneSendsPerHour;
+            int sendsThisHour = Outbox.PhoneSendsLastHour(), ceiling = settings.PhoneSendsPerHour;
             DateTime? liftedUntil = Outbox.LiftedUntil;
             bool active = ceiling > 0, lifted = liftedUntil != null;
-            used.Text = "This hour: " + used1 + " of " + (active ? ceiling.ToString() : "no limit") + " texts and WhatsApps."
+            used.Text = "This hour: " + sendsThisHour + " of " + (active ? ceiling.ToString() : "no limit") + " texts and WhatsApps."
                       + (lifted ? " Limits are currently lifted (back on in " + (int)Math.Ceiling((liftedUntil!.Value - DateTime.Now).TotalMinutes) + " min)." : "");
-            Visibility show = lifted ? Visibility.Visible : Visibility.Collapsed;
             // "Lift" is offered only while limits apply and are not already lifted. "Restore"
             // appears only while they are lifted.
             lift!.Visibility = active && !lifted ? Visibility.Visible : Visibility.Collapsed;
-            restore!.Visibility = show;
+            restore!.Visibility = lifted ? Visibility.Visible : Visibility.Collapsed;
         }
 
         var card = Ui.Card("Limits", Ui.Hint("Stops one guest, or a prank, from spending your text credit. Email and the QR code are never paused by the hourly limit."),
@@ -410,7 +401,7 @@ internal sealed partial class OperatorWindow : Window
             outbox.list);
         // The first render is forced, so the page is filled even within 2 seconds of an earlier
         // render and whatever the focus.
-        outbox.Render(forceStatic: true);
+        outbox.Render(force: true);
         refreshers.Add(() => { if (page.IsVisible) { outbox.Render(); } });
         return page;
     }

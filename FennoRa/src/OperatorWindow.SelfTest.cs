@@ -5,8 +5,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using WPath = System.Windows.Shapes.Path;
-using GColor = System.Windows.Media.Color;
 
 namespace FennoRa;
 
@@ -18,13 +16,13 @@ internal sealed partial class OperatorWindow : Window
         // Counts every page shot across all groups; it numbers the file names and is reported as
         // the page total at the end.
         int index = 0;
-        for (int category = 0; category < groups.Length; category++)
+        for (int g = 0; g < groups.Length; g++)
         {
-            for (int p = 0; p < groups[category].Pages.Length; p++)
+            for (int p = 0; p < groups[g].Pages.Length; p++)
             {
-                // navIndexMap maps navigation rows to categories, so a category without a row
+                // navIndexMap maps navigation rows to groups, so a group without a row
                 // gives -1 and the current navigation selection is left as it is.
-                int navIndex = navIndexMap.IndexOf(category);
+                int navIndex = navIndexMap.IndexOf(g);
                 if (navIndex >= 0) nav.SelectedIndex = navIndex;
                 // The pill index follows the page order within the group, so the pills must list
                 // pages in the same order as Pages.
@@ -39,7 +37,7 @@ internal sealed partial class OperatorWindow : Window
                 bmp.Render(doc);
                 // Spaces are stripped from group and page names so file names stay single tokens,
                 // and the two-digit index keeps them sorted in shooting order.
-                Platform.SavePng(bmp, $"operator_{index++:00}_{groups[category].Name.Replace(" ", "")}_{groups[category].Pages[p].Name.Replace(" ", "")}.png");
+                Platform.SavePng(bmp, $"operator_{index++:00}_{groups[g].Name.Replace(" ", "")}_{groups[g].Pages[p].Name.Replace(" ", "")}.png");
             }
         }
         // The Compliment picker's list, shot on its own.
@@ -81,14 +79,14 @@ internal sealed partial class OperatorWindow : Window
         }
 
         // Swapping a button's clip from one set to another.
-        var heart = ButtonAnimations.SetChange("single_shot_07_neon_flicker.mp4", "single_shot_03_gold.mp4");
+        var numbered = ButtonAnimations.SetChange("single_shot_07_neon_flicker.mp4", "single_shot_03_gold.mp4");
         // The expected tuples below show the differing middle part of each name and the shared
         // extension, including when the case differs.
-        var handwritten = ButtonAnimations.SetChange("vintage_single_shot.mp4", "Neon_single_shot.mp4");
+        var prefixed = ButtonAnimations.SetChange("vintage_single_shot.mp4", "Neon_single_shot.mp4");
         // Identical old and new names are expected to give null, meaning there is no swap to make.
-        var variant = ButtonAnimations.SetChange("single_shot_neon.mp4", "single_shot_neon.mp4");
-        bool swapped = heart is ("07_neon_flicker", "03_gold", ".mp4") && handwritten is ("vintage", "Neon", ".mp4") && variant == null;
-        Program.Log($"operator selftest: button set swap {heart} / {handwritten} / {(variant == null ? "none" : variant.ToString())} {(swapped ? "ok" : "FAIL")}");
+        var same = ButtonAnimations.SetChange("single_shot_neon.mp4", "single_shot_neon.mp4");
+        bool swapped = numbered is ("07_neon_flicker", "03_gold", ".mp4") && prefixed is ("vintage", "Neon", ".mp4") && same == null;
+        Program.Log($"operator selftest: button set swap {numbered} / {prefixed} / {(same == null ? "none" : same.ToString())} {(swapped ? "ok" : "FAIL")}");
 
         // Which theme each button's clip belongs to, by its file name.
         bool themed = ButtonAnimations.ThemeOf("selection/Single Shot", "single_shot_10_glitch.mp4") == "10_glitch"
@@ -117,7 +115,7 @@ internal sealed partial class OperatorWindow : Window
         bool none = MicrosoftMail.SignedInAs(probe) == "";
         // A store entry is written by hand for the same client ID and tenant, so SignedInAs should
         // report the stored account without any real sign-in.
-        File.WriteAllText(scratch, $"{{\"ClientId\":\"{probe.SmtpOAuthClientId}\",\"Tenant\":\"common\",\"Account\":\"booth@example.com\",\"RefreshTokenEnc\":\"x\",\"Scope\":\"{"User.Read Mail.Send Mail.Send.Shared offline_access openid email"}\"}}");
+        File.WriteAllText(scratch, $"{{\"ClientId\":\"{probe.SmtpOAuthClientId}\",\"Tenant\":\"common\",\"Account\":\"booth@example.com\",\"RefreshTokenEnc\":\"x\",\"Scope\":\"{MicrosoftMail.Scope}\"}}");
         bool stored = MicrosoftMail.SignedInAs(probe) == "booth@example.com";
         // The stored entry belongs to the old client ID, so it must no longer count as signed in.
         probe.SmtpOAuthClientId = "99999999-2222-3333-4444-555555555555"; // another app registration: sign in again
@@ -159,9 +157,9 @@ internal sealed partial class OperatorWindow : Window
             using (var stream = File.Create(original)) png.Save(stream);
             // The result must be a new file, no larger than 2,800,000 bytes, with its longest side
             // at most 2400 pixels.
-            sent = Platform.FitForEmail(original, 2_800_000);
+            sent = Platform.FitForEmail(original, MicrosoftMail.MaxAttachmentBytes);
             var result = Platform.LoadBitmap(sent);
-            fits = sent != original && new FileInfo(sent).Length <= 2_800_000
+            fits = sent != original && new FileInfo(sent).Length <= MicrosoftMail.MaxAttachmentBytes
                 && result is not null && Math.Max(result.PixelWidth, result.PixelHeight) <= 2400;
             Program.Log($"operator selftest: email photo {new FileInfo(original).Length / 1048576.0:0.0} MB {bmp.PixelWidth}x{bmp.PixelHeight} -> {new FileInfo(sent).Length / 1048576.0:0.00} MB {result?.PixelWidth}x{result?.PixelHeight}");
         }
@@ -175,9 +173,9 @@ internal sealed partial class OperatorWindow : Window
         var old = new Dictionary<string, ScreenRegion> { ["result/Header"] = new(0, 40, 864, 90) };
         // Only review/Header is expected to change, from 80 to 92, while result/Header at 70 is
         // left alone, so the count is 1.
-        int upgraded = ScreenLayouts.UpgradeDefaults(missed, 1536, 864);
+        int upgraded = ScreenLayouts.UpgradeDefaults(missed, ScreenLayouts.Width, ScreenLayouts.Height);
         // In the portrait layout the old 90-high result header is expected to rise to 124.
-        int updatedOld = ScreenLayouts.UpgradeDefaults(old, 864, 1536);
+        int updatedOld = ScreenLayouts.UpgradeDefaults(old, ScreenLayouts.Height, ScreenLayouts.Width);
         bool tallDefaults = upgraded == 1 && missed["review/Header"].H == 92 && missed["result/Header"].H == 70
             && updatedOld == 1 && old["result/Header"].H == 124;
         Program.Log($"operator selftest: taller header defaults {(tallDefaults ? "ok" : "FAIL")}");

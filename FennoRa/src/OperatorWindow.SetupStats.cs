@@ -10,11 +10,11 @@ using Microsoft.Win32;
 
 namespace FennoRa;
 
-/// <summary>A real window, on the monitor the guest doesn't see: a task list of each thing a booth
-/// actually involves, in the order you run into it, and the statistics of the event.</summary>
+// The Setup and Stats pages: a task list of each thing a booth actually involves, in the order you
+// run into it, and the statistics of the event.
 internal sealed partial class OperatorWindow : Window
 {
-    private sealed partial record SetupStep(string Title, string Why, Func<bool> Done, string Group, string Page, bool Optional = false);
+    private sealed record SetupStep(string Title, string Why, Func<bool> Done, string Group, string Page, bool Optional = false);
 
     /// <summary>The setup checklist, in the order a booth runs into each thing. Each step names the group and page where
     /// it is set; the Setup page ticks it from the settings.</summary>
@@ -125,7 +125,7 @@ internal sealed partial class OperatorWindow : Window
                 return;
             }
             // Shared is the total of every share channel's count.
-            body.Children.Add(Ui.Card("At a glance", Row(("Sessions", r.Sessions), ("Prints", r.Prints), ("Shared", r.Shares.Sum(x => x.Item2)), ("QR codes", r.QrCodes))));
+            body.Children.Add(Ui.Card("At a glance", Row(("Sessions", r.Sessions), ("Prints", r.Prints), ("Shared", r.Shares.Sum(x => x.Count)), ("QR codes", r.QrCodes))));
             var grid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2 };
             foreach (var card in new[]
             {

@@ -33,10 +33,7 @@ internal sealed partial class OperatorWindow : Window
         var signStatus = Ui.Hint("");
         (email.authPick, email.passwordCard, email.signedIn, email.codeBox, email.signStatus) = (authPick, passwordCard, signedIn, codeBox, signStatus);
         email.ShowSignedIn();
-        // The variable is declared before it is assigned so that code which runs later from the
-        // button can refer to the button itself.
-        Ctrl.Button signIn = null!;
-        signIn = Ui.Btn("Sign in with Microsoft", email.SignIn, "Accent");
+        var signIn = Ui.Btn("Sign in with Microsoft", email.SignIn, "Accent");
         var signOut = Ui.Btn("Sign out", email.SignOut, "Ghost", null);
         email.signIn = signIn;
         var microsoftCard = Ui.Card("Microsoft sign-in (OAuth2, Microsoft Graph)",
@@ -55,10 +52,7 @@ internal sealed partial class OperatorWindow : Window
 
         var to = new Ctrl.TextBox { Width = 300, Margin = new Thickness(0, 0, 10, 0) };
         var testStatus = Ui.Hint("Sends a test email with a small picture using the details above (no need to Save first).");
-        // Declared first for the same reason as signIn: SendTest needs to be able to refer to
-        // the button it belongs to.
-        Ctrl.Button test = null!;
-        test = Ui.Btn("Send test email", email.SendTest, "Accent");
+        var test = Ui.Btn("Send test email", email.SendTest, "Accent");
         (email.to, email.testStatus, email.test) = (to, testStatus, test);
 
         return Ui.Page(
@@ -81,7 +75,7 @@ internal sealed partial class OperatorWindow : Window
         var number = new Ctrl.TextBox { Width = 220, HorizontalAlignment = HorizontalAlignment.Left };
         // C# does not allow a local to be read inside its own initializer. The lambda below reads
         // test.IsEnabled, so the variable must exist before Ui.Btn returns.
-        var test = (Ctrl.Button)null!;
+        Ctrl.Button test = null!;
         var status = Ui.Hint("Sends a QR code image to the number using the details above (no need to Save first).");
         test = Ui.Btn("Send test photo", async () =>
         {
@@ -271,7 +265,7 @@ internal sealed partial class OperatorWindow : Window
 
         var stop = Ui.Btn("Stop", () => SlideshowWindow.Current?.Close(), "Ghost");
 
-        var showIt = Ui.Btn("Preview in a window", show.Preview, "Ghost");
+        var preview = Ui.Btn("Preview in a window", show.Preview, "Ghost");
 
         var photos = new WrapPanel();
         var photoSummary = new Ctrl.TextBlock { FontSize = 14, VerticalAlignment = VerticalAlignment.Center,
@@ -284,7 +278,7 @@ internal sealed partial class OperatorWindow : Window
                 Ui.Fields(("With the booth", Ui.Switch("Open the slideshow when the booth starts", settings, nameof(Settings.SlideshowEnabled)), "It closes with the booth."),
                           ("TV", Ui.Row(pick, Ui.Btn("Detect displays", show.Load, "Ghost")), null),
                           ("", note, null)),
-                Ui.Row(start, stop, showIt, running)),
+                Ui.Row(start, stop, preview, running)),
             Ui.Card("Wireless TV (Miracast)",
                 Ui.Hint("Most smart TVs and Miracast dongles can be a wireless second screen, with no internet needed. On this PC press Windows + K and choose the TV. Then press Windows + P and choose Extend (a copy of the booth screen won't do). Press Detect displays above and choose it. Expect a short delay, and keep the TV within a few metres. Chromecast is planned for a later version.")),
             Ui.Card("Timing and look",

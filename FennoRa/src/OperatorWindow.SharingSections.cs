@@ -45,11 +45,11 @@ internal sealed partial class OperatorWindow : Window
             Render(true);
         }
 
-        internal void Render(bool forceStatic = false)
+        internal void Render(bool force = false)
         {
             // Unforced repaints closer than 2 seconds apart are skipped, unless the focused box is
             // one with unsaved edits.
-            if (!forceStatic && !(Keyboard.FocusedElement is TextBox focused && dirty.Contains(focused)) && DateTime.UtcNow - last < TimeSpan.FromSeconds(2))
+            if (!force && !(Keyboard.FocusedElement is TextBox focused && dirty.Contains(focused)) && DateTime.UtcNow - last < TimeSpan.FromSeconds(2))
             {
                 return;                                            // let a live page breathe between repaints (keeps progress events on screen)
             }
@@ -96,7 +96,7 @@ internal sealed partial class OperatorWindow : Window
             summary.Text = string.Join("  ·  ", parts) + "   (" + next + ")";
             // The cards are rebuilt only when the queue description changes, so a contact being
             // corrected is not wiped by a routine refresh.
-            if (!forceStatic && shown == Describe(jobs))
+            if (!force && shown == Describe(jobs))
             {
                 return;                                            // nothing changed: leave the fields (and any card being filled in) alone
             }

@@ -9,12 +9,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
-using WpfControl = System.Windows.Controls.Control;
 using Border = System.Windows.Controls.Border;
 using CheckBox = System.Windows.Controls.CheckBox;
-using DataGrid = System.Windows.Controls.DataGrid;
 using TextBox = System.Windows.Controls.TextBox;
-using Orientation = System.Windows.Controls.Orientation;
 
 namespace FennoRa;
 
@@ -107,7 +104,7 @@ internal sealed partial class OperatorWindow : Window
                     "The scene keeps its bodies, clothes, pose and look; only the faces change. The prompt becomes optional extra instructions."),
                 ("Aspect ratio", editor.ratio,
                     "For test renders here. Guests' AI photos are always made in the shape of the photo slot on Print Layout › AI-FX singleshot (now "
-                    + AiRender.SlotRatio(window.settings.Templates[3]) + ")."),
+                    + AiRender.SlotRatio(window.settings.Templates[Settings.AiTemplate]) + ")."),
                 ("Reference images", editor.refs, "Up to 4: a logo, outfit, scene or art style for the AI to copy."),
                 ("Branding overlay", overlay, "Optional transparent PNG laid over the finished image.")
             });

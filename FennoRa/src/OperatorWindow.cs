@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 
-using Brushes = System.Windows.Media.Brushes;
 using Path = System.IO.Path;
 
 namespace FennoRa;
@@ -325,8 +324,8 @@ internal sealed partial class OperatorWindow : Window
             var warning = Credits.LowWarning(settings);
             // The two flags are combined into one sentence: both, only AI FX, or only texts. The
             // card itself shows only when a warning exists.
-            bool out_ = Credits.Out(settings, "ai"), noTexts = Credits.Out(settings, "text");
-            lowText.Text = warning + (out_ || noTexts ? "\nThe booth has stopped offering " + (out_ && noTexts ? "AI FX and texts" : out_ ? "AI FX" : "texts") + " until you top up." : "");
+            bool noAi = Credits.Out(settings, "ai"), noTexts = Credits.Out(settings, "text");
+            lowText.Text = warning + (noAi || noTexts ? "\nThe booth has stopped offering " + (noAi && noTexts ? "AI FX and texts" : noAi ? "AI FX" : "texts") + " until you top up." : "");
             low.Visibility = warning is not null ? Visibility.Visible : Visibility.Collapsed;
         });
 
