@@ -239,7 +239,7 @@ internal sealed partial class OperatorWindow : Window
     public TextBlock countText;
     public string kinds;
     public string dir;
-    public MediaSection page;
+    public MediaSection media;
 
     internal void ShowCount()
     {
@@ -255,18 +255,18 @@ internal sealed partial class OperatorWindow : Window
       {
         // Overwrites a file of the same name in the folder rather than failing on it.
         foreach (string f in dlg.FileNames) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
-        page.status.Text = $"Imported {dlg.FileNames.Length} file(s) into {folder.Label}.";
+        media.status.Text = $"Imported {dlg.FileNames.Length} file(s) into {folder.Label}.";
         // Previews the last selected file, which is now in the media folder under its own name.
-        page.preview.Show(Path.Combine(dir, Path.GetFileName(dlg.FileNames[^1])), null);
+        media.preview.Show(Path.Combine(dir, Path.GetFileName(dlg.FileNames[^1])), null);
         ShowCount();
         // Imported media can appear in workflow thumbnails and layouts, so those cached images and
         // pages are rebuilt.
-        page.owner.cache.Keys.Where(k => k.StartsWith("Workflow/")).ToList().ForEach(page.Forget);
-        page.owner.ResetLayoutPages();
+        media.owner.cache.Keys.Where(k => k.StartsWith("Workflow/")).ToList().ForEach(media.Forget);
+        media.owner.ResetLayoutPages();
       }
       catch (IOException ex)
       {
-        page.status.Text = "Could not copy: " + ex.Message;
+        media.status.Text = "Could not copy: " + ex.Message;
       }
     }
   }

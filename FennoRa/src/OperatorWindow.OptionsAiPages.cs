@@ -364,7 +364,7 @@ internal sealed partial class OperatorWindow : Window
                 string kinds = m.Filter.Split('|')[1].Replace("*", "").Replace(";", " ");
                 var countText = new TextBlock { FontSize = 12, Foreground = Ui.Res("TextMuted"), FontWeight = FontWeights.Normal, Margin = new Thickness(0, 4, 0, 0) };
                 // Counts the folder's files of its own kinds; the import copies into the folder.
-                var folder = new MediaFolderSection { folder = m, countText = countText, kinds = kinds, dir = dir, page = media };
+                var folder = new MediaFolderSection { folder = m, countText = countText, kinds = kinds, dir = dir, media = media };
                 folder.ShowCount();
                 var tile = new StackPanel { HorizontalAlignment = HorizontalAlignment.Left };
                 tile.Children.Add(Ui.Icon(m.Glyph, 26, Ui.Res("Accent")));

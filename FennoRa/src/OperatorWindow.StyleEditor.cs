@@ -453,7 +453,7 @@ internal sealed partial class OperatorWindow : Window
             }
             // The Add image button disappears once 4 references exist. AddReferences enforces the
             // same limit.
-            if (st.References.Count < 4)
+            if (st.References.Count < AiStyle.MaxReferences)
                 refs.Children.Add(Ui.Btn("Add image", AddReferences, "Ghost", "\uE710"));
         }
 
@@ -470,7 +470,7 @@ internal sealed partial class OperatorWindow : Window
             // Only as many files as there are free slots are kept, up to 4 in total; extra
             // selections are silently dropped. If the limit is already reached, Take gets 0 and
             // nothing is added.
-            foreach (string file in dialog.FileNames.Take(4 - st.References.Count))
+            foreach (string file in dialog.FileNames.Take(AiStyle.MaxReferences - st.References.Count))
                 st.References.Add(TemplateEditor.Keep(file, "AI"));
             ShowReferences();
         }

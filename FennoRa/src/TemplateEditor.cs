@@ -379,12 +379,12 @@ internal sealed class TemplateEditor : DockPanel
         for (var i = 1; i <= 4; i++) // text overlays: position and content
             if (Kv("enableTemplateText" + i) == "1")
             {
-                var size = D(Kv($"TemplateText{i}Size"));
+                var textSize = D(Kv($"TemplateText{i}Size"));
                 el.Add(new()
                 {
                     Kind = "text", Text = Kv("TemplateText" + i),
                     X = D(Kv($"TemplateText{i}X")), Y = D(Kv($"TemplateText{i}Y")),
-                    W = bmp.PixelWidth * 0.5, H = size > 0 ? size * 1.4 : 80
+                    W = bmp.PixelWidth * 0.5, H = textSize > 0 ? textSize * 1.4 : 80
                 });
             }
 

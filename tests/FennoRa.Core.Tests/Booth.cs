@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace FennoRa.Tests;
 
-/// <summary>The webcam WPF's host opens: a new small frame on every grab.</summary>
+/// <summary>The webcam the WPF host opens: a new small frame on every grab.</summary>
 sealed class TestCamera : ICamera
 {
     public bool IsOpen { get; private set; }
