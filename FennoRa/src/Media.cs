@@ -147,8 +147,8 @@ internal static class Media
             {
                 st.BackgroundPath = Repoint(st.BackgroundPath);
                 for (var i = 0; i < st.Playlist.Count; i++) st.Playlist[i] = Repoint(st.Playlist[i]);
-                // A step that already has a media folder is left alone, even one set to "" on
-                // purpose is not told apart from an unset one.
+                // A step that already has a media folder is left alone. One set to "" on purpose is
+                // not told apart from an unset one.
                 if (st.MediaFolder != "") continue;
                 var name = st.Name.ToLowerInvariant();
                 st.MediaFolder = st.Feature switch

@@ -5,7 +5,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using WMedia = System.Windows.Media;
-using WControls = System.Windows.Controls;
 
 namespace FennoRa;
 
